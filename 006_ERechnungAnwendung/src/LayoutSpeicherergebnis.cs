@@ -1,0 +1,7 @@
+using ERechnung.Core.Berechnung;
+using ERechnung.Core.Model;
+
+namespace ERechnung.Anwendung;
+
+// <summary>Ergebnis von FormularlayoutService.Speichern: Layout plus Pflichtstellen-Hinweise.</summary>
+public sealed record LayoutSpeicherergebnis(Formularlayout Layout, IReadOnlyList<Pruefmeldung> Hinweise);

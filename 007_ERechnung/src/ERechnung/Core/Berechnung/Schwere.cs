@@ -1,0 +1,3 @@
+namespace ERechnung.Core.Berechnung;
+
+public enum Schwere { Hinweis, Warnung, Fehler }

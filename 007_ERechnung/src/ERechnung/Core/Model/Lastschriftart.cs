@@ -1,0 +1,4 @@
+namespace ERechnung.Core.Model;
+
+/// <summary>Basis- bzw. Firmenlastschrift.</summary>
+public enum Lastschriftart { Basis, Firmen }

@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace ERechnung.App.Fenster;
+
+public enum NeuBearbeitenWahl { Keine, Korrigieren, Stornieren, AlsVorlage }

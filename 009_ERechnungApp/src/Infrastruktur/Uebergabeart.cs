@@ -1,0 +1,5 @@
+using ERechnung.Mail;
+
+namespace ERechnung.App.Infrastruktur;
+
+public enum Uebergabeart { Mapi, Abgebrochen, Ersatzweg }

@@ -1,0 +1,104 @@
+using System.Globalization;
+using System.Windows.Data;
+using ERechnung.Core.Model;
+using ERechnung.Core.Sicherheit;
+
+namespace ERechnung.App.Infrastruktur;
+
+/// <summary>Gemeinsame deutsche Anzeigetexte und Eingabeformate für die Oberfläche.</summary>
+public static class Anzeige
+{
+    public static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
+
+    public static string Text(object? wert) => wert switch
+    {
+        null => "",
+        Belegart.Korrektur => "Rechnungskorrektur / Storno",
+        Belegart.Auftragsbestaetigung => "Auftragsbestätigung",
+        Nummernruecksetzung nr => nr switch
+        {
+            Nummernruecksetzung.Jaehrlich => "jährlich",
+            Nummernruecksetzung.Monatlich => "monatlich",
+            _ => "nie (durchgehend)",
+        },
+        Belegstatus.TeilweiseBezahlt => "teilweise bezahlt",
+        Steuerkategorie sk => sk switch
+        {
+            Steuerkategorie.Standard => "S – Normalsatz",
+            Steuerkategorie.Null => "Z – Nullsatz",
+            Steuerkategorie.Befreit => "E – steuerbefreit",
+            Steuerkategorie.ReverseCharge => "AE – Reverse Charge (§ 13b)",
+            Steuerkategorie.InnergemeinschaftlicheLieferung => "K – innergemeinschaftliche Lieferung",
+            Steuerkategorie.Ausfuhr => "G – Ausfuhr Drittland",
+            Steuerkategorie.NichtSteuerbar => "O – nicht steuerbar",
+            Steuerkategorie.Igic => "L – Kanarische Inseln (IGIC)",
+            Steuerkategorie.Ipsi => "M – Ceuta/Melilla (IPSI)",
+            _ => sk.ToString(),
+        },
+        Positionsart.Ueberschrift => "Überschrift",
+        Textbausteinart.Fuss => "Fußtext",
+        Benutzerrolle rolle => Rechte.Bezeichnung(rolle),
+        Enum e => e.ToString(),
+        _ => wert.ToString() ?? "",
+    };
+
+    public static string Euro(decimal d) => d.ToString("#,##0.00", De) + " €";
+
+    public static IReadOnlyList<KeyValuePair<string, string>> Einheiten => ERechnung.Core.Model.Einheiten.Liste;
+}
+
+public sealed class EnumTextKonverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => Anzeige.Text(value);
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
+}
+
+public sealed class EuroKonverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => value is decimal d ? Anzeige.Euro(d) : "";
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
+}
+
+public sealed class DatumKonverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value switch
+    {
+        DateOnly d => targetType == typeof(DateTime?) || targetType == typeof(DateTime)
+            ? d.ToDateTime(TimeOnly.MinValue) : d.ToString("dd.MM.yyyy", Anzeige.De),
+        DateTime dt => targetType == typeof(DateTime?) || targetType == typeof(DateTime)
+            ? dt : dt.ToString("dd.MM.yyyy HH:mm", Anzeige.De),
+        _ => null!,
+    };
+    public object? ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => value is DateTime d ? DateOnly.FromDateTime(d) : null;
+}
+
+/// <summary>Zeigt bei true, nicht leerem Text, einer Zahl über 0 oder einem anderen Wert an;
+/// bei false, null, leerem Text oder 0 wird ausgeblendet. <see cref="Umkehren"/> kehrt das um.</summary>
+public sealed class SichtbarKonverter : IValueConverter
+{
+    public bool Umkehren { get; set; }
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        var zeigen = value switch
+        {
+            bool b => b,
+            null => false,
+            string s => s.Length > 0,
+            int i => i > 0,
+            _ => true,
+        };
+        return (zeigen ^ Umkehren) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+    }
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
+}
+
+/// <summary>Kehrt einen Wahrheitswert um.</summary>
+public sealed class NichtKonverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => !(value is bool b && b);
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => !(value is bool b && b);
+}

@@ -1,0 +1,6 @@
+namespace ERechnung.App.ViewModels;
+
+public interface ISeite
+{
+    Task LadenAsync();
+}
