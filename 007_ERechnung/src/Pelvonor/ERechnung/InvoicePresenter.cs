@@ -263,7 +263,7 @@ public static class InvoicePresenter
         var tech = new List<(string, string)>();
         // Any syntax other than UBL is shown as CII; for UBL the root element name is added in
         // parentheses.
-        Add(tech, "Format", inv.Syntax == Invoice.InvoiceSyntax.Ubl ? "UBL 2.1 (" + inv.RootElement + ")" : "UN/CEFACT CII (CrossIndustryInvoice)");
+        Add(tech, "Format", inv.Syntax == InvoiceSyntax.Ubl ? "UBL 2.1 (" + inv.RootElement + ")" : "UN/CEFACT CII (CrossIndustryInvoice)");
         Add(tech, "Profil", Catalogs.ProfileName(inv.CustomizationId));
         Add(tech, "Customization-ID", inv.CustomizationId ?? "");
         Add(tech, "Geschäftsprozess", inv.ProfileId ?? "");

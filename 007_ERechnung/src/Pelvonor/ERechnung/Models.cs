@@ -33,8 +33,8 @@ public sealed record Col(string Header, double Weight, Align Align = Align.Left)
 public sealed record Row(
 	string[] Cells,
 	List<(string Text, Emph Emph)> Sub,
-	bool Indent = false,
-	bool Bold = false
+	bool IsChild = false,
+	bool Expandable = false
 );
 
 /// <summary>

@@ -16,48 +16,48 @@ internal static class X
     /// A null parent yields an empty sequence, which lets chains of Kid and P pass over missing
     /// elements.
     /// </summary>
-    public static IEnumerable<XElement> Kids(this XElement? e, string name)
+    public static IEnumerable<XElement> Kids(XElement? e, string name)
         => e == null ? Enumerable.Empty<XElement>() : e.Elements().Where(c => c.Name.LocalName == name);
 
-    public static XElement? Kid(this XElement? e, string name) => e.Kids(name).FirstOrDefault();
+    public static XElement? Kid(XElement? e, string name) => Kids(e, name).FirstOrDefault();
 
     /// <summary>Pfad aus verschachtelten Elementen, z. B. P(inv, "AccountingSupplierParty","Party","PartyName","Name").</summary>
-    public static XElement? P(this XElement? e, params string[] path)
+    public static XElement? P(XElement? e, params string[] path)
     {
         var cur = e;
         foreach (var n in path)
         {
             // Returns null as soon as a step is missing; an empty path returns e itself.
-            cur = cur?.Kid(n);
+            cur = Kid(cur, n);
             if (cur == null) return null;
         }
         return cur;
     }
 
     /// <summary>Alle Elemente am Ende eines Pfades (mehrere Kinder möglich).</summary>
-    public static IEnumerable<XElement> Ps(this XElement? e, params string[] path)
+    public static IEnumerable<XElement> Ps(XElement? e, params string[] path)
     {
         // Each step continues from every current match, so two Party nodes with two Name children
         // each give four results.
         IEnumerable<XElement> cur = e == null ? Enumerable.Empty<XElement>() : new[] { e };
-        foreach (var n in path) cur = cur.SelectMany(c => c.Kids(n));
+        foreach (var n in path) cur = cur.SelectMany(c => Kids(c, n));
         return cur;
     }
 
     /// <summary>
     /// Whitespace-only text counts as absent; other text is trimmed.
     /// </summary>
-    public static string? Txt(this XElement? e) => string.IsNullOrWhiteSpace(e?.Value) ? null : e!.Value.Trim();
-    public static string? T(this XElement? e, params string[] path) => e.P(path).Txt();
+    public static string? Txt(XElement? e) => string.IsNullOrWhiteSpace(e?.Value) ? null : e!.Value.Trim();
+    public static string? T(XElement? e, params string[] path) => Txt(P(e, path));
 
-    public static string? Attr(this XElement? e, string name)
+    public static string? Attr(XElement? e, string name)
     {
         // Namespace declarations are skipped so xmlns attributes never match a requested name.
         var a = e?.Attributes().FirstOrDefault(a => a.Name.LocalName == name && !a.IsNamespaceDeclaration);
         return string.IsNullOrEmpty(a?.Value) ? null : a!.Value.Trim();
     }
 
-    public static decimal? Dec(this XElement? e, params string[] path) => ParseDecimal(e.P(path).Txt());
+    public static decimal? Dec(XElement? e, params string[] path) => ParseDecimal(Txt(P(e, path)));
 
     public static decimal? ParseDecimal(string? t)
     {

@@ -26,7 +26,7 @@ public static class Abovorlage
         foreach (Belegposition p in beleg.Positionen.OrderBy(p => p.Reihenfolge))
             switch (p.Art)
             {
-                case Positionsart.Artikel:
+                case Positionsart.Leistung:
                     decimal eurEr = p.EinzelpreisNetto;
                     // A null or zero discount leaves the price unchanged and adds no notice.
                     if (p.RabattProzent is { } up && up != 0)

@@ -117,7 +117,7 @@ public static class Belegvorlage
 
     /// <summary>Liefert <see langword="true"/> für Leistungs-, Kommentar-, Zwischensumme- und Titelpositionen – die einzigen Arten mit übernehmbaren Inhaltsfeldern.</summary>
     public static bool IstUebernehmbar(Belegposition p)
-        => p.Art is Positionsart.Leistung or Positionsart.Kommentar or Positionsart.Zwischensumme or Positionsart.Titel;
+        => p.Art is Positionsart.Leistung or Positionsart.Text or Positionsart.Zwischensumme or Positionsart.Zwischenueberschrift;
 
     /// <summary>
     /// Schreibt eine bestehende Position um: übernimmt Preis und Erlöskonto des zugehörigen Artikels (falls vorhanden)

@@ -1,14 +1,5 @@
 namespace ERechnung.Core.Berechnung;
 
-/// <summary>Schwere einer Prüfmeldung.</summary>
-public enum Schwere
-{
-    /// <summary>Pflichtverstoß – der Beleg ist nicht XRechnung-konform.</summary>
-    Fehler,
-    /// <summary>Hinweis – inhaltlich zwar angelegt, aber auffällig oder unvollständig.</summary>
-    Warnung
-}
-
 /// <summary>Eine einzelne Prüfmeldung.</summary>
 /// <param name="Position">Reihenfolge der betroffenen Position, sonst null.</param>
 public sealed record Pruefmeldung(Schwere Schwere, string Text, int? Position = null)

@@ -9,19 +9,8 @@ namespace ERechnung.Core.Import;
 /// </summary>
 public sealed record Importfeld(string Name, string Beschreibung, bool Pflicht, IReadOnlyList<string> Aliase);
 
-/// <summary>Wie mit Zeilen umgegangen wird, die einen vorhandenen Datensatz betreffen.</summary>
-public enum Dublettenregel
-{
-    /// <summary>Vorhandene Datensätze bleiben unberührt; neue Datensätze werden angelegt.</summary>
-    Ueberspringen,
-    /// <summary>Vorhandene Datensätze werden mit den Tabellenwerten aktualisiert.</summary>
-    Aktualisieren
-}
-
 /// <summary>Optionen einer Prüfung bzw. Übernahme.</summary>
 public sealed record Importoptionen(Dublettenregel Dubletten = Dublettenregel.Ueberspringen, bool LeereWerteUebernehmen = false);
-
-public enum Importaktion { Neu, Aktualisieren, Ueberspringen, Fehler }
 
 /// <summary>Ergebnis der Prüfung einer einzelnen Datenzeile: vorgesehene Aktion, Fehler und Hinweise.</summary>
 public sealed class Importzeile<T> where T : Entitaet

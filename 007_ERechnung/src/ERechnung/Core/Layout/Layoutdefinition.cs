@@ -117,17 +117,17 @@ public sealed class Layoutdefinition
 
     /// <summary>Geschäftsbrief nach DIN 5008 Form B: Firmenkopf statt Standardkopf/-fuß,
     /// optional Falzmarken bei 105/210 mm und Lochmarke bei 148,5 mm</summary>
-    public static Layoutdefinition DinFormB(bool marken = false)
+    public static Layoutdefinition DinFormB(bool fenster = false)
     {
         Layoutdefinition Def = new() { StandardKopf = false, StandardFuss = false };
         Def.Elemente.AddRange(Firmenkopf(10));
-        if (marken) Def.Elemente.AddRange(Marken(105, 210));
+        if (fenster) Def.Elemente.AddRange(Marken(105, 210));
         return Def;
     }
 
     /// <summary>Geschäftsbrief nach DIN 5008 Form A: Anschriftfeld und Infoblock weiter oben,
     /// optional Falzmarken bei 87/192 mm und Lochmarke bei 148,5 mm</summary>
-    public static Layoutdefinition DinFormA(bool marken = false)
+    public static Layoutdefinition DinFormA(bool fenster = false)
     {
         Layoutdefinition Def = new()
         {
@@ -139,7 +139,7 @@ public sealed class Layoutdefinition
             StandardFuss = false
         };
         Def.Elemente.AddRange(Firmenkopf(5));
-        if (marken) Def.Elemente.AddRange(Marken(87, 192));
+        if (fenster) Def.Elemente.AddRange(Marken(87, 192));
         return Def;
     }
 

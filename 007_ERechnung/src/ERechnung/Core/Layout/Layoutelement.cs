@@ -84,7 +84,7 @@ public sealed class Layoutelement
         {
             Typ = Elementtyp.Firmenangaben, Name = name, X = x, Y = y, Breite = breite, Hoehe = hoehe,
             Anordnung = anordnung, Firmenfelder = [.. felder],
-            Groesse = anordnung == Firmenanordnung.Adressfelder ? 7.5 : 7,
+            Groesse = anordnung == Firmenanordnung.Spalten ? 7.5 : 7,
             Seiten = Seitenwahl.AlleSeiten,
             NurMitBriefkopf = true
         };

@@ -90,6 +90,8 @@ public class Beleg : Entitaet
 
     // Festschreibung
     public DateTime? FestgeschriebenAm { get; set; }
+    /// <summary>Ob der Beleg festgeschrieben und damit unveränderlich ist.</summary>
+    public bool IstFestgeschrieben => FestgeschriebenAm != null;
     public string? FestgeschriebenVon { get; set; }
 
     // Archivierung
@@ -115,6 +117,6 @@ public class Beleg : Entitaet
     public List<Versandprotokoll> Versandprotokolle { get; set; } = new();
 
     /// <summary>Belegarten, die als Rechnung gelten.</summary>
-    public bool IstRechnungsbeleg => Art is Belegart.Rechnung or Belegart.Gutschrift or Belegart.Korrektur
-        or Belegart.Storno or Belegart.Anzahlungsrechnung or Belegart.Schlussrechnung;
+    public bool IstRechnungsbeleg => Art is Belegart.Rechnung or Belegart.Gutschrift or Belegart.Rechnungskorrektur
+        or Belegart.Teilschlussrechnung or Belegart.Abschlagsrechnung or Belegart.Schlussrechnung;
 }

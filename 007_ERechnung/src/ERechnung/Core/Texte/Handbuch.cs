@@ -244,7 +244,7 @@ public static partial class Handbuch
                     else if (_ueberschrift is { } k)
                     {
                         // Heading text is flattened, so its formatting is not kept.
-                        Bloecke.Add(new Hilfeueberschrift(k.Stufe, k.Anker, Text(Entnehmen())));
+                        Bloecke.Add(new Hilfeueberschrift(k.Stufe, k.Anker, Handbuch.Text(Entnehmen())));
                         _ueberschrift = null;
                     }
                     return;

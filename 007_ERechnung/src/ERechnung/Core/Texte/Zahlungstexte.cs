@@ -54,6 +54,16 @@ public static partial class Zahlungstexte
         return string.Join("\n", zeilen);
     }
 
+    /// <summary>Zahlungstext eines Belegs aus seinen Feldern: Gutschrift, Lastschrift oder Ziel mit Skonto.</summary>
+    public static string Standardvorlage(Beleg b) =>
+        b.Art == Belegart.Gutschrift ? Gutschrift
+        : b.Lastschrift ? Lastschrift
+        : Standardvorlage(b.ZahlungszielTage, b.SkontoProzent != null, b.Skonto2Prozent != null);
+
+    /// <summary>Zahlungstext einer Zahlungsbedingung: ihr eigener Text, sonst der Vorschlag aus den Feldern.</summary>
+    private static string Vorlage(Zahlungsbedingung z) =>
+        string.IsNullOrWhiteSpace(z.Text) ? Standardvorlage(z.ZielTage, z.Skonto1Prozent != null, z.Skonto2Prozent != null) : z.Text;
+
     private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
 
     /// <summary>Kurzbeschreibung für Listen: „7 Tage 3 % Skonto, 14 Tage netto“.</summary>
