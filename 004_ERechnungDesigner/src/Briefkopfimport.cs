@@ -33,6 +33,8 @@ public static partial class Briefkopfimport
         using var dokument = PdfDocument.Open(pdf);
         var page = dokument.GetPage(Math.Clamp(seite, 1, dokument.NumberOfPages));
         var seitenhoehe = page.Height;
+        // Bilder und Linien gelten nach der Paginierung: von Seite 1 für die erste Seite, sonst für die Folgeseiten.
+        var nachPaginierung = page.Number == 1 ? Seitenwahl.ErsteSeite : Seitenwahl.Folgeseiten;
         var ergebnis = new List<Importelement>();
         int nummer;
 
@@ -83,7 +85,7 @@ public static partial class Briefkopfimport
                 Y = (seitenhoehe - rahmen.Top) * PtZuMm,
                 Breite = rahmen.Width * PtZuMm,
                 Hoehe = rahmen.Height * PtZuMm,
-                Seiten = Seitenwahl.NachPaginierung,
+                Seiten = nachPaginierung,
                 NurMitBriefkopf = true,
             }, $"Bild {nummer} ({rahmen.Width * PtZuMm:0} × {rahmen.Height * PtZuMm:0} mm, z. B. Logo)", true));
         }
@@ -109,7 +111,7 @@ public static partial class Briefkopfimport
                     Breite = waagerecht ? breite * PtZuMm : 0,
                     Hoehe = senkrecht ? dicke * PtZuMm : 0,
                     Linienstaerke = Math.Max(0.25, waagerecht ? dicke : breite),
-                    Seiten = Seitenwahl.NachPaginierung,
+                    Seiten = nachPaginierung,
                     NurMitBriefkopf = true,
                 }, $"Linie bei {(seitenhoehe - rahmen.Value.Top) * PtZuMm:0} mm von oben", true));
             }
@@ -150,7 +152,7 @@ public static partial class Briefkopfimport
             Fett = fett,
             Kursiv = kursiv,
             Farbe = Farbe(buchstabe),
-            Seiten = Seitenwahl.Alle,
+            Seiten = Seitenwahl.AlleSeiten,
             NurMitBriefkopf = true,
         }, $"Text „{text}“ ({buchstabe.PointSize:0.#} pt, {yMm:0} mm von oben)", ausserhalbRechenbereichs);
     }

@@ -8,4 +8,7 @@ public sealed class DatevExportException : Exception
     /// at a time.
     /// </summary>
     public IReadOnlyList<string> Fehler { get; }
+
+    public DatevExportException(IReadOnlyList<string> fehler)
+        : base(string.Join(Environment.NewLine, fehler)) => Fehler = fehler;
 }

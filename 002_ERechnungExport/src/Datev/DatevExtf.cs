@@ -153,7 +153,7 @@ public static class DatevExtf
             mitZeitraum ? e.StapelFestschreiben ? "1" : "0" : "",
             mitZeitraum ? T("EUR") : "",
             "", "", "", "",
-            T(f.Kontenrahmen == Kontenrahmen.Skr04 ? "04" : "03"),
+            T(f.Kontenrahmen == Kontenrahmen.SKR04 ? "04" : "03"),
             "", "", "", ""
         };
         return string.Join(';', felder);
@@ -197,11 +197,11 @@ public static class DatevExtf
                 if (!string.IsNullOrWhiteSpace(z.Kostenstelle))
                     Setze("KOST1 - Kostenstelle", T(z.Kostenstelle, 36));
                 // EU-Bestimmungsland für innergemeinschaftliche Leistungen / EU-Lieferungen
-                if (z.Kategorie == Steuerkategorie.IgLeistung && !string.IsNullOrWhiteSpace(bg.EmpfaengerUStIdNr))
+                if (z.Kategorie == Steuerkategorie.K && !string.IsNullOrWhiteSpace(bg.EmpfaengerUStIdNr))
                     Setze("EU-Land u. UStID (Bestimmung)", T(bg.EmpfaengerUStIdNr.Replace(" ", ""), 15));
                 // If a standard-rated line is taxed outside DE for an EU recipient country, this
                 // overwrites the destination value set just above with the country code alone.
-                if (z.SteuerLand != "DE" && EuLaender.Contains(bg.EmpfaengerLand) && z.Kategorie == Steuerkategorie.Standard)
+                if (z.SteuerLand != "DE" && EuLaender.Contains(bg.EmpfaengerLand) && z.Kategorie == Steuerkategorie.S)
                 {
                     Setze("EU-Land u. UStID (Bestimmung)", T(bg.EmpfaengerLand, 15));
                     Setze("EU-Steuersatz (Bestimmung)", Zahl(z.SteuerProzent));

@@ -35,12 +35,12 @@ public static class ERechnungErzeuger
       optionen ??= new ERechnungOptionen();
       var invoice = ErzeugeDescriptor(beleg, firma, optionen, out _);
       using var ms = new MemoryStream();
-      // Formats other than the two named ones are written with the Basic profile.
+      // Each format is written with the profile that the PDF's XMP names.
       var profil = optionen.Format switch
       {
-         ERechnungsformat.ZugferdExtended => Profile.EN16931,
+         ERechnungsformat.ZugferdExtended => Profile.Extended,
          ERechnungsformat.XRechnungCii => Profile.XRechnung,
-         _ => Profile.Basic
+         _ => Profile.EN16931
       };
       // The document is always saved as version 2.3, only the profile varies.
       invoice.Save(ms, ZUGFeRDVersion.Version23, profil);
@@ -79,7 +79,7 @@ public static class ERechnungErzeuger
       var empfaengerEmail = beleg.EmpfaengerEmail?.Split(',')[0].Trim();
 
       // Bei der Eigenrechnung sind die Parteien vertauscht: Der Empfänger wird hier der Lieferant, die Firma ist der Leistungsempfänger
-      if (beleg.Art != Belegart.Eigenrechnung)
+      if (beleg.Art != Belegart.Gutschrift)
       {
          invoice.SetSeller(firma.Name, firma.Plz, firma.Ort, firma.Strasse, Land(firma.Land), null, null, null, firma.Namenszusatz);
          if (!string.IsNullOrWhiteSpace(firma.UStIdNr))
@@ -165,7 +165,7 @@ public static class ERechnungErzeuger
       // Line IDs are numbered 1, 2, 3 … over standard positions only, in Reihenfolge order, so
       // gaps left by other position types never show up in the line numbering.
       int zeile = 0;
-      foreach (var p in beleg.Positionen.Where(p => p.Art == Positionsart.Standard).OrderBy(p => p.Reihenfolge))
+      foreach (var p in beleg.Positionen.Where(p => p.Art == Positionsart.Leistung).OrderBy(p => p.Reihenfolge))
       {
          zeile++;
          // Line values are looked up by Reihenfolge, so each standard position needs a distinct
@@ -209,7 +209,7 @@ public static class ERechnungErzeuger
                ? null : steuer.BefreiungsgrundText);
       }
 
-      if (beleg.Art == Belegart.Eigenrechnung)
+      if (beleg.Art == Belegart.Gutschrift)
       {
          // Bei der Eigenrechnung überweist die Firma an den Lieferanten
          if (!string.IsNullOrWhiteSpace(beleg.EmpfaengerIban))
@@ -229,7 +229,7 @@ public static class ERechnungErzeuger
          invoice.SetPaymentMeansSepaDirectDebit(
             firma.GlaeubigerId?.Replace(" ", ""),
             beleg.MandatsReferenz,
-            beleg.Lastschriftart == Lastschriftart.Firmenlastschrift ? "SEPA-Firmenlastschrift" : "SEPA-Basislastschrift");
+            beleg.Lastschriftart == Lastschriftart.Firmen ? "SEPA-Firmenlastschrift" : "SEPA-Basislastschrift");
          invoice.AddDebitorFinancialAccount(
             beleg.LastschriftIban!.Replace(" ", ""),
             string.IsNullOrWhiteSpace(beleg.LastschriftBic) ? null : beleg.LastschriftBic);

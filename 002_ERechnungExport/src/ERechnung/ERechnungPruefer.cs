@@ -57,10 +57,10 @@ public static class ERechnungPruefer
 
         // Only positions of type Rechnung count here and in the loop below, so other position
         // types are neither required nor checked for name or quantity.
-        if (!b.Positionen.Any(p => p.Art == Positionsart.Rechnung))
+        if (!b.Positionen.Any(p => p.Art == Positionsart.Leistung))
             Fehler("Mindestens eine Rechnungsposition ist erforderlich (BR-16).");
 
-        foreach (Belegposition p in b.Positionen.Where(p => p.Art == Positionsart.Rechnung))
+        foreach (Belegposition p in b.Positionen.Where(p => p.Art == Positionsart.Leistung))
         {
             if (string.IsNullOrWhiteSpace(p.Bezeichnung))
                 Fehler($"Position {p.Reihenfolge}: Bezeichnung fehlt (BT-153, § 14 Abs. 4 Nr. 5 UStG).");

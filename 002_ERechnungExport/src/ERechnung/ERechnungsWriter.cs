@@ -1,7 +1,3 @@
-using ERechnung.Core.Abstractions;
-using ERechnung.Core.Ausgabe;
-using ERechnung.Core.Konfiguration;
-using ERechnung.Core.Modell;
 using ERechnung.Export.Pdf;
 
 namespace ERechnung.Export.ERechnung;

@@ -4,11 +4,6 @@ using System.Text.RegularExpressions;
 namespace ERechnung.Export.ERechnung;
 
 /// <summary>
-/// Ergebnis einer externen E-Rechnungs-Validierung.
-/// </summary>
-public sealed record Validierungsergebnis(bool Gueltig, string Bericht, IReadOnlyList<string> Meldungen);
-
-/// <summary>
 /// Prüft ein E-Rechnungs-XML mit dem externen Mustang-Validator (Java).
 ///
 /// Aufruf:

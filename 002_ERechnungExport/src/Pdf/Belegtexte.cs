@@ -15,7 +15,7 @@ public static class Belegtexte
         Belegart.Rechnung => "Rechnung",
         Belegart.Abschlagsrechnung => b.AbschlagNummer is { } n ? $"{n}. Abschlagsrechnung" : "Abschlagsrechnung",
         Belegart.Schlussrechnung => "Schlussrechnung",
-        Belegart.TeilschlussRechnung => "Teilschlussrechnung",
+        Belegart.Teilschlussrechnung => "Teilschlussrechnung",
         Belegart.Rechnungskorrektur => "Rechnungskorrektur",
         Belegart.Gutschrift => "Gutschrift",
         Belegart.Angebot => "Angebot",

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using ERechnung.Core.Belege;
+using ERechnung.Core.Berechnung;
 using ERechnung.Core.Layout;
 using ERechnung.Core.Model;
 using ERechnung.Core.Texte;
@@ -22,17 +23,17 @@ public static class Layoutinhalte
     /// <summary>Bezeichnung eines auswählbaren Firmenfelds.</summary>
     public static string Text(Firmenfeld f) => f switch
     {
-        Firmenfeld.Firmenname => "Firmenname",
+        Firmenfeld.Name => "Firmenname",
         Firmenfeld.Namenszusatz => "Namenszusatz",
         Firmenfeld.Anschrift => "Anschrift",
         Firmenfeld.Telefon => "Telefon",
         Firmenfeld.Email => "E-Mail",
         Firmenfeld.Webseite => "Webseite",
         Firmenfeld.Bankverbindung => "Bankverbindung (Zahlungskonto des Belegs)",
-        Firmenfeld.Kontoliste => "Alle Bankkonten",
+        Firmenfeld.AlleBankkonten => "Alle Bankkonten",
         Firmenfeld.Steuernummer => "Steuernummer",
         Firmenfeld.UStIdNr => "USt-IdNr.",
-        Firmenfeld.Geschaeftsfuehrung => "Geschäftsführung",
+        Firmenfeld.Geschaeftsfuehrer => "Geschäftsführung",
         Firmenfeld.Handelsregister => "Handelsregister",
         Firmenfeld.HaftendePersonen => "Haftende Personen / Komplementär",
         _ => f.ToString(),
@@ -49,7 +50,7 @@ public static class Layoutinhalte
         bool Hat(Firmenfeld x) => felder.Contains(x);
 
         var gruppen = new List<string>();
-        if (Hat(Firmenfeld.Firmenname)) Bz(gruppen, f.Name);
+        if (Hat(Firmenfeld.Name)) Bz(gruppen, f.Name);
         if (Hat(Firmenfeld.Namenszusatz)) Bz(gruppen, f.Namenszusatz);
         if (Hat(Firmenfeld.Anschrift))
         {
@@ -70,13 +71,13 @@ public static class Layoutinhalte
         // Only an active account list is printed, with the standard account first, because
         // descending order on a bool puts true first. With no accounts at all, the single bank
         // fields of the company are used instead.
-        if (Hat(Firmenfeld.Kontoliste) && f.Bankkonten.Count > 0)
+        if (Hat(Firmenfeld.AlleBankkonten) && f.Bankkonten.Count > 0)
         {
             foreach (var k in f.Bankkonten.Where(k => k.Aktiv).OrderByDescending(k => k.Standard))
                 Bz(konten, (string.IsNullOrWhiteSpace(k.Bankname) ? "" : k.Bankname + " · ") + "IBAN " + IbanLesbar(k.Iban)
                            + (string.IsNullOrWhiteSpace(k.Bic) ? "" : " · BIC " + k.Bic));
         }
-        else if (Hat(Firmenfeld.Bankverbindung) || Hat(Firmenfeld.Kontoliste))
+        else if (Hat(Firmenfeld.Bankverbindung) || Hat(Firmenfeld.AlleBankkonten))
         {
             Bz(konten, f.Bankname);
             Bz(konten, f.Iban is null ? null : "IBAN " + IbanLesbar(f.Iban));
@@ -88,7 +89,7 @@ public static class Layoutinhalte
         if (Hat(Firmenfeld.UStIdNr)) Bz(steuer, f.UStIdNr is null ? null : "USt-IdNr. " + f.UStIdNr);
 
         var haftung = new List<string>();
-        if (Hat(Firmenfeld.Geschaeftsfuehrung)) Bz(haftung, f.Geschaeftsfuehrer is null ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
+        if (Hat(Firmenfeld.Geschaeftsfuehrer)) Bz(haftung, f.Geschaeftsfuehrer is null ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
         if (Hat(Firmenfeld.Handelsregister)) Bz(haftung, f.Handelsregister);
         if (Hat(Firmenfeld.HaftendePersonen)) Bz(haftung, f.HaftendePersonen);
 
@@ -155,7 +156,7 @@ public static class Layoutinhalte
         // Both layouts flatten the groups into one sequence, so group boundaries are not visible
         // in the resulting text.
         var gruppen = Firmengruppen(f, e.Firmenfelder);
-        return e.Anordnung == Firmenanordnung.EineZeile
+        return e.Anordnung == Firmenanordnung.Einzeilig
             ? string.Join(" · ", gruppen.SelectMany(g => g))
             : string.Join("\n", gruppen.SelectMany(g => g));
     }
@@ -164,20 +165,20 @@ public static class Layoutinhalte
     public static string Standardbezeichnung(Infofeld feld, Beleg? b) => feld switch
     {
         Infofeld.Belegnummer => b is null ? "Belegnummer" : Belegtexte.Nummernbezeichnung(b.Art),
-        Infofeld.Belegdatum => b?.IstRechnungsbeleg == true ? "Rechnungsdatum" : "Datum",
+        Infofeld.Datum => b?.IstRechnungsbeleg == true ? "Rechnungsdatum" : "Datum",
         Infofeld.Kundennummer => "Kundennummer",
-        Infofeld.Leistungsdatum => b is null ? "Leistungsdatum/-zeitraum" : Leistungszeitraum.Bezeichnung(b),
+        Infofeld.Leistung => b is null ? "Leistungsdatum/-zeitraum" : Leistungszeitraum.Bezeichnung(b),
         Infofeld.Bestellnummer => "Ihre Bestellung",
         Infofeld.Auftragsnummer => "Auftragsnummer",
-        Infofeld.Lieferschein => "Lieferschein",
+        Infofeld.Lieferscheinnummer => "Lieferschein",
         Infofeld.Faelligkeit => "Fällig am",
-        Infofeld.UStIdNrKunde => "USt-IdNr. Kunde",
-        Infofeld.SteuernummerKunde => "Steuernummer Kunde",
+        Infofeld.KundeUStIdNr => "USt-IdNr. Kunde",
+        Infofeld.KundeSteuernummer => "Steuernummer Kunde",
         Infofeld.LeitwegId => "Leitweg-ID",
         Infofeld.GueltigBis => "Gültig bis",
-        Infofeld.UStIdNrFirma => "Unsere USt-IdNr.",
-        Infofeld.SteuernummerFirma => "Unsere Steuernummer",
-        Infofeld.IbanFirma => "IBAN",
+        Infofeld.EigeneUStIdNr => "Unsere USt-IdNr.",
+        Infofeld.EigeneSteuernummer => "Unsere Steuernummer",
+        Infofeld.Bankverbindung => "IBAN",
         Infofeld.Ansprechpartner => "Ihr Ansprechpartner",
         _ => "",
     };
@@ -186,9 +187,9 @@ public static class Layoutinhalte
     public static string Text(Infofeld feld) => feld switch
     {
         Infofeld.Belegnummer => "Beleg-/Rechnungsnummer",
-        Infofeld.Belegdatum => "Beleg-/Rechnungsdatum",
-        Infofeld.Leistungsdatum => "Leistungsdatum/-zeitraum",
-        Infofeld.Freitext => "Eigene Zeile",
+        Infofeld.Datum => "Beleg-/Rechnungsdatum",
+        Infofeld.Leistung => "Leistungsdatum/-zeitraum",
+        Infofeld.Frei => "Eigene Zeile",
         _ => Standardbezeichnung(feld, null),
     };
 
@@ -207,30 +208,30 @@ public static class Layoutinhalte
             var wert = z.Feld switch
             {
                 Infofeld.Belegnummer => b.Nummer,
-                Infofeld.Belegdatum => b.Datum.ToString("dd.MM.yyyy", De),
+                Infofeld.Datum => b.Datum.ToString("dd.MM.yyyy", De),
                 Infofeld.Kundennummer => b.KundeKundennummer,
-                Infofeld.Leistungsdatum => b.IstRechnungsbeleg
+                Infofeld.Leistung => b.IstRechnungsbeleg
                     ? Leistungszeitraum.Text(b)
                       ?? b.Datum.ToString("dd.MM.yyyy", De)
                     : null,
                 Infofeld.Bestellnummer => b.Bestellnummer,
                 Infofeld.Auftragsnummer => b.Auftragsnummer,
-                Infofeld.Lieferschein => b.Lieferscheinnummer,
+                Infofeld.Lieferscheinnummer => b.Lieferscheinnummer,
                 Infofeld.Faelligkeit => (b.IstRechnungsbeleg || b.Art == Belegart.Mahnung)
                                          && (b.Faelligkeit ?? s?.Faelligkeit) is { } fae
                     ? fae.ToString("dd.MM.yyyy", De)
                     : null,
-                Infofeld.UStIdNrKunde => b.EmpfaengerUStIdNr,
-                Infofeld.SteuernummerKunde => b.EmpfaengerSteuernummer,
+                Infofeld.KundeUStIdNr => b.EmpfaengerUStIdNr,
+                Infofeld.KundeSteuernummer => b.EmpfaengerSteuernummer,
                 Infofeld.LeitwegId => b.EmpfaengerLeitwegId,
                 Infofeld.GueltigBis => b.Art == Belegart.Angebot && b.GueltigBis is { } gb
                     ? gb.ToString("dd.MM.yyyy", De)
                     : null,
-                Infofeld.UStIdNrFirma => f.UStIdNr,
-                Infofeld.SteuernummerFirma => f.Steuernummer,
-                Infofeld.IbanFirma => f.Iban,
+                Infofeld.EigeneUStIdNr => f.UStIdNr,
+                Infofeld.EigeneSteuernummer => f.Steuernummer,
+                Infofeld.Bankverbindung => f.Iban,
                 Infofeld.Ansprechpartner => b.EmpfaengerFirma is null ? null : b.EmpfaengerName,
-                Infofeld.Freitext => t is null ? z.Text : Platzhalter.Ersetze("[[" + z.Text + "]]", t),
+                Infofeld.Frei => t is null ? z.Text : Platzhalter.Ersetze("[[" + z.Text + "]]", t),
                 _ => null,
             };
             // Rows whose value is missing or blank are left out entirely, label included.
@@ -238,7 +239,7 @@ public static class Layoutinhalte
             // The flag is set only when the customer tax number row is actually shown with a
             // value. A hidden or empty row still lets the automatic "Ihre Steuernummer" line below
             // appear.
-            if (z.Feld == Infofeld.SteuernummerKunde) steuernummerVertreten = true;
+            if (z.Feld == Infofeld.KundeSteuernummer) steuernummerVertreten = true;
             // A label set in the layout wins; otherwise the context-dependent default for this
             // receipt is used.
             zeilen.Add((string.IsNullOrWhiteSpace(z.Bezeichnung) ? Standardbezeichnung(z.Feld, b) : z.Bezeichnung, wert.Trim()));

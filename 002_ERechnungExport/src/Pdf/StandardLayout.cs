@@ -43,8 +43,8 @@ public static class StandardLayout
         // Bei längeren Positionslisten steht an jedem Seitenumbruch ein Übertrag. Wo die Seiten
         // umbrechen, liefert eine vorlaufende Fassung des Dokuments, in der jede Position eine
         // eigene Tabelle ist.
-        if (k.L.UebertragAnzeigen && b.Art is not (Belegart.Lieferschein or Belegart.Zahlungserinnerung) &&
-            b.Positionen.Count(p => p.Art == Positionsart.Normal) > 8)
+        if (k.L.UebertragAnzeigen && b.Art is not (Belegart.Lieferschein or Belegart.Mahnung) &&
+            b.Positionen.Count(p => p.Art == Positionsart.Leistung) > 8)
         {
             // The first pass is built with an empty list, not null; Positionen takes the empty
             // list as the signal to put each line into its own table tagged with its index so its
@@ -213,7 +213,7 @@ public static class StandardLayout
             Mehrzeilig(section.AddParagraph(), Platzhalter.Ersetze(b.Kopftext, k.T)).Format.SpaceAfter = Unit.FromMillimeter(4);
 
         // Positionen (bzw. Aufstellung einer Zahlungserinnerung).
-        if (b.Art == Belegart.Zahlungserinnerung)
+        if (b.Art == Belegart.Mahnung)
             MahnPositionen(section, k);
         else
         {
@@ -234,7 +234,7 @@ public static class StandardLayout
         }
 
         // Zahlungstext und QR-Code.
-        var hatZahlung = (b.IstRechnungsbeleg || b.Art == Belegart.Zahlungserinnerung) && k.S.Zahlbetrag > 0;
+        var hatZahlung = (b.IstRechnungsbeleg || b.Art == Belegart.Mahnung) && k.S.Zahlbetrag > 0;
         if (hatZahlung)
         {
             fuss.AddLineBreak();
@@ -246,7 +246,7 @@ public static class StandardLayout
 
         // Der QR-Code im Inhalt — nur, wenn kein Layoutelement «QR-Code» ihn schon trägt.
         // Fehlt die Rechnungsnummer noch, bleibt sein Platz reserviert.
-        var layutHatQr = gestaltung.Elemente.Any(e => e.Typ == Elementtyp.QrCode);
+        var layutHatQr = gestaltung.Elemente.Any(e => e.Typ == Elementtyp.GiroCode);
         // Only one QR code is drawn: when a layout element of type QR code exists, the code goes
         // there instead of into the content.
         var epcText = hatZahlung && k.F.QrCodeDrucken && gestaltung.QrCodeImInhalt && !layutHatQr
@@ -408,8 +408,6 @@ public static class StandardLayout
 
     private static void Element(HeaderFooter ziel, Layoutelement e, Kontext k)
     {
-        // Mandatory details are printed by Fuss or below the text, never as an element here.
-        if (e.Typ == Elementtyp.Pflichtangaben) return;
         if (!e.Gilt(k.B, k.F) || e.NurMitBriefkopf && !k.Bk.MitBriefkopf) return;
         var standardFarbe = new MigraDoc.DocumentObjectModel.Color(0, 0, 0);
 
@@ -442,7 +440,7 @@ public static class StandardLayout
                 bild.LockAspectRatio = true;
                 bild.Width = Unit.FromMillimeter(e.Breite);
                 break;
-            case Elementtyp.QrCode:
+            case Elementtyp.GiroCode:
                 var epc = k.F.QrCodeDrucken && k.S.Zahlbetrag > 0 ? EpcQrCode.Erzeuge(k.B, k.F, k.S) : null;
                 // Ohne Nummer auf dem Beleg bleibt der Platz reserviert.
                 var platzhalter = epc == null && k.F.QrCodeDrucken && EpcQrCode.OhneNummer(k.B)
@@ -469,7 +467,7 @@ public static class StandardLayout
                 qr.LockAspectRatio = true;
                 qr.Width = Unit.FromMillimeter(e.Breite);
                 break;
-            case Elementtyp.Logo:
+            case Elementtyp.Firmenlogo:
                 Seitenposition(tf, e.X, e.Y, e.Breite, e.Hoehe);
                 if (k.F.Logo is { Length: > 0 } logo && k.Bk.Logo)
                 {
@@ -498,9 +496,9 @@ public static class StandardLayout
                     p2.AddText(k.F.Name);
                 }
                 break;
-            case Elementtyp.Firma:
+            case Elementtyp.Firmenangaben:
                 Seitenposition(tf, e.X, e.Y, e.Breite, e.Hoehe);
-                if (e.Anordnung == Firmenanordnung.Tabelle)
+                if (e.Anordnung == Firmenanordnung.Spalten)
                 {
                     var gruppen = Layoutinhalte.Firmengruppen(k.F, e.Firmenfelder);
                     if (gruppen.Count == 0) break;
@@ -750,7 +748,7 @@ public static class StandardLayout
             // The tag is read back by SeitenDerPositionen to tell which page each item starts on.
             if (unballig) tabelle.Tag = i; // die Positionszeilen messen: welche Druckseite die Zeile trägt
             var zeile = tabelle.AddRow();
-            if (p.Art == Positionsart.ZwischenUeberschrift)
+            if (p.Art == Positionsart.Zwischenueberschrift)
             {
                 zeile.Cells[0].MergeRight = spalten.Count - 1;
                 zeile.Cells[0].AddParagraph(p.Bezeichnung).Format.Font.Bold = true;
@@ -759,7 +757,7 @@ public static class StandardLayout
                 // the carry-over.
                 continue;
             }
-            if (p.Art == Positionsart.Langtext)
+            if (p.Art == Positionsart.Text)
             {
                 zeile.Cells[iBez].MergeRight = spalten.Count - 1 - iBez;
                 Mehrzeilig(zeile.Cells[iBez].AddParagraph(), p.Bezeichnung + (string.IsNullOrWhiteSpace(p.Langtext) ? "" : "\n" + p.Langtext));
@@ -860,10 +858,10 @@ public static class StandardLayout
         foreach (var p in b.Positionen.OrderBy(p => p.Reihenfolge))
         {
             var zeile = tab.AddRow();
-            if (p.Art != Positionsart.Normal)
+            if (p.Art != Positionsart.Leistung)
             {
                 zeile.Cells[1].MergeRight = 1;
-                Mehrzeilig(zeile.Cells[1].AddParagraph(), p.Bezeichnung).Format.Font.Bold = p.Art == Positionsart.ZwischenUeberschrift;
+                Mehrzeilig(zeile.Cells[1].AddParagraph(), p.Bezeichnung).Format.Font.Bold = p.Art == Positionsart.Zwischenueberschrift;
                 continue;
             }
             zeile.Cells[0].AddParagraph((++i).ToString(De));
@@ -920,13 +918,13 @@ public static class StandardLayout
         // Die USt je Steuergruppe.
         foreach (var gruppe in s.Steuergruppen)
         {
-            if (gruppe.Kategorie is Steuerkategorie.Steuerpflichtig or Steuerkategorie.Ermaessigt)
+            if (gruppe.Kategorie is Steuerkategorie.S)
                 Zeile(tab, "zzgl. " + gruppe.Prozent.ToString("0.##", De) + " % USt auf " + Euro(gruppe.Basis), gruppe.Steuer);
             else
-                Zeile(tab, (gruppe.Kategorie == Steuerkategorie.ReverseCharge ? "USt (Reverse Charge)" : "USt-frei") + " auf " + Euro(gruppe.Basis), 0);
+                Zeile(tab, (gruppe.Kategorie == Steuerkategorie.AE ? "USt (Reverse Charge)" : "USt-frei") + " auf " + Euro(gruppe.Basis), 0);
         }
         // Die verrechneten Abschlagsrechnungen mit Betrag.
-        var abschlaege = k.Abzuege?.Where(v => v.Art == Belegart.Anzahlungsrechnung && v.Brutto != 0).ToList() ?? [];
+        var abschlaege = k.Abzuege?.Where(v => v.Art == Belegart.Abschlagsrechnung && v.Brutto != 0).ToList() ?? [];
         // Without a prepayment the total is the final amount, so it is shown in bold.
         Zeile(tab, abschlaege.Count > 0 ? "Gesamtbetrag der Leistung" : "Gesamtbetrag", s.SummeBrutto, fett: !vorauszahlung, linie: true);
         // When there are partial invoices, the deduction block replaces the single prepayment
@@ -993,7 +991,7 @@ public static class StandardLayout
         Zeile(unter, ueberzahlung ? "Überzahlung netto" : "Restforderung netto",
             s.SummeNetto - abschlaege.Sum(a => a.Netto), linie: true);
         // Je USt-Satz die verbleibende Steuer nach Abzug der in den Abschlägen berechneten.
-        foreach (var g in s.Steuergruppen.Where(g => g.Kategorie is Steuerkategorie.Steuerpflichtig or Steuerkategorie.Ermaessigt))
+        foreach (var g in s.Steuergruppen.Where(g => g.Kategorie is Steuerkategorie.S))
         {
             // The tax already charged on the partial invoices at this rate is subtracted; partial
             // invoices without a breakdown count as 0.
@@ -1002,7 +1000,7 @@ public static class StandardLayout
         }
         // USt-Sätze, die nur in den Abschlägen vorkommen, werden vollständig abgezogen.
         foreach (var satz in abschlaege.SelectMany(a => a.SteuerJeSatz ?? new Dictionary<decimal, decimal>()).Where(kv => !s.Steuergruppen
-                     .Any(g => g.Prozent == kv.Key && g.Kategorie is Steuerkategorie.Steuerpflichtig or Steuerkategorie.Ermaessigt))
+                     .Any(g => g.Prozent == kv.Key && g.Kategorie is Steuerkategorie.S))
                      .GroupBy(kv => kv.Key))
             Zeile(unter, "verbleibende USt " + satz.Key.ToString("0.##", De) + " %",
                 -satz.Sum(kv => kv.Value));
