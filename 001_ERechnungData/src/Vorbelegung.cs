@@ -15,28 +15,28 @@ public static class Vorbelegung
         new Steuersatz
         {
             Bezeichnung = "Regelsteuersatz 19 %", Prozent = 19,
-            Kategorie = Steuerkategorie.Steuerpflichtig, Standard = true,
+            Kategorie = Steuerkategorie.S, Standard = true,
             GueltigAb = new DateOnly(2007, 1, 1),
             ErloeskontoSkr03 = 8400, ErloeskontoSkr04 = 4400
         },
         new Steuersatz
         {
             Bezeichnung = "Ermäßigter Steuersatz 7 %", Prozent = 7,
-            Kategorie = Steuerkategorie.Steuerpflichtig,
+            Kategorie = Steuerkategorie.S,
             GueltigAb = new DateOnly(1983, 7, 1),
             ErloeskontoSkr03 = 8300, ErloeskontoSkr04 = 4300
         },
         new Steuersatz
         {
             Bezeichnung = "Nullsatz 0 % (§ 12 Abs. 3 UStG)", Prozent = 0,
-            Kategorie = Steuerkategorie.Nullsatz,
+            Kategorie = Steuerkategorie.Z,
             Hinweistext = "Umsatzsteuer 0 % gemäß § 12 Abs. 3 UStG",
             GueltigAb = new DateOnly(2023, 1, 1)
         },
         new Steuersatz
         {
             Bezeichnung = "Steuerfrei nach § 4 UStG", Prozent = 0,
-            Kategorie = Steuerkategorie.Steuerfrei,
+            Kategorie = Steuerkategorie.E,
             BefreiungsgrundText = "Steuerfreier Umsatz nach § 4 UStG",
             Hinweistext = "Steuerfreier Umsatz nach § 4 UStG",
             ErloeskontoSkr03 = 8100, ErloeskontoSkr04 = 4100
@@ -44,7 +44,7 @@ public static class Vorbelegung
         new Steuersatz
         {
             Bezeichnung = "Reverse Charge § 13b UStG", Prozent = 0,
-            Kategorie = Steuerkategorie.ReverseCharge,
+            Kategorie = Steuerkategorie.AE,
             BefreiungsgrundCode = "VATEX-EU-AE",
             BefreiungsgrundText = "Steuerschuldnerschaft des Leistungsempfängers",
             Hinweistext = "Steuerschuldnerschaft des Leistungsempfängers (§ 13b UStG)",
@@ -53,7 +53,7 @@ public static class Vorbelegung
         new Steuersatz
         {
             Bezeichnung = "Kleinunternehmer § 19 UStG", Prozent = 0,
-            Kategorie = Steuerkategorie.Steuerfrei,
+            Kategorie = Steuerkategorie.E,
             BefreiungsgrundText = "Kleinunternehmer gemäß § 19 UStG",
             Hinweistext = "Gemäß § 19 UStG wird keine Umsatzsteuer berechnet.",
             ErloeskontoSkr03 = 8195, ErloeskontoSkr04 = 4185
@@ -61,7 +61,7 @@ public static class Vorbelegung
         new Steuersatz
         {
             Bezeichnung = "Innergemeinschaftliche Lieferung", Prozent = 0,
-            Kategorie = Steuerkategorie.InnergemeinschaftlicheLieferung,
+            Kategorie = Steuerkategorie.K,
             BefreiungsgrundCode = "VATEX-EU-IC",
             BefreiungsgrundText = "Innergemeinschaftliche Lieferung",
             Hinweistext = "Steuerfreie innergemeinschaftliche Lieferung (§ 4 Nr. 1 "
@@ -71,7 +71,7 @@ public static class Vorbelegung
         new Steuersatz
         {
             Bezeichnung = "Ausfuhrlieferung Drittland", Prozent = 0,
-            Kategorie = Steuerkategorie.Ausfuhrlieferung,
+            Kategorie = Steuerkategorie.G,
             BefreiungsgrundCode = "VATEX-EU-G",
             BefreiungsgrundText = "Ausfuhrlieferung",
             Hinweistext = "Steuerfreie Ausfuhrlieferung (§ 4 Nr. 1 Buchst. a i. V. m. § 6 UStG)",
@@ -80,7 +80,7 @@ public static class Vorbelegung
         new Steuersatz
         {
             Bezeichnung = "Nicht im Inland steuerbar", Prozent = 0,
-            Kategorie = Steuerkategorie.NichtImInland,
+            Kategorie = Steuerkategorie.O,
             BefreiungsgrundCode = "VATEX-EU-O",
             BefreiungsgrundText = "Nicht im Inland steuerbare Leistung",
             Hinweistext = "Nicht im Inland steuerbare Leistung"
@@ -91,12 +91,12 @@ public static class Vorbelegung
     [
         new Nummernkreis { Belegart = Belegart.Rechnung, Muster = "RE-(JJJJ)-(####)" },
         new Nummernkreis { Belegart = Belegart.Abschlagsrechnung, Muster = "AR-(JJJJ)-(####)" },
-        new Nummernkreis { Belegart = Belegart.Stornorechnung, Muster = "SR-(JJJJ)-(####)" },
-        new Nummernkreis { Belegart = Belegart.Teilrechnung, Muster = "TS-(JJJJ)-(####)" },
+        new Nummernkreis { Belegart = Belegart.Schlussrechnung, Muster = "SR-(JJJJ)-(####)" },
+        new Nummernkreis { Belegart = Belegart.Teilschlussrechnung, Muster = "TS-(JJJJ)-(####)" },
         new Nummernkreis { Belegart = Belegart.Rechnungskorrektur, Muster = "RK-(JJJJ)-(####)" },
         new Nummernkreis { Belegart = Belegart.Gutschrift, Muster = "GS-(JJJJ)-(####)" },
         new Nummernkreis { Belegart = Belegart.Angebot, Muster = "AN-(JJJJ)-(####)" },
-        new Nummernkreis { Belegart = Belegart.Bestellbestaetigung, Muster = "AB-(JJJJ)-(####)" },
+        new Nummernkreis { Belegart = Belegart.Auftragsbestaetigung, Muster = "AB-(JJJJ)-(####)" },
         new Nummernkreis { Belegart = Belegart.Lieferschein, Muster = "LS-(JJJJ)-(####)" },
         new Nummernkreis { Belegart = Belegart.Mahnung, Muster = "MA-(JJJJ)-(####)" },
     ];
@@ -128,33 +128,33 @@ public static class Vorbelegung
         },
         new Textbaustein
         {
-            Bezeichnung = "Bankverbindung", Art = Textbausteinart.Bankverbindung,
+            Bezeichnung = "Bankverbindung", Art = Textbausteinart.Zahlungstext,
             Text = "[[Bankverbindung: [[{Firma.Bank} · ]]IBAN {Firma.Iban}[[ · BIC {Firma.Bic}]]]]\n"
                 + "Verwendungszweck: {Beleg.Nummer}"
         },
         new Textbaustein
         {
-            Bezeichnung = "Rechnung – Einleitung", Art = Textbausteinart.Einleitung,
+            Bezeichnung = "Rechnung – Einleitung", Art = Textbausteinart.Kopftext,
             Belegart = Belegart.Rechnung, Standard = true,
             Text = "Sehr geehrte Damen und Herren,\n"
                 + "für unsere Leistungen erlauben wir uns, Ihnen Folgendes in Rechnung zu stellen:"
         },
         new Textbaustein
         {
-            Bezeichnung = "Rechnung – Dank", Art = Textbausteinart.Dank,
+            Bezeichnung = "Rechnung – Dank", Art = Textbausteinart.Fusstext,
             Belegart = Belegart.Rechnung, Standard = true,
             Text = "Vielen Dank für Ihren Auftrag."
         },
         new Textbaustein
         {
-            Bezeichnung = "Angebot – Einleitung", Art = Textbausteinart.Einleitung,
+            Bezeichnung = "Angebot – Einleitung", Art = Textbausteinart.Kopftext,
             Belegart = Belegart.Angebot, Standard = true,
             Text = "Sehr geehrte Damen und Herren,\n"
                 + "vielen Dank für Ihre Anfrage. Gerne bieten wir Ihnen an:"
         },
         new Textbaustein
         {
-            Bezeichnung = "Angebot – Gültigkeit", Art = Textbausteinart.Dank,
+            Bezeichnung = "Angebot – Gültigkeit", Art = Textbausteinart.Fusstext,
             Belegart = Belegart.Angebot, Standard = true,
             Text = "[[Dieses Angebot ist gültig bis zum {Beleg.GueltigBis}. ]]"
                 + "Wir freuen uns auf Ihren Auftrag."
@@ -178,7 +178,7 @@ public static class Vorbelegung
             // Einleitung für Monatsrechnungen, die den Leistungszeitraum nennt.
             db.Textbausteine.Add(new Textbaustein
             {
-                Art = Textbausteinart.Einleitung,
+                Art = Textbausteinart.Kopftext,
                 Bezeichnung = "Monatsrechnung (Leistungszeitraum)",
                 Text = "Sehr geehrte Damen und Herren,\n"
                     + "für den Leistungszeitraum "

@@ -11,10 +11,16 @@ namespace ERechnung.Data.Migrationen
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(
+                name: "Abos");
+
+            migrationBuilder.DropTable(
                 name: "Ansprechpartner");
 
             migrationBuilder.DropTable(
                 name: "Artikel");
+
+            migrationBuilder.DropTable(
+                name: "Bankkonten");
 
             migrationBuilder.DropTable(
                 name: "Belegpositionen");
@@ -32,10 +38,22 @@ namespace ERechnung.Data.Migrationen
                 name: "Firmen");
 
             migrationBuilder.DropTable(
-                name: "Nummernkreise");
+                name: "Formularlayouts");
+
+            migrationBuilder.DropTable(
+                name: "Kundenanschriften");
+
+            migrationBuilder.DropTable(
+                name: "Layoutversionen");
+
+            migrationBuilder.DropTable(
+                name: "Nummernzaehler");
 
             migrationBuilder.DropTable(
                 name: "Protokoll");
+
+            migrationBuilder.DropTable(
+                name: "Textbausteine");
 
             migrationBuilder.DropTable(
                 name: "Versandprotokolle");
@@ -44,10 +62,16 @@ namespace ERechnung.Data.Migrationen
                 name: "Zahlungen");
 
             migrationBuilder.DropTable(
+                name: "Zahlungsbedingungen");
+
+            migrationBuilder.DropTable(
                 name: "Steuersaetze");
 
             migrationBuilder.DropTable(
                 name: "Exportprotokolle");
+
+            migrationBuilder.DropTable(
+                name: "Nummernkreise");
 
             migrationBuilder.DropTable(
                 name: "Belege");

@@ -14,4 +14,5 @@ public enum Protokollaktion
     Exportiert,
     Angemeldet,
     Importiert,
+    Geprueft,
 }
