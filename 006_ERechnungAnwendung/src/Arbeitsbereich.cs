@@ -89,7 +89,7 @@ public static class Arbeitsbereich
         var verwaltung = new LokaleBenutzerverwaltung(f, TimeProvider.System);
         Benutzer benutzer = await verwaltung.AnlegenAsync(anmeldename, anzeigename, passwort, Benutzerrolle.Administrator, ct);
 
-        return new LokalerDatenzugriff(f, benutzer, broker: null);
+        return new LokalerDatenzugriff(f, benutzer);
     }
 
     /// <summary>Meldet einen Benutzer an; <see langword="null"/>, wenn Name oder Passwort falsch sind.</summary>
@@ -107,9 +107,9 @@ public static class Arbeitsbereich
         var protokoll = new LokalesProtokoll(f, new BenutzerKontext(benutzer), TimeProvider.System);
         // Only successful sign-ins are logged, because a failed one has already returned null
         // above.
-        await protokoll.SchreibeAsync("Benutzer", benutzer.Id, Protokollaktion.Anmeldung, null, ct);
+        await protokoll.SchreibeAsync("Benutzer", benutzer.Id, Protokollaktion.Angemeldet, null, ct);
         benutzer.PasswortHash = ""; // Geheimnis nicht im Speicher streuen
-        return new LokalerDatenzugriff(f, benutzer, broker: null);
+        return new LokalerDatenzugriff(f, benutzer);
     }
 }
 

@@ -30,6 +30,9 @@ public sealed partial record Belegzeile(int Id, Belegart Art, Belegstatus Status
 	DateOnly? Faelligkeit, DateTime? FestgeschriebenAm, DateOnly? AufbewahrenBis, string Betreff,
 	decimal Bezahlt = 0m)
 {
+	/// <summary>Ob der Beleg festgeschrieben ist.</summary>
+	public bool IstFestgeschrieben => FestgeschriebenAm is not null;
+
 	/// <summary>Der noch offene Betrag eines festgeschriebenen, nicht stornierten Belegs.</summary>
 	public decimal Offen
 	{

@@ -105,7 +105,7 @@ public static class Datensicherung
     }
 
     /// <summary>Letzter Sicherungszeitpunkt (null = nie gesichert).</summary>
-    public static async Task<(DateTime Zeitpunkt, string Datei)?> LetzteAsync(
+    public static async Task<(DateTime Zeit, string Datei)?> LetzteAsync(
         IDbContextFactory<ERechnungDbContext> factory, CancellationToken ct = default)
     {
         await using var db = await factory.CreateDbContextAsync(ct);

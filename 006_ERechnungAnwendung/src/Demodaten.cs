@@ -167,7 +167,7 @@ public static class Demodaten
         var dritte = await daten.NeuerBelegAsync(Belegart.Rechnung, kunde1.Id, ct);
         dritte.Betreff = "Austausch Thermostatventile";
         dritte.Positionen.AddRange([
-            new Belegposition { Art = Positionsart.Ueberschrift, Bezeichnung = "Erdgeschoss" },
+            new Belegposition { Art = Positionsart.Zwischenueberschrift, Bezeichnung = "Erdgeschoss" },
             PositionAus(artikel[4], 4, ref saetze, rahmen),
             PositionAus(artikel[1], 2, ref saetze, rahmen),
             new Belegposition { Art = Positionsart.Zwischensumme, Bezeichnung = "Zwischensumme Erdgeschoss" },

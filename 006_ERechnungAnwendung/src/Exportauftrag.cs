@@ -1,4 +1,3 @@
-using ERechnung.Core.Datei;
 using ERechnung.Core.Export;
 using ERechnung.Core.Model;
 using ERechnung.Data;

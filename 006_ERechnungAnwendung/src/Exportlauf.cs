@@ -36,6 +36,9 @@ public sealed record Exportvorschau(
     IReadOnlyList<string> Allgemein,
     IReadOnlyList<Exportsumme> Summen);
 
+/// <summary>Eine Datei eines Exports: Name (mit Unterordner) und Inhalt.</summary>
+public sealed record Exportdatei(string Name, byte[] Inhalt);
+
 /// <summary>Das Ergebnis eines Exports: die Dateien, die Zahlen dazu.</summary>
 public sealed record Exportergebnis(
     IReadOnlyList<Exportdatei> Dateien,
@@ -52,6 +55,7 @@ public sealed record Exportergebnis(
         return [.. Dateien.Select(d =>
         {
             var weg = Path.Combine(ordner, d.Name);
+            Directory.CreateDirectory(Path.GetDirectoryName(weg)!);
             File.WriteAllBytes(weg, d.Inhalt);
             return weg;
         })];

@@ -95,7 +95,7 @@ public partial class Festschreibung(
         (_, beleg.LayoutversionId) = await LayoutAsync(db, beleg, ct);
         beleg.Status = Belegstatus.Festgeschrieben;
         await db.SaveChangesAsync(ct);
-        await protokoll.SchreibeAsync("Beleg", beleg.Id, Protokollaktion.Festschreibung,
+        await protokoll.SchreibeAsync("Beleg", beleg.Id, Protokollaktion.Festgeschrieben,
             $"{beleg.Art} {beleg.Nummer}, Brutto {beleg.SummeBrutto:0.00}, SHA-256 {beleg.ArchivHash}", ct);
         return beleg;
     }
@@ -161,7 +161,7 @@ public partial class Festschreibung(
             if (beleg.KundeId is null && string.IsNullOrWhiteSpace(beleg.EmpfaengerFirma)
                 && string.IsNullOrWhiteSpace(beleg.EmpfaengerName))
                 meldungen.Add(new Pruefmeldung(Schwere.Fehler, "Es ist kein Empfänger angegeben."));
-            if (!beleg.Positionen.Any(p => p.Art == Positionsart.Position))
+            if (!beleg.Positionen.Any(p => p.Art == Positionsart.Leistung))
                 meldungen.Add(new Pruefmeldung(Schwere.Fehler, "Der Beleg enthält keine Leistungsposition."));
 
             // Zahlungsbedingungen bzw. Zahlungsziel prüfen.
@@ -210,7 +210,7 @@ public partial class Festschreibung(
     /// <summary>Aktiver Pflichtangaben-Textbaustein (Standard zuerst), sonst der eingebaute Standardtext.</summary>
     public static async Task<string> StandardPflichtangabenAsync(ERechnungDbContext db, CancellationToken ct = default) =>
         await db.Textbausteine.AsNoTracking()
-            .Where(t => t.Art == TextbausteinArt.Pflichtangaben && t.Aktiv)
+            .Where(t => t.Art == Textbausteinart.Pflichtangaben && t.Aktiv)
             .OrderByDescending(t => t.Standard)
             .Select(t => t.Text)
             .FirstOrDefaultAsync(ct)
@@ -284,7 +284,7 @@ public partial class Festschreibung(
             }
         }
         var format = !string.IsNullOrWhiteSpace(b.EmpfaengerLeitwegId)
-            ? ERechnungsformat.XRechnung : ERechnungsformat.ZugferdEn16931;
+            ? ERechnungsformat.XRechnungCii : ERechnungsformat.ZugferdEn16931;
         return new ERechnungOptionen { Format = format, Verweise = verweise, Layout = (await LayoutAsync(db, b, ct)).Item1 };
     }
 

@@ -1,5 +1,3 @@
-using ERechnung.Core.Datei;
-using ERechnung.Core.Lieferung;
 using ERechnung.Core.Model;
 using ERechnung.Data;
 

@@ -144,7 +144,7 @@ public static class Kontozugang
 
             switch (aktion.Value)
             {
-                case Herstelleraktion.Adminzugang:
+                case Herstelleraktion.AdminPasswortZuruecksetzen:
                     if (neuesPasswort == null) throw new EingabeFehlerException("Bitte ein neues Passwort für den Administrator eingeben.");
                     PasswortPruefen(neuesPasswort);
                     Benutzer admin = await AdministratorAsync(db, anmeldename, ct);
@@ -158,7 +158,7 @@ public static class Kontozugang
                     await WerkseinstellungenAsync(db, ct);
                     break;
 
-                case Herstelleraktion.TestphaseStarten:
+                case Herstelleraktion.TestphaseZuruecksetzen:
                     await SetzenAsync(db, Testbeginn, null, ct); // Testphase frisch ab der Eingabe
                     break;
             }

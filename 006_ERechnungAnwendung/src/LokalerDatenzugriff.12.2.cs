@@ -1,10 +1,8 @@
 using System.Net.Mail;
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
-using ERechnung.Core.Extensions;
 using ERechnung.Core.Model;
 using ERechnung.Core.Sicherheit;
-using ERechnung.Core.Validierung;
 using ERechnung.Data;
 using ERechnung.Export;
 using ERechnung.Mail;
@@ -16,7 +14,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     public async Task<List<Belegzeile>> BelegeAsync(Belegfilter filter, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegLesen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var firma = await db.Firmen.AsNoTracking().FirstOrDefaultAsync(ct);
         var jahre = firma?.AufbewahrungJahre ?? 10;

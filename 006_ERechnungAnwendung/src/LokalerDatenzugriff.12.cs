@@ -16,7 +16,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// <summary>Lädt zur Schlussrechnung <paramref name="schlussId"/> die festgeschriebenen, nicht stornierten
     /// Abschlagsrechnungen desselben Projekts, die noch nicht oder in diese Schlussrechnung verrechnet sind,
     /// jeweils mit dem bereits bezahlten Betrag.</summary>
-    public async Task<List<Abschlagzeile>> AbschlagsuebersichtLadenAsync(int schlussId, CancellationToken ct = default)
+    public async Task<List<Abschlagzeile>> AbschlaegeFuerSchlussAsync(int schlussId, CancellationToken ct = default)
     {
         Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);

@@ -2,14 +2,11 @@
  * Builds and saves the next down-payment invoice for a project, and checks the archived files of
  * finalized invoices against their recorded checksums. AbschlagAnlegenAsync checks rights and
  * licence first, reads the project in a short-lived context and works out the sequence number and
- * net amount. It then fills a new document and hands it to BelegSpeichernAsync. ArchivPruefenAsync
- * resolves the root folder and passes a fresh context to ArchivDurchsehenAsync, which collects
- * findings into an Archivpruefung.
+ * net amount. It then fills a new document and hands it to BelegSpeichernAsync. ArchivDurchsehenAsync
+ * checks the archived files of a root folder and collects findings into an Archivpruefung.
  */
 using ERechnung.Core.Belege;
 using ERechnung.Core.Berechnung;
-using ERechnung.Core.Dokumente;
-using ERechnung.Core.Fremdkonto;
 using ERechnung.Core.Model;
 using ERechnung.Core.Sicherheit;
 using ERechnung.Data;
@@ -50,7 +47,7 @@ public sealed partial class LokalerDatenzugriff
             // discarded. With two such invoices, the next one is number 3.
             naechste = await db.Belege.CountAsync(b =>
                 b.ProjektId == projekt.Id && b.Art == Belegart.Abschlagsrechnung &&
-                b.Status != Belegstatus.Verworfen, ct) + 1;
+                b.Status != Belegstatus.Storniert, ct) + 1;
         }
 
         decimal? betrag = auftrag.BetragNetto;
@@ -91,9 +88,9 @@ public sealed partial class LokalerDatenzugriff
         {
             var steuersaetze = await ListeAsync<Steuersatz>(ct);
             var firma = await FirmaAsync(ct);
-            // A rate of 0 is taken first when one exists. Otherwise the company's standard rate
+            // The rate chosen in the order is taken first. Otherwise the company's standard rate
             // for the document date is used, and the call fails if neither exists.
-            var steuersatz = steuersaetze.FirstOrDefault(s => s.Satz == 0) ??
+            var steuersatz = steuersaetze.FirstOrDefault(s => s.Id == auftrag.SteuersatzId) ??
                 Belegvorlage.StandardSteuersatz(steuersaetze, firma, beleg.Datum)
                 ?? throw new InvalidOperationException("Es ist kein Steuersatz vorhanden.");
             var position = new Belegposition
@@ -112,32 +109,8 @@ public sealed partial class LokalerDatenzugriff
     }
 }
 
-/// <summary>
-/// Der Prüflauf über das Archiv: stimmt jede festgeschriebene Rechnung noch mit der
-/// Prüfsumme überein, die die Festschreibung notiert hat?
-/// </summary>
-public sealed record Archivpruefung(int Geprueft, IReadOnlyList<string> Befunde)
-{
-    /// <summary>Ohne Befund? Fehlende Dateien oder Prüfsummenabweichungen sprechen dagegen.</summary>
-    public bool Ohne => Befunde.Count == 0;
-}
-
 public sealed partial class LokalerDatenzugriff
 {
-    /// <summary>
-    /// Prüft das Archiv: die Dateien jeder festgeschriebenen Rechnung unter dem Stammordner
-    /// werden gegen die Prüfsumme geprüft, die die Festschreibung notiert hat.
-    /// </summary>
-    public async Task<Archivpruefung> ArchivPruefenAsync(CancellationToken ct = default)
-    {
-        // The activity scope is disposed when the method returns.
-        using var _ = ERechnungProtokoll.Aktivitaet("ArchivPruefen");
-        Pruefe(Recht.Archivieren);
-        var wurzel = Einstellungen.StammordnerOderStandard(_pfad);
-        await using var db = await _factory.CreateDbContextAsync(ct);
-        return await ArchivDurchsehenAsync(db, ct, wurzel);
-    }
-
     private static async Task<Archivpruefung> ArchivDurchsehenAsync(ERechnungDbContext db,
         CancellationToken ct, string wurzel)
     {

@@ -14,7 +14,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     public async Task<Beleg> FestschreibenAsync(int id, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegePflegen);
+        Pruefe(Recht.BelegeBearbeiten);
         await using (var db = await _factory.CreateDbContextAsync(ct))
         {
             var zieldatum = await db.Belege
@@ -26,7 +26,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                 .Select(x => new { x.Art, x.IstMuster, x.KundeId })
                 .SingleOrDefaultAsync(ct);
             if (kopf is not null) await LizenzPruefenAsync(kopf.IstMuster, kopf.KundeId, ModulFuer(kopf.Art), ct);
-            if (zieldatum is { Year: var jahr } && jahr < Heute.Year && !Rechte.Darf(Benutzer.Rolle, Recht.BuchhaltungPflegen))
+            if (zieldatum is { Year: var jahr } && jahr < Heute.Year && !Rechte.Darf(Benutzer.Rolle, Recht.Buchhaltung))
                 throw new EingabeFehlerException(
                     [$"Belege mit Datum im Jahr {zieldatum.Value.Year} dürfen nur Benutzer mit dem Recht „Buchhaltung“ festschreiben."]);
         }
@@ -48,17 +48,5 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             await db.SaveChangesAsync(ct);
         }
         return beleg;
-    }
-
-    private static async Task<List<Beleg>> ZugehoerigeBelegeAsync(Beleg mahnung, ERechnungDbContext db, CancellationToken ct = default)
-    {
-        if (mahnung.Art != Belegart.Mahnung) return [];
-        var ids = await db.Belegpositionen.AsNoTracking()
-            .Where(p => p.BelegId == mahnung.Id && p.BezugBelegId != null)
-            .Select(p => p.BezugBelegId!.Value).Distinct().ToListAsync(ct);
-        if (mahnung.BezugBelegId is { } bb) ids.Add(bb);
-        return await db.Belege.AsNoTracking()
-            .Where(x => ids.Contains(x.Id) && x.FestgeschriebenAm != null)
-            .OrderBy(x => x.Datum).ToListAsync(ct);
     }
 }

@@ -8,10 +8,8 @@
  */
 using ERechnung.Core.Belege;
 using ERechnung.Core.Berechnung;
-using ERechnung.Core.Konfiguration;
 using ERechnung.Core.Model;
 using ERechnung.Core.Sicherheit;
-using ERechnung.Core.Werte;
 using ERechnung.Data;
 using ERechnung.Export;
 using ERechnung.Mail;
@@ -22,9 +20,9 @@ namespace ERechnung.Anwendung;
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     /// <inheritdoc />
-    public async Task<Beleg> SpeichereBelegAsync(Beleg beleg, CancellationToken ct = default)
+    public async Task<Beleg> BelegSpeichernAsync(Beleg beleg, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegBearbeiten);
+        Pruefe(Recht.BelegeBearbeiten);
         if (beleg.IstFestgeschrieben)
             throw new GoBDVerletzungException("Festgeschriebene Belege können nicht geändert werden.");
 
@@ -39,7 +37,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         await LizenzPruefenAsync(beleg.IstMuster, beleg.KundeId, ModulFuer(beleg.Art), ct);
 
         // Amortisationsrechnungen verrechnen die zuvor erfassten Anzahlungen des Auftrags beim Speichern.
-        if (beleg.Id > 0 && beleg.Art is Belegart.Rechnung or Belegart.Teilrechnung)
+        if (beleg.Id > 0 && beleg.Art is Belegart.Schlussrechnung or Belegart.Teilschlussrechnung)
         {
             await using var db0 = await _factory.CreateDbContextAsync(ct);
             // The gross totals of all documents settled into this one are summed in memory, e.g.

@@ -14,9 +14,9 @@ namespace ERechnung.Anwendung;
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     /// <inheritdoc />
-    public async Task<Lizenzstand> LizenzstandLesenAsync(CancellationToken ct = default)
+    public async Task<Lizenzstand> LizenzstandAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.EinstellungenAendern);
+        Pruefe(Recht.Lesen);
         await using var ctx = await _factory.CreateDbContextAsync(ct);
         var werte = await ctx.Einstellungen.AsNoTracking()
             .Where(e => e.Schluessel.StartsWith("Lizenz."))
@@ -56,37 +56,37 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         // Abgleichsserver vermerkte. Im Zweifel wird die harte Sperre angenommen – der Abgleich
         // macht sie verlässlich rückgängig.
         var trotzKollision = schluessel;
-        var online = Onlinegrund.keiner;
+        var online = Onlinegrund.Keiner;
         int? ohneAbgleich = null;
         string? onlinehinweis = null;
         if (Lizenzserver is not null && schluessel is not null)
         {
             var istDieseLizenz = abgleich is not null && abgleich.Lizenznummer == schluessel.Lizenznummer;
             var endgueltig = !istDieseLizenz ||
-                             abgleich!.Status is Abgleichstatus.Unbekannt or Abgleichstatus.Rueckgenommen;
+                             abgleich!.Status is Abgleichstatus.Unbekannt or Abgleichstatus.Freigegeben;
             if (endgueltig)
             {
                 trotzKollision = null;
-                onlinehinweis = istDieseLizenz && abgleich!.Status == Abgleichstatus.Rueckgenommen
+                onlinehinweis = istDieseLizenz && abgleich!.Status == Abgleichstatus.Freigegeben
                     ? $"Die Lizenz {schluessel.Lizenznummer} ist auf diesem Rechner freigegeben (Rechnerwechsel). Zum Zurückwechseln unter „Lizenz“ „Jetzt online abgleichen“ wählen."
                     : $"Die Lizenz {schluessel.Lizenznummer} ist eingespielt und wird beim nächsten Online-Abgleich aktiviert (Internetverbindung nötig). Bis dahin gilt der Stand ohne Lizenz.";
             }
-            else if (abgleich is { Status: Abgleichstatus.Gueltig })
+            else if (abgleich is { Status: Abgleichstatus.Aktiviert })
             {
                 ohneAbgleich = Math.Max(0, (int)Math.Floor((_zeit.GetUtcNow().UtcDateTime - abgleich.Serverzeit).TotalDays));
                 if (ohneAbgleich > 7)
-                    online = Onlinegrund.zwingend;
+                    online = Onlinegrund.AbgleichFehlt;
             }
             else
-                online = abgleich?.Status == Abgleichstatus.Gesperrt ? Onlinegrund.gesperrt : Onlinegrund.ausstehend;
+                online = abgleich?.Status == Abgleichstatus.Gesperrt ? Onlinegrund.Gesperrt : Onlinegrund.AnderswoAktiviert;
         }
         var stand = Lizenzstand.Bestimmen(trotzKollision, DatumEinstellung("Lizenz.Testbeginn", werte),
             Heute, DatumEinstellung("Lizenz.ZuletztGesehen", werte), firmenname, abgleich?.Probeende, uhrZurueck);
 
         // Steht ein Online-Abgleich aus, gilt der volle Funktionsumfang nicht.
-        if (online != Onlinegrund.keiner &&
+        if (online != Onlinegrund.Keiner &&
             stand.Zustand is Lizenzzustand.Testphase or Lizenzzustand.Lizenziert)
-            stand = stand with { Zustand = Lizenzzustand.Offlinegesperrt };
+            stand = stand with { Zustand = Lizenzzustand.OnlineGesperrt };
 
         stand = stand with
         {

@@ -1,18 +1,13 @@
 /*
- * Reads single records and whole tables from the local database, calling Pruefe with Recht.Bericht
+ * Reads single records and whole tables from the local database, calling Pruefe with Recht.Lesen
  * before any context is opened. Each call creates its own context from _factory and disposes it on
  * return. Number ranges get their counters filled while that context is still open. The generic
  * methods refuse Beleg and Benutzer. A helper gathers a dunning notice's finalized referenced
  * documents, sorted by date.
  */
-using ERechnung.Core.Buchhaltung;
-using ERechnung.Core.Datenaustausch;
-using ERechnung.Core.Lizenzierung;
 using ERechnung.Core.Model;
 using ERechnung.Core.Sicherheit;
 using ERechnung.Data;
-using ERechnung.Data.Konfiguration;
-using ERechnung.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace ERechnung.Anwendung;
@@ -40,10 +35,10 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     }
 
     /// <summary>Eine Entität absolut, Lesen mit No-Tracking.</summary>
-    public async Task<T?> LeseAsync<T>(int id, CancellationToken ct = default)
+    public async Task<T?> LadeAsync<T>(int id, CancellationToken ct = default)
         where T : Entitaet
     {
-        Pruefe(Recht.Bericht);
+        Pruefe(Recht.Lesen);
         if (typeof(T) == typeof(Benutzer))
             throw new NotSupportedException("Benutzer über BenutzerAsync abrufen.");
         await using var db = await _factory.CreateDbContextAsync(ct);
@@ -59,7 +54,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task<List<T>> ListeAsync<T>(CancellationToken ct = default)
         where T : Entitaet
     {
-        Pruefe(Recht.Bericht);
+        Pruefe(Recht.Lesen);
         if (typeof(T) == typeof(Beleg))
             throw new NotSupportedException("Belege über BelegeAsync abrufen.");
         if (typeof(T) == typeof(Benutzer))

@@ -1,10 +1,11 @@
 /*
  * Builds a dunning letter for one customer's overdue invoices and reads the mail account settings.
- * MahnbriefAnlegenAsync checks the right and validates the chosen invoices against the current
+ * MahnungErstellenAsync checks the right and validates the chosen invoices against the current
  * suggestions for the cutoff date. It creates a new document from the earliest-due invoice, adds
  * one line per invoice plus optional interest, flat-fee and charge lines, and saves it through
  * BelegSpeichernAsync. A separate short-lived context is opened only to find flat fees already
- * charged. MailEinstellungenAsync reads the stored mail values and fills a missing sender from the
+ * charged. MahnvorschlaegeAsync lists the overdue open invoices with their next due stage.
+ * MailEinstellungenAsync reads the stored mail values and fills a missing sender from the
  * company record.
  */
 using ERechnung.Core.Mahnwesen;
@@ -20,7 +21,7 @@ namespace ERechnung.Anwendung;
 /// SQLite-Datei, jede Operation in einem kurzlebigen <see cref="ERechnungDbContext"/>.</summary>
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
-    public async Task<Beleg> MahnbriefAnlegenAsync(Mahnauftrag auftrag, CancellationToken ct = default)
+    public async Task<Beleg> MahnungErstellenAsync(Mahnauftrag auftrag, CancellationToken ct = default)
     {
         Pruefe(Recht.BelegeBearbeiten);
         if (auftrag.RechnungIds.Count == 0)
@@ -60,7 +61,8 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         beleg.ZahlungszielTage = stufe.Frist ?? einstellungen.Zahlungsfrist;
         // Discount and payment-condition values are cleared before the payment text is built from
         // the document, so that text shows only the deadline.
-        beleg.SkontoProzent = beleg.SkontoTage = beleg.Skonto2Prozent = beleg.Skonto2Tage = null;
+        beleg.SkontoProzent = beleg.Skonto2Prozent = null;
+        beleg.SkontoTage = beleg.Skonto2Tage = null;
         beleg.ZahlungsbedingungId = null;
         beleg.Zahlungstext = Zahlungstexte.Standardvorlage(beleg);
         // Bereits berechnete Verzugspauschalen (aus früheren Mahnungen) werden übersprungen.
@@ -80,7 +82,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         {
             // The detail text appears only when Offen differs from Zahlbetrag, e.g. Zahlbetrag
             // 1000, Offen 600, Einbehalten 100 gives paid 300, withheld 100, claimed 600.
-            beleg.Positionen.Add(Position($"{Platzhalter.Belegartname(v.Art)} {v.Nummer} vom {v.Datum:dd.MM.yyyy}, fällig am {v.Faelligkeit:dd.MM.yyyy}",
+            beleg.Positionen.Add(DienstleistungSatz($"{Platzhalter.Belegartname(v.Art)} {v.Nummer} vom {v.Datum:dd.MM.yyyy}, fällig am {v.Faelligkeit:dd.MM.yyyy}",
                 v.Offen, v.RechnungId, v.Offen != v.Zahlbetrag ? $"Rechnungsbetrag {Euro(v.Zahlbetrag)}, bereits gezahlt {Euro(v.Zahlbetrag - v.Offen - v.Einbehalten)}{(v.Einbehalten > 0 ? $", einbehalten (noch nicht fällig) {Euro(v.Einbehalten)}" : "")}, angemahnt {Euro(v.Offen)}" : null));
             if (auftrag.Zinsen)
             {
@@ -91,7 +93,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                     einstellungen.Basiszinsen, stufe.Zinssatz);
                 if (zinsen.Zinsen > 0)
                 {
-                    beleg.Positionen.Add(Position(
+                    beleg.Positionen.Add(DienstleistungSatz(
                         $"Verzugszinsen auf {Euro(v.Offen)} vom {v.Faelligkeit.AddDays(1):dd.MM.yyyy} bis {auftrag.Stichtag:dd.MM.yyyy}"
                         + (stufe.Zinssatz is { } zs ? $" ({zs:0.##} % p. a.)" : " (§ 288 BGB)"),
                         zinsen.Zinsen, v.RechnungId,
@@ -102,19 +104,48 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             // letters; its description must keep the "Verzugspauschale" prefix that the lookup
             // above matches.
             if (auftrag.Pauschale && stufe.Pauschale > 0 && v.IstUnternehmer && !schonGerechneteIds.Contains(v.RechnungId))
-                beleg.Positionen.Add(Position($"Verzugspauschale nach § 288 Abs. 5 BGB zu {v.Nummer}", stufe.Pauschale, v.RechnungId, null));
+                beleg.Positionen.Add(DienstleistungSatz($"Verzugspauschale nach § 288 Abs. 5 BGB zu {v.Nummer}", stufe.Pauschale, v.RechnungId, null));
         }
         // The charge is one line per letter, not per invoice, and has no invoice reference.
         if (auftrag.Gebuehr && stufe.Gebuehr > 0)
-            beleg.Positionen.Add(Position($"Mahngebühr ({stufe.Bezeichnung})", stufe.Gebuehr, null, null));
+            beleg.Positionen.Add(DienstleistungSatz($"Mahngebühr ({stufe.Bezeichnung})", stufe.Gebuehr, null, null));
         return await BelegSpeichernAsync(beleg, ct);
+    }
+
+    /// <summary>
+    /// Die zum Stichtag überfälligen, noch offenen Rechnungen mit der nächsten fälligen Mahnstufe
+    /// (null, solange keine weitere Stufe fällig ist). Ein noch nicht fälliger Einbehalt wird nicht angemahnt.
+    /// </summary>
+    public async Task<List<Mahnvorschlag>> MahnvorschlaegeAsync(DateOnly stichtag, CancellationToken ct = default)
+    {
+        Pruefe(Recht.Lesen);
+        var einstellungen = await MahneinstellungenAsync(ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var rechnungen = await db.Belege.AsNoTracking().Include(b => b.Zahlungen)
+            .Where(b => b.FestgeschriebenAm != null && b.Status != Belegstatus.Storniert && MahnbareArten.Contains(b.Art))
+            .ToListAsync(ct);
+        var vorschlaege = new List<Mahnvorschlag>();
+        foreach (var b in rechnungen)
+        {
+            var faellig = b.Faelligkeit ?? b.Datum;
+            if (faellig >= stichtag) continue;
+            var gueltig = b.Zahlungen.Where(z => !z.Storniert).ToList();
+            var einbehalten = gueltig.Where(z => z.Art == Zahlungsart.Einbehalt && z.FaelligAm > stichtag).Sum(z => z.Betrag);
+            var offen = b.Zahlbetrag - gueltig.Where(z => z.MindertOffen).Sum(z => z.Betrag + z.Skonto) - einbehalten;
+            if (offen <= 0.005m) continue;
+            vorschlaege.Add(new Mahnvorschlag(b.Id, b.Art, b.Nummer ?? "", b.KundeId, b.EmpfaengerFirma ?? b.EmpfaengerName ?? "",
+                b.Datum, faellig, b.Zahlbetrag, offen, stichtag.DayNumber - faellig.DayNumber, b.Mahnstufe, b.LetzteMahnungAm,
+                Verzug.NaechsteStufe(b.Mahnstufe, faellig, b.LetzteMahnungAm, stichtag, einstellungen.Stufen),
+                b.EmpfaengerIstUnternehmer, einbehalten));
+        }
+        return vorschlaege.OrderBy(v => v.Faelligkeit).ThenBy(v => v.Nummer).ToList();
     }
 
     /// <summary>Das Mailkonto aus den Einstellungen, das Passwort steht nie da drin.
     /// Solange die Absender-Adresse fehlt, kommt sie von der Firma.</summary>
     public async Task<MailEinstellungen> MailEinstellungenAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.Einstellungen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var wert = await MailwerteAsync(db, ct);
         var konto = KontoAus(wert, false);

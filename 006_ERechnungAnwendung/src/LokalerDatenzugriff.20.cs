@@ -20,7 +20,7 @@ namespace ERechnung.Anwendung;
 /// </summary>
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
-    public async Task<Beleg> BelegVorbelegenAsync(
+    public async Task<Beleg> NeuerBelegAsync(
         Belegart art,
         int? kundeId,
         CancellationToken ct)
@@ -63,8 +63,8 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                     .Where(x => x.KundeId == kundeId
                         && x.Art == Belegart.Rechnung
                         && x.Status != Belegstatus.Storniert
-                        && (x.Leistungsangabe == Leistungsangabe.VorschlagMonatsende
-                            || x.Leistungsangabe == Leistungsangabe.VorschlagQuartalsende))
+                        && (x.Leistungsangabe == Leistungsangabe.Monat
+                            || x.Leistungsangabe == Leistungsangabe.Kalenderwoche))
                     .OrderByDescending(x => x.LeistungsdatumBis)
                     .ThenByDescending(x => x.Id)
                     .FirstOrDefaultAsync(ct);
@@ -73,7 +73,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                 if (letzter is not null
                     && Leistungszeitraum.Folgezeitraum(letzter) is var folge and not null)
                 {
-                    beleg.Leistungsangabe = folge.Value.Angabe;
+                    beleg.Leistungsangabe = folge.Value.Art;
                     beleg.LeistungsdatumVon = folge.Value.Von;
                     beleg.LeistungsdatumBis = folge.Value.Bis;
                 }
@@ -88,7 +88,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         Belegvorlage.ZahlungskontoUebernehmen(beleg, konto);
 
         // Zahlungsbedingung und Zahlungsziel; ein Stornobeleg trägt keinen eigenen Zahlungstext.
-        if (art != Belegart.Storno)
+        if (art != Belegart.Rechnungskorrektur)
         {
             List<Zahlungsbedingung> vorlagen = await db.Zahlungsbedingungen.AsNoTracking().Where(z => z.Aktiv).ToListAsync(ct);
             Zahlungsbedingung? bedingung = vorlagen.FirstOrDefault(x => x.Id == kunde?.ZahlungsbedingungId)

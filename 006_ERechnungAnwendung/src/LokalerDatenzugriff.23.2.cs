@@ -20,12 +20,12 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     // ------------------------------------------------------------------------------ Vorbereitung & E-Mail
 
-    public async Task<(Beleg, MailKonto, List<string>, List<string>, List<string>, List<Anhang>)>
-        VersandVorbereitenAsync(int belegId, Versandauftrag auftrag, bool anMussSein,
+    private async Task<(Beleg, MailKonto, List<string>, List<string>, List<string>, List<Anhang>)>
+        VersandauftragPruefenAsync(int belegId, Versandauftrag auftrag, bool anMussSein,
             CancellationToken ct = default)
     {
         // This runs before any database access or address parsing.
-        Pruefe(Recht.Versenden);
+        Pruefe(Recht.BelegeBearbeiten);
 
         // 1. Lizenz prüfen: Musterbeleg und Kunde des Belegs.
         await using (var db = await _factory.CreateDbContextAsync(ct))
@@ -88,7 +88,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             List<Beleg> originale;
             // A new context is needed because the earlier ones are already disposed.
             await using (var db = await _factory.CreateDbContextAsync(ct))
-                originale = await GemahnteRechnungenAsync(db, beleg, ct);
+                originale = await VerknuepfteMahnungsIdsAsync(beleg, db, ct);
 
             foreach (var original in originale)
             {

@@ -3,7 +3,7 @@
  * short-lived context to write the entity, so a failure before saving leaves the stored data
  * untouched. For customers it keeps the sample flag as stored, rejects numbers already in use and
  * deletes contacts and addresses no longer listed. After a successful save it adjusts number-range
- * counters or the company's default account, then writes a log entry.
+ * counters or the company's bank details, then writes a log entry.
  */
 using ERechnung.Core.Lizenzierung;
 using ERechnung.Core.Model;
@@ -15,7 +15,7 @@ namespace ERechnung.Anwendung;
 
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
-    public async Task<T> SpeichereAsync<T>(T eintrag, CancellationToken ct) where T : Entitaet
+    public async Task<T> SpeichernAsync<T>(T eintrag, CancellationToken ct = default) where T : Entitaet
     {
         NurStammdaten(eintrag.GetType(), false);
         Pruefe(Rechte.ZumSchreiben(typeof(T)));
@@ -63,7 +63,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             db.Kundenanschriften.RemoveRange(await db.Kundenanschriften.Where(a => a.KundeId == kBereinigt.Id && !anschriften.Contains(a.Id)).ToListAsync(ct));
         }
 
-        await StandardEindeutigAsync(db, eintrag, ct);
+        await SpeichereStandardflagAsync(eintrag, db, ct);
         // Computed before Add/Update and used as the log text for edits.
         var vorher = neu ? null : await AenderungenAsync(db, eintrag, ct);
         if (neu) db.Add(eintrag); else db.Update(eintrag);
@@ -76,11 +76,13 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         {
             await ZaehlerSetzenAsync(db, nummerneintrag, ct);
         }
-        // This runs directly in the database, outside SaveChanges. Only a company owning this
-        // account changes its default; others keep theirs.
+        // This runs directly in the database, outside SaveChanges: the default account becomes the
+        // company's bank details.
         if (eintrag is Bankkonto konto && konto.Standard)
-            await db.Firmen.ExecuteUpdateAsync(s => s.SetProperty(f => f.Standardbankkonto, f =>
-                f.Bankkonten.Any(k => k == konto) ? konto : f.Standardbankkonto), ct);
+            await db.Firmen.ExecuteUpdateAsync(s => s
+                .SetProperty(f => f.Bankname, konto.Bankname)
+                .SetProperty(f => f.Iban, konto.Iban)
+                .SetProperty(f => f.Bic, konto.Bic), ct);
 
         // Runs after saving, so a new entry logs its generated Id.
         await _protokoll.SchreibeAsync(typeof(T).Name, eintrag.Id,

@@ -5,7 +5,6 @@
  */
 using System.Text.Json;
 using ERechnung.Core;
-using ERechnung.Core.Business;
 using ERechnung.Core.Model;
 using ERechnung.Data;
 using Microsoft.EntityFrameworkCore;

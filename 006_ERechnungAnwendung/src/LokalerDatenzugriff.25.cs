@@ -9,9 +9,7 @@ using System.Net.Http;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ERechnung.Core.Model;
-using ERechnung.Core.Rechnen;
 using ERechnung.Core.Sicherheit;
-using ERechnung.Core.Validierung;
 using ERechnung.Data;
 using ERechnung.Export;
 using ERechnung.Mail;
@@ -21,9 +19,9 @@ namespace ERechnung.Anwendung;
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     /// <inheritdoc />
-    public async Task<List<Belegverweis>> BelegVerweiseAsync(int belegId, CancellationToken ct = default)
+    public async Task<List<Belegverweis>> VerknuepfungenAsync(int belegId, CancellationToken ct = default)
     {
-        Pruefe(Recht.Ansehen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         // SingleAsync throws when no document has this id.
         var beleg = await db.Belege.AsNoTracking().SingleAsync(x => x.Id == belegId, ct);

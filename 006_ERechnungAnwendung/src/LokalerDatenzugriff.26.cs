@@ -19,9 +19,9 @@ namespace ERechnung.Anwendung;
 /// <summary>Greift direkt auf die gemeinsame Datenbank zu (Einzelplatz).</summary>
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
-    public async Task<Versandentwurf> StartVersandAsync(int belegId, CancellationToken ct = default)
+    public async Task<Versandentwurf> VersandVorbereitenAsync(int belegId, CancellationToken ct = default)
     {
-        Pruefe(Recht.Versand);
+        Pruefe(Recht.BelegeBearbeiten);
         await using var db = await _factory.CreateDbContextAsync(ct);
         // SingleAsync throws if no document has this id; the document is read untracked because
         // nothing is saved here.
@@ -75,13 +75,13 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             // The PDF is the only mandatory attachment; the XML and the reminded invoices are
             // optional.
             anhaenge.Add(new Anhanginfo(Belegdateiname(beleg) + ".pdf",
-                Groesse(wurzel, beleg.ArchivPdfPfad), Pflicht: true, Hinweis: "PDF"));
+                Groesse(wurzel, beleg.ArchivPdfPfad), Pflicht: true, Typ: "PDF"));
             if (beleg.ArchivXmlPfad != null)
                 anhaenge.Add(new Anhanginfo(Belegdateiname(beleg) + ".xml",
-                    Groesse(wurzel, beleg.ArchivXmlPfad), Pflicht: false, Hinweis: "XML"));
-            foreach (var rechnung in await GemahnteRechnungenAsync(db, beleg, ct))
+                    Groesse(wurzel, beleg.ArchivXmlPfad), Pflicht: false, Typ: "XML"));
+            foreach (var rechnung in await VerknuepfteMahnungsIdsAsync(beleg, db, ct))
                 anhaenge.Add(new Anhanginfo(Belegdateiname(rechnung) + ".pdf",
-                    Groesse(wurzel, rechnung.ArchivPdfPfad), Pflicht: false, Hinweis: "Original"));
+                    Groesse(wurzel, rechnung.ArchivPdfPfad), Pflicht: false, Typ: "Original"));
         }
 
         var dbEigentuemer = await db.Versandprotokolle.CountAsync(v => v.BelegId == belegId && v.Erfolgreich, ct);
@@ -91,7 +91,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         var cc = kunde?.EmailCc ?? "";
         var bcc = "";
         if (mailwerte.Aktiv && mailwerte.Art == Eigenkopieart.Cc)
-            cc = HaengeAn(cc, mailwerte.Adresse);
+            cc = AdresseErgaenzen(cc, mailwerte.Adresse);
         if (mailwerte.Aktiv && mailwerte.Art == Eigenkopieart.Bcc)
             bcc = mailwerte.Adresse;
         // The recipient prefers the document's address over the customer's; newlines in the

@@ -4,11 +4,9 @@ using ERechnung.Core.Belege;
 using ERechnung.Core.Berechnung;
 using ERechnung.Core.Dienste;
 using ERechnung.Core.Export;
-using ERechnung.Core.Liste;
 using ERechnung.Core.Model;
 using ERechnung.Core.Sicherheit;
 using ERechnung.Data;
-using ERechnung.Export.DATEV;
 using ERechnung.Export.ERechnung;
 using ERechnung.Export.Pdf;
 using ERechnung.Mail;
@@ -23,7 +21,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     public async Task<Beleg> BelegLadenAsync(int id, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegLesen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var b = await db.Belege.AsNoTracking().Include(x => x.Positionen).Include(x => x.Zahlungen)
             .SingleOrDefaultAsync(x => x.Id == id, ct) ?? throw new InvalidOperationException("Der Beleg existiert nicht mehr.");
@@ -31,65 +29,9 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         return b;
     }
 
-    public async Task<Beleg> BelegSpeichernAsync(Beleg beleg, CancellationToken ct = default)
-    {
-        Pruefe(Recht.BelegBearbeiten);
-        if (beleg.IstFestgeschrieben)
-            throw new GoBDVerletzungException("Festgeschriebene Belege können nicht geändert werden.");
-
-        // Musterbeleg- und Musterkunden-Markierung liegt beim Datenzugriff.
-        beleg.IstMuster = beleg.Id == 0 ? (beleg.IstMuster || await MusterFuerAsync(beleg.KundeId, ct))
-                                        : (await IstMusterbelegAsync(beleg.Id, ct) || await IstMusterkundeAsync(beleg.KundeId, ct));
-        beleg.IstMuster |= await IstMusterbelegAsync(beleg.BezugBelegId, ct);
-
-        await LizenzPruefenAsync(beleg.IstMuster, beleg.KundeId, ModulFuer(beleg.Art), ct);
-
-        // Saldo-Rechnung: bereits eingesetzte Abschlagsrechnungen.
-        if (beleg.Id > 0 && beleg.Art is Belegart.Schlussrechnung or Belegart.Abschlagsrechnung)
-        {
-            await using var db = await _factory.CreateDbContextAsync(ct);
-            beleg.Vorauszahlung = (await db.Belege.Where(b => b.VerrechnetInBelegId == beleg.Id)
-                .Select(b => b.SummeBrutto).ToListAsync(ct)).Sum();
-        }
-
-        Belegvorlage.Neunummerieren(beleg.Positionen);
-        var s = Belegrechner.Berechne(beleg, beleg.Vorauszahlung);
-        beleg.SummeNetto = s.SummeNetto;
-        beleg.SummeSteuer = s.SummeSteuer;
-        beleg.SummeBrutto = s.SummeBrutto;
-        beleg.Zahlbetrag = s.Zahlbetrag;
-
-        await using var dbSpeichern = await _factory.CreateDbContextAsync(ct);
-        var neu = beleg.Id == 0;
-        if (neu)
-        {
-            foreach (var p in beleg.Positionen) { p.Id = 0; p.BelegId = 0; }
-            // Navigations-Zyklus vermeiden: Kunde und Projekt gehören der aktuellen Ansicht, nicht dem neuen Datensatz.
-            beleg.Kunde = null!; beleg.Projekt = null!;
-            dbSpeichern.Belege.Add(beleg);
-        }
-        else
-        {
-            var vorhanden = await dbSpeichern.Belege.Include(x => x.Positionen)
-                .SingleAsync(x => x.Id == beleg.Id, ct);
-            if (vorhanden.IstFestgeschrieben)
-                throw new GoBDVerletzungException("Der Beleg wurde inzwischen festgeschrieben.");
-            dbSpeichern.Entry(vorhanden).CurrentValues.SetValues(beleg);
-            dbSpeichern.Entry(vorhanden).Property(x => x.Version).OriginalValue = beleg.Version;
-            dbSpeichern.Belegpositionen.RemoveRange(vorhanden.Positionen);
-            foreach (var p in beleg.Positionen) { p.Id = 0; p.BelegId = vorhanden.Id; p.Version = 0; dbSpeichern.Belegpositionen.Add(p); }
-        }
-        try { await dbSpeichern.SaveChangesAsync(ct); }
-        catch (DbUpdateConcurrencyException)
-        { throw new InvalidOperationException("Der Beleg wurde inzwischen von einem anderen Benutzer geändert. Bitte neu laden."); }
-
-        await _protokoll.SchreibeAsync("Beleg", beleg.Id, neu ? Protokollaktion.Anlage : Protokollaktion.Änderung, $"{beleg.Art} (Entwurf)", ct);
-        return await BelegLadenAsync(beleg.Id, ct);
-    }
-
     public async Task BelegLoeschenAsync(int id, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegBearbeiten);
+        Pruefe(Recht.BelegeBearbeiten);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var b = await db.Belege.SingleOrDefaultAsync(x => x.Id == id, ct);
         if (b is null) return;
@@ -98,21 +40,21 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         await AbschlaegeFreigebenAsync(db, id, ct);
         db.Belege.Remove(b);
         await db.SaveChangesAsync(ct);
-        await _protokoll.SchreibeAsync("Beleg", id, Protokollaktion.Löschung, $"{b.Art} (Entwurf)", ct);
+        await _protokoll.SchreibeAsync("Beleg", id, Protokollaktion.Geloescht, $"{b.Art} (Entwurf)", ct);
     }
 
     public Task<IReadOnlyList<Pruefmeldung>> BelegPruefenAsync(Beleg beleg, CancellationToken ct = default)
-    { Pruefe(Recht.BelegLesen); return _festschreibung.PruefeAsync(beleg, ct); }
+    { Pruefe(Recht.Lesen); return _festschreibung.PruefeAsync(beleg, ct); }
 
     public Task<BelegDateien> ArchivAsync(int id, CancellationToken ct = default)
-    { Pruefe(Recht.BelegLesen); return _festschreibung.ArchivLesenAsync(id, ct); }
+    { Pruefe(Recht.Lesen); return _festschreibung.ArchivLesenAsync(id, ct); }
 
     public Task<byte[]> DruckPdfAsync(int id, Briefkopf briefkopf, CancellationToken ct = default)
-    { Pruefe(Recht.BelegLesen); return _festschreibung.DruckPdfAsync(id, briefkopf, ct); }
+    { Pruefe(Recht.Lesen); return _festschreibung.DruckPdfAsync(id, briefkopf, ct); }
 
     public async Task<byte[]> VorschauPdfAsync(Beleg beleg, Briefkopf briefkopf, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegLesen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var firma = await Festschreibung.FirmaFuerAsync(db, beleg, ct);
         var nummer = beleg.Nummer; var pflicht = beleg.Pflichtangabentext;
@@ -128,7 +70,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<Exporteinstellungen> ExporteinstellungenAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegLesen);
+        Pruefe(Recht.Lesen);
         var roh = await EinstellungAsync("Export.Einstellungen", ct);
         return string.IsNullOrWhiteSpace(roh)
             ? new Exporteinstellungen()
@@ -137,7 +79,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task ExporteinstellungenSpeichernAsync(Exporteinstellungen e, CancellationToken ct = default)
     {
-        Pruefe(Recht.Einstellungen);
+        Pruefe(Recht.Verwaltung);
         if (e.Ordnerbezeichnung.Trim().Length is > 40 or 0)
             throw new EingabeFehlerException("Die DATEV-Ordnerbezeichnung muss 1–40 Zeichen haben.");
         await EinstellungInternAsync("Export.Einstellungen",
@@ -146,7 +88,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<List<Exportprotokoll>> ExportprotokolleAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegLesen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         return await db.Exportprotokolle.AsNoTracking().Include(p => p.Belege)
             .OrderByDescending(p => p.Zeitpunkt).Take(500).ToListAsync(ct);
@@ -154,7 +96,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<Exportvorschau> ExportVorschauAsync(Exportauftrag a, CancellationToken ct = default)
     {
-        Pruefe(Recht.BelegLesen);
+        Pruefe(Recht.Lesen);
         var v = await VorbereitenAsync(a, ct);
         var zeilen = v.Belege.Select(x => new Exportzeile(
             x.Item1.Beleg.Id, x.Item1.Beleg.Nummer ?? "", x.Item1.Beleg.Art, x.Item1.Beleg.Datum, x.Item1.Kundenname, x.Item1.Summe,

@@ -96,7 +96,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                         m.Add("Bitte das Datum angeben, an dem das Lastschriftmandat unterschrieben wurde.");
                     if (!Iban.IstGueltig(kunde.Iban))
                         m.Add("Für das Lastschriftmandat wird eine gültige IBAN des Kunden benötigt.");
-                    if (kunde.Lastschriftart == Lastschriftart.Firmenlastschrift && !kunde.IstUnternehmer)
+                    if (kunde.Lastschriftart == Lastschriftart.Firmen && !kunde.IstUnternehmer)
                         m.Add("Die Firmenlastschrift ist nur bei Unternehmern zulässig.");
                 }
                 break;
@@ -178,7 +178,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         // Both checks run before a context is opened, so a refused call never touches the
         // database.
-        NurStammdaten(typeof(T), schreibend: true);
+        NurStammdaten(typeof(T), loeschen: true);
         Pruefe(Rechte.ZumSchreiben(typeof(T)));
         await using ERechnungDbContext db = await _factory.CreateDbContextAsync(ct);
         // If no entry has this id, nothing is deleted and nothing is logged, and no error is
@@ -259,7 +259,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task EinstellungSetzenAsync(string schluessel, string? wert, CancellationToken ct = default)
     {
         // Druckeinstellungen darf ändern, wer schreiben darf; alles andere verlangt das Verwaltungsrecht.
-        Pruefe(schluessel.StartsWith("Druck.", StringComparison.Ordinal) ? Recht.Schreiben : Recht.Verwalten);
+        Pruefe(schluessel.StartsWith("Druck.", StringComparison.Ordinal) ? Recht.BelegeBearbeiten : Recht.Verwaltung);
         // These keys are refused even for users with the Verwalten right.
         if (IstGeheim(schluessel) || schluessel.StartsWith("Lizenz.", StringComparison.Ordinal)
             || schluessel.StartsWith("Pruefpflicht.", StringComparison.Ordinal))
@@ -311,7 +311,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task BenutzerAendernAsync(int id, string anzeigename, string? email, Benutzerrolle rolle, bool aktiv, CancellationToken ct = default)
     {
-        Pruefe(Recht.Verwalten);
+        Pruefe(Recht.Verwaltung);
         await using ERechnungDbContext db = await _factory.CreateDbContextAsync(ct);
         // SingleAsync throws if no user has this id.
         Benutzer benutzer = await db.Benutzer.SingleAsync(b => b.Id == id, ct);
@@ -343,7 +343,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     {
         // Jeder darf für sich selbst ein neues Passwort setzen (z.B. Erstanmeldung, vergessen).
         if (id != Benutzer.Id)
-            Pruefe(Recht.Verwalten);
+            Pruefe(Recht.Verwaltung);
         // Only the length is checked, counted in UTF-16 characters, and before any database
         // access.
         if (neuesPasswort.Length < 8)
@@ -360,7 +360,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<string> WiederherstellungsschluesselNeuAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.Verwalten);
+        Pruefe(Recht.Verwaltung);
         // The key is created by Kontozugang and returned to the caller, while the log entry
         // records only that a key was created, not the key itself.
         string schluessel = await Kontozugang.SchluesselErzeugenAsync(_factory, ct);

@@ -20,20 +20,20 @@ namespace ERechnung.Anwendung;
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
     /// <summary>
-    /// Ein eigenes Layout speichern. Prüfhinweise und nicht lesbare Bilder verhindern das Speichern.
+    /// Ein eigenes Layout speichern. Fehler der Prüfung und nicht lesbare Bilder verhindern das Speichern.
     /// </summary>
     /// <returns>
     /// Das gespeicherte Layout und die übrigen Prüfmeldungen.
     /// </returns>
     public async Task<LayoutSpeicherergebnis> LayoutSpeichernAsync(Formularlayout layout, Layoutdefinition definition, CancellationToken ct = default)
     {
-        Pruefe(Recht.Administration);
+        Pruefe(Recht.Verwaltung);
         if (string.IsNullOrWhiteSpace(layout.Name))
             throw new EingabeFehlerException("Bitte einen Namen für das Layout angeben.");
 
         var hauptbelegtyp = !layout.Belegart.HasValue || new Beleg { Art = layout.Belegart.Value }.IstRechnungsbeleg;
         var meldungen = definition.Pruefe(hauptbelegtyp);
-        var warnungen = meldungen.Where(m => m.Schwere == Schwere.Hinweis).Select(m => m.Text).ToList();
+        var warnungen = meldungen.Where(m => m.Schwere == Schwere.Fehler).Select(m => m.Text).ToList();
         foreach (var element in definition.Elemente.Where(e =>
                      e.Typ == Elementtyp.Bild && e.Bild is { Length: > 0 } && !PdfBild.IstLesbar(e.Bild)))
             warnungen.Add($"Das Bild „{element.Name ?? "Bild"}“ hat ein nicht unterstütztes Format.");
@@ -92,7 +92,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         await _protokoll.SchreibeAsync("Formularlayout", eintrag.Id, Protokollaktion.Geaendert,
             $"{eintrag.Name}, Version {eintrag.AktuelleVersion}", ct);
-        var hinweise = meldungen.Where(m => m.Schwere != Schwere.Hinweis).ToList();
+        var hinweise = meldungen.Where(m => m.Schwere != Schwere.Fehler).ToList();
         return new LayoutSpeicherergebnis(eintrag, hinweise);
     }
 
@@ -102,7 +102,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// </summary>
     public async Task<byte[]> LayoutVorschauAsync(Layoutdefinition definition, Belegart art, int? belegId, Briefkopf briefkopf, CancellationToken ct = default)
     {
-        Pruefe(Recht.Belege_Lesen);
+        Pruefe(Recht.Lesen);
         var firma = await FirmaAsync(ct);
         var beleg = belegId is { } id ? await BelegLadenAsync(id, ct)
             : await BeispielbelegAsync(art, firma, ct);
@@ -162,7 +162,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// </summary>
     public async Task<Lizenzstand> LizenzEinspielenAsync(string schluessel, CancellationToken ct = default)
     {
-        Pruefe(Recht.Administration);
+        Pruefe(Recht.Verwaltung);
         var lizenz = Lizenzschluessel.Lesen(schluessel, Lizenzpruefschluessel)
             ?? throw new EingabeFehlerException("Der Lizenzschlüssel ist ungültig. Bitte vollständig kopieren (beide Teile, durch einen Punkt getrennt).");
         if (!lizenz.GehoertZu("obvolin-kontor"))
@@ -188,7 +188,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// </summary>
     public async Task<Lizenzstand> LizenzAutomatischAbgleichenAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.Belege_Lesen);
+        Pruefe(Recht.Lesen);
         if (Lizenzserver is null)
             return await LizenzstandAsync(ct); // ohne Lizenzserver nichts abzugleichen
         await using var db = await _factory.CreateDbContextAsync(ct);
@@ -201,11 +201,51 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     }
 
     /// <summary>
+    /// Abgleich mit dem Lizenzserver: sendet Installation und Lizenznummer, merkt die signierte Antwort (nur wenn sie
+    /// zu dieser Installation und dieser Anfrage gehört) und liefert den Lizenzstand danach. Mit
+    /// <paramref name="freigeben"/> wird die Lizenz auf diesem Rechner freigegeben (Rechnerwechsel).
+    /// </summary>
+    public async Task<Lizenzstand> LizenzOnlineAbgleichenAsync(bool freigeben = false, CancellationToken ct = default)
+    {
+        Pruefe(freigeben ? Recht.Verwaltung : Recht.Lesen);
+        var server = Lizenzserver
+            ?? throw new InvalidOperationException("Für diese Installation ist kein Lizenzserver eingerichtet.");
+        var lizenz = Lizenzschluessel.Lesen(await EinstellungAsync(LizenzSchluessel.Schluessel, ct), Lizenzpruefschluessel, "obvolin-kontor");
+        var anfrage = new Abgleichanfrage(Installation, lizenz?.Lizenznummer ?? "", Programmversion, Abgleich.NeueNonce(),
+            freigeben, "obvolin-kontor");
+        // Der Versuch zählt auch ohne Antwort – der automatische Abgleich wartet danach zwanzig Stunden.
+        await EinstellungInternAsync(LizenzSchluessel.OnlineVersuch,
+            _zeit.GetUtcNow().UtcTicks.ToString(CultureInfo.InvariantCulture), ct);
+        string zeile;
+        try
+        {
+            zeile = await server.AbgleichenAsync(Abgleich.AnfrageJson(anfrage), ct);
+        }
+        catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
+        {
+            throw new InvalidOperationException(
+                "Der Lizenzserver ist nicht erreichbar. Bitte die Internetverbindung prüfen und später erneut abgleichen.", e);
+        }
+        var antwort = Abgleich.Lesen(zeile, Lizenzpruefschluessel);
+        if (antwort is null || antwort.Installation != Installation || antwort.Nonce != anfrage.Nonce)
+            throw new InvalidOperationException("Die Antwort des Lizenzservers ist ungültig und wurde verworfen.");
+        await EinstellungInternAsync(LizenzSchluessel.OnlineAntwort, zeile.Trim(), ct);
+        await EinstellungInternAsync(LizenzSchluessel.OnlineHinweis, antwort.Meldung, ct);
+        // Eine vom Server mitgeschickte (verlängerte) Lizenz gilt nur, wenn ihre Signatur stimmt.
+        if (antwort.Lizenzschluessel is { Length: > 0 } neu && Lizenzschluessel.Lesen(neu, Lizenzpruefschluessel, "obvolin-kontor") is not null)
+            await EinstellungInternAsync(LizenzSchluessel.Schluessel, neu, ct);
+        if (freigeben)
+            await _protokoll.SchreibeAsync("Lizenz", null, Protokollaktion.Geaendert,
+                $"Lizenz {lizenz?.Lizenznummer} auf diesem Rechner freigegeben ({antwort.Status})", ct);
+        return await LizenzstandAsync(ct);
+    }
+
+    /// <summary>
     /// Die Testphase (drei Monate) beginnen – einmal je Datenbank und nur mit einem gültigen Testcode.
     /// </summary>
     public async Task<Lizenzstand> TestphaseStartenAsync(string testcode, CancellationToken ct = default)
     {
-        Pruefe(Recht.Administration);
+        Pruefe(Recht.Verwaltung);
         if (await EinstellungAsync("Lizenz.Testbeginn", ct) is { Length: > 0 } begonnen)
             throw new EingabeFehlerException(
                 $"Die Testphase dieser Datenbank wurde bereits am {DateOnly.Parse(begonnen, CultureInfo.InvariantCulture):dd.MM.yyyy} gestartet. " +

@@ -22,7 +22,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<Exportergebnis> ExportierenAsync(Exportauftrag auftrag, CancellationToken ct = default)
     {
-        Pruefe(Recht.Exportieren);
+        Pruefe(Recht.Buchhaltung);
         var v = await VorbereitenAsync(auftrag, ct);
         // Each prepared entry pairs an invoice with an already-exported flag, and such invoices
         // are kept only when the order asks for them.
@@ -57,7 +57,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         // that list invoices get an export log later.
         var dateien = new List<(string Name, byte[] Inhalt, int Belege, decimal Summe, IReadOnlyList<Exportbeleg> Belegliste)>();
 
-        if (auftrag.Ziel == Exportziel.DatevZip)
+        if (auftrag.Ziel == Exportziel.Csv)
         {
             // ── ZIP mit Buchungsliste und den Belegen ──
             var ordner = $"Ausgangsrechnungen_{zeitraum}_{stempel}";
@@ -171,6 +171,46 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             auswahl.Count, auswahl.Sum(x => x.Summe), fehlerhaft.Count);
     }
 
+    /// <summary>
+    /// Vorbereitung eines Exports: die festgeschriebenen Rechnungsbelege des Zeitraums mit ihren Buchungszeilen
+    /// (<see cref="Buchungsermittlung"/>) und ob sie an dieses Ziel schon übergeben wurden, dazu die allgemeinen
+    /// Meldungen des EXTF-Formats (Berater-/Mandantennummer, Wirtschaftsjahr).
+    /// </summary>
+    private async Task<Vorbereitung> VorbereitenAsync(Exportauftrag auftrag, CancellationToken ct)
+    {
+        var einstellungen = await ExporteinstellungenAsync(ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var firma = await db.Firmen.AsNoTracking().FirstOrDefaultAsync(ct)
+            ?? throw new InvalidOperationException("Bitte zuerst die Firmendaten erfassen.");
+        var belege = (await db.Belege.AsNoTracking().Include(b => b.Positionen).Include(b => b.Zahlungen)
+                .Where(b => b.FestgeschriebenAm != null && b.Datum >= auftrag.Von && b.Datum <= auftrag.Bis)
+                .OrderBy(b => b.Datum).ThenBy(b => b.Nummer).ToListAsync(ct))
+            .Where(b => b.IstRechnungsbeleg).ToList();
+        var ids = belege.Select(b => b.Id).ToList();
+        // "Bereits exportiert" gilt je Ziel: ein Beleg in einem Exportprotokoll dieses Ziels.
+        var exportiert = (await db.Exportprotokolle.AsNoTracking().Where(p => p.Ziel == auftrag.Ziel)
+            .SelectMany(p => p.Belege).Where(x => ids.Contains(x.BelegId)).Select(x => x.BelegId)
+            .ToListAsync(ct)).ToHashSet();
+        // In einer Schlussrechnung verrechnete Abschläge werden von deren Buchung abgezogen.
+        var abschlaege = await db.Belege.AsNoTracking().Include(b => b.Positionen).Include(b => b.Zahlungen)
+            .Where(b => b.VerrechnetInBelegId != null && ids.Contains(b.VerrechnetInBelegId.Value)).ToListAsync(ct);
+        var bezugIds = belege.Where(b => b.BezugBelegId != null).Select(b => b.BezugBelegId!.Value).Distinct().ToList();
+        var bezugNummern = await db.Belege.AsNoTracking().Where(b => bezugIds.Contains(b.Id))
+            .ToDictionaryAsync(b => b.Id, b => b.Nummer, ct);
+
+        var liste = belege.Select(b => (Buchungsermittlung.Ermitteln(b, firma, einstellungen,
+                abschlaege.Where(a => a.VerrechnetInBelegId == b.Id)
+                    .SelectMany(a => Buchungsermittlung.Abzugsgrundlage(a, firma, einstellungen)).ToList(),
+                b.BezugBelegId is { } bezug ? bezugNummern.GetValueOrDefault(bezug) : null),
+            exportiert.Contains(b.Id))).ToList();
+        var alsExtf = auftrag.Ziel == Exportziel.DatevExtf || (auftrag.Ziel == Exportziel.Simba && auftrag.SimbaAlsExtf);
+        var allgemein = alsExtf
+            ? DatevExtf.Pruefe(new ExtfKopf(firma, auftrag.Von, auftrag.Bis, _zeit.GetLocalNow().DateTime,
+                Benutzer.Anmeldename, einstellungen), [])
+            : [];
+        return new Vorbereitung(liste, allgemein, firma, einstellungen);
+    }
+
     // ── Import ───────────────────────────────────────────────────────────────
 
     public async Task<Importergebnis> ImportierenAsync<T>(IReadOnlyList<T> eintraege, string quelle,
@@ -239,7 +279,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         }
         // The audit entry is written only after a successful commit and counts inserts and updates
         // separately.
-        await _protokoll.SchreibeAsync(typeof(T).Name, null, Protokollaktion.CsvImportiert,
+        await _protokoll.SchreibeAsync(typeof(T).Name, null, Protokollaktion.Importiert,
             $"CSV-Import {quelle}: {neu} neu, {geaendert} aktualisiert", ct);
         return new Importergebnis(neu, geaendert);
     }

@@ -20,7 +20,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// </summary>
     public async Task ZahlungErfassenAsync(int belegId, Zahlung zahlung, CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.Buchhaltung);
 
         if (zahlung.Betrag == 0 && zahlung.Skonto == 0)
             throw new EingabeFehlerException(["Bitte einen Betrag angeben."]);
@@ -68,7 +68,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             Zahlungsart.Ausbuchung => "Ausbuchung",
             _ => "Zahlung"
         };
-        await _protokoll.SchreibeAsync("Beleg", belegId, Protokollaktion.Zahlung,
+        await _protokoll.SchreibeAsync("Beleg", belegId, Protokollaktion.Bezahlt,
             $"{art} {Euro(zahlung.Betrag)}"
             + (zahlung.Skonto != 0 ? $" + Skonto {Euro(zahlung.Skonto)}" : "")
             + $" am {zahlung.Datum:dd.MM.yyyy}"
@@ -80,7 +80,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// <summary>Storniert eine Buchung mit Gegenbuchung.</summary>
     public async Task ZahlungStornierenAsync(int zahlungId, string grund, CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.Buchhaltung);
         if (string.IsNullOrWhiteSpace(grund))
             throw new EingabeFehlerException(["Bitte einen Grund für das Storno angeben."]);
 
@@ -104,7 +104,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         Beleg b = await db.Belege.SingleAsync(x => x.Id == zahlung.BelegId, ct);
         var (vorher, nachher) = await StatusNeuAsync(db, b, ct);
-        await _protokoll.SchreibeAsync("Beleg", b.Id, Protokollaktion.Zahlung,
+        await _protokoll.SchreibeAsync("Beleg", b.Id, Protokollaktion.Bezahlt,
             $"Storno {Euro(zahlung.Betrag)} vom {zahlung.Datum:dd.MM.yyyy} ({grund.Trim()}); Status {vorher} → {nachher}", ct);
     }
 
@@ -120,10 +120,10 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             b.Status = offen <= 0.005m
                 ? Belegstatus.Bezahlt
                 : bezahlt.GetValueOrDefault(b.Id) > 0.005m
-                    ? Belegstatus.Teilbezahlt
+                    ? Belegstatus.TeilweiseBezahlt
                     : await db.Versandprotokolle.AnyAsync(
                           v => v.BelegId == b.Id && v.Erfolgreich, ct)
-                        ? Belegstatus.Versandt
+                        ? Belegstatus.Versendet
                         : Belegstatus.Festgeschrieben;
             await db.SaveChangesAsync(ct);
         }
@@ -159,14 +159,24 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         ImapServer = w.GetValueOrDefault("Mail.ImapServer"),
         ImapPort = int.TryParse(w.GetValueOrDefault("Mail.ImapPort") ?? "993",
             out int imapPort) ? imapPort : 993,
-        Art = Enum.TryParse(w.GetValueOrDefault("Mail.Art"), out Versandart v) ? v : Versandart.SmtpImap,
+        Art = Enum.TryParse(w.GetValueOrDefault("Mail.Art"), out Versandart v) ? v : Versandart.Smtp,
         MicrosoftClientId = w.GetValueOrDefault("Mail.MicrosoftClientId")
-                            ?? (string.IsNullOrEmpty(MicrosoftKonto.StandardClientId) ? null : MicrosoftKonto.StandardClientId),
+                            ?? (string.IsNullOrEmpty(ERechnung.Core.Produkt.MicrosoftClientId) ? null : ERechnung.Core.Produkt.MicrosoftClientId),
         MicrosoftKonto = w.GetValueOrDefault("Mail.MicrosoftKonto"),
-        GoogleClientId = w.GetValueOrDefault("Mail.GoogleClientId") ?? GoogleKonto.StandardClientId,
-        GoogleClientSecret = w.GetValueOrDefault("Mail.GoogleClientSecret") ?? GoogleKonto.StandardClientSecret,
+        GoogleClientId = w.GetValueOrDefault("Mail.GoogleClientId") ?? ERechnung.Core.Produkt.GoogleClientId,
+        GoogleClientSecret = w.GetValueOrDefault("Mail.GoogleClientSecret") ?? ERechnung.Core.Produkt.GoogleClientSecret,
         GoogleKonto = w.GetValueOrDefault("Mail.GoogleKonto")
     };
+
+    /// <summary>Die eigene Kopie aus den Mail-Einstellungen; ohne gespeicherte Art gilt eine vorhandene Adresse als BCC.</summary>
+    private static Eigenkopie EigenkopieAus(Dictionary<string, string> w)
+    {
+        var adresse = w.TryGetValue("Mail.BccKopie", out var bcc) && bcc.Trim().Length > 0 ? bcc.Trim() : null;
+        var art = w.TryGetValue("Mail.KopieArt", out var text) && Enum.TryParse<Eigenkopieart>(text, out var gelesen)
+            ? gelesen
+            : adresse is null ? Eigenkopieart.Aus : Eigenkopieart.Bcc;
+        return new Eigenkopie(art, adresse);
+    }
 
     // ----- E-Mail und Vorlagen -----
 
@@ -177,7 +187,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task MailEinstellungenSpeichernAsync(MailKonto konto, string? neuesPasswort,
         CancellationToken ct = default)
     {
-        Pruefe(Recht.Verwalten);
+        Pruefe(Recht.Verwaltung);
         IReadOnlyList<string> meldungen = konto.Pruefe();
         if (meldungen.Count > 0)
             throw new EingabeFehlerException(meldungen);
@@ -211,16 +221,16 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         foreach (var (schluessel, wert) in werte)
             await EinstellungInternAsync(schluessel, string.IsNullOrWhiteSpace(wert) ? null : wert, ct);
-        await _protokoll.SchreibeAsync("Einstellungen", null, Protokollaktion.Bearbeitet,
+        await _protokoll.SchreibeAsync("Einstellungen", null, Protokollaktion.Geaendert,
             "E-Mail-Konto", ct);
     }
 
     /// <summary>Ändert nur den Versandweg der E-Mails.</summary>
     public async Task MailwegSpeichernAsync(Versandweg weg, CancellationToken ct = default)
     {
-        Pruefe(Recht.Verwalten);
+        Pruefe(Recht.Verwaltung);
         await EinstellungInternAsync("Mail.Weg", weg.ToString(), ct);
-        await _protokoll.SchreibeAsync("Einstellungen", null, Protokollaktion.Bearbeitet,
+        await _protokoll.SchreibeAsync("Einstellungen", null, Protokollaktion.Geaendert,
             weg == Versandweg.Mailprogramm
                 ? "E-Mail-Versand über das E-Mail-Programm"
                 : "E-Mail-Versand direkt aus OBVOLIN-Kontor", ct);
@@ -247,7 +257,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task MailvorlageSpeichernAsync(Belegart art, Mailvorlage vorlage,
         CancellationToken ct = default)
     {
-        Pruefe(Recht.Verwalten);
+        Pruefe(Recht.Verwaltung);
         List<string> unbekannte = Platzhalter.Unbekannte(vorlage.Betreff)
             .Concat(Platzhalter.Unbekannte(vorlage.Text)).Distinct().ToList();
         if (unbekannte.Count > 0)
@@ -307,9 +317,50 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     {
         string? ordner = (await db.Einstellungen.AsNoTracking()
             .SingleOrDefaultAsync(e => e.Schluessel == "Archiv.Ordner", ct))?.Wert;
-        return string.IsNullOrWhiteSpace(ordner)
-            ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(db.Database.GetDbConnection().DataSource)) ?? ".", "Archiv")
-            : ordner;
+        return string.IsNullOrWhiteSpace(ordner) ? StandardArchivwurzel(db) : ordner;
+    }
+
+    /// <summary>Der Ordner „Archiv“ neben der Datenbankdatei.</summary>
+    private static string StandardArchivwurzel(ERechnungDbContext db) =>
+        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(db.Database.GetDbConnection().DataSource)) ?? ".", "Archiv");
+
+    /// <summary>
+    /// Versendet den festgeschriebenen Beleg direkt über das hinterlegte Konto
+    /// (<see cref="MailVersand"/>) und schreibt das Versandprotokoll — auch für einen
+    /// Fehlversuch, dessen Fehler danach weitergereicht wird.
+    /// </summary>
+    public async Task<Versandergebnis> VersendenAsync(int belegId, Versandauftrag auftrag,
+        CancellationToken ct = default)
+    {
+        var (beleg, konto, an, cc, bcc, anhaenge) =
+            await VersandauftragPruefenAsync(belegId, auftrag, true, ct);
+
+        List<string> hinweise = [];
+        Versandprotokoll protokoll = new()
+        {
+            BelegId = belegId,
+            Zeitpunkt = _zeit.GetLocalNow().DateTime,
+            Benutzer = Benutzer.Anmeldename,
+            An = string.Join(", ", an),
+            Cc = cc.Count > 0 ? string.Join(", ", cc) : null,
+            Bcc = bcc.Count > 0 ? string.Join(", ", bcc) : null,
+            Betreff = auftrag.Betreff.Trim(),
+            Anhaenge = string.Join(", ", anhaenge.Select(a => a.Dateiname))
+        };
+        try
+        {
+            await MailVersand.SendenAsync(konto,
+                new Nachricht(an, cc, bcc, protokoll.Betreff, auftrag.Text, anhaenge), hinweise.Add, ct);
+            protokoll.Erfolgreich = true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            protokoll.Fehlermeldung = ex.Message;
+            await ProtokollSpeichernAsync(protokoll, beleg, ct);
+            throw;
+        }
+        await ProtokollSpeichernAsync(protokoll, beleg, ct);
+        return new Versandergebnis(protokoll, hinweise);
     }
 
     /// <summary>An das E-Mail-Programm übergeben.</summary>

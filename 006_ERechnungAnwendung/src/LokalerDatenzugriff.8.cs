@@ -25,7 +25,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     {
         // Missing or empty lists fall back to the Verzug defaults. A payment period that is
         // missing or not an integer becomes 10 days.
-        Pruefe(Recht.Ansehen);
+        Pruefe(Recht.Lesen);
         var stufenJson = await EinstellungAsync("Mahn.Stufen", ct);
         var stufen = stufenJson is not null
             ? JsonSerializer.Deserialize<List<Mahnstufe>>(stufenJson, Json)
@@ -50,7 +50,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task MahneinstellungenSpeichernAsync(Mahneinstellungen e, CancellationToken ct = default)
     {
-        Pruefe(Recht.Mandant);
+        Pruefe(Recht.Verwaltung);
         var fehler = new List<string>();
         // Stages are sorted by number first, so the loop below compares neighbours in stage order,
         // and this sorted list is what gets stored and logged.
@@ -113,14 +113,14 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task<Beleg> SchlussrechnungAnlegenAsync(int projektId, bool teilschluss,
         CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         Projekt projekt;
         // The project is read untracked in its own context, which is disposed before the new
         // document is created.
         await using (var db = await _factory.CreateDbContextAsync(ct))
             projekt = await db.Projekte.AsNoTracking().SingleAsync(p => p.Id == projektId, ct);
         var (musterVorhanden, teilMusterVorhanden) = await ProjektMusterAsync(projektId, ct);
-        await LizenzPruefenAsync(musterVorhanden, teilMusterVorhanden, ct: ct);
+        await LizenzPruefenAsync(musterVorhanden, teilMusterVorhanden, null, ct);
         // A partial final invoice may still be created after the project is already fully
         // invoiced.
         if (projekt.Schlussgerechnet && !teilschluss)
@@ -150,7 +150,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task<IReadOnlyList<Pruefmeldung>> AbschlaegeZuordnenAsync(int schlussId, IReadOnlyList<int> abschlagIds,
         CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         var verfuegbar = await AbschlaegeFuerSchlussAsync(schlussId, ct);
         // Every requested id must be among the available ones. Requesting the same id twice is
         // accepted.
@@ -202,7 +202,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<List<Zahlung>> ZahlungenAsync(int belegId, CancellationToken ct = default)
     {
-        Pruefe(Recht.Ansehen);
+        Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         // Sorting by date and then id keeps payments on the same day in a stable order.
         return await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync(db.Zahlungen.AsNoTracking()

@@ -22,13 +22,13 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// <summary>
     /// Einen Eintrag des Versandprotokolls nachträglich bestätigen (der Versand über
     /// das E‑Mail-Programm ist erst ab der Bestätigung erfolgt) oder als nicht ausgeführt vermerken.
-    /// Bestätigt der Benutzer, wird ein Beleg im Status Prüfung als erstellt eingestuft;
+    /// Bestätigt der Benutzer, wird ein festgeschriebener Beleg als versendet eingestuft;
     /// in jedem Fall wird das Versandprotokoll ergänzt.
     /// </summary>
     public async Task<Versandprotokoll> VersandBestaetigenAsync(int protokollId, bool versendet,
         CancellationToken ct = default)
     {
-        Pruefe(Recht.AktionAusfuehren);
+        Pruefe(Recht.BelegeBearbeiten);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var urspr = await db.Versandprotokolle.AsNoTracking().SingleOrDefaultAsync(x => x.Id == protokollId, ct)
             ?? throw new InvalidOperationException("Der Eintrag im Versandprotokoll wurde nicht gefunden.");
@@ -49,17 +49,17 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         if (versendet)
         {
             var beleg = await db.Belege.SingleAsync(x => x.Id == urspr.BelegId, ct);
-            if (beleg.Status == Belegstatus.Pruefung) beleg.Status = Belegstatus.Erstellt;
+            if (beleg.Status == Belegstatus.Festgeschrieben) beleg.Status = Belegstatus.Versendet;
         }
         await db.SaveChangesAsync(ct);
 
-        await _protokoll.SchreibeAsync("Beleg", urspr.BelegId, Protokollaktion.Versand,
+        await _protokoll.SchreibeAsync("Beleg", urspr.BelegId, Protokollaktion.Versendet,
             versendet ? $"Versand über das E-Mail-Programm bestätigt{(urspr.An.Length > 0 ? $" (an {urspr.An})" : "")}"
             : "über das E-Mail-Programm nicht versendet", ct);
         return ziel;
     }
 
-    /// <summary>Schreibt den Eintrag ins Versandprotokoll und stuft den Beleg bei Erfolg von Prüfung auf Erstellt.</summary>
+    /// <summary>Schreibt den Eintrag ins Versandprotokoll und stuft den Beleg bei Erfolg von Festgeschrieben auf Versendet.</summary>
     private async Task ProtokollSpeichernAsync(Versandprotokoll v, Beleg b, CancellationToken ct)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
@@ -67,10 +67,10 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         if (v.Erfolgreich)
         {
             var dbBeleg = await db.Belege.SingleAsync(x => x.Id == b.Id, ct);
-            if (dbBeleg.Status == Belegstatus.Pruefung) dbBeleg.Status = Belegstatus.Erstellt;
+            if (dbBeleg.Status == Belegstatus.Festgeschrieben) dbBeleg.Status = Belegstatus.Versendet;
         }
         await db.SaveChangesAsync(ct);
-        await _protokoll.SchreibeAsync("Beleg", b.Id, Protokollaktion.Versand,
+        await _protokoll.SchreibeAsync("Beleg", b.Id, Protokollaktion.Versendet,
             $"{(v.Erfolgreich ? "erfolgreich" : "FEHLGESCHLAGEN")} an {v.An}{(v.Cc is null ? "" : $", CC {v.Cc}")}"
             + $"{(v.Bcc is null ? "" : $", BCC {v.Bcc}")}", ct);
     }
@@ -106,20 +106,14 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     public async Task<Pruefpflichtbestaetigung> PruefpflichtBestaetigenAsync(string pruefwert, string quelle,
         CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         if (pruefwert.Length != 64 || !pruefwert.All(Uri.IsHexDigit))
-            throw new EingabeFehlerException(new Ungueltig<string>("Ungültiger Prüfwert des Hinweises „Prüfpflicht und Haftung“."));
+            throw new EingabeFehlerException(["Ungültiger Prüfwert des Hinweises „Prüfpflicht und Haftung“."]);
         var b = new Pruefpflichtbestaetigung(pruefwert.ToLowerInvariant(), _zeit.GetLocalNow().DateTime,
             Benutzer.Anmeldename, string.IsNullOrWhiteSpace(quelle) ? "im Programm" : quelle.Trim());
         await EinstellungInternAsync(PruefpflichtEinstellung, JsonSerializer.Serialize(b), ct);
-        await _protokoll.SchreibeAsync("Einstellungen", null, Protokollaktion.Bearbeitung,
+        await _protokoll.SchreibeAsync("Einstellungen", null, Protokollaktion.Geaendert,
             $"Hinweis „Prüfpflicht und Haftung“ bestätigt {b.Quelle} (Prüfwert {b.Pruefwert[..12]}…)", ct);
         return b;
     }
-
-    private sealed record Vorbereitung(
-        List<(Exportbeleg, bool)> Belege,
-        List<string> Allgemein,
-        Firma Firma,
-        Exporteinstellungen Einstellungen);
 }

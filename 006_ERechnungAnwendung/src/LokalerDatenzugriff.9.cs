@@ -14,109 +14,31 @@ namespace ERechnung.Anwendung;
 
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
-    public async
-    Task
-    ZahlungErfassenAsync(int belegId, Zahlung zahlung, CancellationToken ct = default)
-    {
-        Pruefe(Recht.VerkaufBearbeiten);
-        if (zahlung.Betrag == 0 && zahlung.Skonto == 0) { throw new EingabeFehlerException("Bitte einen Betrag angeben."); }
-        if (zahlung.Skonto < 0) { throw new EingabeFehlerException("Der Skontoabzug darf nicht negativ sein."); }
-        bool einbehalt = zahlung.Art == Zahlungsart.Einbehalt;
-        bool keineZahlung = zahlung.Art != Zahlungsart.Zahlung;
-        if (keineZahlung && zahlung.Betrag <= 0)
-        { throw new EingabeFehlerException("Einbehalt und Ausbuchung brauchen einen positiven Betrag."); }
-        if (einbehalt && zahlung.FaelligAm is null)
-        { throw new EingabeFehlerException("Bitte angeben, ab wann der einbehaltene Betrag fällig ist (z. B. Ende der Gewährleistung)."); }
-        await using ERechnungDbContext
-        db = await _factory.CreateDbContextAsync(ct);
-        Beleg
-        b = await db.Belege.SingleAsync(x => x.Id == belegId, ct);
-        if (!b.IstFestgeschrieben || !b.IstRechnungsbeleg) { throw new InvalidOperationException("Zahlungen können nur für festgeschriebene Rechnungen erfasst werden."); }
-        if (keineZahlung && !b.IstMuster) { await ModulPruefenAsync("mahnwesen-op", ct); }
-        if (b.Status == Belegstatus.Storniert) { throw new InvalidOperationException("Die Rechnung ist storniert."); }
-        decimal
-        zahlbetrag = b.Zahlbetrag;
-        IReadOnlyDictionary<int, decimal>
-        bezahlt = await BezahltAsync(db, [belegId], ct);
-        decimal
-        offen = zahlbetrag - bezahlt.GetValueOrDefault(belegId);
-        if (keineZahlung && zahlung.Betrag > offen + 0.005m)
-        { throw new EingabeFehlerException("Der Betrag ist höher als der offene Betrag (" + Euro(offen) + ")."); }
-        db.Zahlungen.Add(new Zahlung
-        { BelegId = belegId, Datum = zahlung.Datum, Betrag = zahlung.Betrag, Skonto = keineZahlung ? 0m : zahlung.Skonto,
-            Bemerkung = zahlung.Bemerkung,
-            Art = zahlung.Art, FaelligAm = einbehalt ? zahlung.FaelligAm : null, });
-        await db.SaveChangesAsync(ct);
-        (Belegstatus vorher, Belegstatus neu) = await StatusNeuAsync(db, b, ct);
-        string art = zahlung.Art switch
-        {
-            Zahlungsart.Einbehalt => "Einbehalt", Zahlungsart.Ausbuchung => "Ausbuchung", _ => "Zahlung",
-        };
-        await _protokoll.SchreibeAsync("Beleg", belegId, Protokollaktion.Geaendert,
-            $"{art} {Euro(zahlung.Betrag)}{(zahlung.Skonto != 0 ? " + Skonto " + Euro(zahlung.Skonto) : "")} am {zahlung.Datum:dd.MM.yyyy}"
-          + $"{(zahlung.FaelligAm is { } f ? $", fällig ab {f:dd.MM.yyyy}" : "")}; Status {vorher} → {neu}", ct);
-    }
-
-    public async
-    Task
-    ZahlungStornierenAsync(int zahlungId, string grund, CancellationToken ct = default)
-    {
-        Pruefe(Recht.VerkaufBearbeiten);
-        if (string.IsNullOrWhiteSpace(grund)) { throw new EingabeFehlerException("Bitte einen Grund für das Storno angeben."); }
-        await using ERechnungDbContext
-        db = await _factory.CreateDbContextAsync(ct);
-        Zahlung
-        z = await db.Zahlungen.SingleAsync(x => x.Id == zahlungId, ct);
-        if (z.Storniert) { throw new InvalidOperationException("Diese Zahlung ist bereits storniert."); }
-        if (z.StornoVonId is not null) { throw new InvalidOperationException("Eine Stornobuchung kann nicht storniert werden."); }
-        z.Storniert = true;
-        db.Zahlungen.Add(new Zahlung
-        { BelegId = z.BelegId, Datum = DateOnly.FromDateTime(_zeit.GetLocalNow().DateTime), Betrag = -z.Betrag,
-            Skonto = -z.Skonto, Art = z.Art, FaelligAm = z.FaelligAm, StornoVonId = z.Id, Storniert = true,
-            Bemerkung = $"Storno der Buchung vom {z.Datum:dd.MM.yyyy}: {grund.Trim()}", });
-        await db.SaveChangesAsync(ct);
-        Beleg
-        b = await db.Belege.SingleAsync(x => x.Id == z.BelegId, ct);
-        (Belegstatus vorher, Belegstatus neu) = await StatusNeuAsync(db, b, ct);
-        await _protokoll.SchreibeAsync("Beleg", b.Id, Protokollaktion.Geaendert,
-            $"Storno {Euro(z.Betrag)} vom {z.Datum:dd.MM.yyyy} ({grund.Trim()}); Status {vorher} → {neu}", ct);
-    }
-
-    private static async Task<(Belegstatus vorher, Belegstatus neu)> StatusNeuAsync
-    (ERechnungDbContext db, Beleg b, CancellationToken ct)
-    {
-        Belegstatus
-        vorher = b.Status;
-        if (b.Zahlbetrag <= 0 || b.Status == Belegstatus.Storniert) { return (vorher, vorher); }
-        decimal
-        bezahlt = (await BezahltAsync(db, [b.Id], ct)).GetValueOrDefault(b.Id);
-        b.Status = b.Zahlbetrag - bezahlt <= 0.005m ? Belegstatus.Bezahlt
-            : bezahlt > 0.005m ? Belegstatus.TeilweiseBezahlt
-            : await db.Versandprotokolle.AnyAsync(v => v.BelegId == b.Id && v.Erfolgreich, ct) ? Belegstatus.Versandt
-            : Belegstatus.Festgeschrieben;
-        await db.SaveChangesAsync(ct);
-        return (vorher, b.Status);
-    }
-
+    /// <summary>
+    /// Die festgeschriebenen Rechnungen mit ihrem Zahlungsstand — auch die bezahlten, die Ansicht filtert.
+    /// Ein Einbehalt mindert den offenen Betrag nicht; anmahnbar ist, was ohne noch nicht fälligen Einbehalt offen ist.
+    /// </summary>
     public async Task<List<OpZeile>> OffenePostenAsync(CancellationToken ct = default)
     {
-        using ERechnungDbContext db = await _factory.CreateDbContextAsync(ct);
-        DateOnly
-        heute = DateOnly.FromDateTime(_zeit.GetLocalNow().DateTime);
-        List<Beleg>
-        rechnungen = await db.Belege.Where(b => b.ZahlungseingangAm == null && b.Status != Belegstatus.Storniert
-                                                                            && b.Status != Belegstatus.Entwurf)
-            .Where(IstRechnung()).ToListAsync(ct);
-        IReadOnlyDictionary<int, decimal>
-        bezahlt = await BezahltAsync(db, rechnungen.Select(r => r.Id), ct);
-        List<(string Name, decimal Prozent)>
-        saetze = await db.Steuersaetze.AsNoTracking().Select(s => new ValueTuple<string, decimal>(s.Bezeichnung, s.Prozent)).ToListAsync(ct);
-        return rechnungen
-               .Select(r => new OpZeile(r.Id, r.Rechnungsnummer, (r.Datum ?? heute), r.Kundenname, r.Faellig,
-            r.Brutto, r.Zahlbetrag, bezahlt.GetValueOrDefault(r.Id), Steuer.Gruppen(r.Positionen, saetze)))
-               .Where(o => o.Offen > 0.0001m)
-               .OrderBy(o => o.DatumBeleg)
-               .ToList();
+        Pruefe(Recht.Lesen);
+        await using ERechnungDbContext db = await _factory.CreateDbContextAsync(ct);
+        List<Beleg> rechnungen = await db.Belege.AsNoTracking().Include(b => b.Zahlungen)
+            .Where(b => b.FestgeschriebenAm != null && b.Status != Belegstatus.Storniert && MahnbareArten.Contains(b.Art))
+            .OrderBy(b => b.Datum).ThenBy(b => b.Nummer)
+            .ToListAsync(ct);
+        return rechnungen.Select(b =>
+        {
+            List<Zahlung> gueltig = b.Zahlungen.Where(z => !z.Storniert).ToList();
+            decimal bezahlt = gueltig.Where(z => z.MindertOffen).Sum(z => z.Betrag + z.Skonto);
+            decimal einbehalten = gueltig.Where(z => z.Art == Zahlungsart.Einbehalt).Sum(z => z.Betrag);
+            decimal nichtFaellig = gueltig.Where(z => z.Art == Zahlungsart.Einbehalt && z.FaelligAm > Heute).Sum(z => z.Betrag);
+            decimal offen = b.Zahlbetrag - bezahlt;
+            DateOnly faellig = b.Faelligkeit ?? b.Datum;
+            return new OpZeile(b.Id, b.Art, b.Nummer ?? "", b.Datum, b.KundeId, b.EmpfaengerFirma ?? b.EmpfaengerName,
+                b.KundeKundennummer, b.Zahlbetrag, b.SummeNetto, bezahlt, einbehalten, offen,
+                Math.Max(0m, offen - nichtFaellig), faellig, Math.Max(0, Heute.DayNumber - faellig.DayNumber),
+                b.Mahnstufe, b.LetzteMahnungAm, b.Status);
+        }).ToList();
     }
 
     public async
@@ -124,7 +46,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     ProtokollAsync
     (Protokollfilter filter, CancellationToken ct = default)
     {
-        Pruefe(Recht.VerkaufBearbeiten);
+        Pruefe(Recht.BelegeBearbeiten);
         await using ERechnungDbContext
         db = await _factory.CreateDbContextAsync(ct);
         IQueryable<Protokolleintrag>
@@ -144,13 +66,13 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<Archivpruefung> ArchivPruefenAsync(CancellationToken ct = default)
     {
-        Pruefe(Recht.VerkaufAnsehen);
+        Pruefe(Recht.Lesen);
         await using ERechnungDbContext
         db = await _factory.CreateDbContextAsync(ct);
         string
-        wurzel = await Festschreibung.ArchivwurzelAsync(db, ct);
+        wurzel = await ArchivwurzelAsync(db, ct);
         Archivpruefung
-        ergebnis = await ArchivPruefenAsync(db, wurzel, ct);
+        ergebnis = await ArchivDurchsehenAsync(db, ct, wurzel);
         await _protokoll.SchreibeAsync("Archiv", null, Protokollaktion.Geprueft,
             $"Archivprüfung: {ergebnis.Geprueft} Belege, {(ergebnis.InOrdnung ? "alles in Ordnung" : $"{ergebnis.Probleme.Count} Problem(e)")}",
             ct);
@@ -168,14 +90,14 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         db = await _factory.CreateDbContextAsync(ct);
         if (!await db.Belege.AnyAsync(b => b.FestgeschriebenAm != null, ct)) { return; }
         string
-        bisher = await Festschreibung.ArchivwurzelAsync(db, ct);
+        bisher = await ArchivwurzelAsync(db, ct);
         string
-        ziel = string.IsNullOrWhiteSpace(neu) ? Festschreibung.StandardArchivwurzel(db) : neu.Trim();
+        ziel = string.IsNullOrWhiteSpace(neu) ? StandardArchivwurzel(db) : neu.Trim();
         if (string.Equals(Path.GetFullPath(bisher).TrimEnd('\\', '/'), Path.GetFullPath(ziel).TrimEnd('\\', '/'),
                 StringComparison.OrdinalIgnoreCase))
         { return; }
         Archivpruefung
-        pruefung = await ArchivPruefenAsync(db, ziel, ct);
+        pruefung = await ArchivDurchsehenAsync(db, ct, ziel);
         if (pruefung.InOrdnung) { return; }
         throw new EingabeFehlerException(
         [

@@ -2,10 +2,7 @@ using System.Globalization;
 using ERechnung.Core.Model;
 using ERechnung.Core;
 using ERechnung.Core.Berechnung;
-using ERechnung.Core.Text;
 using ERechnung.Core.Sicherheit;
-using ERechnung.Core.Texterzeugung;
-using ERechnung.Core.Vorlagen;
 using ERechnung.Core.Zahlung;
 using ERechnung.Core.Dienste;
 using ERechnung.Export;
@@ -50,7 +47,7 @@ partial class LokalerDatenzugriff
     public async Task<Lastschriftdateiergebnis> LastschriftdateiErstellenAsync(
         IReadOnlyList<int> belegIds, CancellationToken ct = default)
     {
-        Pruefe(Recht.Belegen);
+        Pruefe(Recht.Buchhaltung);
         await ModulPruefenAsync("abo-rechnungen", ct);
         await using var db = await _factory.CreateDbContextAsync(ct);
 
@@ -85,7 +82,7 @@ partial class LokalerDatenzugriff
 
         foreach (var b in belege) b.LastschriftDateiAm = jetzt;
         await db.SaveChangesAsync(ct);
-        await _protokoll.SchreibeAsync("Beleg", null, Protokollaktion.Export,
+        await _protokoll.SchreibeAsync("Beleg", null, Protokollaktion.Exportiert,
             $"Lastschriftdatei {nachrichtenId}: {posten.Count} Einzüge, {posten.Sum(p => p.Betrag).ToString("N2", CultureInfo.GetCultureInfo("de-DE"))} € " +
             $"({string.Join(", ", posten.Select(p => p.EndToEndId))})", ct);
         return new Lastschriftdateiergebnis(xml, $"Lastschriften-{jetzt:yyyy-MM-dd-HHmm}.xml", posten.Count, posten.Sum(p => p.Betrag));
@@ -96,7 +93,7 @@ partial class LokalerDatenzugriff
     /// <summary>Bucht alle gewählten Lastschriften als eingegangen (Stichtag = Einzugsdatum, spätestens heute).</summary>
     public async Task LastschriftenEingezogenAsync(IReadOnlyList<int> belegIds, CancellationToken ct = default)
     {
-        Pruefe(Recht.Belegen);
+        Pruefe(Recht.Buchhaltung);
         var zeilen = await LastschriftenAsync(nurOffen: true, ct);
         foreach (var z in zeilen.Where(z => belegIds.Contains(z.BelegId) && z.Betrag > 0))
             await ZahlungErfassenAsync(z.BelegId, new Zahlung
@@ -117,7 +114,7 @@ partial class LokalerDatenzugriff
     public async Task<Duplizierergebnis> DuplizierenAsync(int quelleId, Belegart zielArt,
         IReadOnlyList<int?> kundeIds, bool preiseAktualisieren, CancellationToken ct = default)
     {
-        Pruefe(Recht.Anlegen);
+        Pruefe(Recht.BelegeBearbeiten);
         if (kundeIds.Count == 0) throw new EingabeFehlerException(["Bitte mindestens einen Kunden wählen."]);
 
         var quelle = await BelegLadenAsync(quelleId, ct);
@@ -172,25 +169,25 @@ partial class LokalerDatenzugriff
             if (!gleicherKunde || zielArt != quelle.Art)
             {
                 foreach (var m in Steuerpruefung.PruefeBeleg(gespeichert, firma, saetze)
-                             .Where(m => m.Schwere != Schwere.Information || m.Text.Contains("EU")))
+                             .Where(m => m.Schwere != Schwere.Hinweis || m.Text.Contains("EU")))
                     hinweise.Add(m with { Text = name + ": " + m.Text });
                 if (!string.IsNullOrWhiteSpace(gespeichert.EmpfaengerLeitwegId) && gespeichert.IstRechnungsbeleg)
-                    hinweise.Add(new Pruefmeldung(Schwere.Information, name +
+                    hinweise.Add(new Pruefmeldung(Schwere.Hinweis, name +
                         ": Öffentlicher Auftraggeber (Leitweg-ID) – die Rechnung wird als XRechnung erzeugt."));
                 if (!Steuerpruefung.EuLaender.Contains(gespeichert.EmpfaengerLand)
-                    && gespeichert.Positionen.Any(p => p.SteuerKategorie == Steuerkategorie.Umsatzsteuerpflichtig))
+                    && gespeichert.Positionen.Any(p => p.SteuerKategorie == Steuerkategorie.S))
                     hinweise.Add(new Pruefmeldung(Schwere.Warnung, name +
                         ": Kunde außerhalb der EU – deutsche Umsatzsteuer prüfen (Ausfuhrlieferung bzw. nicht im Inland steuerbare Leistung)."));
             }
         }
         // Angebot als angenommen markieren, wenn es für denselben Kunden übernommen wurde.
         if (quelle.Art == Belegart.Angebot
-            && zielArt is Belegart.Auftrag or Belegart.Rechnung or Belegart.Anzahlungsrechnung
+            && zielArt is Belegart.Auftragsbestaetigung or Belegart.Rechnung or Belegart.Abschlagsrechnung
             && kundeIds.Any(k => k is null || (k == quelle.KundeId))
-            && quelle.Status is Belegstatus.Entwurf or Belegstatus.Offen or Belegstatus.GedrucktOderVersendet)
+            && quelle.Status is Belegstatus.Entwurf or Belegstatus.Festgeschrieben or Belegstatus.Versendet)
             await StatusSchreibenAsync(quelle.Id, Belegstatus.Angenommen, ct);
 
-        await _protokoll.SchreibeAsync("Beleg", quelle.Id, Protokollaktion.Anlegen,
+        await _protokoll.SchreibeAsync("Beleg", quelle.Id, Protokollaktion.Angelegt,
             $"dupliziert als {zielArt} ({neue.Count}×): {string.Join(", ", neue.Select(n => n.Id))}", ct);
         return new Duplizierergebnis(neue, hinweise);
     }

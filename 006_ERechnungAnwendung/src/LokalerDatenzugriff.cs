@@ -11,15 +11,12 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ERechnung.Core.Belege;
-using ERechnung.Core.Daten;
 using ERechnung.Core.Sicherheit;
 using System.Linq.Expressions;
 using ERechnung.Core.Dienste;
 using ERechnung.Core.Export;
 using ERechnung.Core.Model;
-using ERechnung.Core.Steuern;
 using ERechnung.Core.Texte;
-using ERechnung.Core.Validierung;
 using ERechnung.Data;
 using ERechnung.Export;
 using ERechnung.Mail;
@@ -41,20 +38,39 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     private readonly IDbContextFactory<ERechnungDbContext> _factory;
     private readonly TimeProvider _zeit;
     private readonly IProtokoll _protokoll;
-    private readonly Festschreibung _festschreibung = new();
+    private readonly Festschreibung _festschreibung;
 
-    private static readonly HashSet<Type> Stammdatentypen;
-    private static readonly string[] Systemfelder;
-    private static readonly JsonSerializerOptions ExportJson;
-    private static readonly TimeSpan UhrToleranz;
+    private static readonly HashSet<Type> Stammdatentypen =
+    [
+        typeof(Kunde), typeof(Ansprechpartner), typeof(Kundenanschrift), typeof(Artikel), typeof(Projekt),
+        typeof(Textbaustein), typeof(Steuersatz), typeof(Zahlungsbedingung), typeof(Bankkonto), typeof(Firma),
+        typeof(Nummernkreis), typeof(Formularlayout),
+    ];
+    private static readonly string[] Systemfelder =
+    [
+        nameof(Beleg.ArchivPdfPfad), nameof(Beleg.ArchivXmlPfad), nameof(Beleg.ArchivHash),
+        nameof(Beleg.FestgeschriebenAm), nameof(Beleg.FestgeschriebenVon), nameof(Beleg.LastschriftDateiAm),
+        nameof(Beleg.Mahnstufe), nameof(Beleg.LetzteMahnungAm), nameof(Beleg.VerrechnetInBelegId),
+        nameof(Beleg.StorniertDurchBelegId),
+    ];
+    private static readonly JsonSerializerOptions ExportJson = new()
+    {
+        WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
+    private static readonly TimeSpan UhrToleranz = TimeSpan.FromMinutes(30);
 
     private DateTime? _spaetesterDatenzeitpunkt;
     private bool _datenzeitpunktErmittelt;
     private bool _uhrProtokolliert;
 
-    private static readonly Belegart[] MahnbareArten;
-    private static readonly JsonSerializerOptions Json;
-    private static readonly CultureInfo De;
+    private static readonly Belegart[] MahnbareArten =
+    [
+        Belegart.Rechnung, Belegart.Abschlagsrechnung, Belegart.Schlussrechnung, Belegart.Teilschlussrechnung,
+        Belegart.Rechnungskorrektur,
+    ];
+    private static readonly JsonSerializerOptions Json = new();
+    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
 
     public const string Uebergeben = "An das E-Mail-Programm übergeben.";
     public const string UebergabeBestaetigt = "Versand über das E-Mail-Programm bestätigt.";
@@ -73,7 +89,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     {
         // Both the write right and the subscription module are checked before any validation, so a
         // missing module fails even for valid input.
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         await ModulPruefenAsync("abo-rechnungen", ct);
 
         // All problems are collected first and thrown together, so the user sees every missing
@@ -88,7 +104,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         if (positionen.Any(p => p.Menge <= 0)) fehler.Add("Die Menge jeder Position muss größer als 0 sein.");
         // A fixed-term contract needs an end date not before the start; for example, start 1.3.
         // with end 28.2. is rejected, while end equal to start passes.
-        if (abo.Laufzeit == Abolaufzeit.BefristeteVertraege && (abo.EndeAm is null || abo.EndeAm < abo.Beginn))
+        if (abo.Laufzeit == Abolaufzeit.BisDatum && (abo.EndeAm is null || abo.EndeAm < abo.Beginn))
             fehler.Add("Bitte das Ende der Laufzeit angeben (nicht vor dem Beginn).");
         if (abo.Laufzeit == Abolaufzeit.AnzahlRechnungen && (abo.AnzahlRechnungen is null || abo.AnzahlRechnungen < 1))
             fehler.Add("Bitte die Anzahl der Rechnungen angeben.");
@@ -116,7 +132,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         quelle.Laufzeit = abo.Laufzeit;
         // End date and invoice count are cleared when the chosen term type does not use them, so
         // values from an earlier type do not linger.
-        quelle.EndeAm = abo.Laufzeit == Abolaufzeit.BefristeteVertraege ? abo.EndeAm : null;
+        quelle.EndeAm = abo.Laufzeit == Abolaufzeit.BisDatum ? abo.EndeAm : null;
         quelle.AnzahlRechnungen = abo.Laufzeit == Abolaufzeit.AnzahlRechnungen ? abo.AnzahlRechnungen : null;
         quelle.GekuendigtZum = abo.GekuendigtZum;
         quelle.Modus = abo.Modus;
@@ -147,7 +163,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task AboLoeschenAsync(int id, CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         await using var db = await _factory.CreateDbContextAsync(ct);
         // SingleAsync throws for an unknown id; unlike saving, no module check happens here.
         var abo = await db.Abos.SingleAsync(x => x.Id == id, ct);
@@ -164,7 +180,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<Aboergebnis> AboRechnungenErzeugenAsync(DateOnly? stichtag = null, CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         await ModulPruefenAsync("abo-rechnungen", ct);
         // The cutoff is inclusive: periods starting on this day are still generated.
         var bis = stichtag ?? Heute;
@@ -232,7 +248,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                         await db1.SaveChangesAsync(ct);
                     }
                     // In other modes the invoice stays a draft for later release.
-                    if (abo.Modus == Abomodus.FestschreibenUndVersenden)
+                    if (abo.Modus == Abomodus.AutomatischVersenden)
                         beleg = await FestschreibenUndVersendenAsync(beleg, meldungen, ct);
                     erzeugt.Add(beleg);
                 }
@@ -342,9 +358,9 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             meldungen.Add((b.EmpfaengerFirma ?? b.EmpfaengerName) + ": Rechnung als Entwurf angelegt, aber nicht festgeschrieben – " + ex.Message);
             return b;
         }
-        // With the automatic route nothing is sent here; the message points the user to the
+        // With the mail-program route nothing is sent here; the message points the user to the
         // sending list.
-        if (await VersandwegAsync(ct) == Versandweg.Automatik)
+        if (await VersandwegAsync(ct) == Versandweg.Mailprogramm)
         {
             meldungen.Add($"{b.Nummer}: festgeschrieben – Versand über das E-Mail-Programm, bitte unter „Zum Versand“ senden.");
             return b;
@@ -377,7 +393,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
     public async Task<Aboergebnis> AboEntwuerfeFreigebenAsync(IReadOnlyList<int> belegIds, CancellationToken ct = default)
     {
-        Pruefe(Recht.Schreiben);
+        Pruefe(Recht.BelegeBearbeiten);
         var meldungen = new List<string>();
         var fertig = new List<Beleg>();
         // Duplicate ids are removed so that no invoice is locked or sent twice; unlike generation,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using ERechnung.Core.Model;
-using ERechnung.Core.Abstractions;
 
 namespace ERechnung.Anwendung;
 

@@ -17,6 +17,6 @@ public sealed record Mahnvorschlag(
     int TageUeberfaellig,
     int? AktuelleStufe,
     DateOnly? LetzteMahnungAm,
-    Mahnstufe NaechsteStufe,
+    Mahnstufe? NaechsteStufe,
     bool IstUnternehmer,
     decimal Einbehalten = 0m);

@@ -37,8 +37,8 @@ public static class Pruefpaket
         Kunde lieferant = await d.SpeichernAsync(new Kunde { Kundennummer = "70001", Debitorennummer = 70001, Firmenname = "Subunternehmer Elektro GmbH", Strasse = "Werkstraße 3", Plz = "54321", Ort = "Baustadt", Steuernummer = "98/765/43210", Iban = "DE89370400440532013000" }, ct);
 
         Steuersatz S(Steuerkategorie k, decimal p = 0) => saetze.First(s => s.Kategorie == k && s.Prozent == p && s.Aktiv);
-        var s19 = S(Steuerkategorie.StandardUst, 19);
-        var s7 = S(Steuerkategorie.StandardUst, 7);
+        var s19 = S(Steuerkategorie.S, 19);
+        var s7 = S(Steuerkategorie.S, 7);
         DateOnly heute = DateOnly.FromDateTime(DateTime.Today);
 
         Belegposition Pos(string text, decimal menge, decimal preis, Steuersatz s, string einheit = "H87")
@@ -95,30 +95,30 @@ public static class Pruefpaket
         await FalleAsync("04", "XRechnung oeffentlicher Auftraggeber", "KoSIT-Validator mit XRechnung-Konfiguration (XML), veraPDF (PDF)", r);
 
         // 05 Reverse Charge § 13b (Kategorie AE)
-        r = await NeuAsync(Belegart.Rechnung, bau.Id, "Elektroinstallation Bauvorhaben Kranweg", b => { b.Positionen.Add(Pos("Elektroinstallation Rohbau", 1, 12500, S(Steuerkategorie.ReverseCharge, 0), "LS")); });
+        r = await NeuAsync(Belegart.Rechnung, bau.Id, "Elektroinstallation Bauvorhaben Kranweg", b => { b.Positionen.Add(Pos("Elektroinstallation Rohbau", 1, 12500, S(Steuerkategorie.AE, 0), "LS")); });
         await FalleAsync("05", "Reverse Charge 13b", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (Kategorie AE, Hinweis § 13b)", r);
 
         // 06 innergemeinschaftliche Lieferung (Kategorie K)
-        r = await NeuAsync(Belegart.Rechnung, eu.Id, "Lieferung Heizungsverteiler", b => { b.Positionen.Add(Pos("Heizungsverteiler 8-fach", 4, 412, S(Steuerkategorie.InnergemeinschaftlicheLieferung, 0))); });
+        r = await NeuAsync(Belegart.Rechnung, eu.Id, "Lieferung Heizungsverteiler", b => { b.Positionen.Add(Pos("Heizungsverteiler 8-fach", 4, 412, S(Steuerkategorie.K, 0))); });
         await FalleAsync("06", "Innergemeinschaftliche Lieferung", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (Kategorie K, USt-IdNr. beider Parteien)", r);
 
         // 07 Ausfuhr Drittland: Kategorie G
-        r = await NeuAsync(Belegart.Rechnung, ch.Id, "Lieferung Regelungstechnik", b => { b.Positionen.Add(Pos("Regelungsmodul", 10, 149, S(Steuerkategorie.AusfuhrDrittland, 0))); });
+        r = await NeuAsync(Belegart.Rechnung, ch.Id, "Lieferung Regelungstechnik", b => { b.Positionen.Add(Pos("Regelungsmodul", 10, 149, S(Steuerkategorie.G, 0))); });
         await FalleAsync("07", "Ausfuhr Drittland", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (Kategorie G)", r);
 
         // 08 steuerfreie Leistung § 4 Nr. 21 UStG (Kategorie E)
-        r = await NeuAsync(Belegart.Rechnung, b2b.Id, "Schulung (steuerfrei)", b => { b.Positionen.Add(Pos("Schulungsleistung nach § 4 Nr. 21 UStG", 1, 600, S(Steuerkategorie.Steuerfrei, 0), "LS")); });
+        r = await NeuAsync(Belegart.Rechnung, b2b.Id, "Schulung (steuerfrei)", b => { b.Positionen.Add(Pos("Schulungsleistung nach § 4 Nr. 21 UStG", 1, 600, S(Steuerkategorie.E, 0), "LS")); });
         await FalleAsync("08", "Steuerfrei nach 4 UStG", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (Kategorie E)", r);
 
         // 09 Abschlagsrechnungen und Schlussrechnung mit Abzug der Abschlaege (§ 14 Abs. 5 UStG)
         Projekt projekt = await d.SpeichernAsync(new Projekt { Nummer = $"P-{heute.Year}-001", Bezeichnung = "Erneuerung Heizungsverteilung", KundeId = b2b.Id, AuftragssummeNetto = 12000m }, ct);
-        r = await d.AbschlagAnlegenAsync(new Abschlagauftrag(projekt.Id, ProzentNetto: 30m), ct);
+        r = await d.AbschlagAnlegenAsync(new Abschlagauftrag(projekt.Id, Prozent: 30m), ct);
         Beleg a1 = await d.FestschreibenAsync(r.Id, ct);
         await FalleAsync("09a", "1. Abschlagsrechnung", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App", a1);
         r = await d.AbschlagAnlegenAsync(new Abschlagauftrag(projekt.Id, BetragNetto: 3000m), ct);
         Beleg a2 = await d.FestschreibenAsync(r.Id, ct);
         await FalleAsync("09b", "2. Abschlagsrechnung", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App", a2);
-        Beleg schluss = await d.SchlussrechnungAnlegenAsync(projekt.Id, privat: false, ct);
+        Beleg schluss = await d.SchlussrechnungAnlegenAsync(projekt.Id, teilschluss: false, ct);
         schluss.Positionen.AddRange(new[] { Pos("Arbeitszeit Meister", 40, 78, s19, "HUR"), Pos("Arbeitszeit Geselle", 80, 62, s19, "HUR"), Pos("Heizkreisverteiler", 2, 1150, s19) });
         schluss = await d.BelegSpeichernAsync(schluss, ct);
         r = await d.FestschreibenAsync(schluss.Id, ct);
@@ -141,7 +141,7 @@ public static class Pruefpaket
         r = await d.FestschreibenAsync((await d.BelegSpeichernAsync(alt, ct)).Id, ct);
         alt = r;
         await FalleAsync("12a", "Ueberfaellige Rechnung", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App", alt);
-        Beleg mahnung = await d.MahnungErstellenAsync(new Mahnauftrag(new[] { alt.Id }, Stufe: 1, MitZinsen: true, MitPauschale: true, MitInkassokosten: true, Stichtag: heute), ct);
+        Beleg mahnung = await d.MahnungErstellenAsync(new Mahnauftrag(new[] { alt.Id }, Stufe: 1, Zinsen: true, Pauschale: true, Gebuehr: true, Stichtag: heute), ct);
         mahnung = await d.FestschreibenAsync(mahnung.Id, ct);
         await FalleAsync("12b", "Mahnung mit Zinsen und Pauschale", "veraPDF (PDF/A-3b), QR-Code mit Banking-App (Gesamtforderung) – keine E-Rechnung", mahnung);
 
@@ -161,7 +161,7 @@ public static class Pruefpaket
         Beleg kb = r;
         kb.Betreff = "Gestaltung Speisekarte";
         kb.LeistungsdatumVon = kb.Datum.AddDays(-2);
-        var kp = Belegvorlage.PositionAusArtikel(new Artikel { Bezeichnung = "Grafikdesign Speisekarte", PreisNetto = 480, Einheit = "LS" }, ks, Kontenrahmen.Skr04);
+        var kp = Belegvorlage.PositionAusArtikel(new Artikel { Bezeichnung = "Grafikdesign Speisekarte", PreisNetto = 480, Einheit = "LS" }, ks, Kontenrahmen.SKR04);
         kb.Positionen.Add(kp);
         r = await dk.FestschreibenAsync((await dk.BelegSpeichernAsync(kb, ct)).Id, ct);
         kb = r;
@@ -175,7 +175,7 @@ public static class Pruefpaket
         string exportOrdner = Path.Combine(zielordner, "Export");
         DateOnly bis = heute;
         var exp = new List<string>();
-        foreach ((Exportziel ziel, bool mitEigenleistung, string unter) in new[] { (Exportziel.DatevBelegtransfer, false, "DATEV-Belegtransfer"), (Exportziel.Datev, true, "DATEV-EXTF"), (Exportziel.Simba, false, "Simba") })
+        foreach ((Exportziel ziel, bool mitEigenleistung, string unter) in new[] { (Exportziel.DatevXmlOnline, false, "DATEV-Belegtransfer"), (Exportziel.DatevExtf, true, "DATEV-EXTF"), (Exportziel.Simba, false, "Simba") })
         {
             DateOnly von = mitEigenleistung && heute.AddDays(-60).Year < heute.Year ? new DateOnly(heute.Year, 1, 1) : heute.AddDays(-60);
             Exportergebnis ergebnis = await d.ExportierenAsync(new Exportauftrag(ziel, von, bis) { BereitsExportierteEinbeziehen = true }, ct);

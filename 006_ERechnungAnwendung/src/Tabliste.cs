@@ -133,7 +133,7 @@ public sealed class Tabliste : INotifyPropertyChanged
         {
             switch (await frage(tab))
             {
-                case Schliessfrage.SpeichernUndSchliessen:
+                case Schliessfrage.Speichern:
                     if (!await inhalt.SpeichernAsync()) return false;
                     break;
                 case Schliessfrage.Abbrechen:
