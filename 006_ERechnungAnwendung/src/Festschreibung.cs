@@ -263,7 +263,7 @@ public partial class Festschreibung(
         ERechnungDbContext db, Beleg b, CancellationToken ct)
     {
         var verweise = new List<Rechnungsverweis>();
-        if (b.BezugBelegId is { } bezug && b.Art == Belegart.Gutschrift)
+        if (b.BezugBelegId is { } bezug && b.Art is Belegart.Gutschrift or Belegart.Rechnungskorrektur)
         {
             var r = await db.Belege.AsNoTracking().SingleAsync(x => x.Id == bezug, ct);
             verweise.Add(new Rechnungsverweis(r.Nummer, r.Datum, r.Art));
