@@ -10,7 +10,8 @@ public static class Buchungsermittlung
 {
     /// <summary>Belegarten, die als Wirtschaftsvorgang in die Buchhaltung gehören.</summary>
     public static bool IstExportart(Belegart a) => a is Belegart.Rechnung
-        or Belegart.Rechnungskorrektur or Belegart.Gutschrift or Belegart.Abschlagsrechnung;
+        or Belegart.Rechnungskorrektur or Belegart.Gutschrift or Belegart.Abschlagsrechnung
+        or Belegart.Schlussrechnung or Belegart.Teilschlussrechnung;
 
     /// <summary>Standarderlöskonto je Steuerkategorie/Steuersatz (SKR03/SKR04).</summary>
     public static int? StandardErloeskonto(Kontenrahmen r, Steuerkategorie k, decimal prozent, bool kleinunternehmer) =>
