@@ -9,6 +9,7 @@ using System.Text.Json;
 using ERechnung.Anwendung;
 using ERechnung.Anwendung.Netz;
 using ERechnung.Core.Model;
+using ERechnung.Core.Sicherheit;
 
 namespace ERechnung.Client;
 
@@ -115,11 +116,11 @@ public sealed class Fernverbindung : IDisposable
         catch (JsonException) { return null; }
     }
 
-    /// <summary>Ein Aufruf gegen die Hauptinstanz. Liefert das Ergebnis der Antwort (sonst null).</summary>
+    /// <summary>Ein Aufruf gegen die Hauptinstanz. Liefert den Wert der Antwort; eine Ablehnung kommt als Ausnahme ihres Fehlertyps.</summary>
     internal async Task<JsonElement?> RufenAsync(Aufruf a, CancellationToken ct)
     {
         HttpResponseMessage antwort;
-        try { antwort = await _http.PostAsJsonAsync("/api/daten", a, Rpc.Json, ct); }
+        try { antwort = await _http.PostAsJsonAsync(Rpc.Pfad, a, Rpc.Json, ct); }
         catch (Exception ex) { throw Uebersetzen(ex, Host, Port); }
         using (antwort)
         {
@@ -128,7 +129,16 @@ public sealed class Fernverbindung : IDisposable
             var ergebnis = await LeseAntwortAsync(antwort, ct);
             if (!antwort.IsSuccessStatusCode)
                 throw new NetzwerkException(ergebnis?.Meldung ?? $"Von der Hauptinstanz abgelehnt ({(int)antwort.StatusCode}).");
-            return ergebnis?.Ergebnis;
+            if (ergebnis is { Ok: false })
+                throw ergebnis.Fehlertyp switch
+                {
+                    Fehlertypen.Eingabe => new EingabeFehlerException(ergebnis.Fehler ?? [ergebnis.Meldung ?? ""]),
+                    Fehlertypen.Pruefung => new PruefungFehlgeschlagenException(ergebnis.Pruefung ?? []),
+                    Fehlertypen.Berechtigung => new KeineBerechtigungException(ergebnis.Meldung ?? ""),
+                    Fehlertypen.Sitzung => new SitzungAbgelaufenException(),
+                    _ => new NetzwerkException(ergebnis.Meldung ?? "Die Hauptinstanz meldet einen Fehler."),
+                };
+            return ergebnis?.Wert;
         }
     }
 

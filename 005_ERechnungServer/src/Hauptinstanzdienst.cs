@@ -71,7 +71,7 @@ public sealed class Hauptinstanzdienst(ILogger<Hauptinstanzdienst> log, Dienstko
     }
 
     /// <summary>Benutzer, unter dem der Dienst seine Aufgaben und Sicherungen ausführt.</summary>
-    public static Benutzer Dienstbenutzer { get; } = new() { Anmeldename = "dienst", Anzeigename = "Windows-Dienst", Rolle = Benutzerrolle.Administration, Aktiv = true };
+    public static Benutzer Dienstbenutzer { get; } = new() { Anmeldename = "dienst", Anzeigename = "Windows-Dienst", Rolle = Benutzerrolle.Administrator, Aktiv = true };
 
     /// <summary>Einmal je Lauf: Lizenz gegen den gespiegelten Stand abgleichen (LA Kap. 15),
     /// fällige Abos abrechnen (LA Kap. 14) – die Geschäftsregeln liegen in Datenzugriff.</summary>

@@ -76,14 +76,14 @@ public sealed class Netzwerkdienst : IAsyncDisposable
         app.MapGet("/api/info", () => Microsoft.AspNetCore.Http.Results.Json(
             new Serverinfo(1, Rpc.Programmversion, _name), Rpc.Json));
 
-        app.MapPost("/api/anmelden", AnmeldenAsync);
+        app.MapPost("/api/anmelden", (Delegate)AnmeldenAsync);
         app.MapPost("/api/abmelden", (HttpContext h) =>
         {
             var token = Token(h);
             if (token != null) _sitzungen.TryRemove(token, out _);
             return Microsoft.AspNetCore.Http.Results.Ok();
         });
-        app.MapPost("/api/rpc", AufrufAsync);
+        app.MapPost("/api/rpc", (Delegate)AufrufAsync);
 
         await app.StartAsync();
         _app = app;

@@ -55,3 +55,8 @@ public sealed record Antwort(
 /// Von der gesamten Netzwerkschicht geworfene Ausnahmen.
 /// </summary>
 public class NetzwerkException(string meldung, Exception? inner = null) : Exception(meldung, inner);
+
+/// <summary>
+/// Die Sitzung an der Hauptinstanz gilt nicht mehr (abgelaufen oder Hauptinstanz neu gestartet).
+/// </summary>
+public class SitzungAbgelaufenException() : NetzwerkException("Die Sitzung ist abgelaufen. Bitte neu anmelden.");
