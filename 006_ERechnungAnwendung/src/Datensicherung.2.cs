@@ -201,7 +201,9 @@ public static class Datensicherung
         finally
         {
             SqliteConnection.ClearAllPools();
-            try { File.Delete(temp); } catch (IOException) { }
+            // Lesend geöffnet bleiben -wal/-shm der Sicherung liegen; sie gehören mit weg.
+            foreach (var datei in new[] { temp, temp + "-wal", temp + "-shm" })
+                try { File.Delete(datei); } catch (IOException) { }
         }
         return new Sicherungspruefung(info, meldungen.Count == 0, meldungen);
     }
