@@ -10,7 +10,8 @@ public class DemoUndPruefpaketTests : Arbeitsplatz
     public async Task Demo_legt_eine_Datenbank_mit_Kunden_Artikeln_und_Belegen_an()
     {
         await Demodaten.AnlegenAsync(Pfad);
-        // Ein zweiter Start überschreibt den Bestand, statt ihn zu verdoppeln.
+        // Ein zweiter Start (ein neuer Prozess: ohne offene Verbindungen) überschreibt den Bestand, statt ihn zu verdoppeln.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         await Demodaten.AnlegenAsync(Pfad);
 
         var factory = await Arbeitsbereich.OeffnenAsync(Pfad);
