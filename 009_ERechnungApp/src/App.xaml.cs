@@ -279,7 +279,7 @@ public partial class App : Application
     private static async Task SicherungErinnernAsync(IDatenzugriff zugriff,
         IDbContextFactory<ERechnung.Data.ERechnungDbContext> factory)
     {
-        if (!ERechnung.Core.Sicherheit.Rechte.Darf(zugriff.Benutzer.Rolle, ERechnung.Core.Sicherheit.Recht.Datensicherung))
+        if (!ERechnung.Core.Sicherheit.Rechte.Darf(zugriff.Benutzer.Rolle, ERechnung.Core.Sicherheit.Recht.Verwaltung))
             return;
 
         try

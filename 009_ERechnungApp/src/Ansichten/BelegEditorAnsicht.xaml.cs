@@ -16,9 +16,13 @@ public partial class BelegEditorAnsicht : UserControl
     private BelegEditorViewModel? Vm => DataContext as BelegEditorViewModel;
 
     /// <summary>
-    /// Geänderte Kopfdaten (Fokusverlust eines Textfelds oder ein neues Datum) lösen eine Aktualisierung aus.
+    /// Geänderte Kopfdaten (Fokusverlust eines Textfelds oder ein neues Datum) lösen eine Aktualisierung aus;
+    /// das erste Setzen der Daten beim Aufbau der Ansicht ist keine Änderung.
     /// </summary>
-    private void KopfGeaendert(object sender, RoutedEventArgs e) => Vm?.AktualisierenCommand.Execute(null);
+    private void KopfGeaendert(object sender, RoutedEventArgs e)
+    {
+        if (IsLoaded) Vm?.AktualisierenCommand.Execute(null);
+    }
 
     /// <summary>Ein ausgewählter Kopf-/Fußtext wird eingesetzt; die Auswahlliste steht wieder auf Anfang.</summary>
     private void KopftextGewaehlt(object sender, SelectionChangedEventArgs e) =>

@@ -32,8 +32,8 @@ public partial class EmailAnsicht : UserControl
 
     private void VerschluesselungGewechselt(object sender, SelectionChangedEventArgs e)
     {
-        // nur auf echte Benutzeraktion (nicht beim Laden)
-        if (e.RemovedItems.Count > 0 && DataContext is EmailViewModel vm)
+        // nur auf echte Benutzeraktion (nicht beim Laden: dann hat die Liste nicht den Fokus)
+        if (e.RemovedItems.Count > 0 && ((ComboBox)sender).IsKeyboardFocusWithin && DataContext is EmailViewModel vm)
         {
             vm.PortVorschlagenCommand.Execute(null);
         }

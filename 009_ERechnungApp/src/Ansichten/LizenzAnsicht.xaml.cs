@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using ERechnung.Client.Lizenz;
 
 namespace ERechnung.App.Ansichten;
 

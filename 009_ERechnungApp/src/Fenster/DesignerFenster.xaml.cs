@@ -69,9 +69,9 @@ public partial class DesignerFenster : FluentWindow
         _gespeichert = layout.Id == 0 ? "" : definition.AlsJson();
         Title = Titelleiste.Title = "Formular-Designer – " + layout.Name;
 
-        SeitenWahl.ItemsSource = new[] { new { Wert = Seitenwahl.NurErste, Text = "Nur erste Seite" },
-            new { Wert = Seitenwahl.NurFolge, Text = "Nur Folgeseiten" },
-            new { Wert = Seitenwahl.Alle, Text = "Alle Seiten" } };
+        SeitenWahl.ItemsSource = new[] { new { Wert = Seitenwahl.ErsteSeite, Text = "Nur erste Seite" },
+            new { Wert = Seitenwahl.Folgeseiten, Text = "Nur Folgeseiten" },
+            new { Wert = Seitenwahl.AlleSeiten, Text = "Alle Seiten" } };
         AusrichtungWahl.ItemsSource = Enum.GetValues<Ausrichtung>();
         BedingungWahl.ItemsSource = Enum.GetValues<Bedingung>();
         AnordnungWahl.ItemsSource = Enum.GetValues<Firmenanordnung>();
@@ -108,7 +108,7 @@ public partial class DesignerFenster : FluentWindow
             EmpfaengerPlz = "12345", EmpfaengerOrt = "Musterstadt", ZahlungszielTage = 14, SkontoProzent = 2, SkontoTage = 7,
             Bestellnummer = "B-4711", Auftragsnummer = "A-2026-015", Lieferscheinnummer = "LS-2026-0042",
             EmpfaengerUStIdNr = "DE111222333", EmpfaengerLeitwegId = "991-12345-67", EmpfaengerSteuernummer = "12/345/67890",
-            Leistungsangabe = Leistungsangabe.Monatsbezug,
+            Leistungsangabe = Leistungsangabe.Monat,
             GueltigBis = DateOnly.FromDateTime(DateTime.Today.AddDays(30))
         };
         (beleg.LeistungsdatumVon, beleg.LeistungsdatumBis) = ERechnung.Core.Belege.Leistungszeitraum.Monate(beleg.Datum.Year, beleg.Datum.Month, beleg.Datum.Year, beleg.Datum.Month);
@@ -191,7 +191,7 @@ public partial class DesignerFenster : FluentWindow
         {
             var fuss = new System.Windows.Controls.Border { Width = breite * Px,
                 BorderThickness = new Thickness(0, 1, 0, 0), BorderBrush = Brushes.Gray, IsHitTestVisible = false,
-                Child = Firmenspalten(Layoutinhalte.Firmengruppen(_firma, Enum.GetValues<Firmenfeld>().Where(x => x != Firmenfeld.Logo).ToList()), 7, Brushes.Black) };
+                Child = Firmenspalten(Layoutinhalte.Firmengruppen(_firma, Enum.GetValues<Firmenfeld>().ToList()), 7, Brushes.Black) };
             Hinzu(fuss, _def.RandLinks, 297 - _def.RandUnten + 3);
         }
 
@@ -233,7 +233,7 @@ public partial class DesignerFenster : FluentWindow
             Hinzu(el, e.X, e.Y);
             if (e == _auswahl)
             {
-                var elementhoehe = e.Typ == Elementtyp.QrCode ? e.Breite : Math.Max(e.Hoehe, 1);
+                var elementhoehe = e.Typ == Elementtyp.GiroCode ? e.Breite : Math.Max(e.Hoehe, 1);
                 var rahmen = new System.Windows.Shapes.Rectangle
                 { Width = Math.Max(e.Breite, 1) * Px + 4, Height = elementhoehe * Px + 4,
                     Stroke = Brushes.DodgerBlue, StrokeThickness = 1.5, StrokeDashArray = [3, 2], IsHitTestVisible = false };
@@ -250,8 +250,8 @@ public partial class DesignerFenster : FluentWindow
         _listeAktualisieren = false;
         ElementPanel.DataContext = _auswahl;
         ElementPanel.IsEnabled = _auswahl is not null;
-        FirmenfeldPanel.Visibility = _auswahl?.Typ == Elementtyp.Firmenfeld ? Visibility.Visible : Visibility.Collapsed;
-        if (_auswahl?.Typ == Elementtyp.Firmenfeld)
+        FirmenfeldPanel.Visibility = _auswahl?.Typ == Elementtyp.Firmenangaben ? Visibility.Visible : Visibility.Collapsed;
+        if (_auswahl?.Typ == Elementtyp.Firmenangaben)
             FirmenfeldListe.ItemsSource = Enum.GetValues<Firmenfeld>()
                 .Select(x => new FirmenfeldHaken(x, Layoutinhalte.Text(x), _auswahl.Firmenfelder.Contains(x))).ToList();
     }
@@ -368,7 +368,7 @@ public partial class DesignerFenster : FluentWindow
             panel.Children.Add(new System.Windows.Controls.Border { Height = 4 * Px });
             panel.Children.Add(Grau("Bitte zahlen Sie den Betrag bis zum … ohne Abzug. Bankverbindung, Verwendungszweck …", pt));
         }
-        if (_def.QrCodeImInhalt && erste && !_def.Elemente.Any(e => e.Typ == Elementtyp.QrCode))
+        if (_def.QrCodeImInhalt && erste && !_def.Elemente.Any(e => e.Typ == Elementtyp.GiroCode))
         {
             if (!string.IsNullOrWhiteSpace(_def.QrCodeText))
             {
@@ -424,24 +424,24 @@ public partial class DesignerFenster : FluentWindow
                 return new System.Windows.Controls.Border { Width = b, Height = h, Background = new SolidColorBrush(Color.FromArgb(50, 220, 40, 40)),
                     BorderBrush = Brushes.IndianRed, BorderThickness = new Thickness(1),
                     Child = new System.Windows.Controls.TextBlock { Text = e.Name ?? "Sperrfläche", Margin = new Thickness(4), Foreground = Brushes.IndianRed } };
-            case Elementtyp.QrCode:
+            case Elementtyp.GiroCode:
                 return new System.Windows.Controls.Border { Width = b, Height = b, Background = Brushes.Transparent,
                     Child = new System.Windows.Controls.Image { Source = _qrBeispiel, Stretch = Stretch.Uniform } };
-            case Elementtyp.Logo:
+            case Elementtyp.Firmenlogo:
                 if (!_bilder.TryGetValue(Guid.Empty, out var logo)) _bilder[Guid.Empty] = logo = ERechnung.App.Infrastruktur.Bildkonverter.Anzeigen(_firma.Logo);
                 UIElement inhaltLogo = logo is not null
                     ? new System.Windows.Controls.Image { Source = logo, Stretch = Stretch.Uniform,
-                        HorizontalAlignment = e.Ausrichtung == Ausrichtung.Rechts ? System.Windows.HorizontalAlignment.Right : e.Ausrichtung == Ausrichtung.Zentriert ? System.Windows.HorizontalAlignment.Center : System.Windows.HorizontalAlignment.Left }
+                        HorizontalAlignment = e.Ausrichtung == Ausrichtung.Rechts ? System.Windows.HorizontalAlignment.Right : e.Ausrichtung == Ausrichtung.Mitte ? System.Windows.HorizontalAlignment.Center : System.Windows.HorizontalAlignment.Left }
                     : new System.Windows.Controls.TextBlock { Text = _firma.Name, FontWeight = FontWeights.Bold, FontSize = Math.Max(e.Groesse, 13) * 96 / 72,
                         Foreground = farbe, TextWrapping = TextWrapping.Wrap,
-                        TextAlignment = e.Ausrichtung == Ausrichtung.Rechts ? TextAlignment.Right : e.Ausrichtung == Ausrichtung.Zentriert ? TextAlignment.Center : TextAlignment.Left };
+                        TextAlignment = e.Ausrichtung == Ausrichtung.Rechts ? TextAlignment.Right : e.Ausrichtung == Ausrichtung.Mitte ? TextAlignment.Center : TextAlignment.Left };
                 return new System.Windows.Controls.Border { Width = b, Height = h, Background = Brushes.Transparent, Child = inhaltLogo };
-            case Elementtyp.Firmenfeld:
+            case Elementtyp.Firmenangaben:
                 UIElement inhalt = e.Anordnung == Firmenanordnung.Spalten
                     ? Firmenspalten(Layoutinhalte.Firmengruppen(_firma, e.Firmenfelder), e.Groesse, farbe)
                     : new System.Windows.Controls.TextBlock { Text = Layoutinhalte.Firmentext(_firma, e), FontSize = e.Groesse * 96 / 72,
                         Foreground = farbe, TextWrapping = TextWrapping.Wrap, FontWeight = e.Fett ? FontWeights.Bold : FontWeights.Normal,
-                        TextAlignment = e.Ausrichtung == Ausrichtung.Rechts ? TextAlignment.Right : e.Ausrichtung == Ausrichtung.Zentriert ? TextAlignment.Center : TextAlignment.Left };
+                        TextAlignment = e.Ausrichtung == Ausrichtung.Rechts ? TextAlignment.Right : e.Ausrichtung == Ausrichtung.Mitte ? TextAlignment.Center : TextAlignment.Left };
                 return new System.Windows.Controls.Border { Width = b, Height = h, Background = new SolidColorBrush(Color.FromArgb(10, 0, 120, 215)), ClipToBounds = true,
                     ToolTip = "Firmenfeld – Angaben rechts unter „Element“ auswählen", Child = inhalt };
             case Elementtyp.Bild:
@@ -451,7 +451,7 @@ public partial class DesignerFenster : FluentWindow
                     Child = bild is null ? new System.Windows.Controls.TextBlock { Text = "Bild", Margin = new Thickness(4) }
                         : new System.Windows.Controls.Image { Source = bild, Stretch = Stretch.Uniform } };
             default: // Text (auch Seitennumerierung)
-                var text = !string.IsNullOrWhiteSpace(e.Text) || e.Typ != Elementtyp.Seitennummerierung
+                var text = !string.IsNullOrWhiteSpace(e.Text) || e.Typ != Elementtyp.Seitenzahl
                     ? e.Text ?? "" : "Seite {Seite} von {Seiten}";
                 text = _beispiel is null ? text : Platzhalter.Ersetze(text, _beispiel) ?? "";
                 text = text.Replace("{Seite}", "1").Replace("{Seiten}", "2");
@@ -461,7 +461,7 @@ public partial class DesignerFenster : FluentWindow
                         Text = text, TextWrapping = TextWrapping.Wrap, Foreground = farbe, FontSize = e.Groesse * 96 / 72,
                         FontFamily = new FontFamily(string.IsNullOrWhiteSpace(e.Schrift) ? _def.Schrift : e.Schrift),
                         FontWeight = e.Fett ? FontWeights.Bold : FontWeights.Normal, FontStyle = e.Kursiv ? FontStyles.Italic : FontStyles.Normal,
-                        TextAlignment = e.Ausrichtung == Ausrichtung.Rechts ? TextAlignment.Right : e.Ausrichtung == Ausrichtung.Zentriert ? TextAlignment.Center : TextAlignment.Left
+                        TextAlignment = e.Ausrichtung == Ausrichtung.Rechts ? TextAlignment.Right : e.Ausrichtung == Ausrichtung.Mitte ? TextAlignment.Center : TextAlignment.Left
                     } };
         }
     }
@@ -646,7 +646,7 @@ public partial class DesignerFenster : FluentWindow
     {
         if (_listeAktualisieren || Elementliste.SelectedItem is not Layoutelement l) return;
         _auswahl = l;
-        if (!l.AufSeite(Erste)) (l.Seiten == Seitenwahl.NurFolge ? Folgeseiten : ErsteSeite).IsChecked = true;
+        if (!l.AufSeite(Erste)) (l.Seiten == Seitenwahl.Folgeseiten ? Folgeseiten : ErsteSeite).IsChecked = true;
         Neuzeichnen();
     }
 
@@ -658,6 +658,28 @@ public partial class DesignerFenster : FluentWindow
         kopie.X += 5; kopie.Y += 5;
         _def.Elemente.Add(kopie);
         _auswahl = kopie;
+        Aenderung(vorher);
+        Neuzeichnen();
+    }
+
+    /// <summary>Fügt das Element hinzu, das der Tag des Knopfes nennt, auf der gerade gezeigten Seite.</summary>
+    private void Hinzufuegen(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: string art } knopf) return;
+        var vorher = _def.AlsJson();
+        var senkrecht = art == "LinieSenkrecht";
+        var typ = senkrecht ? Elementtyp.Linie : Enum.Parse<Elementtyp>(art);
+        var neu = new Layoutelement
+        {
+            Typ = typ, Name = (knopf as ContentControl)?.Content as string ?? art, X = 25, Y = 40,
+            Breite = senkrecht ? 0 : typ == Elementtyp.GiroCode ? 25 : 60,
+            Hoehe = senkrecht ? 60 : typ switch { Elementtyp.Linie => 0, Elementtyp.GiroCode => 25, Elementtyp.Text or Elementtyp.Seitenzahl => 8, _ => 20 },
+            Text = typ == Elementtyp.Text ? "Text" : null,
+            Seiten = Erste ? Seitenwahl.ErsteSeite : Seitenwahl.Folgeseiten,
+        };
+        if (typ == Elementtyp.Firmenangaben) neu.Firmenfelder = [Firmenfeld.Name, Firmenfeld.Anschrift];
+        _def.Elemente.Add(neu);
+        _auswahl = neu;
         Aenderung(vorher);
         Neuzeichnen();
     }

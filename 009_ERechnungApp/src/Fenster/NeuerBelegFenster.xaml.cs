@@ -29,11 +29,11 @@ public partial class NeuerBelegFenster : FluentWindow
 
     private void Anlegen(object sender, RoutedEventArgs e)
     {
-        Belegart = Abschlag.IsChecked == true ? Belegart.Abschlagsbetrag
-            : Schluss.IsChecked == true ? Belegart.SchlussbetragAbschlag
-            : Teilschluss.IsChecked == true ? Belegart.Teilschlussbetrag
+        Belegart = Abschlag.IsChecked == true ? Belegart.Abschlagsrechnung
+            : Schluss.IsChecked == true ? Belegart.Schlussrechnung
+            : Teilschluss.IsChecked == true ? Belegart.Teilschlussrechnung
             : Angebot.IsChecked == true ? Belegart.Angebot
-            : Auftrag.IsChecked == true ? Belegart.Auftrag
+            : Auftrag.IsChecked == true ? Belegart.Auftragsbestaetigung
             : Lieferschein.IsChecked == true ? Belegart.Lieferschein
             : Gutschrift.IsChecked == true ? Belegart.Gutschrift
             : Belegart.Rechnung;

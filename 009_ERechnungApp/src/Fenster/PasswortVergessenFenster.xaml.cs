@@ -78,7 +78,7 @@ public partial class PasswortVergessenFenster : FluentWindow
                 {
                     Herstelleraktion.AdminPasswortZuruecksetzen =>
                         "Das Administrator-Passwort wurde neu gesetzt. Bitte jetzt anmelden und unter „Benutzer“ einen neuen Wiederherstellungsschlüssel erzeugen.",
-                    Herstelleraktion.StandardDatenZuruecksetzen =>
+                    Herstelleraktion.Werkseinstellungen =>
                         "Formulare, Mahn- und Mailvorlagen wurden auf die Werkseinstellungen zurückgesetzt. Belege und Archiv sind unverändert.",
                     _ => "Die Testphase wurde zurückgesetzt.",
                 };

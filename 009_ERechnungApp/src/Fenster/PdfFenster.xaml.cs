@@ -19,7 +19,7 @@ public partial class PdfFenster : FluentWindow
     private readonly IDatenzugriff _daten;
     private readonly Belegzeile _beleg;
 
-    public PdfFenster(byte[] pdf, string titel, IDatenzugriff daten, Belegzeile beleg)
+    public PdfFenster(byte[] pdf, string titel, IDatenzugriff daten, Belegzeile beleg = null)
     {
         InitializeComponent();
         _pdf = pdf; _titel = Titelleiste.Title = Title = titel; _daten = daten; _beleg = beleg;

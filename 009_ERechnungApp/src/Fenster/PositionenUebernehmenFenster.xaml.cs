@@ -24,15 +24,15 @@ public partial class UebernahmeZeile : ObservableObject
     public int BelegId { get; }
     public string Text => Position.Art switch
     {
-        Positionsart.Ueberschrift => $"Überschrift: {Position.Bezeichnung}",
+        Positionsart.Zwischenueberschrift => $"Überschrift: {Position.Bezeichnung}",
         Positionsart.Zwischensumme => "Zwischensumme",
         Positionsart.Text => $"Text: {Position.Bezeichnung}",
         _ => Position.Bezeichnung + (string.IsNullOrWhiteSpace(Position.Langtext) ? "" : "\n" + Position.Langtext),
     };
-    public string Menge => Position.Art == Positionsart.Standard
+    public string Menge => Position.Art == Positionsart.Leistung
         ? $"{Position.Menge:0.###} {Einheiten.Bezeichnung(Position.Einheit)}"
         : "";
-    public string Preis => Position.Art == Positionsart.Standard ? Anzeige.Euro(Position.EinzelpreisNetto) : "";
+    public string Preis => Position.Art == Positionsart.Leistung ? Anzeige.Euro(Position.EinzelpreisNetto) : "";
 }
 
 public partial class PositionenUebernehmenFenster : FluentWindow

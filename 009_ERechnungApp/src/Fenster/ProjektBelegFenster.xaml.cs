@@ -30,19 +30,19 @@ public partial class ProjektBelegFenster : Wpf.Ui.Controls.FluentWindow
         _kundeId = kundeId;
         Titelleiste.Title = Title = art switch
         {
-            Belegart.AbschlagsRechnung => "Neue Abschlagsrechnung",
-            Belegart.TeilschlussRechnung => "Neue Teilschlussrechnung",
+            Belegart.Abschlagsrechnung => "Neue Abschlagsrechnung",
+            Belegart.Teilschlussrechnung => "Neue Teilschlussrechnung",
             _ => "Neue Schlussrechnung",
         };
-        Abschlag.Visibility = art == Belegart.AbschlagsRechnung ? Visibility.Visible : Visibility.Collapsed;
-        Hinweis.Text = art == Belegart.AbschlagsRechnung
+        Abschlag.Visibility = art == Belegart.Abschlagsrechnung ? Visibility.Visible : Visibility.Collapsed;
+        Hinweis.Text = art == Belegart.Abschlagsrechnung
             ? "Die Abschlagsrechnung wird innerhalb des Auftrags automatisch nummeriert („1. Abschlagsrechnung“ …) und weist die Umsatzsteuer auf den Abschlag aus (§ 14 Abs. 5 Satz 1 UStG)."
             : "Alle noch nicht verrechneten Abschlagsrechnungen des Auftrags werden vorausgewählt; im Beleg kann die Auswahl geändert werden. Bitte die Gesamtleistung als Positionen erfassen.";
 
         Loaded += async (_, _) => await Meldung.SicherAsync(async () =>
         {
             var projekte = (await daten.ProjekteAsync(kundeId))
-                .Where(p => art == Belegart.TeilschlussRechnung || !p.Schlussgerechnet).ToList();
+                .Where(p => art == Belegart.Teilschlussrechnung || !p.Schlussgerechnet).ToList();
             Projekte.ItemsSource = projekte;
             Projekte.SelectedItem = Projekte.Items.Cast<Projektzeile>()
                 .FirstOrDefault(p => p.Id == projektId) ?? Projekte.Items.Cast<Projektzeile>().FirstOrDefault();
@@ -108,7 +108,7 @@ public partial class ProjektBelegFenster : Wpf.Ui.Controls.FluentWindow
                 return;
             }
 
-            if (_art == Belegart.AbschlagsRechnung)
+            if (_art == Belegart.Abschlagsrechnung)
             {
                 var festbetrag = Festbetrag.IsChecked == true ? Zahl(BetragWert.Text) : null;
                 var prozent = Prozent.IsChecked == true ? Zahl(ProzentWert.Text) : null;
@@ -120,7 +120,7 @@ public partial class ProjektBelegFenster : Wpf.Ui.Controls.FluentWindow
             }
             else
             {
-                Ergebnis = await _daten.SchlussrechnungAnlegenAsync(projektId, _art == Belegart.TeilschlussRechnung);
+                Ergebnis = await _daten.SchlussrechnungAnlegenAsync(projektId, _art == Belegart.Teilschlussrechnung);
             }
 
             DialogResult = true;

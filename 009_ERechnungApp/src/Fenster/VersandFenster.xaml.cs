@@ -93,7 +93,7 @@ public partial class VersandFenster : FluentWindow
     /// <summary>Das archivierte PDF zur Ansicht neben dem Versandfenster.</summary>
     private async void PdfAnsehen(object sender, RoutedEventArgs e) => await Meldung.SicherAsync(async () =>
     {
-        Belegarchiv archiv = await _daten.ArchivAsync(_beleg.Id);
+        ERechnung.Export.Pdf.BelegDateien archiv = await _daten.ArchivAsync(_beleg.Id);
         Window fenster = new PdfFenster(archiv.Pdf, Title, _daten) { Owner = this };
         fenster.Show();
     });

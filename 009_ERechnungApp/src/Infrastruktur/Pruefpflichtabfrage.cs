@@ -14,7 +14,7 @@ internal static class Pruefpflichtabfrage
     /// </summary>
     public static async Task<bool> SicherstellenAsync(IDatenzugriff daten)
     {
-        if (!Rechte.Darf(daten.Benutzer.Rolle, Recht.Pruefpflicht))
+        if (!Rechte.Darf(daten.Benutzer.Rolle, Recht.Verwaltung))
         {
             return true;
         }

@@ -13,7 +13,7 @@ public static class Anzeige
     public static string Text(object? wert) => wert switch
     {
         null => "",
-        Belegart.Korrektur => "Rechnungskorrektur / Storno",
+        Belegart.Rechnungskorrektur => "Rechnungskorrektur / Storno",
         Belegart.Auftragsbestaetigung => "Auftragsbestätigung",
         Nummernruecksetzung nr => nr switch
         {
@@ -24,19 +24,19 @@ public static class Anzeige
         Belegstatus.TeilweiseBezahlt => "teilweise bezahlt",
         Steuerkategorie sk => sk switch
         {
-            Steuerkategorie.Standard => "S – Normalsatz",
-            Steuerkategorie.Null => "Z – Nullsatz",
-            Steuerkategorie.Befreit => "E – steuerbefreit",
-            Steuerkategorie.ReverseCharge => "AE – Reverse Charge (§ 13b)",
-            Steuerkategorie.InnergemeinschaftlicheLieferung => "K – innergemeinschaftliche Lieferung",
-            Steuerkategorie.Ausfuhr => "G – Ausfuhr Drittland",
-            Steuerkategorie.NichtSteuerbar => "O – nicht steuerbar",
-            Steuerkategorie.Igic => "L – Kanarische Inseln (IGIC)",
-            Steuerkategorie.Ipsi => "M – Ceuta/Melilla (IPSI)",
+            Steuerkategorie.S => "S – Normalsatz",
+            Steuerkategorie.Z => "Z – Nullsatz",
+            Steuerkategorie.E => "E – steuerbefreit",
+            Steuerkategorie.AE => "AE – Reverse Charge (§ 13b)",
+            Steuerkategorie.K => "K – innergemeinschaftliche Lieferung",
+            Steuerkategorie.G => "G – Ausfuhr Drittland",
+            Steuerkategorie.O => "O – nicht steuerbar",
+            Steuerkategorie.L => "L – Kanarische Inseln (IGIC)",
+            Steuerkategorie.M => "M – Ceuta/Melilla (IPSI)",
             _ => sk.ToString(),
         },
-        Positionsart.Ueberschrift => "Überschrift",
-        Textbausteinart.Fuss => "Fußtext",
+        Positionsart.Zwischenueberschrift => "Überschrift",
+        Textbausteinart.Fusstext => "Fußtext",
         Benutzerrolle rolle => Rechte.Bezeichnung(rolle),
         Enum e => e.ToString(),
         _ => wert.ToString() ?? "",

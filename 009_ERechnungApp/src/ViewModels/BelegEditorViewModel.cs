@@ -115,7 +115,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         var texte = (await Daten.ListeAsync<Textbaustein>()).Where(t => t.Aktiv && (t.Belegart == null || t.Belegart == Beleg.Art)).ToList();
         Neu(Kopftexte, texte.Where(t => t.Art == Textbausteinart.Kopftext));
         Neu(Fusstexte, texte.Where(t => t.Art == Textbausteinart.Fusstext));
-        Neu(FreieTexte, texte.Where(t => t.Art is Textbausteinart.FreierText or Textbausteinart.Schlussbesonderheit));
+        Neu(FreieTexte, texte.Where(t => t.Art is Textbausteinart.Frei));
         Neu(Artikelliste, (await Daten.ListeAsync<Artikel>())
             .OrderBy(a => string.IsNullOrWhiteSpace(a.Artikelnummer)).ThenBy(a => a.Artikelnummer, StringComparer.OrdinalIgnoreCase).ThenBy(a => a.Bezeichnung));
 
@@ -230,7 +230,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         Summenzeilen.Clear();
         Summenzeilen.Add(new("Summe netto", Anzeige.Euro(s.SummeNetto)));
         foreach (var gr in s.Steuergruppen)
-            Summenzeilen.Add(new(gr.Kategorie is Steuerkategorie.Steuerpflichtig or Steuerkategorie.Ermaessigt
+            Summenzeilen.Add(new(gr.Kategorie is Steuerkategorie.S
                 ? $"{gr.Prozent:0.##} % USt auf {Anzeige.Euro(gr.Basis)}"
                 : Anzeige.Text(gr.Kategorie) + " auf " + Anzeige.Euro(gr.Basis), Anzeige.Euro(gr.Steuer)));
         Summenzeilen.Add(new("Gesamtbetrag", Anzeige.Euro(s.SummeBrutto)));
@@ -308,7 +308,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         Einfuegen(p);
     }
     [RelayCommand] private void TextHinzufuegen() => Einfuegen(new Belegposition { Art = Positionsart.Text, Bezeichnung = "" });
-    [RelayCommand] private void UeberschriftHinzufuegen() => Einfuegen(new Belegposition { Art = Positionsart.Ueberschrift, Bezeichnung = "Überschrift" });
+    [RelayCommand] private void UeberschriftHinzufuegen() => Einfuegen(new Belegposition { Art = Positionsart.Zwischenueberschrift, Bezeichnung = "Überschrift" });
     [RelayCommand] private void ZwischensummeHinzufuegen() => Einfuegen(new Belegposition { Art = Positionsart.Zwischensumme, Bezeichnung = "Zwischensumme" });
 
     [RelayCommand]
@@ -572,14 +572,14 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
     public bool IstLeistungDatum => Leistungsart == Leistungsangabe.Datum;
     public bool IstLeistungZeitraum => Leistungsart == Leistungsangabe.Zeitraum;
     public bool IstLeistungMonat => Leistungsart == Leistungsangabe.Monat;
-    public bool IstLeistungKw => Leistungsart == Leistungsangabe.Kalenderwochen;
+    public bool IstLeistungKw => Leistungsart == Leistungsangabe.Kalenderwoche;
     public bool IstLeistungDatumOderZeitraum => Leistungsart is Leistungsangabe.Datum or Leistungsangabe.Zeitraum;
     public IReadOnlyList<Auswahlwert> Leistungsangaben { get; } = new[]
     {
         new Auswahlwert(Leistungsangabe.Datum, "Datum"),
         new Auswahlwert(Leistungsangabe.Zeitraum, "Zeitraum von – bis"),
         new Auswahlwert(Leistungsangabe.Monat, "Monat(e)"),
-        new Auswahlwert(Leistungsangabe.Kalenderwochen, "Kalenderwoche(n)"),
+        new Auswahlwert(Leistungsangabe.Kalenderwoche, "Kalenderwoche(n)"),
     };
     public IReadOnlyList<Auswahlwert> Monate { get; } =
         Enumerable.Range(1, 12).Select(m => new Auswahlwert(m, Leistungszeitraum.Monatsname(m))).ToList();
@@ -656,7 +656,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
                     var monat = Leistungszeitraum.Monate(JahrVon, MonatVon, JahrBis, MonatBis);
                     Beleg.LeistungsdatumVon = monat.Von; Beleg.LeistungsdatumBis = monat.Bis;
                     break;
-                case Leistungsangabe.Kalenderwochen:
+                case Leistungsangabe.Kalenderwoche:
                     var kw = Leistungszeitraum.Kalenderwochen(KwJahrVon, KwVon, KwJahrBis, KwBis);
                     Beleg.LeistungsdatumVon = kw.Von; Beleg.LeistungsdatumBis = kw.Bis;
                     break;

@@ -69,7 +69,7 @@ namespace ERechnung.App.ViewModels
 
         private static void HinweiseZeigen(IReadOnlyList<ERechnung.Core.Berechnung.Pruefmeldung> hinweise)
         {
-            var wichtige = hinweise.Where(h => h.Schwere != ERechnung.Core.Berechnung.Schwere.Info || h.Text.Contains("EU")
+            var wichtige = hinweise.Where(h => h.Schwere != ERechnung.Core.Berechnung.Schwere.Hinweis || h.Text.Contains("EU")
                                                                                                    || h.Text.Contains("XRechnung")).ToList();
             if (wichtige.Count > 0)
                 Meldung.Info("Bitte die Steuerkonstellation prüfen:\n\n• " + string.Join("\n• ", wichtige.Select(h => h.Text)));

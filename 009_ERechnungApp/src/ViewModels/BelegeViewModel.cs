@@ -36,7 +36,7 @@ public partial class BelegeViewModel : ObservableObject, ISeite
     public BelegeViewModel(HauptViewModel haupt)
     {
         _haupt = haupt;
-        DarfBearbeiten = Rechte.Darf(haupt.Daten.Benutzer.Rolle, Recht.Belege);
+        DarfBearbeiten = Rechte.Darf(haupt.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten);
     }
 
     partial void OnAuswahlChanged(Belegzeile? value) => OnPropertyChanged(nameof(IstAngebot));

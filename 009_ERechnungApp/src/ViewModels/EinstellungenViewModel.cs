@@ -21,7 +21,7 @@ public partial class FirmaViewModel : ObservableObject, ISeite
     {
         _daten = daten;
         Kontenrahmen = Enum.GetValues<Kontenrahmen>();
-        DarfAendern = Rechte.Darf(_daten.Benutzer.Rolle, Recht.StammdatenAendern);
+        DarfAendern = Rechte.Darf(_daten.Benutzer.Rolle, Recht.Verwaltung);
     }
 
     public IReadOnlyList<Kontenrahmen> Kontenrahmen { get; }
@@ -152,7 +152,7 @@ public partial class BenutzerViewModel : ObservableObject, ISeite
         _daten = daten;
         Liste = new ObservableCollection<Benutzer>();
         Rollen = Enum.GetValues<Benutzerrolle>();
-        IstAdmin = Rechte.Darf(_daten.Benutzer.Rolle, Recht.BenutzerVerwalten);
+        IstAdmin = Rechte.Darf(_daten.Benutzer.Rolle, Recht.Verwaltung);
     }
 
     public ObservableCollection<Benutzer> Liste { get; }

@@ -108,7 +108,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
     public EmailViewModel(IDatenzugriff daten)
     {
         sa = daten;
-        DarfAendern = Rechte.Darf(sa.Benutzer.Rolle, Recht.Einstellungen);
+        DarfAendern = Rechte.Darf(sa.Benutzer.Rolle, Recht.Verwaltung);
         Verschluesselungen = Enum.GetValues<Verschluesselung>();
         Belegarten = Enum.GetValues<Belegart>().Select(a => new Auswahlwert(a, Anzeige.Text(a))).ToList();
         Platzhalter = ERechnung.Core.Texte.Platzhalter.Verzeichnis;
@@ -116,7 +116,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
         [
             new Auswahlwert(Versandart.Smtp, "Eigener Mailserver / Webhoster (SMTP)"),
             new Auswahlwert(Versandart.Microsoft, "Microsoft 365 / Outlook.com (Anmeldung über den Browser)"),
-            new Auswahlwert(Versandart.Gmail, "Gmail / Google Workspace (Anmeldung über den Browser)"),
+            new Auswahlwert(Versandart.Google, "Gmail / Google Workspace (Anmeldung über den Browser)"),
         ];
         Anbieter = Anbietervorlage.Alle;
         AnmeldungHierMoeglich = sa is LokalerDatenzugriff;
@@ -155,9 +155,9 @@ public partial class EmailViewModel : ObservableObject, ISeite
     /// <summary>Die Anmeldung im Browser ist nur im lokalen Betrieb möglich.</summary>
     public bool AnmeldungHierMoeglich { get; }
 
-    public bool IstSmtp => Art is not Versandart.Microsoft and not Versandart.Gmail;
+    public bool IstSmtp => Art is not Versandart.Microsoft and not Versandart.Google;
     public bool IstMicrosoft => Art is Versandart.Microsoft;
-    public bool IstGoogle => Art is Versandart.Gmail;
+    public bool IstGoogle => Art is Versandart.Google;
 
     public string MicrosoftStatus => MicrosoftKonto.Length > 0 ? "Angemeldet als " + MicrosoftKonto : "Noch nicht angemeldet";
 
@@ -377,7 +377,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
                 {
                     AbsenderAdresse = konto;
                 }
-                Art = Versandart.Gmail;
+                Art = Versandart.Google;
                 await SpeichernAsync(null);
                 Status = "Angemeldet als " + konto + ". Bitte eine Testmail senden.";
             }
@@ -408,8 +408,8 @@ public partial class EmailViewModel : ObservableObject, ISeite
     [RelayCommand]
     private void PortVorschlagen() => Port = Verschluesselung switch
     {
-        Verschluesselung.SSL => 465,
-        Verschluesselung.StartTLS => 587,
+        Verschluesselung.SslTls => 465,
+        Verschluesselung.StartTls => 587,
         Verschluesselung.Keine => 25,
         _ => Port,
     };

@@ -16,12 +16,12 @@ public partial class ExportViewModel : ObservableObject, ISeite
     public ExportViewModel(HauptViewModel haupt)
     {
         sm = haupt;
-        DarfExportieren = Rechte.Darf(sm.Daten.Benutzer.Rolle, Recht.ExportDurchfuehren);
+        DarfExportieren = Rechte.Darf(sm.Daten.Benutzer.Rolle, Recht.Buchhaltung);
         Arten = new[]
         {
-            new Exportart("DATEV Belegtransfer (XML-Schnittstelle online, ZIP)", Exportziel.Belegtransfer, false,
+            new Exportart("DATEV Belegtransfer (XML-Schnittstelle online, ZIP)", Exportziel.DatevXmlOnline, false,
                 "ZIP mit Rechnungs-PDFs und Belegsatzdaten für DATEV Belegtransfer / Unternehmen online. Empfohlen."),
-            new Exportart("DATEV Buchungsstapel (EXTF-CSV) + Debitoren", Exportziel.DatevDownload, false,
+            new Exportart("DATEV Buchungsstapel (EXTF-CSV) + Debitoren", Exportziel.DatevExtf, false,
                 "Buchungsstapel und Debitoren-Stammdaten im DATEV-Format für den Import in DATEV Rechnungswesen (ohne Belegbilder)."),
             new Exportart("Simba (ZIP, DATEV XML online)", Exportziel.Simba, false,
                 "Import in Simba: Zentrale Dienste → Datenverwaltung → Buchungsdatenimport, Register „1 Schnittstellendaten“, Art „DATEV Unternehmen online XML, Dokumententyp invoice“, Quelldatei = die ZIP-Datei (nicht entpacken)."),
@@ -107,7 +107,7 @@ public partial class ExportViewModel : ObservableObject, ISeite
     private void Neu() { if (!_laedt) _ = Meldung.SicherAsync(VorschauAsync); }
 
     private Exportauftrag Auftrag() => new(
-        Art?.Ziel ?? Exportziel.Belegtransfer, DateOnly.FromDateTime(Von), DateOnly.FromDateTime(Bis))
+        Art?.Ziel ?? Exportziel.DatevXmlOnline, DateOnly.FromDateTime(Von), DateOnly.FromDateTime(Bis))
     {
         BereitsExportierteEinbeziehen = BereitsExportierte,
         FehlerhafteAuslassen = FehlerhafteAuslassen,

@@ -25,7 +25,7 @@ public partial class FormulareViewModel : ObservableObject, ISeite
     {
         _daten = daten;
         Liste = [];
-        DarfAendern = Rechte.Darf(_daten.Benutzer.Rolle, Recht.StammdatenFirma);
+        DarfAendern = Rechte.Darf(_daten.Benutzer.Rolle, Recht.Verwaltung);
         _status = "";
     }
 

@@ -106,7 +106,7 @@ public partial class HauptViewModel : ObservableObject
             var vorher = await Daten.LizenzstandAsync();
             var s = await Daten.LizenzAutomatischAbgleichenAsync();
             LizenzhinweisSetzen(s);
-            if (s.Onlinegrund == Onlinegrund.AbgleichVorbbau && vorher.Onlinegrund != s.Onlinegrund)
+            if (s.Onlinegrund == Onlinegrund.AbgleichFehlt && vorher.Onlinegrund != s.Onlinegrund)
                 Meldung.Info(s.Text);
         }
         catch
@@ -134,7 +134,7 @@ public partial class HauptViewModel : ObservableObject
     /// </summary>
     private async Task AboRechnungenAutomatischAsync()
     {
-        if (!Rechte.Darf(Daten.Benutzer.Rolle, Recht.BelegBearbeiten)) return;
+        if (!Rechte.Darf(Daten.Benutzer.Rolle, Recht.BelegeBearbeiten)) return;
         try
         {
             var erg = await Daten.AboRechnungenErzeugenAsync();
@@ -153,18 +153,16 @@ public partial class HauptViewModel : ObservableObject
     {
         (string? Text, InfoBarSeverity Art) x = s.Zustand switch
         {
-            Lizenzzustand.Probelizenz when s.TageBisAblauf is null or > 30 =>
+            Lizenzzustand.OhneLizenz when s.TageBisAblauf is null or > 30 =>
                 ($"Beta bis {s.Probeende:dd.MM.yyyy}: Alles ist nutzbar, Belege sind echte Belege. Nach dem Kauf einer Lizenz (Menü „Lizenz“) geht es mit allen Daten nahtlos weiter.", InfoBarSeverity.Informational),
-            Lizenzzustand.Probelizenz =>
+            Lizenzzustand.OhneLizenz =>
                 ($"Die Beta endet in {s.TageBisAblauf} Tag(en) am {s.Probeende:dd.MM.yyyy}. Danach bleiben alle Belege lesbar, neue Belege gehen nur mit Lizenz – bitte rechtzeitig eine Lizenz kaufen (Menü „Lizenz“). Alle Daten, Nummern und Entwürfe laufen dann nahtlos weiter.", InfoBarSeverity.Warning),
-            Lizenzzustand.KulanzFrei =>
-                (s.Text!, InfoBarSeverity.Error),
-            Lizenzzustand.KulanzSchreibsperre =>
+            Lizenzzustand.OnlineGesperrt =>
                 (s.Text!, InfoBarSeverity.Error),
             // Online-Prüfung erst ab 5 Tagen ohne Abgleich sichtbar
             _ when s.TageOhneAbgleich is { } tage && tage >= 5 =>
                 ($"Seit {tage} Tagen konnte die Lizenz nicht online geprüft werden. Nach {7} Tagen sind keine neuen Belege mehr möglich – bitte die Internetverbindung prüfen (Menü „Lizenz“ → „Jetzt online abgleichen“).", InfoBarSeverity.Warning),
-            _ when s.Onlinehinweis is { } hinweis && s.Lizenz is null && s.Zustand != Lizenzzustand.Kulanz =>
+            _ when s.Onlinehinweis is { } hinweis && s.Lizenz is null && s.Zustand != Lizenzzustand.OnlineGesperrt =>
                 (hinweis, InfoBarSeverity.Warning),
             Lizenzzustand.Abgelaufen =>
                 (s.Text + " Bitte unter „Lizenz“ einen neuen Lizenzschlüssel einspielen.", InfoBarSeverity.Error),

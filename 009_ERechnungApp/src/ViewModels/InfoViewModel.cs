@@ -13,7 +13,7 @@ namespace ERechnung.App.ViewModels;
 /// credits.json mit Auswahl sowie zwei Befehle zum Öffnen der Hinweis- und Rechtstexte
 /// aus dem Programmordner.
 /// </summary>
-public class InfoViewModel : ObservableObject
+public partial class InfoViewModel : ObservableObject
 {
     /// <summary>Version aus der Anwendung.</summary>
     public string Version { get; }

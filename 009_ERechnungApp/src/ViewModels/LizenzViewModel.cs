@@ -34,7 +34,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
 
     private IDatenzugriff Daten => haupt.Daten;
 
-    public bool DarfVerwalten => Rechte.Darf(Daten.Benutzer.Rolle, Recht.Datenverwaltung);
+    public bool DarfVerwalten => Rechte.Darf(Daten.Benutzer.Rolle, Recht.Verwaltung);
 
     /// <summary>Lizenzstand neu holen und anzeigen.</summary>
     public async Task LadenAsync()
@@ -43,10 +43,10 @@ public partial class LizenzViewModel : ObservableObject, ISeite
         Zustand = s.Zustand switch
         {
             Lizenzzustand.Lizenziert => "Lizenziert",
-            Lizenzzustand.Betaphase => "Testphase",
+            Lizenzzustand.Testphase => "Testphase",
             Lizenzzustand.Abgelaufen => "Abgelaufen",
-            Lizenzzustand.FalscherKunde => "Lizenz gilt für eine andere Firma",
-            Lizenzzustand.NeuFreigeben => s.Onlinegrund == Onlinegrund.Verdraengt
+            Lizenzzustand.AndereFirma => "Lizenz gilt für eine andere Firma",
+            Lizenzzustand.OnlineGesperrt => s.Onlinegrund == Onlinegrund.AnderswoAktiviert
                 ? "Auf einem anderen Rechner aktiviert"
                 : "Lizenz online nicht freigegeben",
             _ => $"Beta bis {s.Probeende:dd.MM.yyyy}"
@@ -63,9 +63,9 @@ public partial class LizenzViewModel : ObservableObject, ISeite
                 + "Abschlags- und Schlussrechnungen, Formular-Designer (freie Gestaltung, mehrere Formulare), "
                 + "DATEV-/Simba-Export, E-Mail-Versand", s.Nutzbar),
             .. Modulkatalog.Alle
-                .Where(m => m.Typ == Modultyp.Basis || lizenziert.Contains(m.Kennung))
+                .Where(m => m.Typ == Modultyp.Public || lizenziert.Contains(m.Kennung))
                 .Select(m => new Modulzeile(s.Lizenz is { } x && x.Module.Contains(m.Kennung)
-                    ? x.Modultext(m.Kennung) : m.Name,
+                    ? Modulkatalog.Name(m.Kennung) : m.Name,
                     m.Inhalt, s.Hat(m.Kennung))),
             .. lizenziert.Where(k => Modulkatalog.Finden(k) is null).Select(k =>
                 new Modulzeile(Modulkatalog.Name(k),
@@ -77,14 +77,14 @@ public partial class LizenzViewModel : ObservableObject, ISeite
         Installationsnummer = s.Installationsnummer ?? "";
         OnlineAktiv = Onlinelizenz.Standard is not null || haupt.Daten is not LokalerDatenzugriff;
         FreigebenMoeglich = DarfVerwalten && OnlineAktiv
-                            && s.Zustand is Lizenzzustand.Lizenziert or Lizenzzustand.NeuFreigeben;
+                            && s.Zustand is Lizenzzustand.Lizenziert or Lizenzzustand.OnlineGesperrt;
         Online = s.Zustand switch
         {
             _ when s.Onlinehinweis is not null => s.Onlinehinweis,
             Lizenzzustand.Lizenziert when s.TageOhneAbgleich is { } tage =>
                 tage == 0 ? "Online geprüft: heute."
                 : $"Zuletzt online geprüft vor {tage} Tag(en) – ohne Abgleich höchstens {7} Tage.",
-            Lizenzzustand.NeuFreigeben => s.Text,
+            Lizenzzustand.OnlineGesperrt => s.Text,
             _ => "Online-Abgleich beim Start, höchstens einmal täglich."
         };
 
@@ -100,7 +100,7 @@ public partial class LizenzViewModel : ObservableObject, ISeite
                 Lizenzstand s = await Daten.LizenzOnlineAbgleichenAsync();
                 await LadenAsync();
                 Meldung.Info(s.Onlinehinweis ??
-                    (s.Zustand == Lizenzzustand.NeuFreigeben
+                    (s.Zustand == Lizenzzustand.OnlineGesperrt
                         ? s.Text
                         : "Online-Abgleich erfolgreich.\n" + s.Text));
             }))

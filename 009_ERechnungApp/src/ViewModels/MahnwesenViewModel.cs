@@ -16,8 +16,8 @@ public partial class MahnwesenViewModel : ObservableObject, ISeite
     public MahnwesenViewModel(HauptViewModel haupt)
     {
         tc = haupt;
-        DarfMahnen = Rechte.Darf(tc.Daten.Benutzer.Rolle, Recht.RechnungenAusstellen); // Betrag + Buchung
-        DarfEinstellen = Rechte.Darf(tc.Daten.Benutzer.Rolle, Recht.EinstellungenVerwalten);
+        DarfMahnen = Rechte.Darf(tc.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten); // Betrag + Buchung
+        DarfEinstellen = Rechte.Darf(tc.Daten.Benutzer.Rolle, Recht.Verwaltung);
         _stichtag = DateTime.Today; _gebuehr = true; _zahlungsfrist = 10; _warnung = ""; _status = ""; // Vorgabe vor der ersten Zuweisung
     }
 

@@ -22,8 +22,8 @@ public partial class OffenePostenViewModel : ObservableObject, ISeite
     public OffenePostenViewModel(HauptViewModel haupt)
     {
         _haupt = haupt;
-        DarfBuchen = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.BelegeErstellen);
-        DarfMahnen = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.Mahnen);
+        DarfBuchen = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.Buchhaltung);
+        DarfMahnen = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten);
 
         Filterarten = new[]
         {

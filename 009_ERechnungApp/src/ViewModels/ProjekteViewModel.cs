@@ -8,7 +8,7 @@ namespace ERechnung.App.ViewModels;
 public partial class ProjekteViewModel : ObservableObject, ISeite
 {
     private readonly HauptViewModel _haupt;
-    public ProjekteViewModel(HauptViewModel haupt) { _haupt = haupt; DarfAendern = ERechnung.Core.Sicherheit.Rechte.Darf(_haupt.Daten.Benutzer.Rolle, ERechnung.Core.Sicherheit.Recht.Bearbeiten); DarfBelege=ERechnung.Core.Sicherheit.Rechte.Darf(_haupt.Daten.Benutzer.Rolle, ERechnung.Core.Sicherheit.Recht.BelegeExportieren);_status = ""; }
+    public ProjekteViewModel(HauptViewModel haupt) { _haupt = haupt; DarfAendern = ERechnung.Core.Sicherheit.Rechte.Darf(_haupt.Daten.Benutzer.Rolle, ERechnung.Core.Sicherheit.Recht.Stammdaten); DarfBelege=ERechnung.Core.Sicherheit.Rechte.Darf(_haupt.Daten.Benutzer.Rolle, ERechnung.Core.Sicherheit.Recht.BelegeBearbeiten);_status = ""; }
     private Anwendung.IDatenzugriff Daten => _haupt.Daten;
 
     public ObservableCollection<Anwendung.Projektzeile> Liste { get; } = new();
@@ -63,5 +63,5 @@ public partial class ProjekteViewModel : ObservableObject, ISeite
     }
     [RelayCommand] private Task AbschlagAsync() => BelegAsync(Belegart.Abschlagsrechnung);
     [RelayCommand] private Task SchlussAsync() => BelegAsync(Belegart.Schlussrechnung);
-    [RelayCommand] private Task TeilschlussAsync() => BelegAsync(Belegart.TeilSchlussrechnung);
+    [RelayCommand] private Task TeilschlussAsync() => BelegAsync(Belegart.Teilschlussrechnung);
 }

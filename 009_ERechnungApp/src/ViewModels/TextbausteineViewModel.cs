@@ -31,7 +31,7 @@ public partial class TextbausteineViewModel : StammdatenViewModel<Textbaustein>
     protected override string Beschreibung(Textbaustein t) =>
         $"{t.Bezeichnung} {Anzeige.Text(t.Art)}";
 
-    protected override Textbaustein NeuerEintrag() => new() { Bezeichnung = "Neuer Textbaustein", Art = Textbausteinart.Hinweis };
+    protected override Textbaustein NeuerEintrag() => new() { Bezeichnung = "Neuer Textbaustein", Art = Textbausteinart.Frei };
 
     protected override void AuswahlGeaendert(Textbaustein t) => VorschauBerechnenAsync();
 

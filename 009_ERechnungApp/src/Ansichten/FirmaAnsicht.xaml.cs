@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ERechnung.App.Ansichten;
+
+public partial class FirmaAnsicht : UserControl
+{
+    public FirmaAnsicht()
+    {
+        InitializeComponent();
+    }
+}
