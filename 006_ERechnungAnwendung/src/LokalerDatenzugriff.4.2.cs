@@ -37,6 +37,9 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         if (b is null) return;
         if (b.IstFestgeschrieben)
             throw new GoBDVerletzungException("Festgeschriebene Belege können nicht gelöscht werden (stattdessen stornieren).");
+        // Eine beim begonnenen Festschreiben vergebene Nummer bleibt belegt, damit die Nummernfolge lückenlos bleibt.
+        if (!string.IsNullOrWhiteSpace(b.Nummer))
+            throw new GoBDVerletzungException($"Der Entwurf hat bereits die Nummer {b.Nummer} erhalten und kann nicht gelöscht werden – bitte festschreiben, bei Bedarf danach stornieren.");
         await AbschlaegeFreigebenAsync(db, id, ct);
         db.Belege.Remove(b);
         await db.SaveChangesAsync(ct);
