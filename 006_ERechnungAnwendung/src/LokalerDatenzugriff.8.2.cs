@@ -336,17 +336,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             await VersandauftragPruefenAsync(belegId, auftrag, true, ct);
 
         List<string> hinweise = [];
-        Versandprotokoll protokoll = new()
-        {
-            BelegId = belegId,
-            Zeitpunkt = _zeit.GetLocalNow().DateTime,
-            Benutzer = Benutzer.Anmeldename,
-            An = string.Join(", ", an),
-            Cc = cc.Count > 0 ? string.Join(", ", cc) : null,
-            Bcc = bcc.Count > 0 ? string.Join(", ", bcc) : null,
-            Betreff = auftrag.Betreff.Trim(),
-            Anhaenge = string.Join(", ", anhaenge.Select(a => a.Dateiname))
-        };
+        Versandprotokoll protokoll = Protokolleintrag(belegId, auftrag, an, cc, bcc, anhaenge);
         try
         {
             await MailVersand.SendenAsync(konto,
@@ -370,19 +360,9 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         var (beleg, _, an, cc, bcc, anhaenge) =
             await VersandauftragPruefenAsync(belegId, auftrag, false, ct);
 
-        Versandprotokoll protokoll = new()
-        {
-            BelegId = belegId,
-            Zeitpunkt = _zeit.GetLocalNow().DateTime,
-            Benutzer = Benutzer.Anmeldename,
-            An = string.Join(", ", an),
-            Cc = cc.Count > 0 ? string.Join(", ", cc) : null,
-            Bcc = bcc.Count > 0 ? string.Join(", ", bcc) : null,
-            Betreff = auftrag.Betreff.Trim(),
-            Anhaenge = string.Join(", ", anhaenge.Select(a => a.Dateiname)),
-            UeberMailprogramm = true,
-            Fehlermeldung = Uebergeben
-        };
+        Versandprotokoll protokoll = Protokolleintrag(belegId, auftrag, an, cc, bcc, anhaenge);
+        protokoll.UeberMailprogramm = true;
+        protokoll.Fehlermeldung = Uebergeben;
 
         await using (ERechnungDbContext db = await _factory.CreateDbContextAsync(ct))
         {
@@ -395,4 +375,18 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         return new Uebergabe(protokoll, anhaenge);
     }
+
+    /// <summary>Der Eintrag im Versandprotokoll für einen Versandauftrag.</summary>
+    private Versandprotokoll Protokolleintrag(int belegId, Versandauftrag auftrag,
+        List<string> an, List<string> cc, List<string> bcc, List<Anhang> anhaenge) => new()
+        {
+            BelegId = belegId,
+            Zeitpunkt = _zeit.GetLocalNow().DateTime,
+            Benutzer = Benutzer.Anmeldename,
+            An = string.Join(", ", an),
+            Cc = cc.Count > 0 ? string.Join(", ", cc) : null,
+            Bcc = bcc.Count > 0 ? string.Join(", ", bcc) : null,
+            Betreff = auftrag.Betreff.Trim(),
+            Anhaenge = string.Join(", ", anhaenge.Select(a => a.Dateiname))
+        };
 }
