@@ -1,5 +1,6 @@
 using ERechnung.Anwendung;
 using ERechnung.Core.Import;
+using ERechnung.Core.Lizenzierung;
 using ERechnung.Core.Model;
 using ERechnung.Core.Sicherheit;
 
@@ -133,6 +134,9 @@ public class StammdatenTests : Arbeitsplatz
     {
         var (_, admin) = await EinrichtenAsync();
         var kunde = await admin.SpeichernAsync(new Kunde { Kundennummer = "10001", Firmenname = "A", Strasse = "W", Plz = "1", Ort = "O" });
+        // Ein Beleg an einen echten Kunden braucht einen nutzbaren Stand: die Testphase wie bei den Demodaten.
+        var (jahr, haelfte) = Testcode.Halbjahr(DateOnly.FromDateTime(DateTime.Today));
+        await admin.TestphaseStartenAsync(Testcode.Fuer(jahr, haelfte));
         await admin.BelegSpeichernAsync(await admin.NeuerBelegAsync(Belegart.Angebot, kunde.Id));
         var leser = await AngemeldetAlsAsync(admin, Benutzerrolle.NurLesen);
 
