@@ -14,7 +14,7 @@ namespace Lizenzserver;
 public static class Abgleichstelle
 {
     /// <summary>Die Meldung der Ablehnung.</summary>
-    public const string Ablehnung = "Lizenzserver-Attrappe: Der Abgleich wird abgelehnt.";
+    private const string Ablehnung = "Lizenzserver-Attrappe: Der Abgleich wird abgelehnt.";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

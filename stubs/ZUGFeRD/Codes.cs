@@ -17,7 +17,7 @@ public enum InvoiceType
 }
 
 /// <summary>Profil der CII-Rechnung; bestimmt die Kennung (BT-24).</summary>
-public enum Profile { Minimum, BasicWL, Basic, EN16931, Extended, XRechnung }
+public enum Profile { Minimum, BasicWL, EN16931, Extended, XRechnung }
 
 /// <summary>Geschrieben wird die Struktur von ZUGFeRD 2.3 / Factur-X.</summary>
 public enum ZUGFeRDVersion { Version23 }

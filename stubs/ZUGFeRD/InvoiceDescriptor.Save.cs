@@ -19,7 +19,6 @@ public sealed partial class InvoiceDescriptor
    {
       [Profile.Minimum] = "urn:factur-x.eu:1p0:minimum",
       [Profile.BasicWL] = "urn:factur-x.eu:1p0:basicwl",
-      [Profile.Basic] = "urn:cen.eu:en16931:2017#compliant#urn:factur-x.eu:1p0:basic",
       [Profile.EN16931] = "urn:cen.eu:en16931:2017",
       [Profile.Extended] = "urn:cen.eu:en16931:2017#conformant#urn:factur-x.eu:1p0:extended",
       [Profile.XRechnung] = "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0"

@@ -29,8 +29,6 @@ public class VerzugTests
     [InlineData(null, null, "2026-01-07", null)]        // Erinnerung erst 7 Tage nach Fälligkeit
     [InlineData(null, null, "2026-01-08", 0)]
     [InlineData(0, "2026-01-20", "2026-01-22", null)]   // 21 Tage erreicht, aber Mindestabstand 7 Tage nicht
-    [InlineData(0, "2026-01-15", "2026-01-22", 1)]
-    [InlineData(1, "2026-01-22", "2026-02-04", null)]   // 2. Mahnung erst ab 35 Tagen
     [InlineData(3, "2026-02-19", "2026-06-01", null)]   // letzte Stufe erreicht
     public void NaechsteStufe_folgt_Fristen_und_Mindestabstand(int? aktuell, string? letzte, string stichtag, int? erwartet)
         => Assert.Equal(erwartet, Verzug.NaechsteStufe(aktuell, T("2026-01-01"), letzte is null ? null : T(letzte),

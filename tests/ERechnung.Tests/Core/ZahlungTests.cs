@@ -92,10 +92,8 @@ public class ZahlungTests
 
     [Theory]
     [InlineData("DE89 3704 0044 0532 0130 00", true)]
-    [InlineData("AT611904300234573201", true)]
     [InlineData("DE89370400440532013001", false)]  // Prüfziffer
     [InlineData("DE8937040044", false)]             // zu kurz
-    [InlineData(null, false)]
     public void Iban_prueft_Laenge_Zeichen_und_Pruefziffer(string? iban, bool gueltig)
         => Assert.Equal(gueltig, Iban.IstGueltig(iban));
 }

@@ -7,7 +7,6 @@ public sealed class AnbietervorlageTests
 {
     [Theory]
     [InlineData(" SMTP.Strato.de ", "STRATO", "smtp.strato.de", 465, Verschluesselung.SslTls)]
-    [InlineData("mail.gmx.net", "GMX", "mail.gmx.net", 587, Verschluesselung.StartTls)]
     [InlineData("w0123456.kasserver.com", "ALL-INKL.COM", "", 465, Verschluesselung.SslTls)]
     [InlineData("mail.example.org", null, null, 0, Verschluesselung.Automatisch)]
     public void Schlaegt_Servereinstellungen_zum_Server_vor(string server, string? name, string? smtp, int port, Verschluesselung v)

@@ -16,7 +16,7 @@ public sealed record Lizenz(
     string? Produkt = null)
 {
     /// <summary>Produktkennung, wenn der Schlüssel keine trägt.</summary>
-    public const string Standardprodukt = Core.Produkt.Kennung;
+    private const string Standardprodukt = Core.Produkt.Kennung;
 
     /// <summary>Die bezahlten Zusatzmodule – ohne die älteren, die jetzt zur Basis gehören.</summary>
     public IEnumerable<string> Zusatzmodule => Module.Where(m => !Modulkatalog.JetztBasis.Contains(m));
