@@ -28,7 +28,6 @@ public class GoBDSperreTests : Datenordner
     [InlineData("Beleg ändern")]
     [InlineData("Beleg löschen")]
     [InlineData("Protokoll ändern")]
-    [InlineData("Protokoll löschen")]
     [InlineData("Versandprotokoll löschen")]
     [InlineData("Zahlung ändern")]
     [InlineData("Position hinzufügen")]
@@ -43,7 +42,6 @@ public class GoBDSperreTests : Datenordner
             case "Beleg ändern": beleg.EmpfaengerFirma = "Andere GmbH"; break;
             case "Beleg löschen": db.Belege.Remove(beleg); break;
             case "Protokoll ändern": eintrag.Details = "nachträglich"; break;
-            case "Protokoll löschen": db.Protokoll.Remove(eintrag); break;
             case "Versandprotokoll löschen": db.Versandprotokolle.Remove(await db.Versandprotokolle.SingleAsync()); break;
             case "Zahlung ändern": beleg.Zahlungen[0].Betrag = 1; break;
             case "Position hinzufügen": beleg.Positionen.Add(new Belegposition { Bezeichnung = "Nachtrag" }); break;

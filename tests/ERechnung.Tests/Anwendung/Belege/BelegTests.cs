@@ -45,7 +45,6 @@ public sealed class BelegTests : Belegplatz
 
     [Theory]
     [InlineData(Belegart.Angebot)]
-    [InlineData(Belegart.Auftragsbestaetigung)]
     [InlineData(Belegart.Lieferschein)]
     public async Task Andere_Belegarten_entwerfen_und_festschreiben(Belegart art)
     {

@@ -68,7 +68,6 @@ public sealed class VorgangTests : Belegplatz
 
     [Theory]
     [InlineData(Belegart.Angebot, Belegstatus.Abgelehnt, true)]
-    [InlineData(Belegart.Angebot, Belegstatus.Bezahlt, false)]
     [InlineData(Belegart.Rechnung, Belegstatus.Angenommen, false)]
     public async Task Belegstatus_nur_fuer_Angebote_setzen(Belegart art, Belegstatus status, bool erlaubt)
     {

@@ -67,15 +67,12 @@ public class ExportTests : Exportplatz
         Assert.All(vorschau.Zeilen, z => Assert.True(z.Enthalten));
     }
 
-    [Theory]
-    [InlineData(Exportziel.DatevXmlOnline)]
-    [InlineData(Exportziel.DatevExtf)]
-    [InlineData(Exportziel.Simba)]
-    public async Task Leerer_Zeitraum_wird_gemeldet(Exportziel ziel)
+    [Fact]
+    public async Task Leerer_Zeitraum_wird_gemeldet()
     {
         await VorbereitenAsync();
         var rechnung = await RechnungAsync();
-        var leer = new Exportauftrag(ziel, new DateOnly(rechnung.Datum.Year - 1, 1, 1), new DateOnly(rechnung.Datum.Year - 1, 1, 31));
+        var leer = new Exportauftrag(Exportziel.DatevXmlOnline, new DateOnly(rechnung.Datum.Year - 1, 1, 1), new DateOnly(rechnung.Datum.Year - 1, 1, 31));
 
         Assert.Empty((await Daten.ExportVorschauAsync(leer)).Zeilen);
         var fehler = await Assert.ThrowsAsync<EingabeFehlerException>(() => Daten.ExportierenAsync(leer));

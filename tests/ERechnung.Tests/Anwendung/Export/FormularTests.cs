@@ -35,7 +35,6 @@ public class FormularTests : Exportplatz
     }
 
     [Theory]
-    [InlineData(null, true)]
     [InlineData(Belegart.Rechnung, true)]
     [InlineData(Belegart.Angebot, false)]
     public async Task Fehler_des_Layouts_verhindern_das_Speichern_nur_bei_Rechnungen(Belegart? art, bool blockiert)

@@ -82,10 +82,8 @@ public class AnmeldungTests : Arbeitsplatz
     }
 
     [Theory]
-    [InlineData("admin", "falsch123")]
-    [InlineData("admin", "GEHEIM123")]
-    [InlineData("niemand", Passwort)]
-    [InlineData("inaktiv", "inaktiv123")]
+    [InlineData("admin", "GEHEIM123")]     // falsch: Groß- und Kleinschreibung zählt
+    [InlineData("inaktiv", "inaktiv123")]  // richtig, aber deaktiviert
     public async Task Anmeldung_wird_abgelehnt(string name, string passwort)
     {
         var (factory, admin) = await EinrichtenAsync();

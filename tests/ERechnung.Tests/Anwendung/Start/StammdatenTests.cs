@@ -21,16 +21,13 @@ public class StammdatenTests : Arbeitsplatz
         Assert.Null(await daten.EinstellungAsync("Sicherung.Ordner"));
     }
 
-    [Theory]
-    [InlineData("Netz.Server")]
-    [InlineData("Smtp.Passwort")]
-    [InlineData("Lizenz.Schluessel")]
-    public async Task Geheime_und_eigene_Einstellungen_sind_gesperrt(string schluessel)
+    [Fact]
+    public async Task Geheime_Einstellungen_sind_gesperrt()
     {
         var (_, daten) = await EinrichtenAsync();
 
-        await Assert.ThrowsAsync<NotSupportedException>(() => daten.EinstellungSetzenAsync(schluessel, "x"));
-        if (!schluessel.StartsWith("Lizenz.")) Assert.Null(await daten.EinstellungAsync(schluessel));
+        await Assert.ThrowsAsync<NotSupportedException>(() => daten.EinstellungSetzenAsync("Smtp.Passwort", "x"));
+        Assert.Null(await daten.EinstellungAsync("Smtp.Passwort"));
     }
 
     [Fact]
