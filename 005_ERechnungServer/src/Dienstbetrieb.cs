@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.ServiceProcess;
+using ERechnung.Anwendung;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -21,6 +22,9 @@ public static class Dienstbetrieb
     /// <summary>Führt den Dienst aus, bis Windows ihn anhält (oder <paramref name="stop"/> auslöst); liefert den Exitcode.</summary>
     public static async Task<int> AusfuehrenAsync(string[] args, CancellationToken stop = default)
     {
+        // Wie der Programmstart: Zeitmarke und Online-Lizenzprüfung einschalten.
+        Zeitmarke.Einschalten();
+        Onlinelizenz.Einschalten();
         Dateiprotokoll protokoll = new(Protokolldatei);
         Dienstkonfiguration? konfig = Dienstkonfiguration.Laden();
         if (konfig is null)

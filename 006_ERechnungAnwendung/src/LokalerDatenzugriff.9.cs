@@ -24,6 +24,9 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         await using ERechnungDbContext db = await _factory.CreateDbContextAsync(ct);
         List<Beleg> rechnungen = await db.Belege.AsNoTracking().Include(b => b.Zahlungen)
             .Where(b => b.FestgeschriebenAm != null && b.Status != Belegstatus.Storniert && MahnbareArten.Contains(b.Art))
+            // Die Korrektur einer stornierten Rechnung bleibt wie diese draußen.
+            .Where(b => b.Art != Belegart.Rechnungskorrektur
+                        || !db.Belege.Any(r => r.Id == b.BezugBelegId && r.Status == Belegstatus.Storniert))
             .OrderBy(b => b.Datum).ThenBy(b => b.Nummer)
             .ToListAsync(ct);
         return rechnungen.Select(b =>

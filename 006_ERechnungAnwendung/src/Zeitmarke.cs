@@ -30,10 +30,10 @@ public static class Zeitmarke
     /// <summary>Die Marke zusätzlich in der Registrierung halten?</summary>
     public static bool MitRegistry { get; set; }
 
-    /// <summary>Beim Start: die Orte setzen, an denen die Marke liegt.</summary>
+    /// <summary>Beim Start: die Orte setzen, an denen die Marke liegt; ein zuvor gesetzter Ordner bleibt.</summary>
     public static void Einschalten()
     {
-        Ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OBVOLIN-Kontor");
+        Ordner ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OBVOLIN-Kontor");
         MitRegistry = OperatingSystem.IsWindows();
     }
 

@@ -58,7 +58,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         _beleg = beleg;
     }
 
-    public bool IstSchluss => Beleg.Art is Belegart.Schlussrechnung or Belegart.Gutschrift;
+    public bool IstSchluss => Beleg.Art is Belegart.Schlussrechnung or Belegart.Teilschlussrechnung;
     public bool IstAngebot => Beleg.Art == Belegart.Angebot;
 
     public IReadOnlyList<KeyValuePair<string, string>> Einheiten => Anzeige.Einheiten;

@@ -68,7 +68,7 @@ public partial class BelegeViewModel : ObservableObject, ISeite
     {
         var dialog = new NeuerBelegFenster(Daten) { Owner = Application.Current.MainWindow };
         if (dialog.ShowDialog() != true) return;
-        if (dialog.Belegart is Belegart.Angebot or Belegart.Rechnung or Belegart.Gutschrift or Belegart.Lieferschein)
+        if (dialog.Belegart is Belegart.Abschlagsrechnung or Belegart.Schlussrechnung or Belegart.Teilschlussrechnung)
         {
             var projekt = new ProjektBelegFenster(Daten, dialog.Belegart, dialog.KundeId) { Owner = Application.Current.MainWindow };
             if (projekt.ShowDialog() == true && projekt.Ergebnis is { } vorbelegt)

@@ -17,6 +17,7 @@ public sealed class VorgangTests : Belegplatz
         Assert.Equal((Belegart.Rechnungskorrektur, Belegstatus.Festgeschrieben, -119m), (storno.Art, storno.Status, storno.SummeBrutto));
         Assert.NotNull(storno.ArchivXmlPfad);
         Assert.Equal(Belegstatus.Storniert, (await Daten.BelegLadenAsync(rechnung.Id)).Status);
+        Assert.Empty(await Daten.OffenePostenAsync());   // weder die Rechnung noch ihr Storno ist offen
         Assert.Equal((Belegstatus.Entwurf, (int?)rechnung.Id, 119m), (kopie.Status, kopie.HerkunftBelegId, kopie.SummeBrutto));
 
         var verweise = await Daten.VerknuepfungenAsync(rechnung.Id);
