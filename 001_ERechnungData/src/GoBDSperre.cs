@@ -112,7 +112,7 @@ internal static class GoBDSperre
         // looked up.
         var betroffen = db.ChangeTracker.Entries<Belegposition>()
                 .Where(p => p.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
-                .Select(p => p.Entity.BelegId)
+                .SelectMany(p => new[] { p.Entity.BelegId, p.Property(x => x.BelegId).OriginalValue })
             .Where(id => id > 0)
             .Distinct()
             .ToList();

@@ -31,6 +31,7 @@ public class GoBDSperreTests : Datenordner
     [InlineData("Versandprotokoll löschen")]
     [InlineData("Zahlung ändern")]
     [InlineData("Position hinzufügen")]
+    [InlineData("Position in einen offenen Beleg verschieben")]
     public async Task Festgeschriebener_Beleg_und_seine_Protokolle_sind_gesperrt(string vorgang)
     {
         int id = await FestgeschriebenerBelegAsync();
@@ -45,6 +46,12 @@ public class GoBDSperreTests : Datenordner
             case "Versandprotokoll löschen": db.Versandprotokolle.Remove(await db.Versandprotokolle.SingleAsync()); break;
             case "Zahlung ändern": beleg.Zahlungen[0].Betrag = 1; break;
             case "Position hinzufügen": beleg.Positionen.Add(new Belegposition { Bezeichnung = "Nachtrag" }); break;
+            case "Position in einen offenen Beleg verschieben":
+                var offen = new Beleg { Art = Belegart.Rechnung, Datum = new DateOnly(2026, 1, 3) };
+                db.Belege.Add(offen);
+                await db.SaveChangesAsync();
+                beleg.Positionen[0].BelegId = offen.Id;
+                break;
         }
 
         await Assert.ThrowsAsync<GoBDVerletzungException>(() => db.SaveChangesAsync());
