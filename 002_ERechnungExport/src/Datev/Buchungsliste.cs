@@ -119,7 +119,7 @@ public static class Buchungsliste
                     Datum(e.BezahltAm),
                     T(e.BezugNummer),
                     T(b.EmpfaengerUStIdNr),
-                    "Belege\\" + Belegdatei(e),               // relativ zur Buchungsliste
+                    T("Belege\\" + Belegdatei(e)),            // relativ zur Buchungsliste
                 ];
                 sb.Append(string.Join(";", zelle)).Append("\r\n");
             }
