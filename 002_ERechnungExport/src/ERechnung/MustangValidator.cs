@@ -56,8 +56,10 @@ public sealed partial class MustangValidator : IExternerValidator
         using Process p = Process.Start(psi)
             ?? throw new InvalidOperationException("Validator konnte nicht gestartet werden.");
 
-        string ausgabe    = await p.StandardOutput.ReadToEndAsync(ct);
-        string fehlerTxt  = await p.StandardError.ReadToEndAsync(ct);
+        Task<string> ausgabeTask = p.StandardOutput.ReadToEndAsync(ct);
+        Task<string> fehlerTask  = p.StandardError.ReadToEndAsync(ct);
+        string ausgabe    = await ausgabeTask;
+        string fehlerTxt  = await fehlerTask;
         await p.WaitForExitAsync(ct);
 
         // Standard output and standard error are joined, so status and messages are found in
