@@ -63,7 +63,7 @@ public static class Layoutinhalte
         var kontakt = new List<string>();
         // The prefix is only added when a number exists; otherwise the null passed on lets Bz drop
         // the line.
-        if (Hat(Firmenfeld.Telefon)) Bz(kontakt, f.Telefon is null ? null : "Tel. " + f.Telefon);
+        if (Hat(Firmenfeld.Telefon)) Bz(kontakt, string.IsNullOrWhiteSpace(f.Telefon) ? null : "Tel. " + f.Telefon);
         if (Hat(Firmenfeld.Email)) Bz(kontakt, f.Email);
         if (Hat(Firmenfeld.Webseite)) Bz(kontakt, f.Webseite);
 
@@ -80,16 +80,16 @@ public static class Layoutinhalte
         else if (Hat(Firmenfeld.Bankverbindung) || Hat(Firmenfeld.AlleBankkonten))
         {
             Bz(konten, f.Bankname);
-            Bz(konten, f.Iban is null ? null : "IBAN " + IbanLesbar(f.Iban));
-            Bz(konten, f.Bic is null ? null : "BIC " + f.Bic);
+            Bz(konten, string.IsNullOrWhiteSpace(f.Iban) ? null : "IBAN " + IbanLesbar(f.Iban));
+            Bz(konten, string.IsNullOrWhiteSpace(f.Bic) ? null : "BIC " + f.Bic);
         }
 
         var steuer = new List<string>();
-        if (Hat(Firmenfeld.Steuernummer)) Bz(steuer, f.Steuernummer is null ? null : "St.-Nr. " + f.Steuernummer);
-        if (Hat(Firmenfeld.UStIdNr)) Bz(steuer, f.UStIdNr is null ? null : "USt-IdNr. " + f.UStIdNr);
+        if (Hat(Firmenfeld.Steuernummer)) Bz(steuer, string.IsNullOrWhiteSpace(f.Steuernummer) ? null : "St.-Nr. " + f.Steuernummer);
+        if (Hat(Firmenfeld.UStIdNr)) Bz(steuer, string.IsNullOrWhiteSpace(f.UStIdNr) ? null : "USt-IdNr. " + f.UStIdNr);
 
         var haftung = new List<string>();
-        if (Hat(Firmenfeld.Geschaeftsfuehrer)) Bz(haftung, f.Geschaeftsfuehrer is null ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
+        if (Hat(Firmenfeld.Geschaeftsfuehrer)) Bz(haftung, string.IsNullOrWhiteSpace(f.Geschaeftsfuehrer) ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
         if (Hat(Firmenfeld.Handelsregister)) Bz(haftung, f.Handelsregister);
         if (Hat(Firmenfeld.HaftendePersonen)) Bz(haftung, f.HaftendePersonen);
 
