@@ -121,7 +121,7 @@ public sealed class Fernverbindung : IDisposable
     {
         HttpResponseMessage antwort;
         try { antwort = await _http.PostAsJsonAsync(Rpc.Pfad, a, Rpc.Json, ct); }
-        catch (Exception ex) { throw Uebersetzen(ex, Host, Port); }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { throw Uebersetzen(ex, Host, Port); }
         using (antwort)
         {
             if (antwort.StatusCode == HttpStatusCode.Unauthorized)
