@@ -3,6 +3,7 @@ using ERechnung.Core.Layout;
 using ERechnung.Export.Pdf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
 
 namespace ERechnung.Designer;
 
@@ -95,7 +96,15 @@ public static partial class Briefkopfimport
         {
             foreach (var pfad in page.Paths)
             {
-                var rahmen = pfad.GetBoundingRectangle();
+                PdfRectangle? rahmen;
+                try
+                {
+                    rahmen = pfad.GetBoundingRectangle();
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
                 if (rahmen == null) continue;
                 var breite = rahmen.Value.Width;
                 var dicke = rahmen.Value.Height;
