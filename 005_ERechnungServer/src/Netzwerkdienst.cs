@@ -85,7 +85,15 @@ public sealed class Netzwerkdienst : IAsyncDisposable
         });
         app.MapPost("/api/rpc", (Delegate)AufrufAsync);
 
-        await app.StartAsync();
+        try
+        {
+            await app.StartAsync();
+        }
+        catch
+        {
+            await app.DisposeAsync();
+            throw;
+        }
         _app = app;
     }
 
