@@ -130,6 +130,11 @@ public static class Datensicherung
         var temp = Path.Combine(Path.GetTempPath(), $"obvolin-umzug-{Guid.NewGuid():N}");
         try
         {
+            // Den bisherigen Sicherungsvermerk merken; die Sicherung für den Umzug ist nur temporär.
+            string? vorher;
+            await using (var db0 = await factory.CreateDbContextAsync(ct))
+                vorher = (await db0.Einstellungen.AsNoTracking()
+                    .SingleOrDefaultAsync(x => x.Schluessel == Einstellung, ct))?.Wert;
             var zip = await ErstellenAsync(factory, temp, benutzer, ct);
             // Existiert der klassische Ordner schon (Wechsel zurück), nicht überschreiben.
             var unter = Directory.Exists(Path.Combine(zielordner, "Hauptinstanz"))
@@ -141,6 +146,12 @@ public static class Datensicherung
             var e = await db.Einstellungen.SingleOrDefaultAsync(x => x.Schluessel == VerschobenNach, ct);
             if (e is null) db.Einstellungen.Add(new Einstellung { Schluessel = VerschobenNach, Wert = neu });
             else e.Wert = neu;
+            var letzte = await db.Einstellungen.SingleOrDefaultAsync(x => x.Schluessel == Einstellung, ct);
+            if (letzte is not null)
+            {
+                if (vorher is null) db.Einstellungen.Remove(letzte);
+                else letzte.Wert = vorher;
+            }
             await db.SaveChangesAsync(ct);
             return neu;
         }

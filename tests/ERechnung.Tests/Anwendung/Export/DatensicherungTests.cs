@@ -37,6 +37,7 @@ public class DatensicherungTests : Exportplatz
         var neu = await Datensicherung.UmziehenAsync(factory, ziel, "admin");
         Assert.Equal(Path.Combine(ziel, "Hauptinstanz", "Rechnungen.avokontor"), neu);
         Assert.Equal(neu, await daten.EinstellungAsync(Datensicherung.VerschobenNach));
+        Assert.Null(await Datensicherung.LetzteAsync(factory));
         Assert.True(await Arbeitsbereich.IstEingerichtetAsync(await Arbeitsbereich.OeffnenAsync(neu)));
         Assert.StartsWith(Path.Combine(ziel, "Hauptinstanz_"), await Datensicherung.UmziehenAsync(factory, ziel, "admin"));
     }
