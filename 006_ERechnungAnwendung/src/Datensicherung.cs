@@ -312,7 +312,17 @@ public static class Datensicherung
         var temp = Path.Combine(Path.GetTempPath(), $"ree-umzug-{Guid.NewGuid():N}");
         try
         {
+            string? vorher;
+            await using (var alt = await factory.CreateDbContextAsync(ct))
+                vorher = (await alt.Einstellungen.AsNoTracking().SingleOrDefaultAsync(e => e.Schluessel == Einstellung, ct))?.Wert;
             var zip = await ErstellenAsync(factory, temp, benutzer, ct);
+            // The intermediate ZIP is deleted afterwards, so the previous last-backup value is kept.
+            await using (var alt = await factory.CreateDbContextAsync(CancellationToken.None))
+            {
+                var letzte = await alt.Einstellungen.SingleOrDefaultAsync(e => e.Schluessel == Einstellung, CancellationToken.None);
+                if (letzte is not null) { if (vorher is null) alt.Einstellungen.Remove(letzte); else letzte.Wert = vorher; }
+                await alt.SaveChangesAsync(CancellationToken.None);
+            }
             // Den Abschnitt namenskollisionsfrei wählen – kein Überschreiben bestehender Daten.
             var unter = Directory.Exists(Path.Combine(zielordner, "Hauptinstanz")) ? $"Hauptinstanz_{DateTime.Now:yyyy-MM-dd_HHmmss}" : "Hauptinstanz";
             var dbPfad = await WiederherstellenAsync(zip, zielordner, ct, unter);
