@@ -84,17 +84,35 @@ public partial class Festschreibung(
         Directory.CreateDirectory(Path.Combine(ordner, unterordner));
         var pdfName = Path.Combine(unterordner, Dateiname(beleg.Nummer) + ".pdf");
         string? xmlName = dateien.Xml is null ? null : Path.Combine(unterordner, Dateiname(beleg.Nummer) + ".xml");
-        await SchreibeGeschuetztAsync(Path.Combine(ordner, pdfName), dateien.Pdf, ct);
-        if (xmlName is not null) await SchreibeGeschuetztAsync(Path.Combine(ordner, xmlName), dateien.Xml!, ct);
+        var geschrieben = new List<string>();
+        try
+        {
+            await SchreibeGeschuetztAsync(Path.Combine(ordner, pdfName), dateien.Pdf, ct);
+            geschrieben.Add(Path.Combine(ordner, pdfName));
+            if (xmlName is not null)
+            {
+                await SchreibeGeschuetztAsync(Path.Combine(ordner, xmlName), dateien.Xml!, ct);
+                geschrieben.Add(Path.Combine(ordner, xmlName));
+            }
 
-        beleg.ArchivPdfPfad = pdfName;
-        beleg.ArchivXmlPfad = xmlName;
-        beleg.ArchivHash = Pruefsumme(dateien.Pdf, dateien.Xml);
-        beleg.FestgeschriebenAm = jetzt;
-        beleg.FestgeschriebenVon = benutzer.Anmeldename;
-        (_, beleg.LayoutversionId) = await LayoutAsync(db, beleg, ct);
-        beleg.Status = Belegstatus.Festgeschrieben;
-        await db.SaveChangesAsync(ct);
+            beleg.ArchivPdfPfad = pdfName;
+            beleg.ArchivXmlPfad = xmlName;
+            beleg.ArchivHash = Pruefsumme(dateien.Pdf, dateien.Xml);
+            beleg.FestgeschriebenAm = jetzt;
+            beleg.FestgeschriebenVon = benutzer.Anmeldename;
+            (_, beleg.LayoutversionId) = await LayoutAsync(db, beleg, ct);
+            beleg.Status = Belegstatus.Festgeschrieben;
+            await db.SaveChangesAsync(ct);
+        }
+        catch
+        {
+            foreach (var datei in geschrieben)
+            {
+                File.SetAttributes(datei, File.GetAttributes(datei) & ~FileAttributes.ReadOnly);
+                File.Delete(datei);
+            }
+            throw;
+        }
         await protokoll.SchreibeAsync("Beleg", beleg.Id, Protokollaktion.Festgeschrieben,
             $"{beleg.Art} {beleg.Nummer}, Brutto {beleg.SummeBrutto:0.00}, SHA-256 {beleg.ArchivHash}", ct);
         return beleg;
