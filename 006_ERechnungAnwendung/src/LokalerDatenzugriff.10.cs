@@ -156,8 +156,8 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// <summary>Die Mail-Versandeinstellungen.</summary>
     public async Task<MailEinstellungen> MailEinstellungenAsync(CancellationToken ct = default)
     {
-        // This read is gated by the ArchivExportieren right, not by Einstellungen.
-        Pruefe(Recht.ArchivExportieren);
+        // This read is gated by the Einstellungen right, like saving.
+        Pruefe(Recht.Einstellungen);
         await using var db = await _factory.CreateDbContextAsync(ct);
         var w = await MailwerteAsync(db, ct);
         // The password is never decrypted here; callers learn only whether one is stored, through
@@ -392,11 +392,11 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             return [];
         }
 
-        // Takes the newest row that went through the mail program, is not itself a confirmation,
-        // is marked successful, and whose attachment list contains "Ausbuchung" and ends in ".pdf"
-        // regardless of case.
+        // Takes the newest row that went through the mail program, is the confirmation of a
+        // handover, is marked successful, and whose attachment list contains "Ausbuchung" and ends
+        // in ".pdf" regardless of case.
         var zuletzt = await db.Versandprotokolle.AsNoTracking()
-            .Where(v => v.UeberMailprogramm && v.UebergabeId == null && v.Erfolgreich)
+            .Where(v => v.UeberMailprogramm && v.UebergabeId != null && v.Erfolgreich)
             .OrderByDescending(v => v.Zeitpunkt)
             .Select(v => new { v.BelegId, v.Anhaenge })
             .FirstOrDefaultAsync(v => v.Anhaenge != null && v.Anhaenge.Contains("Ausbuchung") && v.Anhaenge.ToLower().EndsWith(".pdf"), ct);
