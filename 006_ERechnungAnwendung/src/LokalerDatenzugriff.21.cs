@@ -67,10 +67,10 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             var festerAbschlag = p.Abschlaege.Sum(a => a.Betrag);
             var softAbschlaege = abschlaege.Where(b => b.ProjektId == p.Id).ToList();
             var softSummeBrutto = softAbschlaege.Sum(b => b.SummeBrutto);
-            // The gross amount adds invoice totals to the fixed down payments, but the net amount
-            // passes only the fixed ones.
+            // The gross and net amounts both add the invoice totals to the fixed down payments.
             var abschlagProzent = RabattSchuldrechnung.AbschlagProzent(
-                p.AuftragssummeBrutto, p.AuftragssummeNetto, festerAbschlag + softSummeBrutto, p.Abschlaege.Sum(a => a.Netto));
+                p.AuftragssummeBrutto, p.AuftragssummeNetto, festerAbschlag + softSummeBrutto,
+                p.Abschlaege.Sum(a => a.Netto) + softAbschlaege.Sum(b => b.SummeNetto));
             var bereitsBezahltFest = RabattSchuldrechnung.BezahltSumme(
                 p.AuftragssummeBrutto, p.AuftragssummeNetto, festerAbschlag, 1m / 1.19m,
                 kundeIstKleinunternehmer: false);
