@@ -378,6 +378,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             .Include(b => b.Kunde).ThenInclude(k => k!.Rolle)
             .Include(b => b.Positionen).ThenInclude(p => p.Steuersatz)
             .Include(b => b.Positionen) // Unterpositionen lädt die Oberstruktur gleich mit
+            .Include(b => b.AnforderungsVorgaenge)
             .OrderByDescending(b => b.Id)
             .ToListAsync(ct);
 
