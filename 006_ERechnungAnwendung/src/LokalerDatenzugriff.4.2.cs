@@ -61,10 +61,13 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         await using var db = await _factory.CreateDbContextAsync(ct);
         var firma = await Festschreibung.FirmaFuerAsync(db, beleg, ct);
         var nummer = beleg.Nummer; var pflicht = beleg.Pflichtangabentext;
-        beleg.Nummer ??= "ENTWURF";
-        beleg.Pflichtangabentext ??= await Festschreibung.StandardPflichtangabenAsync(db, ct);
-        var optionen = await _festschreibung.OptionenAsync(beleg, ct);
-        try { return BelegPdf.ErzeugeDruck(beleg, firma, briefkopf, _zeit.GetLocalNow().DateTime, optionen.Verweise, optionen.Layout); }
+        try
+        {
+            beleg.Nummer ??= "ENTWURF";
+            beleg.Pflichtangabentext ??= await Festschreibung.StandardPflichtangabenAsync(db, ct);
+            var optionen = await _festschreibung.OptionenAsync(beleg, ct);
+            return BelegPdf.ErzeugeDruck(beleg, firma, briefkopf, _zeit.GetLocalNow().DateTime, optionen.Verweise, optionen.Layout);
+        }
         finally { beleg.Nummer = nummer; beleg.Pflichtangabentext = pflicht; }
     }
     // ------------------------------------------------------------------ Buchhaltung / DATEV
