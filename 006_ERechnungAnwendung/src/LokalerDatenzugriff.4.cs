@@ -216,7 +216,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         // The text is wrapped in % for a substring match, e.g. "Schr" becomes %Schr%; empty or
         // blank text gives %%, which matches every article, and % or _ in the input act as
         // wildcards.
-        string muster = $"%{text!.Trim()}%";
+        string muster = $"%{text?.Trim()}%";
         // The ordering comes before Take, so the result is the first max articles alphabetically
         // by Bezeichnung.
         return await db.Artikel.AsNoTracking()
