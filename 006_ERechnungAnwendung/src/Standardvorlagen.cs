@@ -16,7 +16,7 @@ public static class Standardvorlagen
           + "vom {Beleg.Datum}[[, gültig bis zum {Beleg.GueltigBis}]].\n\n"
           + "Für Rückfragen stehen wir Ihnen gerne zur Verfügung.\n\n"
           + "Mit freundlichen Grüßen\n{Firma.Name}"),
-        Belegart.Rechnung or Belegart.Gutschrift => new("{Beleg.Art} {Beleg.Nummer}",
+        Belegart.Auftragsbestaetigung or Belegart.Lieferschein => new("{Beleg.Art} {Beleg.Nummer}",
             "Sehr geehrte Damen und Herren,\n\n"
           + "anbei erhalten Sie unsere {Beleg.Art} {Beleg.Nummer} vom {Beleg.Datum}.\n\n"
           + "Mit freundlichen Grüßen\n{Firma.Name}"),

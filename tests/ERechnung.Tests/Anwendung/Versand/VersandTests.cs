@@ -101,6 +101,7 @@ public sealed class VersandTests : Arbeitsplatz, IAsyncLifetime
 
         var entwurf = await _daten.VersandVorbereitenAsync(beleg.Id);
         Assert.Equal(($"Rechnung {beleg.Nummer}", "ablage@muster.de"), (entwurf.Betreff, entwurf.Bcc));
+        Assert.Contains("über 119,00 €", entwurf.Text);
         Assert.Equal(["PDF", "XML"], entwurf.Anhaenge.Select(a => a.Typ));
         Assert.All(entwurf.Anhaenge, a => Assert.True(a.Groesse > 0));
         var ergebnis = await _daten.VersendenAsync(beleg.Id, Auftrag(entwurf));
