@@ -215,7 +215,7 @@ public sealed class Layoutdefinition
             Liste.Add(new(Schwere.Warnung,
                 "Element „" + (E.Name ?? E.Typ.ToString()) + "“ ragt über den Blattrand hinaus."));
         foreach (Layoutelement E in Elemente.Where(e => e.Typ == Elementtyp.Sperrflaeche
-            && e.Y > 120 && e.Y + e.Hoehe < 250))
+            && e.Y < 148.5 && e.Y + e.Hoehe > 148.5))
             Liste.Add(new(Schwere.Warnung,
                 "Sperrfläche „" + (E.Name ?? "Sperrfläche") + "“ liegt mitten im Textbereich – der Text "
                 + "bricht nur an Sperrflächen am oberen bzw. unteren Rand um."));
