@@ -35,6 +35,7 @@ public class TexteTests
     [InlineData("[[Bank {Firma.Bank} · ]]IBAN {Firma.Iban}", "IBAN DE89 3704 0044 0532 0130 00")]
     [InlineData("Netto {Summe.Netto} {Unbekannt}", "Netto 100,00 € {Unbekannt}")]
     [InlineData("offen [[{Beleg.Nummer}", "offen [[RE-2026-0001")]
+    [InlineData("{Beleg.Nummer}[[, Skonto {Skonto.Prozent} %\nbis {Skonto.Datum}]]\n\nGruß", "RE-2026-0001\n\nGruß")]
     public void Ersetze_laesst_Abschnitte_mit_leeren_Feldern_weg_und_Unbekanntes_stehen(string text, string erwartet)
     {
         var b = Belege.Rechnung();

@@ -209,6 +209,8 @@ public static partial class Platzhalter
                 // Fehlt im Abschnitt ein Wert, entfaellt der ganze Abschnitt. Dafuer ist er
                 // gedacht; sonst bliebe "Skonto  fällig" zurueck.
                 if (!ebene.Fehlt) ebenen.Peek().Text.Append(ebene.Text);
+                // Die Zeilenumbrueche des Abschnitts bleiben, damit die Zeilen zur Vorlage passen.
+                else ebenen.Peek().Text.Append('\n', ebene.Text.ToString().Count(c => c == '\n'));
                 i += 2;
                 continue;
             }
