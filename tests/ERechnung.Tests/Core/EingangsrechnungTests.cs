@@ -114,6 +114,13 @@ public class EingangsrechnungTests
     }
 
     [Theory]
+    [InlineData("<udt:DateTimeString format=\"616\">202610</udt:DateTimeString>")]  // Jahr und Kalenderwoche: deren Montag
+    [InlineData("<udt:DateTimeString>2026-03-02+02:00</udt:DateTimeString>")]
+    public void Rechnungsdatum_als_Kalenderwoche_oder_mit_Zeitzone_ergibt_den_Tag_der_Rechnung(string datum)
+        => Assert.Equal(new DateTime(2026, 3, 2),
+            Laden(Cii.Replace("<udt:DateTimeString format=\"102\">20260302</udt:DateTimeString>", datum)).Invoice.IssueDate);
+
+    [Theory]
     [InlineData("", "leer")]
     [InlineData("kein xml", "keine gültige XML")]
     [InlineData("<Rechnung/>", "Unbekanntes Format")]

@@ -73,6 +73,12 @@ internal static class X
     {
         if (string.IsNullOrWhiteSpace(t)) return null;
         t = t!.Trim();
+        // Format 616 holds a year and an ISO week; it parses to the Monday of that week.
+        if (format == "616" && t.Length == 6
+            && int.TryParse(t.Substring(0, 4), NumberStyles.None, CultureInfo.InvariantCulture, out var wy)
+            && int.TryParse(t.Substring(4), NumberStyles.None, CultureInfo.InvariantCulture, out var ww)
+            && wy >= 1 && ww >= 1 && ww <= ISOWeek.GetWeeksInYear(wy))
+            return ISOWeek.ToDateTime(wy, ww, DayOfWeek.Monday);
         // A known format code selects fixed patterns, for example a month-only value that parses
         // to the first day of that month. Any other or null code tries the broader list.
         string[] fmts = format switch
@@ -83,14 +89,14 @@ internal static class X
             "616" => new[] { "yyyyMMdd" },
             _ => new[] { "yyyyMMdd", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ssK", "yyyy-MM-ddzzz", "yyyy-MM-ddK", "dd.MM.yyyy" }
         };
-        if (DateTime.TryParseExact(t, fmts, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-            return d.Date;
+        if (DateTimeOffset.TryParseExact(t, fmts, CultureInfo.InvariantCulture, DateTimeStyles.None, out var o))
+            return o.Date;
         // Fallbacks run in order: the two basic patterns, then a general invariant parse. Any time
         // part is always dropped.
-        if (DateTime.TryParseExact(t, new[] { "yyyyMMdd", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+        if (DateTime.TryParseExact(t, new[] { "yyyyMMdd", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return d.Date;
-        if (DateTime.TryParse(t, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d))
-            return d.Date;
+        if (DateTimeOffset.TryParse(t, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out o))
+            return o.Date;
         return null;
     }
 }
