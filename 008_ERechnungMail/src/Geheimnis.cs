@@ -40,5 +40,9 @@ public static class Geheimnis
         {
             return null;
         }
+        catch (FormatException)
+        {
+            return null;
+        }
     }
 }
