@@ -164,6 +164,7 @@ public sealed class GoogleAnmeldung
                         new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = gespeichert.RefreshToken }), ct);
                 }
                 catch (HttpRequestException) { /* Google nicht erreichbar: die lokale Anmeldung wird trotzdem gelöscht */ }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* Zeitüberschreitung: die lokale Anmeldung wird trotzdem gelöscht */ }
             }
             if (File.Exists(Datei)) File.Delete(Datei);
             _zugriff = null;
