@@ -119,6 +119,7 @@ public partial class DesignerFenster : FluentWindow
         _beispielbeleg = beleg;
         _beispielsummen = Belegrechner.Berechne(_beispielbeleg, 0);
         _beispiel = new Textkontext(_beispielbeleg, _firma, _beispielsummen);
+        InfozeilenAnzeigen();
         _qrBeispiel = ERechnung.App.Infrastruktur.Bildkonverter.Anzeigen(QrBild.Png("BCD\n002\n1\nSCT\n\nBeispiel\nDE02120300000000202051\nEUR1190.00\n\n\nRE-2026-0001", 8));
 
         var belege = await _daten.BelegeAsync(new Belegfilter { Art = _layout.Belegart, Max = 30 });
@@ -593,6 +594,7 @@ public partial class DesignerFenster : FluentWindow
     {
         var id = _auswahl?.Id;
         _def = Layoutdefinition.AusJson(json);
+        _vorAenderung = _def.AlsJson();
         _auswahl = _def.Elemente.FirstOrDefault(x => x.Id == id);
         _bilder.Clear();
         DefPanel.DataContext = _def;
