@@ -175,6 +175,7 @@ public partial class ImportFenster : FluentWindow
         if (fehlerhaft > 0 && !Meldung.Frage($"{fehlerhaft} fehlerhafte Zeilen werden nicht importiert. Die übrigen {uebernahme} Datensätze trotzdem importieren?")) return;
 
         var quelle = Path.GetFileName(_dateiname);
+        ImportKnopf.IsEnabled = false;
         if (!await Meldung.SicherAsync(async () =>
         {
             var ergebnis = _ziel == Importziel.Kunden
@@ -183,7 +184,7 @@ public partial class ImportFenster : FluentWindow
             Importiert = true;
             _ausgefuehrt = true;
             Zusammenfassung.Text = $"Import abgeschlossen: {ergebnis.Neu} neu angelegt, {ergebnis.Aktualisiert} aktualisiert.";
-        })) return;
+        })) { ImportKnopf.IsEnabled = true; return; }
         Anzeigen();
     }
 
