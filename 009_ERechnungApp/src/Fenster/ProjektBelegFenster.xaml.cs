@@ -84,6 +84,15 @@ public partial class ProjektBelegFenster : Wpf.Ui.Controls.FluentWindow
         await Meldung.SicherAsync(async () =>
         {
             int projektId;
+            decimal? festbetrag = null, prozent = null;
+            if (_art == Belegart.Abschlagsrechnung)
+            {
+                festbetrag = Festbetrag.IsChecked == true ? Zahl(BetragWert.Text) : null;
+                prozent = Prozent.IsChecked == true ? Zahl(ProzentWert.Text) : null;
+                if (Festbetrag.IsChecked == true && festbetrag is null) { Meldung.Info("Bitte einen Betrag eingeben."); return; }
+                if (Prozent.IsChecked == true && prozent is null) { Meldung.Info("Bitte einen Prozentsatz eingeben."); return; }
+            }
+
             if (NeuesProjekt.IsChecked == true)
             {
                 if (Kunden.SelectedItem is not Kunde kunde)
@@ -110,11 +119,6 @@ public partial class ProjektBelegFenster : Wpf.Ui.Controls.FluentWindow
 
             if (_art == Belegart.Abschlagsrechnung)
             {
-                var festbetrag = Festbetrag.IsChecked == true ? Zahl(BetragWert.Text) : null;
-                var prozent = Prozent.IsChecked == true ? Zahl(ProzentWert.Text) : null;
-                if (Festbetrag.IsChecked == true && festbetrag is null) { Meldung.Info("Bitte einen Betrag eingeben."); return; }
-                if (Prozent.IsChecked == true && prozent is null) { Meldung.Info("Bitte einen Prozentsatz eingeben."); return; }
-
                 Ergebnis = await _daten.AbschlagAnlegenAsync(new Abschlagauftrag(projektId, festbetrag, prozent,
                     (Steuersaetze.SelectedItem as Steuersatz)?.Id));
             }
