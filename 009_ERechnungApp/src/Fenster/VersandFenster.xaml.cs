@@ -233,7 +233,11 @@ public partial class VersandFenster : FluentWindow
             return;
         }
         _offen = null;
-        await Meldung.SicherAsync(() => _daten.VersandBestaetigenAsync(protokoll.Id, versendet));
+        if (!await Meldung.SicherAsync(() => _daten.VersandBestaetigenAsync(protokoll.Id, versendet)))
+        {
+            _offen = protokoll;
+            return;
+        }
         DialogResult = versendet;
     }
 
