@@ -87,6 +87,8 @@ public sealed class SichtbarKonverter : IValueConverter
             null => false,
             string s => s.Length > 0,
             int i => i > 0,
+            decimal dez => dez > 0,
+            double dbl => dbl > 0,
             _ => true,
         };
         return (zeigen ^ Umkehren) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
