@@ -103,38 +103,40 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
     public async Task LadenAsync()
     {
         _laedt = true;   // während des Ladens nicht jedes Feld neu berechnen
-        Firma = await Daten.FirmaAsync();
-        Steuersaetze = (await Daten.ListeAsync<Steuersatz>())
-            .Where(s => s.Aktiv || Beleg.Positionen.Any(p => p.SteuersatzId == s.Id))
-            .ToList();
-        OnPropertyChanged(nameof(Steuersaetze));
-        Neu(Kunden, (await Daten.ListeAsync<Kunde>())
-            .Where(k => k.Aktiv || k.Id == Beleg.KundeId)
-            .OrderBy(k => k.Anzeigename));
-        Neu(Zahlungsbedingungen, (await Daten.ListeAsync<Zahlungsbedingung>()).Where(z => z.Aktiv));
-        var texte = (await Daten.ListeAsync<Textbaustein>()).Where(t => t.Aktiv && (t.Belegart == null || t.Belegart == Beleg.Art)).ToList();
-        Neu(Kopftexte, texte.Where(t => t.Art == Textbausteinart.Kopftext));
-        Neu(Fusstexte, texte.Where(t => t.Art == Textbausteinart.Fusstext));
-        Neu(FreieTexte, texte.Where(t => t.Art is Textbausteinart.Frei));
-        Neu(Artikelliste, (await Daten.ListeAsync<Artikel>())
-            .OrderBy(a => string.IsNullOrWhiteSpace(a.Artikelnummer)).ThenBy(a => a.Artikelnummer, StringComparer.OrdinalIgnoreCase).ThenBy(a => a.Bezeichnung));
+        try
+        {
+            Firma = await Daten.FirmaAsync();
+            Steuersaetze = (await Daten.ListeAsync<Steuersatz>())
+                .Where(s => s.Aktiv || Beleg.Positionen.Any(p => p.SteuersatzId == s.Id))
+                .ToList();
+            OnPropertyChanged(nameof(Steuersaetze));
+            Neu(Kunden, (await Daten.ListeAsync<Kunde>())
+                .Where(k => k.Aktiv || k.Id == Beleg.KundeId)
+                .OrderBy(k => k.Anzeigename));
+            Neu(Zahlungsbedingungen, (await Daten.ListeAsync<Zahlungsbedingung>()).Where(z => z.Aktiv));
+            var texte = (await Daten.ListeAsync<Textbaustein>()).Where(t => t.Aktiv && (t.Belegart == null || t.Belegart == Beleg.Art)).ToList();
+            Neu(Kopftexte, texte.Where(t => t.Art == Textbausteinart.Kopftext));
+            Neu(Fusstexte, texte.Where(t => t.Art == Textbausteinart.Fusstext));
+            Neu(FreieTexte, texte.Where(t => t.Art is Textbausteinart.Frei));
+            Neu(Artikelliste, (await Daten.ListeAsync<Artikel>())
+                .OrderBy(a => string.IsNullOrWhiteSpace(a.Artikelnummer)).ThenBy(a => a.Artikelnummer, StringComparer.OrdinalIgnoreCase).ThenBy(a => a.Bezeichnung));
 
-        Kunde = Kunden.FirstOrDefault(k => k.Id == Beleg.KundeId);
-        Zahlungsbedingung = Zahlungsbedingungen.FirstOrDefault(z => z.Id == Beleg.ZahlungsbedingungId);
+            Kunde = Kunden.FirstOrDefault(k => k.Id == Beleg.KundeId);
+            Zahlungsbedingung = Zahlungsbedingungen.FirstOrDefault(z => z.Id == Beleg.ZahlungsbedingungId);
 
-        Positionen.Clear();
-        foreach (var p in Beleg.Positionen.OrderBy(p => p.Reihenfolge))
-            Positionen.Add(new PositionViewModel(this, p));
+            Positionen.Clear();
+            foreach (var p in Beleg.Positionen.OrderBy(p => p.Reihenfolge))
+                Positionen.Add(new PositionViewModel(this, p));
 
-        Neu(Verknuepfungen, Beleg.Id > 0 ? await Daten.VerknuepfungenAsync(Beleg.Id) : new List<Belegverweis>());
-        Neu(Abschlaege, IstSchluss && Beleg.Id > 0
-            ? (await Daten.AbschlaegeFuerSchlussAsync(Beleg.Id)).Where(a => !NurLesen || a.Zugeordnet).Select(a => new AbschlagAuswahl(a))
-            : Enumerable.Empty<Abschlagzeile>().Select(a => new AbschlagAuswahl(a)));
-        await KontenLadenAsync();
-        LeistungLaden();
-        AlleNeuAnzeigen();
-
-        _laedt = false;
+            Neu(Verknuepfungen, Beleg.Id > 0 ? await Daten.VerknuepfungenAsync(Beleg.Id) : new List<Belegverweis>());
+            Neu(Abschlaege, IstSchluss && Beleg.Id > 0
+                ? (await Daten.AbschlaegeFuerSchlussAsync(Beleg.Id)).Where(a => !NurLesen || a.Zugeordnet).Select(a => new AbschlagAuswahl(a))
+                : Enumerable.Empty<Abschlagzeile>().Select(a => new AbschlagAuswahl(a)));
+            await KontenLadenAsync();
+            LeistungLaden();
+            AlleNeuAnzeigen();
+        }
+        finally { _laedt = false; }
         Neuberechnen();
         IstGeaendert = Beleg.Id == 0;   // Neuanlage gilt als ungespeichert
         Application.Current?.Dispatcher.BeginInvoke(() => IstGeaendert = Beleg.Id == 0, DispatcherPriority.ContextIdle);
@@ -184,12 +186,12 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
     [RelayCommand]
     private async Task AbschlaegeUebernehmenAsync()
     {
+        var gewaehlt = Abschlaege.Where(a => a.Gewaehlt).Select(a => a.Zeile.Id).ToList();
         if (NurLesen || !await SpeichernAsync()) return;
         IReadOnlyList<Pruefmeldung> warnungen = Array.Empty<Pruefmeldung>();
         if (await Meldung.SicherAsync(async () =>
         {
-            warnungen = await Daten.AbschlaegeZuordnenAsync(Beleg.Id,
-                Abschlaege.Where(a => a.Gewaehlt).Select(a => a.Zeile.Id).ToList());
+            warnungen = await Daten.AbschlaegeZuordnenAsync(Beleg.Id, gewaehlt);
             var aktualisiert = await Daten.BelegLadenAsync(Beleg.Id);
             Beleg = aktualisiert;
             await LadenAsync();
