@@ -14,6 +14,7 @@ namespace ERechnung.App.ViewModels;
 public partial class BelegeViewModel : ObservableObject, ISeite
 {
     readonly HauptViewModel _haupt;
+    int _ladeNr;
 
     IDatenzugriff Daten => _haupt.Daten;
     public bool DarfBearbeiten { get; }
@@ -40,13 +41,14 @@ public partial class BelegeViewModel : ObservableObject, ISeite
     }
 
     partial void OnAuswahlChanged(Belegzeile? value) => OnPropertyChanged(nameof(IstAngebot));
-    partial void OnArtChanged(object? value) => _ = LadenAsync();
-    partial void OnBelegstatusChanged(object? value) => _ = LadenAsync();
-    partial void OnJahrChanged(object? value) => _ = LadenAsync();
+    partial void OnArtChanged(object? value) => _ = Meldung.SicherAsync(LadenAsync);
+    partial void OnBelegstatusChanged(object? value) => _ = Meldung.SicherAsync(LadenAsync);
+    partial void OnJahrChanged(object? value) => _ = Meldung.SicherAsync(LadenAsync);
 
     [RelayCommand]
     public async Task LadenAsync()
     {
+        var nr = ++_ladeNr;
         var alteAuswahl = Auswahl?.Id;
         var filter = new Belegfilter
         {
@@ -56,6 +58,7 @@ public partial class BelegeViewModel : ObservableObject, ISeite
             Suchtext = string.IsNullOrWhiteSpace(Suche) ? null : Suche
         };
         var liste = await Daten.BelegeAsync(filter);
+        if (nr != _ladeNr) return;
         Liste.Clear();
         foreach (var b in liste) Liste.Add(b);
         Auswahl = Liste.FirstOrDefault(z => z.Id == alteAuswahl);
@@ -145,8 +148,13 @@ public partial class BelegeViewModel : ObservableObject, ISeite
         var z = gewaehlt;
         if (!z.IstFestgeschrieben)
         {
+            if (_haupt.OffenerEditor(z.Id) is { IstGeaendert: true })
+            {
+                Meldung.Info("Dieser Beleg ist in einem Tab geöffnet und hat ungespeicherte Änderungen. Bitte dort speichern oder festschreiben.");
+                return;
+            }
             if (!Meldung.Frage("Nur festgeschriebene Belege können versendet werden (damit genau das archivierte Original ankommt).\n\nJetzt festschreiben und anschließend senden?")) return;
-            if (!await Meldung.SicherAsync(async () => { await Daten.FestschreibenAsync(z.Id); await LadenAsync(); })) return;
+            if (!await Meldung.SicherAsync(async () => { await Daten.FestschreibenAsync(z.Id); await LadenAsync(); await _haupt.BelegNeuLadenAsync(z.Id); _haupt.BelegeGeaendert(this); })) return;
             z = Liste.FirstOrDefault(x => x.Id == z.Id) ?? z;
         }
         var fenster = new VersandFenster(Daten, z) { Owner = Application.Current.MainWindow };
