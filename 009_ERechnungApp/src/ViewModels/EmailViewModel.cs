@@ -489,6 +489,15 @@ public partial class EmailViewModel : ObservableObject, ISeite
 
     partial void OnVorlageArtChanged(object? value)
     {
-        _ = VorlageLadenAsync();
+        _ = VorlageWechselnAsync();
+    }
+
+    /// <summary>Lädt die Vorlage der neuen Kategorie; scheitert es, bleibt keine Kategorie gewählt.</summary>
+    private async Task VorlageWechselnAsync()
+    {
+        if (!await Meldung.SicherAsync(() => VorlageLadenAsync()))
+        {
+            VorlageArt = null;
+        }
     }
 }
