@@ -77,6 +77,7 @@ public partial class ExportViewModel : ObservableObject, ISeite
     [ObservableProperty] private string? _diktatkuerzel;
 
     private bool _laedt;
+    private int _vorschauNr;
 
     partial void OnArtChanged(Exportart? value) => Neu();
 
@@ -94,12 +95,15 @@ public partial class ExportViewModel : ObservableObject, ISeite
     public async Task LadenAsync()
     {
         _laedt = true;
-        var e = await Daten.ExporteinstellungenAsync();
-        (Exportordner, SimbaExportordner, Ordnerbezeichnung, Ablagestruktur, Zeilenbildung, Buchungstext, KontierungMitliefern, ZahlungsauftragFalse, BelegbilderMitliefern, Stapelbezeichnung, StapelFestschreiben, Diktatkuerzel)
-            = (e.Exportordner, e.SimbaExportordner, e.Ordnerbezeichnung, e.Ablagestruktur, e.Zeilenbildung, e.Buchungstext, e.KontierungMitliefern, e.ZahlungsauftragFalse, e.BelegbilderMitliefern, e.Stapelbezeichnung, e.StapelFestschreiben, e.Diktatkuerzel);
-        Art ??= Arten[0];
-        Zeitraum ??= Zeitraeume[0];
-        _laedt = false;
+        try
+        {
+            var e = await Daten.ExporteinstellungenAsync();
+            (Exportordner, SimbaExportordner, Ordnerbezeichnung, Ablagestruktur, Zeilenbildung, Buchungstext, KontierungMitliefern, ZahlungsauftragFalse, BelegbilderMitliefern, Stapelbezeichnung, StapelFestschreiben, Diktatkuerzel)
+                = (e.Exportordner, e.SimbaExportordner, e.Ordnerbezeichnung, e.Ablagestruktur, e.Zeilenbildung, e.Buchungstext, e.KontierungMitliefern, e.ZahlungsauftragFalse, e.BelegbilderMitliefern, e.Stapelbezeichnung, e.StapelFestschreiben, e.Diktatkuerzel);
+            Art ??= Arten[0];
+            Zeitraum ??= Zeitraeume[0];
+        }
+        finally { _laedt = false; }
         await ProtokollLadenAsync();
         await VorschauAsync();
     }
@@ -117,8 +121,10 @@ public partial class ExportViewModel : ObservableObject, ISeite
     [RelayCommand]
     private async Task VorschauAsync()
     {
+        var nr = ++_vorschauNr;
         if (Bis < Von) { Hinweise = "Das Ende des Zeitraums liegt vor dem Beginn."; return; }
         var v = await Daten.ExportVorschauAsync(Auftrag());
+        if (nr != _vorschauNr) return;
         Zeilen.Clear();
         foreach (var z in v.Zeilen) Zeilen.Add(z);
         Summen.Clear();
