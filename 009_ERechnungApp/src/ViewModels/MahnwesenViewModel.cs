@@ -80,8 +80,9 @@ public partial class MahnwesenViewModel : ObservableObject, ISeite
     [RelayCommand] private async Task VorschlaegeLadenAsync()
     {
         var tag = DateOnly.FromDateTime(Stichtag);
+        var geladen = await Daten.MahnvorschlaegeAsync(tag);
         Vorschlaege.Clear();
-        foreach (var v in await Daten.MahnvorschlaegeAsync(tag)) Vorschlaege.Add(new MahnvorschlagZeile(v));
+        foreach (var v in geladen) Vorschlaege.Add(new MahnvorschlagZeile(v));
         var e = await Daten.MahneinstellungenAsync();                                          // Daten, die aktuell gespeichert sind
         Warnung = Verzug.FehlenderBasiszins(tag, e.Basiszinsen) ?? "";
         var naechste = Vorschlaege.Where(v => v.Gewaehlt).Select(v => v.V.NaechsteStufe.Stufe).DefaultIfEmpty(0).Min();
