@@ -115,17 +115,21 @@ public partial class OffenePostenViewModel : ObservableObject, ISeite
         if (offene.Count == 0) { Meldung.Info("Bitte offene Rechnungen anhaken oder eine auswählen."); return; }
         if (!Meldung.Frage($"{offene.Count} Rechnung(en) über zusammen {Anzeige.Euro(offene.Sum(e => e.Z.Offen))} heute als vollständig bezahlt buchen?")) return;
 
+        var gebucht = 0;
         await Meldung.SicherAsync(async () =>
         {
             foreach (var e in offene)
+            {
                 await Daten.ZahlungErfassenAsync(e.Z.BelegId, new Zahlung
                 {
                     Datum = DateOnly.FromDateTime(DateTime.Today),
                     Betrag = e.Z.Offen,
                     Bemerkung = "als bezahlt abgehakt (Offene Posten)",
                 });
+                gebucht++;
+            }
         });
-        await NachBuchungAsync($"{offene.Count} Rechnung(en) als bezahlt gebucht.");
+        await NachBuchungAsync($"{gebucht} von {offene.Count} Rechnung(en) als bezahlt gebucht.");
     }
 
     [RelayCommand]
