@@ -33,7 +33,11 @@ public partial class TextbausteineViewModel : StammdatenViewModel<Textbaustein>
 
     protected override Textbaustein NeuerEintrag() => new() { Bezeichnung = "Neuer Textbaustein", Art = Textbausteinart.Frei };
 
-    protected override void AuswahlGeaendert(Textbaustein t) => VorschauBerechnenAsync();
+    protected override async void AuswahlGeaendert(Textbaustein t)
+    {
+        try { await VorschauBerechnenAsync(); }
+        catch (Exception ex) { Vorschau = "Vorschau nicht möglich: " + ex.Message; }
+    }
 
     [RelayCommand]
     private async Task VorschauBerechnenAsync()
