@@ -623,10 +623,10 @@ public static class StandardLayout
             startpunkt.TopPadding = Unit.FromMillimeter(1);
             startpunkt.Borders.Top.Width = 0.5;
             Zelle(startpunkt.Cells[0], f.Name, f.Namenszusatz, f.Strasse, f.Plz + " " + f.Ort,
-                f.Geschaeftsfuehrer == null ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
-            Zelle(startpunkt.Cells[1], f.Telefon == null ? null : "Tel. " + f.Telefon, f.Email, f.Webseite, f.Handelsregister);
-            Zelle(startpunkt.Cells[2], f.Bankname, f.Iban == null ? null : "IBAN " + f.Iban, f.Bic == null ? null : "BIC " + f.Bic);
-            Zelle(startpunkt.Cells[3], f.Steuernummer == null ? null : "St.-Nr. " + f.Steuernummer, f.UStIdNr == null ? null : "USt-IdNr. " + f.UStIdNr);
+                string.IsNullOrWhiteSpace(f.Geschaeftsfuehrer) ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
+            Zelle(startpunkt.Cells[1], string.IsNullOrWhiteSpace(f.Telefon) ? null : "Tel. " + f.Telefon, f.Email, f.Webseite, f.Handelsregister);
+            Zelle(startpunkt.Cells[2], f.Bankname, string.IsNullOrWhiteSpace(f.Iban) ? null : "IBAN " + f.Iban, string.IsNullOrWhiteSpace(f.Bic) ? null : "BIC " + f.Bic);
+            Zelle(startpunkt.Cells[3], string.IsNullOrWhiteSpace(f.Steuernummer) ? null : "St.-Nr. " + f.Steuernummer, string.IsNullOrWhiteSpace(f.UStIdNr) ? null : "USt-IdNr. " + f.UStIdNr);
         }
         // Die Seitenzahl nur, wenn keine Elementvorlage sie festlegt.
         if (gestaltung.Elemente.Any(e => e.Typ == Elementtyp.Seitenzahl)) return;
