@@ -22,7 +22,11 @@ public partial class ZahlungsbedingungenViewModel : StammdatenViewModel<Zahlungs
 
     protected override Zahlungsbedingung NeuerEintrag() => new() { ZielTage = 30 };
 
-    protected override void AuswahlGeaendert(Zahlungsbedingung z) => VorschauBerechnenAsync();
+    protected override async void AuswahlGeaendert(Zahlungsbedingung z)
+    {
+        try { await VorschauBerechnenAsync(); }
+        catch (Exception ex) { Vorschau = "Vorschau nicht möglich: " + ex.Message; }
+    }
 
     protected override void VorDemSpeichern(Zahlungsbedingung z)
     {
