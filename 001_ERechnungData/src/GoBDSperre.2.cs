@@ -64,7 +64,7 @@ internal static class GoBDSperre
         // Vorfix-Prüfung (Prüf-Befund G2): Positionen / Zahlungen zu festgeschriebenen Belegen
         var betroffen = db.ChangeTracker.Entries<Belegposition>()
             .Where(p => p.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
-            .Select(p => p.Entity.BelegId)
+            .SelectMany(p => new[] { p.Entity.BelegId, p.Property(x => x.BelegId).OriginalValue })
             .Where(id => id > 0)
             .Distinct()
             .ToList();
