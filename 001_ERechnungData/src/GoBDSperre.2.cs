@@ -20,11 +20,11 @@ public class GoBDVerletzungException : InvalidOperationException
 /// </summary>
 internal static class GoBDSperre
 {
-    // Änderungen an diesen Feldern auf festgeschriebenen Belegen bleiben zulässig (1)
+    // Änderungen an diesen Feldern auf festgeschriebenen Belegen bleiben zulässig
     private static readonly HashSet<string> ErlaubteAenderungen = new()
     {
         nameof(Beleg.Status), nameof(Beleg.StorniertDurchBelegId),
-        // Matching/Mahnung sind keine rückwirkenden Grundlagenänderungen (S6/H2):
+        // Matching/Mahnung sind keine rückwirkenden Grundlagenänderungen:
         nameof(Beleg.VerrechnetInBelegId), nameof(Beleg.Mahnstufe),
         nameof(Beleg.LetzteMahnungAm), nameof(Beleg.LastschriftDateiAm), nameof(Beleg.Version)
     };
@@ -51,17 +51,17 @@ internal static class GoBDSperre
                     $"({string.Join(", ", geaendert)}). Bitte „Neu bearbeiten“ (Storno + Korrektur) verwenden.");
         }
 
-        // Versandprotokolle (DE1) — fortlaufendes Protokoll der Versandvorgänge
+        // Versandprotokolle — fortlaufendes Protokoll der Versandvorgänge
         if (db.ChangeTracker.Entries<Versandprotokoll>()
             .Any(v => v.State is EntityState.Modified or EntityState.Deleted))
             throw new GoBDVerletzungException("Versandprotokolle dürfen nicht geändert oder gelöscht werden.");
 
-        // Layoutversionen (G44c) — fortlaufendes Protokoll aller Versionen
+        // Layoutversionen — fortlaufendes Protokoll aller Versionen
         if (db.ChangeTracker.Entries<Layoutversion>()
             .Any(v => v.State is EntityState.Modified or EntityState.Deleted))
             throw new GoBDVerletzungException("Layoutversionen dürfen nicht geändert oder gelöscht werden.");
 
-        // Vorfix-Prüfung (Prüf-Befund G2): Positionen / Zahlungen zu festgeschriebenen Belegen
+        // Positionen / Zahlungen zu festgeschriebenen Belegen
         var betroffen = db.ChangeTracker.Entries<Belegposition>()
             .Where(p => p.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
             .SelectMany(p => new[] { p.Entity.BelegId, p.Property(x => x.BelegId).OriginalValue })

@@ -88,7 +88,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         "Die SHA-256-Prüfsumme in belege.csv bezieht sich auf PDF und XML eines Belegs (siehe Verfahrensdokumentation).";
 
     // ------------------------------------------------------------------------
-    // Mail: Versand (M9) – Einstellungen
+    // Mail: Versand – Einstellungen
     // ------------------------------------------------------------------------
 
     /// <summary>Alle Einstellungen mit dem Präfix <c>Mail.</c>.</summary>
@@ -341,7 +341,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     }
 
     // ------------------------------------------------------------------------
-    // Festschreiben und Versand (M9) – lokale Abbildung der Portalregeln
+    // Festschreiben und Versand – lokale Abbildung der Portalregeln
     // ------------------------------------------------------------------------
 
     private static string Belegdateiname(Beleg b) => Festschreibung.Dateiname(b.Nummer ?? "Entwurf");
