@@ -1,4 +1,4 @@
-// Stand-in for the maker's licence server, which the online licence check of 006 (Onlinelizenz.2.cs,
+// Stand-in for the maker's licence server, which the online licence check of ERechnung.Anwendung (Onlinelizenz.2.cs,
 // HttpLizenzserver) reaches under OBVOLIN_LIZENZSERVER. It always refuses: every check is answered
 // "gesperrt", and the answer carries no signature, since the stand-in holds no key of the maker.
 using System.Text;

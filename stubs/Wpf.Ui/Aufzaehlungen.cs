@@ -1,10 +1,10 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the enums that 009's
-// XAML and C# name, with only the members 009 uses.
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the enums that ERechnung.App's
+// XAML and C# name, with only the members ERechnung.App uses.
 namespace Wpf.Ui.Controls;
 
 /// <summary>
 /// Symbole. Der Wert ist der Zeichencode, den <see cref="SymbolIcon"/> in der Schrift „Segoe Fluent Icons“ zeigt;
-/// die benannten Glieder tragen das Zeichen gleicher Bedeutung. 009 wandelt auch Zahlen in diesen Typ
+/// die benannten Glieder tragen das Zeichen gleicher Bedeutung. ERechnung.App wandelt auch Zahlen in diesen Typ
 /// (z. B. <c>(SymbolRegular)57544</c>); sie bleiben als Wert erhalten.
 /// </summary>
 public enum SymbolRegular

@@ -1,5 +1,5 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the XAML namespace
-// that 009's files name (xmlns:ui="http://schemas.lepo.co/wpfui/2022/xaml") points at the stand-in's namespaces.
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the XAML namespace
+// that ERechnung.App's files name (xmlns:ui="http://schemas.lepo.co/wpfui/2022/xaml") points at the stand-in's namespaces.
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.lepo.co/wpfui/2022/xaml", "Wpf.Ui")]

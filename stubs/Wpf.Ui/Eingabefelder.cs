@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the input fields
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the input fields
 // (TextBox, PasswordBox, NumberBox) with placeholder text; their looks are in Steuerelemente.xaml.
 using System.Globalization;
 using System.Windows;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the window
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the window
 // (FluentWindow) and the title bar (TitleBar) that draws the title and the window buttons itself.
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the buttons
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the buttons
 // (Button with Appearance and Icon, HyperlinkButton, CardAction); their looks are in Steuerelemente.xaml.
 using System.Windows;
 using System.Windows.Controls.Primitives;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the markup extensions
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the markup extensions
 // {ui:SymbolIcon X} and {ui:ThemeResource X}.
 using System.Windows;
 using System.Windows.Markup;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: SymbolIcon (a glyph of
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: SymbolIcon (a glyph of
 // the "Segoe Fluent Icons" font) and Image.
 using System.Windows;
 using System.Windows.Controls;

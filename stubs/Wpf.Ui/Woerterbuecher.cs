@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in 009_ERechnungApp: the resource
+// Stand-in for the WPF-UI library (NuGet WPF-UI), written from its use in ERechnung.App: the resource
 // dictionaries for App.xaml (<ui:ThemesDictionary Theme="Light"/>, <ui:ControlsDictionary/>).
 using System.Windows;
 using System.Windows.Media;
@@ -12,7 +12,7 @@ public enum ApplicationTheme
 }
 
 /// <summary>
-/// Die Pinsel des Themas (helle Farben von Windows 11). Darunter die Schlüssel, die 009 mit DynamicResource,
+/// Die Pinsel des Themas (helle Farben von Windows 11). Darunter die Schlüssel, die ERechnung.App mit DynamicResource,
 /// ThemeResource und SetResourceReference nennt, und die, die die Vorlagen in Steuerelemente.xaml brauchen.
 /// </summary>
 public class ThemesDictionary : ResourceDictionary
@@ -43,7 +43,7 @@ public class ThemesDictionary : ResourceDictionary
         }
     }
 
-    /// <summary>Das Thema; 009 nutzt nur das helle.</summary>
+    /// <summary>Das Thema; ERechnung.App nutzt nur das helle.</summary>
     public ApplicationTheme Theme { get; set; } = ApplicationTheme.Light;
 }
 

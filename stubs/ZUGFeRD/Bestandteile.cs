@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package ZUGFeRD-csharp (s2industries.ZUGFeRD), written from its callers in
-// 002_ERechnungExport (ERechnungErzeuger.cs, ERechnungPruefer.cs/.2.cs): parties, lines and tax groups.
+// ERechnung.Export (ERechnungErzeuger.cs, ERechnungPruefer.cs/.2.cs): parties, lines and tax groups.
 namespace s2industries.ZUGFeRD;
 
 /// <summary>Verkäufer oder Käufer (BG-4/BG-7) mit Anschrift.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package ZUGFeRD-csharp (s2industries.ZUGFeRD), written from its callers in
-// 002_ERechnungExport (ERechnungErzeuger.cs, ERechnungPruefer.cs/.2.cs): enums and code lists.
+// ERechnung.Export (ERechnungErzeuger.cs, ERechnungPruefer.cs/.2.cs): enums and code lists.
 namespace s2industries.ZUGFeRD;
 
 /// <summary>Rechnungsart; der Wert ist der UNTDID-1001-Typcode (BT-3).</summary>

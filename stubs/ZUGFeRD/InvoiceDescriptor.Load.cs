@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package ZUGFeRD-csharp (s2industries.ZUGFeRD), written from its callers in
-// 002_ERechnungExport (ERechnungPruefer.cs/.2.cs): reads CII XML back into the members the checks use.
+// ERechnung.Export (ERechnungPruefer.cs/.2.cs): reads CII XML back into the members the checks use.
 using System.Globalization;
 using System.Xml.Linq;
 

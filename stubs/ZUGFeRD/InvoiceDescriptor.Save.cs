@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package ZUGFeRD-csharp (s2industries.ZUGFeRD), written from its callers in
-// 002_ERechnungExport (ERechnungErzeuger.cs): writes the invoice as UN/CEFACT CII XML (ZUGFeRD 2.3 / Factur-X / XRechnung).
+// ERechnung.Export (ERechnungErzeuger.cs): writes the invoice as UN/CEFACT CII XML (ZUGFeRD 2.3 / Factur-X / XRechnung).
 using System.Globalization;
 using System.Text;
 using System.Xml;

@@ -1,5 +1,5 @@
 // Stand-in for the NuGet package ZUGFeRD-csharp (s2industries.ZUGFeRD), written from its callers in
-// 002_ERechnungExport (ERechnungErzeuger.cs, ERechnungPruefer.cs/.2.cs): the invoice and what the callers set.
+// ERechnung.Export (ERechnungErzeuger.cs, ERechnungPruefer.cs/.2.cs): the invoice and what the callers set.
 namespace s2industries.ZUGFeRD;
 
 /// <summary>Eine Rechnung im Sinne der EN 16931, wie sie als CII-XML geschrieben (<see cref="Save"/>)

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ERechnung.Tests.Anwendung.Start;
 
-/// <summary>Start, Ersteinrichtung, Anmeldung, Benutzer, Passwort vergessen und Prüfpflicht, wie 009 sie aufruft.</summary>
+/// <summary>Start, Ersteinrichtung, Anmeldung, Benutzer, Passwort vergessen und Prüfpflicht, wie ERechnung.App sie aufruft.</summary>
 public class AnmeldungTests : Arbeitsplatz
 {
     /// <summary>So liest App.xaml.cs die Einstellung beim Öffnen einer lokalen Datenbank.</summary>

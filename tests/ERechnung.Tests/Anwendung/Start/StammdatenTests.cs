@@ -6,7 +6,7 @@ using ERechnung.Core.Sicherheit;
 
 namespace ERechnung.Tests.Anwendung.Start;
 
-/// <summary>Einstellungen, Firmendaten, Stammdatenpflege und CSV-Import über IDatenzugriff, wie 009 sie aufruft.</summary>
+/// <summary>Einstellungen, Firmendaten, Stammdatenpflege und CSV-Import über IDatenzugriff, wie ERechnung.App sie aufruft.</summary>
 public class StammdatenTests : Arbeitsplatz
 {
     [Fact]
