@@ -66,7 +66,7 @@ public class ERechnungDbContext : DbContext
             e.HasOne(a => a.Steuersatz).WithMany().HasForeignKey(a => a.SteuersatzId).OnDelete(DeleteBehavior.Restrict);
         });
 
-        // Abo: ein Abrechnungsrhythmus für eine Rechnung (REQ-068/069).
+        // Abo: ein Abrechnungsrhythmus für eine Rechnung.
         mb.Entity<Abo>(e =>
         {
             e.HasIndex(a => a.NaechsteRechnungAm);
@@ -85,7 +85,7 @@ public class ERechnungDbContext : DbContext
             e.HasIndex(b => new { b.Art, b.Nummer }).IsUnique();
             e.HasIndex(b => b.Datum);
             e.HasIndex(b => b.Status);
-            e.Property(b => b.Nummer).HasMaxLength(36);
+            e.Property(b => b.Nummer).HasMaxLength(Core.Nummern.Nummernformat.MaxLaenge);
             e.HasOne(b => b.Kunde).WithMany().HasForeignKey(b => b.KundeId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne(b => b.Projekt).WithMany().HasForeignKey(b => b.ProjektId).OnDelete(DeleteBehavior.Restrict);
             e.HasMany(b => b.Positionen).WithOne().HasForeignKey(p => p.BelegId).OnDelete(DeleteBehavior.Cascade);

@@ -46,8 +46,8 @@ internal static class GoBDSperre
             {
                 // The original value is read, so clearing FestgeschriebenAm in the same save does
                 // not escape the lock; documents that were never finalised are not checked.
-                var waszurvorher = e.OriginalValues.GetValue<DateTime?>("FestgeschriebenAm");
-                if (waszurvorher == null) continue;
+                var festgeschriebenAm = e.OriginalValues.GetValue<DateTime?>("FestgeschriebenAm");
+                if (festgeschriebenAm == null) continue;
 
                 // A finalised Beleg may not be deleted, whatever else changed.
                 if (e.State == EntityState.Deleted)

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 namespace ERechnung.Data;
 
 /// <summary>
-/// Vorbelegung der Stammdaten beim ersten Start (SPEC §10): Steuersätze,
+/// Vorbelegung der Stammdaten beim ersten Start: Steuersätze,
 /// Nummernkreise, Zahlungsbedingungen, Textbausteine.
 /// </summary>
 public static class Vorbelegung
@@ -235,7 +235,7 @@ public static class Vorbelegung
     /// <summary>
     /// Übernimmt – falls noch keine Bankkonten gepflegt sind – die bank-
     /// verbindlichen Angaben des Unternehmensstamms als Standard-Bankkonto
-    /// (einmalig nach der Einführung der Bankkonten, SPEC §5-4-3-a).
+    /// (einmalig nach der Einführung der Bankkonten).
     /// </summary>
     private static async Task BankkontoUebernehmenAsync(
         ERechnungDbContext db, CancellationToken ct)

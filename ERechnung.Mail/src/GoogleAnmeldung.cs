@@ -204,10 +204,10 @@ public sealed class GoogleAnmeldung
 
     private static int FreierPort()
     {
-        var schutz = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        schutz.Start();
-        try { return ((IPEndPoint)schutz.LocalEndpoint).Port; }
-        finally { schutz.Stop(); }
+        var lauscher = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        lauscher.Start();
+        try { return ((IPEndPoint)lauscher.LocalEndpoint).Port; }
+        finally { lauscher.Stop(); }
     }
 
     /// <summary>Wartet auf die Rückkehr von Google, prüft die Antwort-Kennung (CSRF-Schutz) und zeigt dem Browser eine Abschlussseite. Gibt den Bestätigungsschlüssel zurück.</summary>

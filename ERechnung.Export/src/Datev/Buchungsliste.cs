@@ -40,7 +40,7 @@ public static class Buchungsliste
     /// <summary>Dateiname der Belegkopie im Ordner <see cref="Belegordner"/>: die Belegnummer,
     /// ersatzweise die Kennung des Belegs.</summary>
     public static string Belegdatei(Exportbeleg e) =>
-        Sicher(e.Beleg.Nummer ?? $"Beleg-{((Entitaet)e.Beleg).Id}") + ".pdf";
+        Sicher(e.Beleg.Nummer ?? $"Beleg-{e.Beleg.Id}") + ".pdf";
 
     /// <summary>Ersetzt Zeichen, die in Windows-Dateinamen ungültig sind.</summary>
     public static string Sicher(string name)

@@ -189,7 +189,7 @@ public static class DatevExtf
                 // Only day and month are written. The year is taken from the period in the header
                 // line.
                 Setze("Belegdatum", bg.Datum.ToString("ddMM", CultureInfo.InvariantCulture));
-                Setze("Belegfeld 1", T(bg.Nummer, 36));
+                Setze("Belegfeld 1", T(bg.Nummer, Core.Nummern.Nummernformat.MaxLaenge));
                 // The due date goes only on debit lines; credit lines leave Belegfeld 2 empty.
                 if (faellig is { } fd && z.Betrag > 0)
                     Setze("Belegfeld 2", T(fd.ToString("ddMMyy", CultureInfo.InvariantCulture), 12));
@@ -256,9 +256,9 @@ public static class DatevExtf
             var cells = new string[Debitorenspalten.Length];
             // A non-blank company name makes the record a company; otherwise the person name
             // fields are used.
-            var firma = !string.IsNullOrWhiteSpace(kunde.Firmenname);
+            var istFirma = !string.IsNullOrWhiteSpace(kunde.Firmenname);
             cells[0] = kunde.Debitorennummer!.Value.ToString(CultureInfo.InvariantCulture);
-            if (firma)
+            if (istFirma)
                 cells[1] = T(kunde.Firmenname!, 50);
             else
             {
@@ -266,7 +266,7 @@ public static class DatevExtf
                 cells[3] = T(kunde.Nachname!, 30);
                 cells[4] = T(kunde.Vorname ?? "", 30);
             }
-            cells[6] = firma ? "2" : "1"; // 1 = natürliche Person, 2 = Unternehmen
+            cells[6] = istFirma ? "2" : "1"; // 1 = natürliche Person, 2 = Unternehmen
             cells[7] = T(kunde.Anzeigename, 15);
             // The first two characters are taken as the country prefix and the rest as the number,
             // cut to 13. IDs of two characters or less are skipped.

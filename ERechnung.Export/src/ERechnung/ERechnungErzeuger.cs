@@ -58,9 +58,8 @@ public static class ERechnungErzeuger
       // document without one.
       if (string.IsNullOrWhiteSpace(beleg.Nummer))
          throw new InvalidOperationException("Der Beleg hat noch keine Nummer.");
-      decimal vorauszahlung = beleg.Vorauszahlung;
       // The prepayment is passed in so that the amount payable already has it deducted.
-      summen = Belegrechner.Berechne(beleg, vorauszahlung);
+      summen = Belegrechner.Berechne(beleg, beleg.Vorauszahlung);
       var werte = summen.Positionen.ToDictionary(w => w.Reihenfolge);
 
       // The currency code must match a CurrencyCodes name, ignoring case; anything else throws.

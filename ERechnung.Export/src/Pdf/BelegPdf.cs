@@ -12,14 +12,14 @@ using PdfSharp.Pdf.IO;
 namespace ERechnung.Export.Pdf;
 
 /// <summary>
-/// Erzeugt die lesbare Fassung des Beleges (8.4 bis 8.6): erst das MigraDoc-Dokument, dann die daraus
+/// Erzeugt die lesbare Fassung des Beleges: erst das MigraDoc-Dokument, dann die daraus
 /// errechnete XRechnung, danach die PDF/A-3-Datei mit eingebettetem XML.
 /// </summary>
 public static class BelegPdf
 {
     /// <param name="zeitpunkt">
-    /// 8.6.6.4: Erstellungszeitpunkt. <c>null</c> übernimmt die aktuelle Zeit; bei Proben und
-    /// Tests (8.4.3) wird ein fester vorgegeben, damit die Datei reproduzierbar bleibt.
+    /// Erstellungszeitpunkt. <c>null</c> übernimmt die aktuelle Zeit; bei Proben und
+    /// Tests wird ein fester vorgegeben, damit die Datei reproduzierbar bleibt.
     /// </param>
     public static BelegDateien Erzeuge(
         Beleg beleg, Firma firma, ERechnungOptionen? optionen = null, DateTime? zeitpunkt = null)
@@ -34,7 +34,7 @@ public static class BelegPdf
         FacturXAnhang? anhang = null;
         // Only invoice documents receive XML and an attachment; for all others Xml stays null and
         // the PDF has no embedded file.
-        if (beleg.IstRechnungsbeleg) // 8.3.7
+        if (beleg.IstRechnungsbeleg)
         {
             xml = ERechnungErzeuger.ErzeugeXml(beleg, firma, optionen);
             // Any format other than Extended or XRechnung is labelled as the EN 16931 profile.
@@ -50,9 +50,9 @@ public static class BelegPdf
     }
 
     /// <summary>
-    /// Druckausgabe nach 9.36.2.4: dasselbe kaufmännische Dokument auf Briefpapier, ohne XRechnung.
+    /// Druckausgabe: dasselbe kaufmännische Dokument auf Briefpapier, ohne XRechnung.
     /// <paramref name="abzuege"/> ersetzt als vollständige Abzugsliste die Anzahlungszeilen,
-    /// <paramref name="layout"/> verschiebt den Anschriftblock in die Briefpapier-Fenster (9.36.9.9).
+    /// <paramref name="layout"/> verschiebt den Anschriftblock in die Briefpapier-Fenster.
     /// </summary>
     public static byte[] ErzeugeDruck(
         Beleg beleg, Firma firma, Briefkopf briefkopf,
@@ -70,7 +70,7 @@ public static class BelegPdf
 
 /// <summary>
 /// Prüft die eigenen PDF/A-3-Dateien gegen die von PDF/A verlangten Merkmale, soweit sie sich an der
-/// Struktur der Datei prüfen lassen: <c>docs/8-pdf-erzeugung.md</c> 8.6.20.
+/// Struktur der Datei prüfen lassen.
 /// </summary>
 public static partial class PdfA3Pruefer
 {
@@ -83,7 +83,7 @@ public static partial class PdfA3Pruefer
 
     /// <param name="erwarteXml">
     /// Bei Angeboten, Bestellungen und Mahnungen gibt es kein eingebettetes XML und keine
-    /// Erweiterungsschemata (7.24.13, 7.25.11).
+    /// Erweiterungsschemata.
     /// </param>
     public static IReadOnlyList<string> Pruefe(byte[] pdfBytes, bool erwarteXml)
     {
@@ -97,7 +97,7 @@ public static partial class PdfA3Pruefer
     {
         var problem = new List<string>();
 
-        // 8.6.20.1 Dateiaufbau: PDF 1.7, Binärkennung in Zeile 2.
+        // Dateiaufbau: PDF 1.7, Binärkennung in Zeile 2.
         var kopf = System.Text.Encoding.ASCII.GetString(pdfBytes, 0, 8);
         if (!kopf.StartsWith("%PDF-1.7", StringComparison.Ordinal))
             problem.Add($"PDF-Version {kopf} statt 1.7.");
@@ -105,7 +105,7 @@ public static partial class PdfA3Pruefer
         using var geladen = PdfReader.Open(new MemoryStream(pdfBytes), PdfDocumentOpenMode.ReadOnly);
         var katalog = geladen.Internals.Catalog;
 
-        // 8.6.20.1 Keine Verschlüsselung.
+        // Keine Verschlüsselung.
         if (System.Text.Encoding.Latin1.GetString(pdfBytes).Contains("/Encrypt"))
             problem.Add("PDF ist verschlüsselt (in PDF/A unzulässig).");
 
@@ -115,7 +115,7 @@ public static partial class PdfA3Pruefer
         if (!zeile2.StartsWith('%') || zeile2.Count(c => c > 127) < 4)
             problem.Add("Binärkennung in Zeile 2 fehlt.");
 
-        // 8.6.20.3 XMP: pdfaid 3B, Producer, Titel und Factur-X-Erweiterung widersprechen sich nicht.
+        // XMP: pdfaid 3B, Producer, Titel und Factur-X-Erweiterung widersprechen sich nicht.
         var xmp = Metadaten(geladen);
         if (xmp == null)
             problem.Add("XMP-Metadaten fehlen.");
@@ -139,7 +139,7 @@ public static partial class PdfA3Pruefer
                 problem.Add("Factur-X-XMP-Erweiterung fehlt.");
         }
 
-        // 8.6.20.4 OutputIntent mit GTS_PDFA1 und ICC-Profil.
+        // OutputIntent mit GTS_PDFA1 und ICC-Profil.
         var intents = katalog.Elements.GetArray("/OutputIntents");
         if (intents is null || intents.Elements.Count == 0)
             problem.Add("OutputIntent fehlt.");
@@ -152,7 +152,7 @@ public static partial class PdfA3Pruefer
             if (intent?.Elements["/DestOutputProfile"] == null) problem.Add("ICC-Profil im OutputIntent fehlt.");
         }
 
-        // 8.6.20.6 Sämtliche Schriften eingebettet.
+        // Sämtliche Schriften eingebettet.
         foreach (var objekt in geladen.Internals.GetAllObjects().OfType<PdfDictionary>())
         {
             if (objekt.Elements.GetName("/Type") != "/FontDescriptor") continue;
@@ -160,7 +160,7 @@ public static partial class PdfA3Pruefer
                 problem.Add($"Schrift nicht eingebettet: {objekt.Elements.GetName("/FontName")}.");
         }
 
-        // 8.6.20.21 Eingebettetes XML: Anhang mit passendem Namen und Beziehung, /AF im Katalog.
+        // Eingebettetes XML: Anhang mit passendem Namen und Beziehung, /AF im Katalog.
         var xml = LeseEingebetteteXml(geladen, out var spec);
         if (erwarteXml)
         {
@@ -179,7 +179,7 @@ public static partial class PdfA3Pruefer
     }
 
     /// <summary>
-    /// Prüft eine Vorlagen-PDF darauf, ob sie als Briefpapier übernommen werden kann (9.36.2.1): nicht
+    /// Prüft eine Vorlagen-PDF darauf, ob sie als Briefpapier übernommen werden kann: nicht
     /// verschlüsselt, sämtliche Schriften eingebettet. Ergebnis ist die deutschsprachige Trefferliste;
     /// leer heißt übernehmbar.
     /// </summary>

@@ -4,7 +4,7 @@ namespace ERechnung.Export.Pdf;
 
 /// <summary>
 /// Deutsche Bezeichnungen des Belegkopfes; anders als die XML-Texte sind sie für den Empfänger
-/// bestimmt (deshalb Umlaute: Regel 3).
+/// bestimmt (deshalb Umlaute).
 /// </summary>
 public static class Belegtexte
 {
@@ -39,7 +39,7 @@ public static class Belegtexte
     };
 
     /// <summary>Deutsche Kurzform einer Mengeneinheit; unbekannte Codes bleiben unverändert
-    /// (die Einheit steht immer zusammen mit dem Code, 8.5.4).</summary>
+    /// (die Einheit steht immer zusammen mit dem Code).</summary>
     public static string Einheit(string code) => code.ToUpperInvariant() switch
     {
         "H87" or "C62" => "Stk.",

@@ -84,10 +84,10 @@ public static class PdfA3
     renderer.PdfDocument.Save(pdf, false);
     pdf.Position = 0;
 
-    using var akuell = PdfReader.Open(pdf, PdfDocumentOpenMode.Modify);
+    using var aktuell = PdfReader.Open(pdf, PdfDocumentOpenMode.Modify);
     // Ausgabe als PDF 1.7.
-    akuell.Version = 17;
-    var info = akuell.Info;
+    aktuell.Version = 17;
+    var info = aktuell.Info;
     info.Title = dokument.Info.Title ?? "";
     info.Author = dokument.Info.Author ?? "";
     info.Subject = dokument.Info.Subject ?? "";
@@ -96,10 +96,10 @@ public static class PdfA3
     info.ModificationDate = jetzt;
 
     if (anhang is not null)
-      BetteXmlEin(akuell, anhang, jetzt);
+      BetteXmlEin(aktuell, anhang, jetzt);
 
     using var ausgabe = new MemoryStream();
-    akuell.Save(ausgabe, false);
+    aktuell.Save(ausgabe, false);
     var daten = ausgabe.ToArray();
 
     // XMP aus den Angaben des gespeicherten Stands bauen.

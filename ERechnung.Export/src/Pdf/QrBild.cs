@@ -36,19 +36,19 @@ public static class QrBild
     // px.
     var groesse = matrix.GetLength(0) * pixelProModul;
     var gefiltert = new MemoryStream();
-    var quiet = new byte[1 + groesse * 3]; // 1 Filterbyte + RGB je Pixel
+    var zeile = new byte[1 + groesse * 3]; // 1 Filterbyte + RGB je Pixel
     for (var y = 0; y < groesse; y++)
     {
       // Filter type 0 means the row bytes are stored unfiltered.
-      quiet[0] = 0;
+      zeile[0] = 0;
       for (var x = 0; x < groesse; x++)
       {
         // Integer division maps each pixel back to its module.
         var schwarz = matrix[x / pixelProModul, y / pixelProModul];
         var grau = schwarz ? (byte)0 : (byte)255;
-        quiet[1 + x * 3] = quiet[2 + x * 3] = quiet[3 + x * 3] = grau;
+        zeile[1 + x * 3] = zeile[2 + x * 3] = zeile[3 + x * 3] = grau;
       }
-      gefiltert.Write(quiet);
+      gefiltert.Write(zeile);
     }
     return PngSchreiber.Rgb(groesse, groesse, gefiltert.ToArray());
   }

@@ -246,14 +246,14 @@ public static class StandardLayout
 
         // Der QR-Code im Inhalt — nur, wenn kein Layoutelement «QR-Code» ihn schon trägt.
         // Fehlt die Rechnungsnummer noch, bleibt sein Platz reserviert.
-        var layutHatQr = gestaltung.Elemente.Any(e => e.Typ == Elementtyp.GiroCode);
+        var layoutHatQr = gestaltung.Elemente.Any(e => e.Typ == Elementtyp.GiroCode);
         // Only one QR code is drawn: when a layout element of type QR code exists, the code goes
         // there instead of into the content.
-        var epcText = hatZahlung && k.F.QrCodeDrucken && gestaltung.QrCodeImInhalt && !layutHatQr
+        var epcText = hatZahlung && k.F.QrCodeDrucken && gestaltung.QrCodeImInhalt && !layoutHatQr
             ? EpcQrCode.Erzeuge(b, k.F, k.S) : null;
         // The placeholder appears only when no code could be generated, the document still has no
         // number, and a code would become possible once it does.
-        var platzhalter = k.F.QrCodeDrucken && hatZahlung && gestaltung.QrCodeImInhalt && !layutHatQr
+        var platzhalter = k.F.QrCodeDrucken && hatZahlung && gestaltung.QrCodeImInhalt && !layoutHatQr
                           && epcText == null && EpcQrCode.OhneNummer(b) && EpcQrCode.Moeglich(b, k.F, k.S);
         if (epcText != null || platzhalter)
         {
@@ -560,13 +560,13 @@ public static class StandardLayout
                 var seiten = rest.IndexOf("{Seiten}", StringComparison.Ordinal);
                 // The earlier of the two markers is handled first. "{Seite}" is not a prefix of
                 // "{Seiten}", so the two do not get confused.
-                var vorAbsatz = new[] { seite, seiten }.Where(x => x >= 0).DefaultIfEmpty(-1).Min();
-                if (vorAbsatz < 0) { p.AddText(rest); break; }
-                if (vorAbsatz > 0) p.AddText(rest[..vorAbsatz]);
+                var marke = new[] { seite, seiten }.Where(x => x >= 0).DefaultIfEmpty(-1).Min();
+                if (marke < 0) { p.AddText(rest); break; }
+                if (marke > 0) p.AddText(rest[..marke]);
                 // When both indices are equal and not negative, the match is "{Seiten}", which
                 // becomes the total page count.
-                if (vorAbsatz == seiten) { p.AddNumPagesField(); rest = rest[(vorAbsatz + "{Seiten}".Length)..]; }
-                else { p.AddPageField(); rest = rest[(vorAbsatz + "{Seite}".Length)..]; }
+                if (marke == seiten) { p.AddNumPagesField(); rest = rest[(marke + "{Seiten}".Length)..]; }
+                else { p.AddPageField(); rest = rest[(marke + "{Seite}".Length)..]; }
             }
         }
     }
@@ -619,14 +619,14 @@ public static class StandardLayout
             var fak = k.Breite / 165;
             foreach (var mm in new[] { 50, 45, 45, 25 })
                 tab.AddColumn(Unit.FromMillimeter(mm * fak));
-            var startpunkt = tab.AddRow();
-            startpunkt.TopPadding = Unit.FromMillimeter(1);
-            startpunkt.Borders.Top.Width = 0.5;
-            Zelle(startpunkt.Cells[0], f.Name, f.Namenszusatz, f.Strasse, f.Plz + " " + f.Ort,
+            var zeile = tab.AddRow();
+            zeile.TopPadding = Unit.FromMillimeter(1);
+            zeile.Borders.Top.Width = 0.5;
+            Zelle(zeile.Cells[0], f.Name, f.Namenszusatz, f.Strasse, f.Plz + " " + f.Ort,
                 string.IsNullOrWhiteSpace(f.Geschaeftsfuehrer) ? null : "Geschäftsführung: " + f.Geschaeftsfuehrer);
-            Zelle(startpunkt.Cells[1], string.IsNullOrWhiteSpace(f.Telefon) ? null : "Tel. " + f.Telefon, f.Email, f.Webseite, f.Handelsregister);
-            Zelle(startpunkt.Cells[2], f.Bankname, string.IsNullOrWhiteSpace(f.Iban) ? null : "IBAN " + f.Iban, string.IsNullOrWhiteSpace(f.Bic) ? null : "BIC " + f.Bic);
-            Zelle(startpunkt.Cells[3], string.IsNullOrWhiteSpace(f.Steuernummer) ? null : "St.-Nr. " + f.Steuernummer, string.IsNullOrWhiteSpace(f.UStIdNr) ? null : "USt-IdNr. " + f.UStIdNr);
+            Zelle(zeile.Cells[1], string.IsNullOrWhiteSpace(f.Telefon) ? null : "Tel. " + f.Telefon, f.Email, f.Webseite, f.Handelsregister);
+            Zelle(zeile.Cells[2], f.Bankname, string.IsNullOrWhiteSpace(f.Iban) ? null : "IBAN " + f.Iban, string.IsNullOrWhiteSpace(f.Bic) ? null : "BIC " + f.Bic);
+            Zelle(zeile.Cells[3], string.IsNullOrWhiteSpace(f.Steuernummer) ? null : "St.-Nr. " + f.Steuernummer, string.IsNullOrWhiteSpace(f.UStIdNr) ? null : "USt-IdNr. " + f.UStIdNr);
         }
         // Die Seitenzahl nur, wenn keine Elementvorlage sie festlegt.
         if (gestaltung.Elemente.Any(e => e.Typ == Elementtyp.Seitenzahl)) return;
@@ -721,7 +721,7 @@ public static class StandardLayout
         var iGesamt = Index("Gesamt");
         // Only an empty list means measuring. Null means no breaks, and a filled list means forced
         // breaks.
-        var unballig = umbrueche is { Count: 0 }; // Umbrüche messen: in jeder Tabelle die Position mitschreiben
+        var messen = umbrueche is { Count: 0 }; // Umbrüche messen: in jeder Tabelle die Position mitschreiben
 
         var werte = s.Positionen.ToDictionary(w => w.Reihenfolge);
         var posNr = 0;
@@ -741,12 +741,12 @@ public static class StandardLayout
                 tabelle = NeueTabelle(sec, spalten, mitKopf: true);
                 Uebertrag(tabelle, spalten, iGesamt, "Übertrag", uebertrag);
             }
-            else if (unballig && i > 0)
+            else if (messen && i > 0)
                 // Beim Messen bekommt jede Position eine eigene Tabelle, damit sich ihre Seite ermitteln lässt.
                 tabelle = NeueTabelle(sec, spalten, mitKopf: false);
 
             // The tag is read back by SeitenDerPositionen to tell which page each item starts on.
-            if (unballig) tabelle.Tag = i; // die Positionszeilen messen: welche Druckseite die Zeile trägt
+            if (messen) tabelle.Tag = i; // die Positionszeilen messen: welche Druckseite die Zeile trägt
             var zeile = tabelle.AddRow();
             if (p.Art == Positionsart.Zwischenueberschrift)
             {
@@ -971,7 +971,7 @@ public static class StandardLayout
         foreach (var a in abschlaege)
         {
             var z = tab.AddRow();
-            z.Cells[0].AddParagraph((a.AbschlagNummer is { } n ? $"{n}. Abschlag, " : "") + "Nr. " + a.Nummer);
+            z.Cells[iBez].AddParagraph((a.AbschlagNummer is { } n ? $"{n}. Abschlag, " : "") + "Nr. " + a.Nummer);
             z.Cells[iDatum].AddParagraph(a.Datum.ToString("dd.MM.yyyy", De));
             z.Cells[iNetto].AddParagraph(Euro(a.Netto));
             z.Cells[iSteuer].AddParagraph(Euro(a.Steuer));
