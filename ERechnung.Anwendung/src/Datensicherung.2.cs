@@ -47,7 +47,7 @@ public static class Datensicherung
     {
         Directory.CreateDirectory(zielordner);
         await using var db = await factory.CreateDbContextAsync(ct);
-        var db2 = Datenbankpfad(db);
+        var dbPfad = Datenbankpfad(db);
         var archiv = await ArchivordnerAsync(db, ct);
         var firmenname = (await db.Firmen.AsNoTracking().FirstOrDefaultAsync(ct))?.Name ?? "";
         var anzahlBelege = await db.Belege.CountAsync(ct);
@@ -57,7 +57,7 @@ public static class Datensicherung
         try
         {
             // Pooling aus, damit danach kein Handle auf die temporäre Datei liegen bleibt.
-            var quelle = new SqliteConnection(Datenbank.Verbindung(db2));
+            var quelle = new SqliteConnection(Datenbank.Verbindung(dbPfad));
             await using (quelle)
             await using (var ziel = new SqliteConnection(new SqliteConnectionStringBuilder
                 { DataSource = temp, Pooling = false }.ToString()))

@@ -136,8 +136,7 @@ public static class Demodaten
         };
         foreach (var a in artikel) await daten.SpeichernAsync(a, ct);
 
-        var frisch = await daten.FirmaAsync(ct);
-        var rahmen = frisch.Kontenrahmen;
+        var rahmen = (await daten.FirmaAsync(ct)).Kontenrahmen;
 
         var rech = await daten.NeuerBelegAsync(Belegart.Rechnung, kunde1.Id, ct);
         rech.Betreff = "Wartung Heizungsanlage Filiale Hauptstraße";

@@ -3,5 +3,5 @@ using ERechnung.Core.Model;
 
 namespace ERechnung.Anwendung;
 
-// <summary>Ergebnis von FormularlayoutService.Speichern: Layout plus Pflichtstellen-Hinweise.</summary>
+// <summary>Ergebnis von IDatenzugriff.LayoutSpeichernAsync: Layout plus Pflichtstellen-Hinweise.</summary>
 public sealed record LayoutSpeicherergebnis(Formularlayout Layout, IReadOnlyList<Pruefmeldung> Hinweise);

@@ -105,12 +105,12 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         Pruefe(Recht.Lesen);
         var v = await VorbereitenAsync(a, ct);
         var zeilen = v.Belege.Select(x => new Exportzeile(
-            x.Item1.Beleg.Id, x.Item1.Beleg.Nummer ?? "", x.Item1.Beleg.Art, x.Item1.Beleg.Datum, x.Item1.Kundenname, x.Item1.Summe,
-            string.Join(", ", x.Item1.Zeilen.Select(z => $"{z.Konto?.ToString() ?? "–"}{(z.BuSchluessel is { } bu ? $"/BU {bu}" : "")} {z.SteuerProzent:0.##} %: {z.Betrag:N2}")),
-            x.Item2, [.. x.Item1.Fehler, .. x.Item1.Hinweise], x.Item1.Fehler.Count > 0,
-            x.Item1.Exportierbar && (!x.Item2 || a.BereitsExportierteEinbeziehen))).ToList();
-        var summen = v.Belege.Where(x => x.Item1.Exportierbar && (!x.Item2 || a.BereitsExportierteEinbeziehen))
-            .SelectMany(x => x.Item1.Zeilen).GroupBy(z => (z.Konto, z.SteuerProzent, z.Kategorie))
+            x.beleg.Beleg.Id, x.beleg.Beleg.Nummer ?? "", x.beleg.Beleg.Art, x.beleg.Beleg.Datum, x.beleg.Kundenname, x.beleg.Summe,
+            string.Join(", ", x.beleg.Zeilen.Select(z => $"{z.Konto?.ToString() ?? "–"}{(z.BuSchluessel is { } bu ? $"/BU {bu}" : "")} {z.SteuerProzent:0.##} %: {z.Betrag:N2}")),
+            x.bereitsExportiert, [.. x.beleg.Fehler, .. x.beleg.Hinweise], x.beleg.Fehler.Count > 0,
+            x.beleg.Exportierbar && (!x.bereitsExportiert || a.BereitsExportierteEinbeziehen))).ToList();
+        var summen = v.Belege.Where(x => x.beleg.Exportierbar && (!x.bereitsExportiert || a.BereitsExportierteEinbeziehen))
+            .SelectMany(x => x.beleg.Zeilen).GroupBy(z => (z.Konto, z.SteuerProzent, z.Kategorie))
             .OrderBy(g => g.Key.Konto).ThenByDescending(g => g.Key.SteuerProzent)
             .Select(g => new Exportsumme(g.Key.Konto, g.Key.SteuerProzent, g.Key.Kategorie, g.Sum(z => z.Netto), g.Sum(z => z.Betrag)))
             .ToList();

@@ -15,7 +15,7 @@ namespace ERechnung.Anwendung;
 
 /// <summary>
 /// Implementiert <see cref="IDatenzugriff"/> direkt gegen den lokalen <see cref="ERechnungDbContext"/>.
-/// Schreibende Operationen protokollieren sich über <see cref="IProtokollService"/>.
+/// Schreibende Operationen protokollieren sich über <see cref="ERechnung.Core.Dienste.IProtokoll"/>.
 /// </summary>
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {

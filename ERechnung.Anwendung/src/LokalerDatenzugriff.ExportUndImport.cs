@@ -90,17 +90,15 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         {
             // ── Buchungsstapel mit EXTF-Kopf + Debitorenstamm ──
             var kopf = new ExtfKopf(v.Firma, auftrag.Von, auftrag.Bis, jetzt, Benutzer.Anmeldename, v.Einstellungen);
-            // In this branch the name holds a file-name prefix, not the archive root used by the
-            // other branches.
-            var wurzel = auftrag.Ziel == Exportziel.Simba ? "Simba" : "DATEV";
-            dateien.Add(($"{wurzel}_EXTF_Buchungsstapel_{mandant}_{zeitraum}_{stempel}.csv",
+            var praefix = auftrag.Ziel == Exportziel.Simba ? "Simba" : "DATEV";
+            dateien.Add(($"{praefix}_EXTF_Buchungsstapel_{mandant}_{zeitraum}_{stempel}.csv",
                 DatevExtf.Buchungsstapel(kopf, auswahl), auswahl.Count, auswahl.Sum(x => x.Summe), auswahl));
             await using var db = await _factory.CreateDbContextAsync(ct);
             // Invoices without a customer are left out, and Distinct lists each customer only once
             // in the master file.
             var kundenIds = auswahl.Select(x => x.Beleg.KundeId).Where(i => i.HasValue).Select(i => i!.Value).Distinct().ToList();
             var kunden = await db.Kunden.AsNoTracking().Where(k => kundenIds.Contains(k.Id)).ToListAsync(ct);
-            dateien.Add(($"{wurzel}_EXTF_Debitoren_{mandant}_{zeitraum}_{stempel}.csv",
+            dateien.Add(($"{praefix}_EXTF_Debitoren_{mandant}_{zeitraum}_{stempel}.csv",
                 DatevExtf.Debitoren(kopf, kunden), 0, 0, []));
         }
         else

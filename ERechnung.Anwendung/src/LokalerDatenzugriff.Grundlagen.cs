@@ -47,7 +47,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     /// </summary>
     public string Installation { get; init; } = Installationskennung.Aktuell;
 
-    /// <summary>Verschickt die Rechnung (<see cref="IDatenzugriff.RechnungEmailenAsync"/>).</summary>
+    /// <summary>Verschickt die Rechnung (<see cref="IDatenzugriff.VersendenAsync"/>).</summary>
     public ERechnung.Mail.IMailVersand MailVersand { get; init; } = new ERechnung.Mail.MailVersandWeiche(null, null, null);
 
     DateOnly Heute => DateOnly.FromDateTime(_zeit.GetLocalNow().DateTime);

@@ -108,8 +108,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         {
             // The copy keeps the original's type; Single() throws unless the duplication yields
             // exactly one document.
-            var v = await DuplizierenAsync(o.Id, o.Art, [null], false, ct);
-            kopie = v.Belege.Single();
+            kopie = (await DuplizierenAsync(o.Id, o.Art, [null], false, ct)).Belege.Single();
         }
         return new Korrekturergebnis(await BelegLadenAsync(storno.Id, ct), kopie);
     }

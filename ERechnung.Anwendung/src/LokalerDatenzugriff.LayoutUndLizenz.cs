@@ -33,12 +33,12 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         var hauptbelegtyp = !layout.Belegart.HasValue || new Beleg { Art = layout.Belegart.Value }.IstRechnungsbeleg;
         var meldungen = definition.Pruefe(hauptbelegtyp);
-        var warnungen = meldungen.Where(m => m.Schwere == Schwere.Fehler).Select(m => m.Text).ToList();
+        var fehler = meldungen.Where(m => m.Schwere == Schwere.Fehler).Select(m => m.Text).ToList();
         foreach (var element in definition.Elemente.Where(e =>
                      e.Typ == Elementtyp.Bild && e.Bild is { Length: > 0 } && !PdfBild.IstLesbar(e.Bild)))
-            warnungen.Add($"Das Bild „{element.Name ?? "Bild"}“ hat ein nicht unterstütztes Format.");
-        if (warnungen.Count > 0)
-            throw new EingabeFehlerException(warnungen);
+            fehler.Add($"Das Bild „{element.Name ?? "Bild"}“ hat ein nicht unterstütztes Format.");
+        if (fehler.Count > 0)
+            throw new EingabeFehlerException(fehler);
 
         var json = definition.AlsJson();
         await using var db = await _factory.CreateDbContextAsync(ct);

@@ -17,7 +17,7 @@ namespace ERechnung.Anwendung;
 /// </summary>
 public sealed partial class LokalerDatenzugriff : IDatenzugriff
 {
-    private static async Task<List<Beleg>> VerknuepfteMahnungsIdsAsync(
+    private static async Task<List<Beleg>> GemahnteRechnungenAsync(
         Beleg mahnung, ERechnungDbContext db, CancellationToken ct)
     {
         // Any other document type gives an empty list without touching the database.

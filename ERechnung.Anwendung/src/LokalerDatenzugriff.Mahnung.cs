@@ -147,8 +147,8 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     {
         Pruefe(Recht.Lesen);
         await using var db = await _factory.CreateDbContextAsync(ct);
-        var wert = await MailwerteAsync(db, ct);
-        var konto = KontoAus(wert, false);
+        var werte = await MailwerteAsync(db, ct);
+        var konto = KontoAus(werte, false);
         // The name is kept if set, otherwise the company name is used; the address is always taken
         // from the company e-mail, or left empty.
         if (string.IsNullOrWhiteSpace(konto.AbsenderAdresse))
@@ -162,6 +162,6 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         }
         // The second value reports only whether a password entry exists; the password itself is
         // never returned.
-        return new(konto, wert.ContainsKey("Mail.Passwort"));
+        return new(konto, werte.ContainsKey("Mail.Passwort"));
     }
 }

@@ -88,10 +88,10 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
     {
         // Collects the invoice ids referenced by the reminder's positions plus its own header
         // reference. A repeated id only matters to Contains below, which tolerates it.
-        var geh = mahnung.Positionen.Select(p => p.BezugBelegId).OfType<int>().Distinct().ToList();
-        if (mahnung.BezugBelegId is { } b) geh.Add(b);
+        var rechnungIds = mahnung.Positionen.Select(p => p.BezugBelegId).OfType<int>().Distinct().ToList();
+        if (mahnung.BezugBelegId is { } b) rechnungIds.Add(b);
         await using var db = await _factory.CreateDbContextAsync(ct);
-        foreach (var rg in await db.Belege.Where(x => geh.Contains(x.Id)).ToListAsync(ct))
+        foreach (var rg in await db.Belege.Where(x => rechnungIds.Contains(x.Id)).ToListAsync(ct))
         {
             // The stage never drops: an unset invoice stage counts as -1 and an unset reminder
             // stage as 0. An invoice at stage 2 receiving a stage-1 reminder stays at 2, while an

@@ -39,17 +39,17 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         await using var db = await _factory.CreateDbContextAsync(ct);
         var neu = eintrag.Id == 0;
-        if (eintrag is Kunde eindK)
+        if (eintrag is Kunde kunde)
         {
             // Excluding the customer's own Id lets an unchanged number pass when an existing
             // customer is saved again. The match shows the company name, or else first and last
             // name.
             var vorhanden = await db.Kunden.AsNoTracking()
-                .Where(x => x.Id != eindK.Id && x.Kundennummer == eindK.Kundennummer)
+                .Where(x => x.Id != kunde.Id && x.Kundennummer == kunde.Kundennummer)
                 .Select(x => x.Firmenname ?? x.Vorname + " " + x.Nachname).FirstOrDefaultAsync(ct);
             if (vorhanden != null)
                 throw new EingabeFehlerException(new[] {
-                    $"Die Kundennummer {eindK.Kundennummer} ist bereits an „{vorhanden.Trim()}“ vergeben. Bei einer Namens- oder Adressänderung bitte beim bestehenden Kunden „Anschrift ändern ab …“ verwenden." });
+                    $"Die Kundennummer {kunde.Kundennummer} ist bereits an „{vorhanden.Trim()}“ vergeben. Bei einer Namens- oder Adressänderung bitte beim bestehenden Kunden „Anschrift ändern ab …“ verwenden." });
         }
         // Kontaktpersonen/Anschriften sind Teil des Kunden: entfernte aus dem Formular direkt löschen.
         if (eintrag is Kunde kBereinigt && !neu)

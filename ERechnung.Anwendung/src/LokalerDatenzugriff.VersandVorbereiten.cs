@@ -79,21 +79,21 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             if (beleg.ArchivXmlPfad != null)
                 anhaenge.Add(new Anhanginfo(Belegdateiname(beleg) + ".xml",
                     Groesse(wurzel, beleg.ArchivXmlPfad), Pflicht: false, Typ: "XML"));
-            foreach (var rechnung in await VerknuepfteMahnungsIdsAsync(beleg, db, ct))
+            foreach (var rechnung in await GemahnteRechnungenAsync(beleg, db, ct))
                 anhaenge.Add(new Anhanginfo(Belegdateiname(rechnung) + ".pdf",
                     Groesse(wurzel, rechnung.ArchivPdfPfad), Pflicht: false, Typ: "Original"));
         }
 
-        var dbEigentuemer = await db.Versandprotokolle.CountAsync(v => v.BelegId == belegId && v.Erfolgreich, ct);
-        var mailwerte = EigenkopieAus(await MailwerteAsync(db, ct));
+        var bisherigeVersendungen = await db.Versandprotokolle.CountAsync(v => v.BelegId == belegId && v.Erfolgreich, ct);
+        var eigenkopie = EigenkopieAus(await MailwerteAsync(db, ct));
         // CC starts from the customer's CC address and the self-copy is appended to it, while BCC
         // holds only the own address.
         var cc = kunde?.EmailCc ?? "";
         var bcc = "";
-        if (mailwerte.Aktiv && mailwerte.Art == Eigenkopieart.Cc)
-            cc = AdresseErgaenzen(cc, mailwerte.Adresse);
-        if (mailwerte.Aktiv && mailwerte.Art == Eigenkopieart.Bcc)
-            bcc = mailwerte.Adresse;
+        if (eigenkopie.Aktiv && eigenkopie.Art == Eigenkopieart.Cc)
+            cc = AdresseErgaenzen(cc, eigenkopie.Adresse);
+        if (eigenkopie.Aktiv && eigenkopie.Art == Eigenkopieart.Bcc)
+            bcc = eigenkopie.Adresse;
         // The recipient prefers the document's address over the customer's; newlines in the
         // subject become spaces so it stays on one line.
         return new Versandentwurf(
@@ -104,6 +104,6 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             Platzhalter.Ersetze(vorlage.Text, kontext),
             anhaenge,
             kontakte,
-            dbEigentuemer);
+            bisherigeVersendungen);
     }
 }

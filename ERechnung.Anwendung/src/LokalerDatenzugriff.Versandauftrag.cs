@@ -67,8 +67,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
                     "Nur festgeschriebene Belege können versendet werden – so ist sichergestellt, " +
                     "dass genau das archivierte Original beim Empfänger ankommt.");
 
-            var mailwerte = await MailwerteAsync(db, ct);
-            konto = KontoAus(mailwerte, true);
+            konto = KontoAus(await MailwerteAsync(db, ct), true);
         }
 
         // 4. Anhänge aus dem Ablageort.
@@ -88,7 +87,7 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
             List<Beleg> originale;
             // A new context is needed because the earlier ones are already disposed.
             await using (var db = await _factory.CreateDbContextAsync(ct))
-                originale = await VerknuepfteMahnungsIdsAsync(beleg, db, ct);
+                originale = await GemahnteRechnungenAsync(beleg, db, ct);
 
             foreach (var original in originale)
             {

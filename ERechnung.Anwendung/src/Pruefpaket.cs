@@ -125,8 +125,8 @@ public static class Pruefpaket
         await FalleAsync("09c", "Schlussrechnung mit Abzug der Abschlaege", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (BT-113 Vorauszahlung, Abzugstabelle § 14 Abs. 5 UStG)", r);
 
         // 10 Storno zu Rechnung 01
-        Korrekturergebnis auftrag = await d.KorrigierenAsync(r1.Id, false, ct);
-        await FalleAsync("10", "Rechnungskorrektur Storno von 01", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (Typ 384, Bezug auf Rechnung 01, negative Beträge)", auftrag.Storno);
+        Korrekturergebnis korrektur = await d.KorrigierenAsync(r1.Id, false, ct);
+        await FalleAsync("10", "Rechnungskorrektur Storno von 01", "veraPDF (PDF/A-3b), Mustang/KoSIT (EN 16931), QR-Code mit Banking-App (Typ 384, Bezug auf Rechnung 01, negative Beträge)", korrektur.Storno);
 
         // 11 Gutschrift an den Lieferanten
         r = await NeuAsync(Belegart.Gutschrift, lieferant.Id, "Abrechnung Subunternehmerleistung Oktober", b => { b.Positionen.Add(Pos("Elektroarbeiten Oktober", 1, 4200, s19, "LS")); });

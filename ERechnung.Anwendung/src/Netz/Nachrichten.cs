@@ -28,7 +28,7 @@ public sealed record Anmeldeantwort(string Token, Benutzer Benutzer, string Serv
 /// <summary>
 /// Ein Methodenaufruf.
 /// </summary>
-/// <param name="Methode">Name der Methode laut <see cref="Protokoll.MethodenVertrag.Methoden"/>.</param>
+/// <param name="Methode">Name der Methode laut <see cref="Rpc.Methoden"/>.</param>
 /// <param name="Typ">Ziel-Typ (nur bei generischen Methoden, <c>null</c> sonst).</param>
 /// <param name="Argumente">Argumente als JSON-Elemente.</param>
 public sealed record Aufruf(string Methode, string? Typ, JsonElement[] Argumente);

@@ -10,7 +10,7 @@ namespace ERechnung.Anwendung.Netz;
 ///
 /// <para>Ein Aufruf ist der Name einer Methode des Datenzugriffs und ihre Argumente als JSON. Der Name ist
 /// ein Schlüssel mit Signatur: Methodenname <c>/</c> Anzahl der Parameter ohne das CancellationToken
-/// (z.B. <c>ArtikelErfassen/2</c>). Das erlaubt genau eine Überladung je Methodenname und Parameterzahl.</para>
+/// (z.B. <c>ArtikelSuchenAsync/2</c>). Das erlaubt genau eine Überladung je Methodenname und Parameterzahl.</para>
 /// </summary>
 public static class Rpc
 {
