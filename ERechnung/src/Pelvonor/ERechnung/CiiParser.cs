@@ -105,8 +105,7 @@ internal static class CiiParser
             }
         }
 
-        var delDate = P(deli, "ActualDeliverySupplyChainEvent", "OccurrenceDateTime");
-        inv.DeliveryDate = Date(delDate);
+        inv.DeliveryDate = Date(P(deli, "ActualDeliverySupplyChainEvent", "OccurrenceDateTime"));
         var ship = P(deli, "ShipToTradeParty");
         if (ship != null)
         {
@@ -385,8 +384,7 @@ internal static class CiiParser
         var net = P(ag, "NetPriceProductTradePrice");
         l.UnitPrice = Dec(net, "ChargeAmount");
         // The price base quantity comes from the net price only, never from the gross price.
-        var bq = P(net, "BasisQuantity");
-        l.PriceBaseQuantity = ParseDecimal(Txt(bq));
+        l.PriceBaseQuantity = ParseDecimal(Txt(P(net, "BasisQuantity")));
 
         var del = P(li, "SpecifiedLineTradeDelivery", "BilledQuantity");
         l.Quantity = ParseDecimal(Txt(del));

@@ -197,8 +197,8 @@ public static class InvoicePresenter
         if (inv.SumLines is not null) totals.Add(new TotalRow("Summe der Positionen (netto)", Fmt.Money(inv.SumLines, cur, true)));
         // Allowance and charge sums appear only when greater than zero, while prepaid amount and
         // rounding appear for any non-zero value, so a negative rounding keeps its own sign.
-        if (inv.SumAllowances is { } cal && cal > 0) totals.Add(new TotalRow("Nachlässe", "−" + Fmt.Money(inv.SumAllowances, cur, true)));
-        if (inv.SumCharges is { } csc && csc > 0) totals.Add(new TotalRow("Zuschläge", Fmt.Money(inv.SumCharges, cur, true)));
+        if (inv.SumAllowances is { } allowances && allowances > 0) totals.Add(new TotalRow("Nachlässe", "−" + Fmt.Money(inv.SumAllowances, cur, true)));
+        if (inv.SumCharges is { } charges && charges > 0) totals.Add(new TotalRow("Zuschläge", Fmt.Money(inv.SumCharges, cur, true)));
         if (inv.TotalNet is not null) totals.Add(new TotalRow("Nettobetrag", Fmt.Money(inv.TotalNet, cur, true), Emph.Bold));
         if (inv.TotalVat is not null) totals.Add(new TotalRow("Umsatzsteuer", Fmt.Money(inv.TotalVat, cur, true)));
         // This total is formatted in the tax currency, not the invoice currency.
@@ -292,9 +292,9 @@ public static class InvoicePresenter
     private static string GrundText(AllowanceCharge a)
     {
         var teile = new List<string>();
-        var geaendert = Catalogs.AllowanceReasonName(a.ReasonCode);
+        var katalogname = Catalogs.AllowanceReasonName(a.ReasonCode);
         if (!string.IsNullOrWhiteSpace(a.Reason)) teile.Add(a.Reason!);
-        else if (geaendert.Length > 0) teile.Add(geaendert);
+        else if (katalogname.Length > 0) teile.Add(katalogname);
         if (a.Percent is { } p) teile.Add(Fmt.Percent(p) + (a.BaseAmount is { } bb ? " auf " + Fmt.Money(bb) : ""));
         if (!string.IsNullOrWhiteSpace(a.ReasonCode)) teile.Add("Code " + a.ReasonCode);
         return teile.Count == 0 ? "–" : string.Join(" · ", teile);

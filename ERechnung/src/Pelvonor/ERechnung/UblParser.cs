@@ -250,10 +250,9 @@ internal static class UblParser
 
     private static AllowanceCharge ParseAc(XElement ac)
     {
-        var indicator = X.T(ac, "ChargeIndicator");
         return new AllowanceCharge
         {
-            IsCharge = string.Equals(indicator, "true", StringComparison.OrdinalIgnoreCase),
+            IsCharge = string.Equals(X.T(ac, "ChargeIndicator"), "true", StringComparison.OrdinalIgnoreCase),
             Amount = X.Dec(ac, "Amount") ?? 0m,
             BaseAmount = X.Dec(ac, "BaseAmount"),
             Percent = X.Dec(ac, "MultiplierFactorNumeric"),

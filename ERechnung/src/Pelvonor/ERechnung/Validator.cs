@@ -3,7 +3,7 @@
  * CheckResult entries, each with a CheckLevel and often a rule code. Check runs its sections in a
  * fixed order: required fields, tax identifiers, profile-specific fields, payment accounts, then
  * sums. Every result is appended to one list through local helpers, so the output keeps that
- * order. All amount comparisons share the Tol constant and the local Ey helper. IbanValid can also
+ * order. All amount comparisons share the Tol constant and the local CompareAmounts helper. IbanValid can also
  * be called directly, and Worst reduces any result list to its most severe level.
  */
 using System.Numerics;
@@ -130,8 +130,7 @@ public static class Validator
             {
                 // Without an IBAN, only the listed payment-means codes produce a warning. Entries
                 // with other codes add nothing.
-                var m = pm.Code;
-                if (m is "30" or "58" or "31" or "42")
+                if (pm.Code is "30" or "58" or "31" or "42")
                     Add(CheckLevel.Warnung, $"Zahlungsart „{Catalogs.PaymentMeansName(pm.Code)}“ ohne IBAN des Zahlungsempfängers", null, "BR-50");
             }
         }
@@ -162,7 +161,7 @@ public static class Validator
                 decimal calc = l.Quantity.Value * l.UnitPrice.Value / bq;
                 foreach (var a in l.AllowanceCharges) calc += a.IsCharge ? a.Amount : -a.Amount;
                 withCalc++;
-                // Line-level mismatches only warn, while the sum checks through Ey report errors.
+                // Line-level mismatches only warn, while the sum checks through CompareAmounts report errors.
                 if (Math.Abs(Math.Round(calc, 2, MidpointRounding.AwayFromZero) - l.LineNet.Value) > Tol)
                     posOff.Add($"Pos. {l.Id}: berechnet {Fmt.Money(calc)}, angegeben {Fmt.Money(l.LineNet)}");
             }
@@ -174,21 +173,21 @@ public static class Validator
             // Lines with a null net add nothing. The comparison is made only when the invoice
             // states SumLines.
             var sumLines = lines.Where(l => l.LineNet != null).Sum(l => l.LineNet ?? 0);
-            if (inv.SumLines != null) Ey("Summe der Positionen = Positionssumme der Summenangaben", sumLines, inv.SumLines.Value, "BR-CO-10");
+            if (inv.SumLines != null) CompareAmounts("Summe der Positionen = Positionssumme der Summenangaben", sumLines, inv.SumLines.Value, "BR-CO-10");
         }
 
         decimal docAllowance = inv.AllowanceCharges.Where(a => !a.IsCharge).Sum(a => a.Amount);
         decimal docCharge = inv.AllowanceCharges.Where(a => a.IsCharge).Sum(a => a.Amount);
         // Document-level sums are compared only when allowance or charge entries exist, so a
         // stated SumAllowances with no entries goes unchecked.
-        if (inv.SumAllowances != null && inv.AllowanceCharges.Count > 0) Ey("Summe der Nachlässe auf Rechnungsebene", docAllowance, inv.SumAllowances.Value, "BR-CO-11");
-        if (inv.SumCharges != null && inv.AllowanceCharges.Count > 0) Ey("Summe der Zuschläge auf Rechnungsebene", docCharge, inv.SumCharges.Value, "BR-CO-12");
+        if (inv.SumAllowances != null && inv.AllowanceCharges.Count > 0) CompareAmounts("Summe der Nachlässe auf Rechnungsebene", docAllowance, inv.SumAllowances.Value, "BR-CO-11");
+        if (inv.SumCharges != null && inv.AllowanceCharges.Count > 0) CompareAmounts("Summe der Zuschläge auf Rechnungsebene", docCharge, inv.SumCharges.Value, "BR-CO-12");
         if (inv.SumLines != null && inv.TotalNet != null)
         {
             // Stated sums take precedence over recomputed ones, so a gap already reported above
             // does not distort this check. Example: 1000 − 50 + 20 = 970 must match TotalNet.
             decimal net = inv.SumLines.Value - (inv.SumAllowances ?? docAllowance) + (inv.SumCharges ?? docCharge);
-            Ey("Nettobetrag = Positionen − Nachlässe + Zuschläge", net, inv.TotalNet.Value, "BR-CO-13");
+            CompareAmounts("Nettobetrag = Positionen − Nachlässe + Zuschläge", net, inv.TotalNet.Value, "BR-CO-13");
         }
 
         // Steuerbemessungsgrundlage je Kategorie vs. Positionen/Nachlässe
@@ -234,12 +233,12 @@ public static class Validator
             // Only non-null row amounts are summed, and the result is compared only when TotalVat
             // is stated.
             decimal sumVat = inv.VatBreakdown.Where(v => v.Amount != null).Sum(v => v.Amount!.Value);
-            if (inv.TotalVat != null) Ey("Summe der USt-Beträge = Gesamtsteuerbetrag", sumVat, inv.TotalVat.Value, "BR-CO-14");
+            if (inv.TotalVat != null) CompareAmounts("Summe der USt-Beträge = Gesamtsteuerbetrag", sumVat, inv.TotalVat.Value, "BR-CO-14");
         }
 
         // Brutto = Netto + Umsatzsteuer
         if (inv.TotalNet != null && inv.TotalGross != null)
-            Ey("Bruttobetrag = Netto + USt", (inv.TotalNet.Value + (inv.TotalVat ?? 0m)), inv.TotalGross.Value, "BR-CO-15");
+            CompareAmounts("Bruttobetrag = Netto + USt", (inv.TotalNet.Value + (inv.TotalVat ?? 0m)), inv.TotalGross.Value, "BR-CO-15");
 
         // Zahlbetrag = Brutto − bereits gezahlt (+ Rundung)
         if (inv.TotalGross != null && inv.Payable != null)
@@ -248,7 +247,7 @@ public static class Validator
             // branch reports only a missing Payable; if Payable exists but gross is missing,
             // nothing is added.
             decimal payable = inv.TotalGross.Value - (inv.Prepaid ?? 0m) + (inv.Rounding ?? 0m);
-            Ey("Zahlbetrag = Brutto − bereits gezahlt (+ Rundung)", payable, inv.Payable.Value, "BR-CO-16");
+            CompareAmounts("Zahlbetrag = Brutto − bereits gezahlt (+ Rundung)", payable, inv.Payable.Value, "BR-CO-16");
         }
         else if (inv.Payable == null) { Add(CheckLevel.Fehler, "Zahlbetrag fehlt", null, "BR-CO-25"); }
 
@@ -262,7 +261,7 @@ public static class Validator
         // A local function, callable anywhere in Check. It records Ok when the two values differ
         // by at most Tol, otherwise an error showing both values. The recomputed figure is always
         // passed as expected.
-        void Ey(string title, decimal expected, decimal actual, string rule)
+        void CompareAmounts(string title, decimal expected, decimal actual, string rule)
         {
             if (Math.Abs(expected - actual) <= Tol) Add(CheckLevel.Ok, $"{title} – stimmt", null, rule);
             else Add(CheckLevel.Fehler, $"{title} – weicht ab", $"berechnet {Fmt.Money(expected)}, angegeben {Fmt.Money(actual)}", rule);
@@ -292,8 +291,7 @@ public static class Validator
         var sb = new StringBuilder();
         foreach (var ch in rearranged)
             sb.Append(char.IsDigit(ch) ? ch.ToString() : (ch - 'A' + 10).ToString());
-        var big = BigInteger.Parse(sb.ToString());
-        return big % 97 == 1;
+        return BigInteger.Parse(sb.ToString()) % 97 == 1;
     }
 
     /// <summary>Schwerste Stufe in einer Prüfliste.</summary>

@@ -27,13 +27,13 @@ public static class Abovorlage
             switch (p.Art)
             {
                 case Positionsart.Leistung:
-                    decimal eurEr = p.EinzelpreisNetto;
+                    decimal preis = p.EinzelpreisNetto;
                     // A null or zero discount leaves the price unchanged and adds no notice.
                     if (p.RabattProzent is { } up && up != 0)
                     {
                         // Example: 12.35 at 50 % gives 6.175, which rounds away from zero to 6.18.
-                        eurEr = Math.Round(eurEr * (100 - up) / 100, 2, MidpointRounding.AwayFromZero);
-                        hinweise.Add($"„{p.Bezeichnung}“: Rabatt {up:0.##} % ist in den Preis eingerechnet ({eurEr:N2} €).");
+                        preis = Math.Round(preis * (100 - up) / 100, 2, MidpointRounding.AwayFromZero);
+                        hinweise.Add($"„{p.Bezeichnung}“: Rabatt {up:0.##} % ist in den Preis eingerechnet ({preis:N2} €).");
                     }
                     pos.Add(new Aboposition
                     {
@@ -43,7 +43,7 @@ public static class Abovorlage
                         Langtext = p.Langtext,
                         Menge = p.Menge,
                         Einheit = p.Einheit,
-                        EinzelpreisNetto = eurEr,
+                        EinzelpreisNetto = preis,
                         SteuersatzId = p.SteuersatzId
                     });
                     break;

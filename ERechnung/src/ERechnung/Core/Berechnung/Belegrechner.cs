@@ -98,7 +98,7 @@ public static class Belegrechner
         Stufe(1, beleg.SkontoProzent, beleg.SkontoTage);
         Stufe(2, beleg.Skonto2Prozent, beleg.Skonto2Tage);
 
-        var summen = new Belegsummen
+        return new Belegsummen
         {
             Positionen = werte,
             Zwischensummen = zwischensummen,
@@ -121,8 +121,6 @@ public static class Belegrechner
                 .Distinct()
                 .ToList()
         };
-
-        return summen;
     }
 
     /// <summary>

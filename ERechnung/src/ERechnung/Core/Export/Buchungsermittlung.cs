@@ -85,9 +85,9 @@ public static class Buchungsermittlung
             }
         }
 
-        var dat0Boo = zeilenListe.Where(z => z.Betrag != 0).ToList();
-        if (dat0Boo.Count < zeilenListe.Count) hinweise.Add("Zeilen mit Betrag 0,00 werden nicht übertragen.");
-        zeilenListe = dat0Boo;
+        var ohneNullbetrag = zeilenListe.Where(z => z.Betrag != 0).ToList();
+        if (ohneNullbetrag.Count < zeilenListe.Count) hinweise.Add("Zeilen mit Betrag 0,00 werden nicht übertragen.");
+        zeilenListe = ohneNullbetrag;
         var gesamt = zeilenListe.Sum(z => z.Betrag);
 
         // Mängel (Hard fails) – was den Export sicher scheitern ließe.

@@ -163,14 +163,14 @@ public static class Csv
     /// <summary>Der Text als UTF-8 mit Byte-Order-Mark.</summary>
     public static byte[] AlsBytes(string text)
     {
-        var symbol = Encoding.UTF8.GetPreamble();
+        var bom = Encoding.UTF8.GetPreamble();
         var textBytes = Encoding.UTF8.GetBytes(text);
-        var ausgabeBytes = new byte[symbol.Length + textBytes.Length];
-        var kopie = 0;
-        new ReadOnlySpan<byte>(symbol).CopyTo(ausgabeBytes.AsSpan(kopie, symbol.Length));
-        kopie += symbol.Length;
-        new ReadOnlySpan<byte>(textBytes).CopyTo(ausgabeBytes.AsSpan(kopie, textBytes.Length));
-        kopie += textBytes.Length;
+        var ausgabeBytes = new byte[bom.Length + textBytes.Length];
+        var offset = 0;
+        new ReadOnlySpan<byte>(bom).CopyTo(ausgabeBytes.AsSpan(offset, bom.Length));
+        offset += bom.Length;
+        new ReadOnlySpan<byte>(textBytes).CopyTo(ausgabeBytes.AsSpan(offset, textBytes.Length));
+        offset += textBytes.Length;
         return ausgabeBytes;
     }
 }

@@ -439,12 +439,12 @@ public static partial class Stammdatenimport
 
     /// <summary>Alle Stammdaten als CSV – in der Reihenfolge der Importfelder, damit die Datei direkt wieder einlesbar ist.</summary>
     public static string KundenExport(IEnumerable<Kunde> kunden) =>
-        Csv.Schreiben(KundenFelder.Select(f => f.Info.Name).ToList(), kunden.Select(k => (IReadOnlyList<string>)KundenFelder.Select(f => f.Lesen(k, new Kontext([])) ?? "").ToList()), ';');
+        Csv.Schreiben(KundenFelder.Select(f => f.Info.Name).ToList(), kunden.Select(k => KundenFelder.Select(f => f.Lesen(k, new Kontext([])) ?? "").ToList()), ';');
 
     public static string ArtikelExport(IEnumerable<Artikel> artikel, IReadOnlyList<Steuersatz> steuersaetze)
     {
         var k = new Kontext(steuersaetze);
-        return Csv.Schreiben(ArtikelFelder.Select(f => f.Info.Name).ToList(), artikel.Select(a => (IReadOnlyList<string>)ArtikelFelder.Select(f => f.Lesen(a, k) ?? "").ToList()), ';');
+        return Csv.Schreiben(ArtikelFelder.Select(f => f.Info.Name).ToList(), artikel.Select(a => ArtikelFelder.Select(f => f.Lesen(a, k) ?? "").ToList()), ';');
     }
 
     public static string Musterdatei(Importziel ziel)

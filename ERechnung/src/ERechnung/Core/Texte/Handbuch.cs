@@ -88,15 +88,15 @@ public static partial class Handbuch
         // terms count as 0.
         if (string.IsNullOrWhiteSpace(begriff)) return 0;
         var n = 0;
-        foreach (var block1 in bloecke.Select(Text))
+        foreach (var blockText in bloecke.Select(Text))
         {
             // Each block is searched on its own, so a term spanning two blocks is not counted;
             // hits don't overlap, so "aa" in "aaaa" counts 2.
-            var stelle1 = block1.IndexOf(begriff, System.StringComparison.CurrentCultureIgnoreCase);
-            while (stelle1 >= 0)
+            var stelle = blockText.IndexOf(begriff, System.StringComparison.CurrentCultureIgnoreCase);
+            while (stelle >= 0)
             {
                 n += 1;
-                stelle1 = block1.IndexOf(begriff, stelle1 + begriff.Length, System.StringComparison.CurrentCultureIgnoreCase);
+                stelle = blockText.IndexOf(begriff, stelle + begriff.Length, System.StringComparison.CurrentCultureIgnoreCase);
             }
         }
         return n;
@@ -161,19 +161,19 @@ public static partial class Handbuch
         {
             if (_ueberspringen > 0) return;
             // Whitespace runs, line breaks included, collapse to one space.
-            var t1 = Leerraum().Replace(roh, " ");
-            if (t1.Length == 0) return;
+            var text = Leerraum().Replace(roh, " ");
+            if (text.Length == 0) return;
             // A lone space is dropped at the start of the buffer or after a trailing space, which
             // avoids doubled blanks between tags.
-            if (t1 == " " && (_puffer.Count == 0 || _puffer[^1].Text.EndsWith(' '))) return;
-            var stueck = new Textstueck(t1, _fett > 0, _kursiv > 0, _code > 0, _verweise.Count > 0 ? _verweise.Peek() : null);
+            if (text == " " && (_puffer.Count == 0 || _puffer[^1].Text.EndsWith(' '))) return;
+            var stueck = new Textstueck(text, _fett > 0, _kursiv > 0, _code > 0, _verweise.Count > 0 ? _verweise.Peek() : null);
             // Gleichartige Stücke zusammenfassen, damit Ergebnisse knapp bleiben.
             if (_puffer.Count > 0 && _puffer[^1] with { Text = "" } is var ohne
                 && ohne == stueck with { Text = "" })
             {
                 // For example, bold "Hallo" followed by bold " Welt" becomes one piece "Hallo
                 // Welt".
-                _puffer[^1] = _puffer[^1] with { Text = _puffer[^1].Text + t1 };
+                _puffer[^1] = _puffer[^1] with { Text = _puffer[^1].Text + text };
                 return;
             }
             _puffer.Add(stueck);

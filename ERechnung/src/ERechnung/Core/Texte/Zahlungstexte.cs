@@ -88,11 +88,11 @@ public static partial class Zahlungstexte
         b.ZahlungszielTage = z.ZielTage;
         b.Faelligkeit = null;
         // Skonto auf eine Gutschrift gibt es nicht.
-        var gutschrift = b.Art != Belegart.Gutschrift;
-        b.SkontoProzent = gutschrift ? z.Skonto1Prozent : null;
-        b.SkontoTage = gutschrift ? z.Skonto1Tage : null;
-        b.Skonto2Prozent = gutschrift ? z.Skonto2Prozent : null;
-        b.Skonto2Tage = gutschrift ? z.Skonto2Tage : null;
+        var skontoErlaubt = b.Art != Belegart.Gutschrift;
+        b.SkontoProzent = skontoErlaubt ? z.Skonto1Prozent : null;
+        b.SkontoTage = skontoErlaubt ? z.Skonto1Tage : null;
+        b.Skonto2Prozent = skontoErlaubt ? z.Skonto2Prozent : null;
+        b.Skonto2Tage = skontoErlaubt ? z.Skonto2Tage : null;
         b.Zahlungstext = b.Art == Belegart.Gutschrift ? Gutschrift : Vorlage(z);
     }
 
