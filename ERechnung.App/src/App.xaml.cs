@@ -49,7 +49,7 @@ public partial class App : Application
         {
             try
             {
-                var port = einrichten + 2 < e.Args.Length && int.TryParse(e.Args[einrichten + 2], out var p) ? p : 5080;
+                var port = einrichten + 2 < e.Args.Length && int.TryParse(e.Args[einrichten + 2], out var p) ? p : Anwendung.Netz.Rpc.StandardPort;
                 Dienstbetrieb.Einrichten(Environment.ProcessPath!, e.Args[einrichten + 1], port);
                 Shutdown(0);
             }
@@ -257,11 +257,10 @@ public partial class App : Application
 
             if (await Pruefpflichtabfrage.SicherstellenAsync(zugriff))
             {
-                var factoryNetz = factory;
-                Netzsteuerung? netzsteuerung = new(factoryNetz, (await zugriff.FirmaAsync()).Name);
-                var starteSteuerung = await netzsteuerung.AutostartAsync();
-                if (starteSteuerung != null)
-                    Meldung.Info("Der Netzwerkdienst für die Arbeitsplätze konnte nicht gestartet werden:\n\n" + starteSteuerung);
+                Netzsteuerung? netzsteuerung = new(factory, (await zugriff.FirmaAsync()).Name);
+                var fehler = await netzsteuerung.AutostartAsync();
+                if (fehler != null)
+                    Meldung.Info("Der Netzwerkdienst für die Arbeitsplätze konnte nicht gestartet werden:\n\n" + fehler);
 
                 // Berechtigte werden an eine fällige Datensicherung erinnert.
                 await SicherungErinnernAsync(zugriff, factory);

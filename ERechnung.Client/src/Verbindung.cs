@@ -77,7 +77,7 @@ public sealed class Fernverbindung : IDisposable
         {
             var info = await http.GetFromJsonAsync<Serverinfo>($"https://{(host.Contains(':') ? "[" + host + "]" : host)}:{port}/api/info", Rpc.Json, ct)
                 ?? throw new NetzwerkException("Die Gegenstelle ist keine AVO-Kontor-Hauptinstanz.");
-            if (info.Protokollversion != 1)
+            if (info.Protokollversion != Rpc.Protokollversion)
                 throw new NetzwerkException($"Die Programmversionen sind nicht kompatibel (Hauptinstanz {info.Programmversion}, " +
                     $"dieser Arbeitsplatz {Rpc.Programmversion}). Bitte auf allen Rechnern dieselbe Version installieren.");
             return new Verbindungstest(info, fp);
@@ -93,7 +93,7 @@ public sealed class Fernverbindung : IDisposable
         try
         {
             using var antwort = await v._http.PostAsJsonAsync("/api/anmelden",
-                new Anmeldeanfrage(benutzer.Trim(), passwort, client ?? Environment.MachineName, 1, Rpc.Programmversion), Rpc.Json, ct);
+                new Anmeldeanfrage(benutzer.Trim(), passwort, client ?? Environment.MachineName, Rpc.Protokollversion, Rpc.Programmversion), Rpc.Json, ct);
             if (antwort.StatusCode == HttpStatusCode.Unauthorized) { v.Dispose(); return null; }
             if (!antwort.IsSuccessStatusCode)
             {
@@ -195,7 +195,7 @@ public class Fernzugriff : DispatchProxy
     public static IDatenzugriff Erzeugen(Fernverbindung v, Benutzer b)
     {
         var p = DispatchProxy.Create<IDatenzugriff, Fernzugriff>();
-        var f = (Fernzugriff)(object)p!;
+        var f = (Fernzugriff)p!;
         f._v = v; f._benutzer = b;
         return p;
     }

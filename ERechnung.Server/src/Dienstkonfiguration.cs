@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ERechnung.Server;
 
 /// <summary>Betriebsdaten für den Dienst, abgelegt in C:\ProgramData\SelvoNix\dienst.json.</summary>
-public sealed record Dienstkonfiguration(string Datenbank, int Port = 5080)
+public sealed record Dienstkonfiguration(string Datenbank, int Port = Anwendung.Netz.Rpc.StandardPort)
 {
     public static string Ordner { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SelvoNix");

@@ -36,17 +36,17 @@ public sealed class Hauptinstanzdienst(ILogger<Hauptinstanzdienst> log, Dienstko
         log.LogInformation("Hauptinstanz „{Firma}“ gestartet: {Pfad}, Port {Port}", firma, konfig.Datenbank, konfig.Port);
         Bereit = true;
 
-        LokalerDatenzugriff daten2 = new(fabrik, Dienstbenutzer);
-        using PeriodicTimer takt2 = new(takt ?? TimeSpan.FromHours(6));
+        LokalerDatenzugriff zugriff = new(fabrik, Dienstbenutzer);
+        using PeriodicTimer zeitgeber = new(takt ?? TimeSpan.FromHours(6));
         do
         {
-            await AufgabenAsync(daten2, stop);
+            await AufgabenAsync(zugriff, stop);
             await SichernAsync(fabrik, stop);
-        } while (await takt2.WaitForNextTickAsync(stop).ConfigureAwait(false));
+        } while (await zeitgeber.WaitForNextTickAsync(stop).ConfigureAwait(false));
     }
 
     /// <summary>
-    /// Tägliche Datensicherung (PF §20.3) nach dem Aufgaben-Takt – kein eigener Takt:
+    /// Tägliche Datensicherung nach dem Aufgaben-Takt – kein eigener Takt:
     /// jede Aufgaben-Runde bringt sie mit. Liegt die letzte Sicherung weniger als
     /// 20 Stunden zurück, endet die Runde als „schon erledigt“.
     /// </summary>
@@ -60,7 +60,7 @@ public sealed class Hauptinstanzdienst(ILogger<Hauptinstanzdienst> log, Dienstko
             if (letzte is { } s && DateTime.Now - s.Zeit < TimeSpan.FromHours(20)) return;
             string datei = await Datensicherung.ErstellenAsync(factory, Sicherungsordner, Dienstbenutzer.Anmeldename, stop);
             log.LogInformation("Datensicherung erstellt: {Datei}", datei);
-            // Aufbewahrung (PF §20.3): die letzten 30 Sicherungen
+            // Aufbewahrung: die letzten 30 Sicherungen
             foreach (FileInfo alt in new DirectoryInfo(Sicherungsordner).GetFiles("*.zip").OrderByDescending(f => f.LastWriteTimeUtc).Skip(30))
                 alt.Delete();
         }
@@ -73,8 +73,8 @@ public sealed class Hauptinstanzdienst(ILogger<Hauptinstanzdienst> log, Dienstko
     /// <summary>Benutzer, unter dem der Dienst seine Aufgaben und Sicherungen ausführt.</summary>
     public static Benutzer Dienstbenutzer { get; } = new() { Anmeldename = "dienst", Anzeigename = "Windows-Dienst", Rolle = Benutzerrolle.Administrator, Aktiv = true };
 
-    /// <summary>Einmal je Lauf: Lizenz gegen den gespiegelten Stand abgleichen (LA Kap. 15),
-    /// fällige Abos abrechnen (LA Kap. 14) – die Geschäftsregeln liegen in Datenzugriff.</summary>
+    /// <summary>Einmal je Lauf: Lizenz gegen den gespiegelten Stand abgleichen,
+    /// fällige Abos abrechnen – die Geschäftsregeln liegen in Datenzugriff.</summary>
     public async Task AufgabenAsync(IDatenzugriff daten, CancellationToken stop = default)
     {
         try

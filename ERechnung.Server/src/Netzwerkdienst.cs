@@ -16,7 +16,7 @@ using Microsoft.Extensions.Logging;
 
 namespace ERechnung.Server;
 
-/// <summary>Der zweite Betriebsmodus (§ 17a): der auf dem Rechner der *Hauptinstanz* laufende HTTPS-Dienst. Er
+/// <summary>Der zweite Betriebsmodus: der auf dem Rechner der *Hauptinstanz* laufende HTTPS-Dienst. Er
 /// meldet Benutzer an, führt deren Aufrufe mit dem jeweiligen Rollenrecht gegen die Datenbank aus und verschickt
 /// E-Rechnungen wie die Hauptinstanz selbst. Die Datenverwaltung der Instanz bedient ihn über einen Loopback-Zugriff –
 /// GDPdU, Änderungsprotokoll und Rechnungsnummern bleiben dadurch vollständig.</summary>
@@ -74,7 +74,7 @@ public sealed class Netzwerkdienst : IAsyncDisposable
         var app = builder.Build();
 
         app.MapGet("/api/info", () => Microsoft.AspNetCore.Http.Results.Json(
-            new Serverinfo(1, Rpc.Programmversion, _name), Rpc.Json));
+            new Serverinfo(Rpc.Protokollversion, Rpc.Programmversion, _name), Rpc.Json));
 
         app.MapPost("/api/anmelden", (Delegate)AnmeldenAsync);
         app.MapPost("/api/abmelden", (HttpContext h) =>
@@ -129,7 +129,7 @@ public sealed class Netzwerkdienst : IAsyncDisposable
                 "Zu viele Fehlversuche – bitte einige Minuten warten."), Rpc.Json, statusCode: 429);
         var anfrage = await h.Request.ReadFromJsonAsync<Anmeldeanfrage>(Rpc.Json);
         if (anfrage == null) return Microsoft.AspNetCore.Http.Results.BadRequest();
-        if (anfrage.Protokollversion != 1)
+        if (anfrage.Protokollversion != Rpc.Protokollversion)
             return Microsoft.AspNetCore.Http.Results.Json(new Antwort(false, null, "Allgemein",
                 $"Die Programmversionen sind nicht kompatibel (Hauptinstanz {Rpc.Programmversion}, dieser " +
                 $"Arbeitsplatz {anfrage.Programmversion}). Bitte auf allen Rechnern dieselbe Version installieren."),
@@ -190,7 +190,7 @@ public sealed class Netzwerkdienst : IAsyncDisposable
     }
 
     /// <summary>Führt einen Aufruf gegen den Datenzugriff aus – auch der Loopback-Zugriff der Datenverwaltung der
-    /// Hauptinstanz (§ 17a) läuft auf diesem Weg, damit GDPdU, Änderungsprotokoll und Nummernkreise denselben Wegen
+    /// Hauptinstanz läuft auf diesem Weg, damit GDPdU, Änderungsprotokoll und Nummernkreise denselben Wegen
     /// folgen wie beim Aufruf durch einen Arbeitsplatz.</summary>
     public static async Task<Antwort> AusfuehrenAsync(IDatenzugriff zugriff, Aufruf a, CancellationToken ct)
     {

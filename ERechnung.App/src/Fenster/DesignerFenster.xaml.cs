@@ -183,7 +183,7 @@ public partial class DesignerFenster : FluentWindow
         if (_def.StandardKopf)
         {
             UIElement kopf = _firma.Logo is { Length: > 0 }
-                ? new System.Windows.Controls.Image { Source = ERechnung.App.Infrastruktur.Bildkonverter.Anzeigen(_firma.Logo), Height = 15 * Px, IsHitTestVisible = false }
+                ? new System.Windows.Controls.Image { Source = ERechnung.App.Infrastruktur.Bildkonverter.Anzeigen(_firma.Logo), Height = StandardLayout.LogoHoeheMm * Px, IsHitTestVisible = false }
                 : new System.Windows.Controls.TextBlock { Text = _firma.Name, FontWeight = FontWeights.Bold, FontSize = 13 * 96d / 72, IsHitTestVisible = false };
             kopf.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             Hinzu(kopf, 210 - _def.RandRechts - kopf.DesiredSize.Width / Px, 10);
@@ -359,10 +359,10 @@ public partial class DesignerFenster : FluentWindow
             var summen = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Width = 85 * Px, Margin = new Thickness(0, 3 * Px, 1.2 * Px, 0) };
             foreach (var (bezeichnung, wert, fett) in new[] { ("Summe netto", "483,60 €", false), ("zzgl. 19 % USt", "91,88 €", false), ("Gesamtbetrag", "575,48 €", true) })
             {
-                var zeile2 = new System.Windows.Controls.DockPanel();
+                var summenzeile = new System.Windows.Controls.DockPanel();
                 var wertText = Grau(wert, pt, fett, TextAlignment.Right); System.Windows.Controls.DockPanel.SetDock(wertText, System.Windows.Controls.Dock.Right);
-                zeile2.Children.Add(wertText); zeile2.Children.Add(Grau(bezeichnung, pt, fett));
-                summen.Children.Add(zeile2);
+                summenzeile.Children.Add(wertText); summenzeile.Children.Add(Grau(bezeichnung, pt, fett));
+                summen.Children.Add(summenzeile);
             }
             panel.Children.Add(summen);
             // Zahlungshinweis unter der Tabelle.
@@ -377,7 +377,7 @@ public partial class DesignerFenster : FluentWindow
                 qrText.Margin = new Thickness(0, 6 * Px, 0, 1.5 * Px);
                 panel.Children.Add(qrText);
             }
-            panel.Children.Add(new System.Windows.Controls.Image { Source = _qrBeispiel, Width = 30 * Px, Height = 30 * Px, Opacity = 0.75, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, string.IsNullOrWhiteSpace(_def.QrCodeText) ? 6 * Px : 0, 0, 0) });
+            panel.Children.Add(new System.Windows.Controls.Image { Source = _qrBeispiel, Width = StandardLayout.QrBreiteMm * Px, Height = StandardLayout.QrBreiteMm * Px, Opacity = 0.75, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, string.IsNullOrWhiteSpace(_def.QrCodeText) ? 6 * Px : 0, 0, 0) });
         }
         return panel;
     }

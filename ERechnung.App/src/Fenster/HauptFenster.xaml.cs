@@ -220,7 +220,7 @@ public partial class HauptFenster : Wpf.Ui.Controls.FluentWindow
         TabLeiste.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(TabSchliessenKlick));
         TabLeiste.PreviewMouseDown += (_, e) => TabMausGedrueckt(TabElement(e.OriginalSource), e);
         TabLeiste.PreviewMouseRightButtonDown += (_, e) =>
-            _menueTab = (TabElement(e.OriginalSource) as FrameworkElement)?.DataContext as Tab;
+            _menueTab = TabElement(e.OriginalSource)?.DataContext as Tab;
         TabLeiste.PreviewMouseMove += (_, e) => TabZiehen(TabElement(e.OriginalSource), e);
         TabLeiste.Drop += (_, e) => TabAbgelegt(TabElement(e.OriginalSource), e);
 

@@ -85,7 +85,7 @@ public partial class ImportFenster : FluentWindow
         for (var i = 0; i < _datei.Spalten.Count; i++)
             Vorschau.Columns.Add(new System.Windows.Controls.DataGridTextColumn
                 { Header = _datei.Spalten[i].Replace("_", "__"), Binding = new System.Windows.Data.Binding($"[{i}]"), MaxWidth = 260 });
-        Vorschau.ItemsSource = _datei.Zeilen.Take(50).Select(z => z.Werte).ToList()! as System.Collections.IEnumerable;
+        Vorschau.ItemsSource = _datei.Zeilen.Take(50).Select(z => z.Werte).ToList();
 
         var wahl = new List<Auswahlwert> { new(null, "(nicht importieren)") };
         wahl.AddRange(_datei.Spalten.Select((s, i) => new Auswahlwert(i, $"{i + 1}: {s}")));
@@ -95,9 +95,9 @@ public partial class ImportFenster : FluentWindow
         var erste = _datei.Zeilen.FirstOrDefault();
         Zuordnungen = Stammdatenimport.Felder(_ziel).Select(f =>
         {
-            var vorschau = new Feldzuordnung(f, s => s is { } index && erste is not null && index < erste.Werte.Count ? erste.Werte[index] : "");
-            if (auto.TryGetValue(f.Name, out var spalte)) vorschau.Spalte = spalte;
-            return vorschau;
+            var zuordnung = new Feldzuordnung(f, s => s is { } index && erste is not null && index < erste.Werte.Count ? erste.Werte[index] : "");
+            if (auto.TryGetValue(f.Name, out var spalte)) zuordnung.Spalte = spalte;
+            return zuordnung;
         }).ToList();
         Zuordnung.ItemsSource = null;
         Zuordnung.ItemsSource = Zuordnungen;
@@ -138,8 +138,7 @@ public partial class ImportFenster : FluentWindow
         {
             var vorhanden = await _daten.ListeAsync<Artikel>();
             var steuersaetze = await _daten.ListeAsync<Steuersatz>();
-            var eintraege = vorhanden;
-            _artikel = Stammdatenimport.ArtikelPruefen(_datei, zuordnung, eintraege, steuersaetze, Optionen());
+            _artikel = Stammdatenimport.ArtikelPruefen(_datei, zuordnung, vorhanden, steuersaetze, Optionen());
             _zeilen = Zeilen(_artikel);
             allgemein = _artikel.Allgemein;
             Zusammenfassung.Text = Text(_artikel);

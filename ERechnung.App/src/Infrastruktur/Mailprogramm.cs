@@ -79,8 +79,8 @@ public static class Mailprogrammuebergabe
             if (ergebnis != await Task.WhenAny(ergebnis, Task.Delay(Wartezeit)))
                 return Uebergabeart.Mapi;   // das Mailprogramm zeigt die Nachricht noch an
             var code = await ergebnis;
-            if (code == NormalerAbbruch) return Uebergabeart.Mapi;
-            if (code == NutzerWollte)    return Uebergabeart.Abgebrochen;
+            if (code == MapiErfolg) return Uebergabeart.Mapi;
+            if (code == MapiNutzerAbbruch)    return Uebergabeart.Abgebrochen;
         }
 
         Ersatzweg(n, dateien);
@@ -93,7 +93,7 @@ public static class Mailprogrammuebergabe
     {
         // mailto: statt Anlegen: ohne verlässliche MAPI-Schnittstelle gibt es keinen Weg,
         // ordentlich neue Nachrichten anzulegen, ohne ins Blaue zu senden.
-        var (link, gekuerzt) = Mailprogramm.MailtoLink(n, 2000);
+        var (link, textMitgegeben) = Mailprogramm.MailtoLink(n, Mailprogramm.MaxLinkLaenge);
         try { Clipboard.SetText(Mailprogramm.Zeilenumbrueche(n.Text)); }
         catch (System.Runtime.InteropServices.COMException) { }   // Zwischenablage belegt
         try { Process.Start(new ProcessStartInfo(link) { UseShellExecute = true }); }
@@ -210,7 +210,7 @@ public static class Mailprogrammuebergabe
 
     /// <summary>Schalter und Empfängerarten für MAPISendMail.</summary>
     private const uint MapiDialog = 8, MapiLogonUi = 1, MapiTo = 1, MapiCc = 2, MapiBcc = 3;
-    private const uint NormalerAbbruch = 0, NutzerWollte = 1, MapiNichtVorhanden = uint.MaxValue;
+    private const uint MapiErfolg = 0, MapiNutzerAbbruch = 1, MapiNichtVorhanden = uint.MaxValue;
     private const int S_OK = 0;
 
     [DllImport("mapi32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]

@@ -54,12 +54,12 @@ public static class PdfDarstellung
         var dokument = new FixedDocument();
         foreach (var seite in seitenBilder)
         {
-            var seite2 = new FixedPage { Width = seite.BreiteDip, Height = seite.HoeheDip, Background = Brushes.White };
+            var festeSeite = new FixedPage { Width = seite.BreiteDip, Height = seite.HoeheDip, Background = Brushes.White };
             var bild = new Image { Source = seite.Bild, Width = seite.BreiteDip, Height = seite.HoeheDip, Stretch = Stretch.Fill };
             RenderOptions.SetBitmapScalingMode(bild, BitmapScalingMode.HighQuality);
-            seite2.Children.Add(bild);
+            festeSeite.Children.Add(bild);
             var inhalt = new PageContent();
-            ((System.Windows.Markup.IAddChild)inhalt).AddChild(seite2);
+            ((System.Windows.Markup.IAddChild)inhalt).AddChild(festeSeite);
             dokument.Pages.Add(inhalt);
         }
         var dialog = new PrintDialog { PrintQueue = drucker };

@@ -22,7 +22,7 @@ public sealed class StartKonfig
 
     /// <summary>Netzwerk-Zugang zur letzten Datenbank (Dienst-Adresse, Datenbank gehört dem Dienst).</summary>
     public string? NetzwerkHost { get; set; }
-    public int NetzwerkPort { get; set; } = 5080;
+    public int NetzwerkPort { get; set; } = Anwendung.Netz.Rpc.StandardPort;
 
     /// <summary>Fingerabdruck des Dienst-Zertifikats; damit wird beim Verbinden geprüft, dass man
     /// wirklich mit „seinem“ Dienst verbunden ist.</summary>

@@ -15,19 +15,19 @@ namespace ERechnung.App.ViewModels;
 
 public partial class AboViewModel : ObservableObject, ISeite
 {
-	private readonly HauptViewModel rh;
+	private readonly HauptViewModel _haupt;
 
 	public AboViewModel(HauptViewModel haupt)
 	{
-		rh = haupt;
+		_haupt = haupt;
 		Intervalle = Enum.GetValues<Abointervall>();
 		Laufzeiten = Enum.GetValues<Abolaufzeit>();
 		Modi = Enum.GetValues<Abomodus>();
-		DarfBelege = Rechte.Darf(rh.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten);
-		DarfBuchhaltung = Rechte.Darf(rh.Daten.Benutzer.Rolle, Recht.Buchhaltung);
+		DarfBelege = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten);
+		DarfBuchhaltung = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.Buchhaltung);
 	}
 
-	private IDatenzugriff Daten => rh.Daten;
+	private IDatenzugriff Daten => _haupt.Daten;
 
 	public ObservableCollection<Abo> Liste { get; } = [];
 	public ObservableCollection<Kunde> Kunden { get; } = [];
@@ -160,7 +160,7 @@ public partial class AboViewModel : ObservableObject, ISeite
 		{
 			var erg = await Daten.AboRechnungenErzeugenAsync();
 			await LadenAsync();
-			rh.BelegeGeaendert();
+			_haupt.BelegeGeaendert();
 			Meldung.Info(Zusammenfassung("Abo-Rechnungen erstellt", erg));
 		});
 	}
@@ -185,7 +185,7 @@ public partial class AboViewModel : ObservableObject, ISeite
 		{
 			erg = await Daten.AboEntwuerfeFreigebenAsync(ids);
 			await LadenAsync();
-			rh.BelegeGeaendert();
+			_haupt.BelegeGeaendert();
 		});
 		if (erg is null) return;
 		if (!UeberMailprogramm)
@@ -226,7 +226,7 @@ public partial class AboViewModel : ObservableObject, ISeite
 			}
 		}
 		await LadenAsync();
-		rh.BelegeGeaendert();
+		_haupt.BelegeGeaendert();
 	}
 
 	// ----- Lastschrifteinzug (SEPA-Datei) ----------------------------------
@@ -275,7 +275,7 @@ public partial class AboViewModel : ObservableObject, ISeite
 		{
 			await Daten.LastschriftenEingezogenAsync(ids);
 			await ListenLadenAsync();
-			rh.BelegeGeaendert();
+			_haupt.BelegeGeaendert();
 		});
 	}
 

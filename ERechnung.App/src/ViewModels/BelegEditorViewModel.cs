@@ -192,8 +192,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         if (await Meldung.SicherAsync(async () =>
         {
             warnungen = await Daten.AbschlaegeZuordnenAsync(Beleg.Id, gewaehlt);
-            var aktualisiert = await Daten.BelegLadenAsync(Beleg.Id);
-            Beleg = aktualisiert;
+            Beleg = await Daten.BelegLadenAsync(Beleg.Id);
             await LadenAsync();
         }))
         {
@@ -216,7 +215,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         Beleg.Positionen = Positionen.Select(p => p.Position).ToList();
         Belegvorlage.Neunummerieren(Beleg.Positionen);   // Reihenfolge durchgezählt, Nummern dicht
         var s = Belegrechner.Berechne(Beleg, Beleg.Vorauszahlung);
-        var nachId = s.Positionen.ToDictionary(p => p.Reihenfolge);
+        var nachReihenfolge = s.Positionen.ToDictionary(p => p.Reihenfolge);
 
         // Positionstabelle spiegeln: Nummern und Gesamtpreise.
         var i = 0;
@@ -225,7 +224,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
             p.Nr = p.IstLeistung ? (++i).ToString() : "";
             p.Gesamt = p.Art == Positionsart.Zwischensumme && s.Zwischensummen.TryGetValue(p.Position.Reihenfolge, out var zw)
                 ? zw
-                : nachId.TryGetValue(p.Position.Reihenfolge, out var w) ? w.Netto : 0;
+                : nachReihenfolge.TryGetValue(p.Position.Reihenfolge, out var w) ? w.Netto : 0;
         }
 
         // Summenblock.
@@ -243,8 +242,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         }
 
         // Zahlungsziel und Skonto-Kalender.
-        var fael = s.Faelligkeit is null ? "Fälligkeit offen" : $"Fällig am {s.Faelligkeit.Value:dd.MM.yyyy} ({s.ZielTage} Tage)";
-        var info = fael;
+        var info = s.Faelligkeit is null ? "Fälligkeit offen" : $"Fällig am {s.Faelligkeit.Value:dd.MM.yyyy} ({s.ZielTage} Tage)";
         foreach (var st in s.Skontostufen)
             info += $"\nSkonto {st.Prozent:0.##} % bis {st.Bis:dd.MM.yyyy}: {Anzeige.Euro(st.Betrag)} → zu zahlen {Anzeige.Euro(st.Zahlbetrag)}";
         if (s.IstKleinbetragsrechnung && Beleg.IstRechnungsbeleg)
@@ -439,8 +437,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         Uebernehmen();
         var ok = await Meldung.SicherAsync(async () =>
         {
-            var neu = await Daten.BelegSpeichernAsync(Beleg);
-            Beleg = neu;
+            Beleg = await Daten.BelegSpeichernAsync(Beleg);
             await LadenAsync();
         });
         if (ok) { IstGeaendert = false; Status = $"Gespeichert ({DateTime.Now:HH:mm:ss})."; _haupt.BelegeGeaendert(null); }
@@ -467,10 +464,10 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
         await Meldung.SicherAsync(async () =>
         {
             // festgeschrieben: das archivierte PDF; Entwurf: frisch erzeugte Vorschau
-            var vorgang = Beleg.IstFestgeschrieben
+            var pdf = Beleg.IstFestgeschrieben
                 ? (await Daten.ArchivAsync(Beleg.Id)).Pdf
                 : await Daten.VorschauPdfAsync(Beleg, Briefkopf.Vollstaendig);
-            var fenster = new PdfFenster(vorgang, Titel, Daten, null) { Owner = Application.Current.MainWindow };
+            var fenster = new PdfFenster(pdf, Titel, Daten, null) { Owner = Application.Current.MainWindow };
             fenster.Show();
         });
     }
@@ -493,10 +490,8 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
 
         await Meldung.SicherAsync(async () =>
         {
-            var f = await Daten.FestschreibenAsync(Beleg.Id);
-            Beleg = f;
-            var erneut = await Daten.BelegLadenAsync(Beleg.Id);
-            Beleg = erneut;
+            Beleg = await Daten.FestschreibenAsync(Beleg.Id);
+            Beleg = await Daten.BelegLadenAsync(Beleg.Id);
             await LadenAsync();
             Status = "Festgeschrieben als " + Beleg.Nummer + ".";
             _haupt.BelegeGeaendert(null);
@@ -530,8 +525,7 @@ public partial class BelegEditorViewModel : ObservableObject, ISeite, ITabInhalt
     {
         if (await Belegaktionen.NeuBearbeitenAsync(_haupt, Zeile()) && _haupt.Aktuell == this)
         {
-            var neu = await Daten.BelegLadenAsync(Beleg.Id);
-            Beleg = neu;
+            Beleg = await Daten.BelegLadenAsync(Beleg.Id);
             await LadenAsync();
         }
     }

@@ -62,7 +62,7 @@ namespace ERechnung.App.ViewModels
             return true;
         }
 
-        /// <summary>Angenommene/abgelehnte Angebote (KB AN/AB).</summary>
+        /// <summary>Angenommene/abgelehnte Angebote.</summary>
         public static async Task<bool> AngebotsstatusAsync(IDatenzugriff daten, Belegzeile beleg, Belegstatus status)
             => beleg.Art == Belegart.Angebot &&
                await Meldung.SicherAsync(() => daten.BelegstatusSetzenAsync(beleg.Id, status));

@@ -165,14 +165,14 @@ public partial class BelegeViewModel : ObservableObject, ISeite
     async Task DuplizierenAsync()
     {
         if (Auswahl is { } z && await Belegaktionen.DuplizierenAsync(_haupt, z))
-            if (_haupt.Aktuell == (object)this) await LadenAsync();
+            if (_haupt.Aktuell == this) await LadenAsync();
     }
 
     [RelayCommand]
     async Task NeuBearbeitenAsync()
     {
         if (Auswahl is { } z && await Belegaktionen.NeuBearbeitenAsync(_haupt, z))
-            if (_haupt.Aktuell == (object)this) await LadenAsync();
+            if (_haupt.Aktuell == this) await LadenAsync();
     }
 
     [RelayCommand]

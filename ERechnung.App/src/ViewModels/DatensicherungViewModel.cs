@@ -9,10 +9,10 @@ using ERechnung.Data;
 
 namespace ERechnung.App.ViewModels;
 
-/// <summary>Sicherung (9.2): Datensicherung erstellen und prüfen – Zielordner im Benutzerkonto.</summary>
+/// <summary>Sicherung: Datensicherung erstellen und prüfen – Zielordner im Benutzerkonto.</summary>
 public partial class DatensicherungViewModel(IDatenzugriff daten, IDbContextFactory<ERechnungDbContext> factory) : ObservableObject, ISeite
 {
-    /// <summary>Einstellungs-Schlüssel des Sicherungsordners (benutzerbezogen, 10.5.7).</summary>
+    /// <summary>Einstellungs-Schlüssel des Sicherungsordners (benutzerbezogen).</summary>
     public const string SchluesselOrdner = "Sicherung.Ordner";
 
     [ObservableProperty] public partial string Ordner { get; set; } = Standardordner;
@@ -53,7 +53,7 @@ public partial class DatensicherungViewModel(IDatenzugriff daten, IDbContextFact
         {
             await Meldung.SicherAsync(async () =>
             {
-                // Wahl des Ordners merken (10.5.7: pro Benutzer im Konto).
+                // Wahl des Ordners merken (pro Benutzer im Konto).
                 if (Ordner != (await daten.EinstellungAsync(SchluesselOrdner) ?? Standardordner))
                     await daten.EinstellungSetzenAsync(SchluesselOrdner, Ordner);
                 var zip = await Task.Run(() => Datensicherung.ErstellenAsync(factory, Ordner, daten.Benutzer.Anmeldename));

@@ -11,14 +11,14 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ERechnung.App.ViewModels;
 
-/// <summary>Sicherung/Dienst: Hauptinstanz als Windows-Dienst einrichten (9.6.5) – nur für Administratoren.</summary>
+/// <summary>Sicherung/Dienst: Hauptinstanz als Windows-Dienst einrichten – nur für Administratoren.</summary>
 public partial class DienstViewModel(Netzsteuerung? netz) : ObservableObject, ISeite
 {
     [ObservableProperty] public partial string Status { get; set; } = "";
     [ObservableProperty] public partial string Datenbank { get; set; } = "";
     [ObservableProperty] public partial bool Eingerichtet { get; set; }
     [ObservableProperty] public partial bool KannEinrichten { get; set; }
-    [ObservableProperty] public partial string Port { get; set; } = 5080.ToString();
+    [ObservableProperty] public partial string Port { get; set; } = Anwendung.Netz.Rpc.StandardPort.ToString();
 
     /// <summary>Der geschützte Datenordner des Dienstes (empfohlener Zielort).</summary>
     public string Datenordner => Dienstkonfiguration.Datenordner;

@@ -16,7 +16,7 @@ namespace ERechnung.App.ViewModels;
 /// </summary>
 public partial class EmailViewModel : ObservableObject, ISeite
 {
-    private readonly IDatenzugriff sa;
+    private readonly IDatenzugriff _daten;
 
     [ObservableProperty]
     private string _absenderName;
@@ -107,8 +107,8 @@ public partial class EmailViewModel : ObservableObject, ISeite
 
     public EmailViewModel(IDatenzugriff daten)
     {
-        sa = daten;
-        DarfAendern = Rechte.Darf(sa.Benutzer.Rolle, Recht.Verwaltung);
+        _daten = daten;
+        DarfAendern = Rechte.Darf(_daten.Benutzer.Rolle, Recht.Verwaltung);
         Verschluesselungen = Enum.GetValues<Verschluesselung>();
         Belegarten = Enum.GetValues<Belegart>().Select(a => new Auswahlwert(a, Anzeige.Text(a))).ToList();
         Platzhalter = ERechnung.Core.Texte.Platzhalter.Verzeichnis;
@@ -119,7 +119,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
             new Auswahlwert(Versandart.Google, "Gmail / Google Workspace (Anmeldung über den Browser)"),
         ];
         Anbieter = Anbietervorlage.Alle;
-        AnmeldungHierMoeglich = sa is LokalerDatenzugriff;
+        AnmeldungHierMoeglich = _daten is LokalerDatenzugriff;
         _absenderName = "";
         _absenderAdresse = "";
         _antwortadresse = "";
@@ -170,7 +170,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
 
     public async Task LadenAsync()
     {
-        MailEinstellungen einstellungen = await sa.MailEinstellungenAsync();
+        MailEinstellungen einstellungen = await _daten.MailEinstellungenAsync();
         MailKonto konto = einstellungen.Konto;
         _laedt = true;
         try
@@ -211,7 +211,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
         {
             return;
         }
-        Mailvorlage vorlage = await sa.MailvorlageAsync(art);
+        Mailvorlage vorlage = await _daten.MailvorlageAsync(art);
         VorlageBetreff = vorlage.Betreff;
         VorlageText = vorlage.Text;
     }
@@ -243,7 +243,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
     {
         if (await Meldung.SicherAsync(async () =>
         {
-            await sa.MailEinstellungenSpeichernAsync(Konto(), neuesPasswort);
+            await _daten.MailEinstellungenSpeichernAsync(Konto(), neuesPasswort);
             await LadenAsync();
         }))
         {
@@ -254,7 +254,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
     /// <summary>Speichert sofort, wie die Belege versendet werden; scheitert es, springt der Schalter zurück.</summary>
     private async Task WegSpeichernAsync(bool mailprogramm)
     {
-        if (await Meldung.SicherAsync(() => sa.MailwegSpeichernAsync(mailprogramm ? Versandweg.Mailprogramm : Versandweg.Direkt)))
+        if (await Meldung.SicherAsync(() => _daten.MailwegSpeichernAsync(mailprogramm ? Versandweg.Mailprogramm : Versandweg.Direkt)))
         {
             Status = mailprogramm
                 ? "Belege werden jetzt über das E-Mail-Programm versendet."
@@ -419,7 +419,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
     {
         Beschaeftigt = true;
         Status = "Testmail wird gesendet …";
-        if (await Meldung.SicherAsync(() => sa.TestmailAsync(TestAdresse.Trim())))
+        if (await Meldung.SicherAsync(() => _daten.TestmailAsync(TestAdresse.Trim())))
             Status = "Testmail an " + TestAdresse + " gesendet. Bitte Posteingang prüfen.";
         else
             Status = "Testmail fehlgeschlagen.";
@@ -437,7 +437,7 @@ public partial class EmailViewModel : ObservableObject, ISeite
         {
             return;
         }
-        if (await Meldung.SicherAsync(() => sa.MailvorlageSpeichernAsync(art, new Mailvorlage(VorlageBetreff, VorlageText))))
+        if (await Meldung.SicherAsync(() => _daten.MailvorlageSpeichernAsync(art, new Mailvorlage(VorlageBetreff, VorlageText))))
         {
             Status = "Vorlage für " + Anzeige.Text(art) + " gespeichert.";
         }

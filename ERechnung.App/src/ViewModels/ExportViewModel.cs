@@ -12,11 +12,11 @@ namespace ERechnung.App.ViewModels;
 /// <summary>Export ins Steuerbüro (DATEV-Belegtransfer-XML online, DATEV-EXTF-Stapel oder Simba).</summary>
 public partial class ExportViewModel : ObservableObject, ISeite
 {
-    private readonly HauptViewModel sm;
+    private readonly HauptViewModel _haupt;
     public ExportViewModel(HauptViewModel haupt)
     {
-        sm = haupt;
-        DarfExportieren = Rechte.Darf(sm.Daten.Benutzer.Rolle, Recht.Buchhaltung);
+        _haupt = haupt;
+        DarfExportieren = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.Buchhaltung);
         Arten = new[]
         {
             new Exportart("DATEV Belegtransfer (XML-Schnittstelle online, ZIP)", Exportziel.DatevXmlOnline, false,
@@ -40,7 +40,7 @@ public partial class ExportViewModel : ObservableObject, ISeite
         };
     }
 
-    private IDatenzugriff Daten => sm.Daten;
+    private IDatenzugriff Daten => _haupt.Daten;
 
     public bool DarfExportieren { get; }
     public IReadOnlyList<Exportart> Arten { get; }

@@ -44,7 +44,7 @@ public partial class MahnstufeZeile : ObservableObject
     /// </summary>
     [ObservableProperty] private string _zinssatz = "";
     /// <summary>Pauschale je Mahnung.</summary>
-    [ObservableProperty] private decimal _pauschale = 40;
+    [ObservableProperty] private decimal _pauschale = Verzug.Verzugspauschale;
     /// <summary>„Zahlung bis" — Frist in Tagen; leer = keine eigene Frist.</summary>
     [ObservableProperty] private string _frist = "";
     [ObservableProperty] private string _betreff = "";

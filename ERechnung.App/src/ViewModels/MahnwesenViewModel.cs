@@ -11,17 +11,17 @@ namespace ERechnung.App.ViewModels;
 /// <summary>Der Fall Mahnwesen: mehrstufige Mahnungen samt Verzugszinsen und Verzugspauschale.</summary>
 public partial class MahnwesenViewModel : ObservableObject, ISeite
 {
-    private HauptViewModel tc;
+    private HauptViewModel _haupt;
 
     public MahnwesenViewModel(HauptViewModel haupt)
     {
-        tc = haupt;
-        DarfMahnen = Rechte.Darf(tc.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten); // Betrag + Buchung
-        DarfEinstellen = Rechte.Darf(tc.Daten.Benutzer.Rolle, Recht.Verwaltung);
+        _haupt = haupt;
+        DarfMahnen = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten); // Betrag + Buchung
+        DarfEinstellen = Rechte.Darf(_haupt.Daten.Benutzer.Rolle, Recht.Verwaltung);
         _stichtag = DateTime.Today; _gebuehr = true; _zahlungsfrist = 10; _warnung = ""; _status = ""; // Vorgabe vor der ersten Zuweisung
     }
 
-    private IDatenzugriff Daten => tc.Daten;
+    private IDatenzugriff Daten => _haupt.Daten;
 
     public bool DarfMahnen { get; }
     public bool DarfEinstellen { get; }
@@ -37,8 +37,7 @@ public partial class MahnwesenViewModel : ObservableObject, ISeite
         BearbeiteteStufe = Stufen.FirstOrDefault();
         Basiszinsen.Clear();
         foreach (var b in e.Basiszinsen.OrderByDescending(b => b.GueltigAb)) Basiszinsen.Add(new BasiszinsZeile { GueltigAb = b.GueltigAb, Prozent = b.Prozent });
-        var zinsen = e.ZinsenBerechnen; var pauschale = e.PauschaleBerechnen; var frist = e.Zahlungsfrist;
-        Zinsen = zinsen; Pauschale = pauschale; Zahlungsfrist = frist;     // erst die Zeilen, dann (neu) berechnen
+        Zinsen = e.ZinsenBerechnen; Pauschale = e.PauschaleBerechnen; Zahlungsfrist = e.Zahlungsfrist;     // erst die Zeilen, dann (neu) berechnen
         await VorschlaegeLadenAsync();
     }
 
@@ -104,7 +103,7 @@ public partial class MahnwesenViewModel : ObservableObject, ISeite
                     Stufe.Stufe, Gebuehr, Zinsen, Pauschale, DateOnly.FromDateTime(Stichtag))));
         });
         if (erstellt.Count == 1)
-            await tc.OeffnenAsync(new BelegEditorViewModel(tc, erstellt[0]));   // eine Mahnung: gleich prüfen, festschreiben und versenden
+            await _haupt.OeffnenAsync(new BelegEditorViewModel(_haupt, erstellt[0]));   // eine Mahnung: gleich prüfen, festschreiben und versenden
         else if (erstellt.Count > 1)
         {
             Meldung.Info($"{erstellt.Count} Mahnungen wurden als Entwurf angelegt (je Kunde eine). Bitte prüfen, festschreiben und versenden.");

@@ -28,7 +28,7 @@ public partial class NetzwerkViewModel : ObservableObject, ISeite
 
     public NetzwerkViewModel(Netzsteuerung netz)
     {
-        _port = 5080.ToString();
+        _port = Anwendung.Netz.Rpc.StandardPort.ToString();
         _fingerabdruck = "";
         _status = "";
         _netz = netz;

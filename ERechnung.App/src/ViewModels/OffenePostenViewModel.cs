@@ -158,7 +158,7 @@ public partial class OffenePostenViewModel : ObservableObject, ISeite
         var heute = DateOnly.FromDateTime(DateTime.Today);
         var vorschlaege = (await Daten.MahnvorschlaegeAsync(heute)).ToDictionary(v => v.RechnungId);
         var mahnbar = gewaehlt.Where(e => vorschlaege.ContainsKey(e.Z.BelegId)).Select(e => vorschlaege[e.Z.BelegId]).ToList();
-        var nicht = gewaehlt.Count - mahnbar.Count;
+        var nichtFaellig = gewaehlt.Count - mahnbar.Count;
         if (mahnbar.Count == 0)
         {
             Meldung.Info("Die gewählten Beträge sind noch nicht fällig (oder nur einbehalten). Sie erscheinen nach Fälligkeit hier und im Mahnwesen.");
@@ -177,7 +177,7 @@ public partial class OffenePostenViewModel : ObservableObject, ISeite
                     gruppe.Select(v => v.RechnungId).ToList(), stufe, st.Gebuehr > 0, st.Zinsen, st.Pauschale > 0, heute)));
             }
         });
-        if (nicht > 0) Meldung.Info($"{nicht} der gewählten Rechnung(en) sind noch nicht fällig und wurden nicht angemahnt.");
+        if (nichtFaellig > 0) Meldung.Info($"{nichtFaellig} der gewählten Rechnung(en) sind noch nicht fällig und wurden nicht angemahnt.");
 
         if (erstellt.Count == 1)
             await _haupt.OeffnenAsync(new BelegEditorViewModel(_haupt, erstellt[0]));
