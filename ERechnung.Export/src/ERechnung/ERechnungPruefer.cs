@@ -55,7 +55,7 @@ public static class ERechnungPruefer
         if (string.IsNullOrWhiteSpace(b.EmpfaengerLand) || b.EmpfaengerLand.Length != 2)
             Fehler("Land des Leistungsempfängers fehlt (BT-55).");
 
-        // Only positions of type Rechnung count here and in the loop below, so other position
+        // Only positions of type Leistung count here and in the loop below, so other position
         // types are neither required nor checked for name or quantity.
         if (!b.Positionen.Any(p => p.Art == Positionsart.Leistung))
             Fehler("Mindestens eine Rechnungsposition ist erforderlich (BR-16).");
