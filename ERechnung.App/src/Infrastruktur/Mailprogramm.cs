@@ -80,7 +80,7 @@ public static class Mailprogrammuebergabe
                 return Uebergabeart.Mapi;   // das Mailprogramm zeigt die Nachricht noch an
             var code = await ergebnis;
             if (code == MapiErfolg) return Uebergabeart.Mapi;
-            if (code == MapiNutzerAbbruch)    return Uebergabeart.Abgebrochen;
+            if (code == MapiNutzerAbbruch) return Uebergabeart.Abgebrochen;
         }
 
         Ersatzweg(n, dateien);

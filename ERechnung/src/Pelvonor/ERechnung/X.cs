@@ -75,10 +75,10 @@ internal static class X
         t = t!.Trim();
         // Format 616 holds a year and an ISO week; it parses to the Monday of that week.
         if (format == "616" && t.Length == 6
-            && int.TryParse(t.Substring(0, 4), NumberStyles.None, CultureInfo.InvariantCulture, out var wy)
-            && int.TryParse(t.Substring(4), NumberStyles.None, CultureInfo.InvariantCulture, out var ww)
-            && wy >= 1 && ww >= 1 && ww <= ISOWeek.GetWeeksInYear(wy))
-            return ISOWeek.ToDateTime(wy, ww, DayOfWeek.Monday);
+            && int.TryParse(t.Substring(0, 4), NumberStyles.None, CultureInfo.InvariantCulture, out var year)
+            && int.TryParse(t.Substring(4), NumberStyles.None, CultureInfo.InvariantCulture, out var week)
+            && year >= 1 && week >= 1 && week <= ISOWeek.GetWeeksInYear(year))
+            return ISOWeek.ToDateTime(year, week, DayOfWeek.Monday);
         // A known format code selects fixed patterns, for example a month-only value that parses
         // to the first day of that month. Any other or null code tries the broader list.
         string[] fmts = format switch
