@@ -24,11 +24,11 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
         if (b.StorniertDurchBelegId is int s) verweise.Add(new Belegverweis(s, $"storniert durch {Anzeige(s)}"));
         if (b.VerrechnetInBelegId is int v) verweise.Add(new Belegverweis(v, $"verrechnet in {Anzeige(v)}"));
         foreach (var a in andere.Where(a => a.HerkunftBelegId == belegId))
-            verweise.Add(new Belegverweis(a.Id, $"Korrekturbeleg {Anzeige(a.Id)}"));
+            verweise.Add(new Belegverweis(a.Id, $"Folgebeleg {Anzeige(a.Id)}"));
         foreach (var a in andere.Where(a => a.VerrechnetInBelegId == belegId))
             verweise.Add(new Belegverweis(a.Id, $"enthält Abschlag {Anzeige(a.Id)}"));
         foreach (var a in andere.Where(a => a.BezugBelegId == belegId))
-            verweise.Add(new Belegverweis(a.Id, $"Folgebeleg {Anzeige(a.Id)}"));
+            verweise.Add(new Belegverweis(a.Id, $"Korrekturbeleg {Anzeige(a.Id)}"));
         return verweise;
     }
 }

@@ -126,8 +126,8 @@ public sealed partial class LokalerDatenzugriff : IDatenzugriff
 
         return beleg;
 
-        // If several standard blocks share a type, the first one returned wins; none gives null.
+        // The standard block for this document type wins over one for all types; none gives null.
         string? Baustein(Textbausteinart bausteinart) =>
-            bausteine.FirstOrDefault(t => t.Art == bausteinart)?.Text;
+            bausteine.Where(t => t.Art == bausteinart && (t.Belegart == art || t.Belegart == null)).OrderBy(t => t.Belegart == null).FirstOrDefault()?.Text;
     }
 }

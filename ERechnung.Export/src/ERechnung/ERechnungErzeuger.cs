@@ -122,8 +122,8 @@ public static class ERechnungErzeuger
       }
 
       // The order reference falls back from Leitweg-ID to order number to customer number; the
-      // first non-null value wins, even if it is empty.
-      invoice.ReferenceOrderNo = beleg.EmpfaengerLeitwegId ?? beleg.Bestellnummer ?? beleg.KundeKundennummer;
+      // first value that is not blank wins.
+      invoice.ReferenceOrderNo = new[] { beleg.EmpfaengerLeitwegId, beleg.Bestellnummer, beleg.KundeKundennummer }.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r));
       if (!string.IsNullOrWhiteSpace(beleg.Bestellnummer))
          invoice.OrderNo = beleg.Bestellnummer;
 

@@ -246,9 +246,9 @@ public static class StandardLayout
 
         // Der QR-Code im Inhalt — nur, wenn kein Layoutelement «QR-Code» ihn schon trägt.
         // Fehlt die Rechnungsnummer noch, bleibt sein Platz reserviert.
-        var layoutHatQr = gestaltung.Elemente.Any(e => e.Typ == Elementtyp.GiroCode);
-        // Only one QR code is drawn: when a layout element of type QR code exists, the code goes
-        // there instead of into the content.
+        var layoutHatQr = gestaltung.Elemente.Any(e => e.Typ == Elementtyp.GiroCode && e.Gilt(b, k.F) && !(e.NurMitBriefkopf && !k.Bk.MitBriefkopf));
+        // Only one QR code is drawn: when a layout element of type QR code applies to this print,
+        // the code goes there instead of into the content.
         var epcText = hatZahlung && k.F.QrCodeDrucken && gestaltung.QrCodeImInhalt && !layoutHatQr
             ? EpcQrCode.Erzeuge(b, k.F, k.S) : null;
         // The placeholder appears only when no code could be generated, the document still has no

@@ -1,3 +1,4 @@
+using ERechnung.Core.Layout;
 using ERechnung.Export.ERechnung;
 using ERechnung.Export.Pdf;
 
@@ -42,5 +43,10 @@ public class BelegPdfTests
         Assert.Empty(PdfA3Pruefer.Pruefe(pdf, erwarteXml: false));
         Assert.Null(PdfA3Pruefer.LeseEingebetteteXml(pdf));
         Assert.Contains("RechnungRE-2026-0001", Seitentext(pdf));
+
+        // Ein QR-Element nur für den Briefkopf gilt hier nicht: der Code steht dann im Inhalt.
+        var layout = new Layoutdefinition { Elemente = [new Layoutelement { Typ = Elementtyp.GiroCode, NurMitBriefkopf = true }] };
+        pdf = BelegPdf.ErzeugeDruck(Testbeleg.Rechnung(), Testbeleg.Firma(), Briefkopf.VorgedrucktesPapier, Testbeleg.Zeitpunkt, layout: layout);
+        Assert.Contains(layout.QrCodeText.Replace(" ", ""), Seitentext(pdf));
     }
 }

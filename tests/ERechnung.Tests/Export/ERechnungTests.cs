@@ -36,6 +36,16 @@ public class ERechnungTests
         Assert.Equal(("389", "Beispiel AG", "Muster Handwerk GmbH"), (r.TypeCode, r.Seller.DisplayName, r.Buyer.DisplayName));
     }
 
+    [Fact]
+    public void Leere_Leitweg_ID_laesst_die_Bestellnummer_Kaeuferreferenz_sein()
+    {
+        var b = Testbeleg.Rechnung();
+        (b.EmpfaengerLeitwegId, b.Bestellnummer) = ("", "B-7");
+
+        var r = InvoiceReader.Load(ERechnungErzeuger.ErzeugeXml(b, Testbeleg.Firma()), "factur-x.xml").Invoice;
+        Assert.Equal("B-7", r.BuyerReference);
+    }
+
     [Theory]
     [InlineData("vollständig", ERechnungsformat.XRechnungCii, null)]
     [InlineData("ohne Steuernummer", ERechnungsformat.ZugferdEn16931, "Steuernummer oder USt-IdNr. der Firma fehlt")]

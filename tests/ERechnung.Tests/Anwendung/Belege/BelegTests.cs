@@ -52,6 +52,8 @@ public sealed class BelegTests : Belegplatz
         await EntwurfAsync();
         var entwurf = await EntwurfAsync(art);
         Assert.Equal(art == Belegart.Angebot ? entwurf.Datum.AddDays(30) : null, entwurf.GueltigBis);
+        // Der Kopftext ist der vorbelegte Standard dieser Belegart, nie der einer anderen.
+        Assert.Equal(Vorbelegung.Textbausteine().SingleOrDefault(t => t.Art == Textbausteinart.Kopftext && t.Belegart == art)?.Text, entwurf.Kopftext);
         Assert.Equal(entwurf.Id, Assert.Single(await Daten.BelegeAsync(new Belegfilter { Art = art })).Id);
 
         var fest = await Daten.FestschreibenAsync(entwurf.Id);

@@ -35,6 +35,12 @@ public static class Abovorlage
                         preis = Math.Round(preis * (100 - up) / 100, 2, MidpointRounding.AwayFromZero);
                         hinweise.Add($"„{p.Bezeichnung}“: Rabatt {up:0.##} % ist in den Preis eingerechnet ({preis:N2} €).");
                     }
+                    // A fixed discount applies to the whole line, so each unit carries its share.
+                    if (p.RabattBetrag is { } fix && fix != 0 && p.Menge != 0)
+                    {
+                        preis = Math.Round(preis - fix / p.Menge, 2, MidpointRounding.AwayFromZero);
+                        hinweise.Add($"„{p.Bezeichnung}“: Rabatt {fix:N2} € ist in den Preis eingerechnet ({preis:N2} €).");
+                    }
                     pos.Add(new Aboposition
                     {
                         ArtikelId = p.ArtikelId,
