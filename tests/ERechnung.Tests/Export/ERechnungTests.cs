@@ -10,6 +10,7 @@ public class ERechnungTests
     [Theory]
     [InlineData(ERechnungsformat.ZugferdEn16931, "urn:cen.eu:en16931:2017")]
     [InlineData(ERechnungsformat.XRechnungCii, "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0")]
+    [InlineData(ERechnungsformat.ZugferdExtended, "urn:cen.eu:en16931:2017#conformant#urn:factur-x.eu:1p0:extended")]
     public void Xml_liest_sich_mit_Parteien_Positionen_und_Summen_zurueck(ERechnungsformat format, string kennung)
     {
         var xml = ERechnungErzeuger.ErzeugeXml(Testbeleg.Rechnung(), Testbeleg.Firma(), new ERechnungOptionen { Format = format });
